@@ -1,0 +1,22 @@
+using ERP.Model;
+using ERP.Model.Common;
+using ERP.Service.Banking;
+using ERP.Service.Framework;
+using ERP.UI.Data;
+using System.Windows;
+using System.Windows.Controls;
+using ERP.UI.Banking;
+
+namespace ERP.UI.Finance
+{
+    public partial class BasicDebitAccount : UserControl
+    {
+        /// <summary>
+        /// Finance page for a basic debit account; its content comes entirely from XAML.
+        /// </summary>
+        public BasicDebitAccount()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,18 @@
+using ERP.Service.Sales.Model;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ERP.UI.Raports
+{
+    /// <summary>
+    /// CreditDebitReport.xaml etkileşim mantığı
+    /// </summary>
+    public partial class CreditDebitReport : UserControl
+    {
+        public CreditDebitReport()
+        {
+            // Loads the XAML layout; named controls stay null until this runs.
+            InitializeComponent();
+        }
+    }
+}

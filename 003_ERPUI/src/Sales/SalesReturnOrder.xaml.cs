@@ -1,0 +1,23 @@
+using ERP.Model.Purchasing;
+using ERP.Model.Sales;
+using ERP.Service.Purchasing;
+using ERP.Service.Sales.Model;
+using ERP.Service.Sales.ProxyService;
+using ERP.UI.Framework;
+using System.Windows;
+using System.Windows.Controls;
+
+namespace ERP.UI.Sales
+{
+    /// <summary>
+    /// SalesReturnOrder.xaml etkileşim mantığı
+    /// </summary>
+    public partial class SalesReturnOrder : Window
+    {
+        public SalesReturnOrder()
+        {
+            // Builds the window from its XAML; named controls are unassigned before this call.
+            InitializeComponent();
+        }
+    }
+}

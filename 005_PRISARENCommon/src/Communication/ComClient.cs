@@ -1,0 +1,90 @@
+using PRISAREN.Common.Communication.Requests;
+using PRISAREN.Common.Communication.Response;
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace PRISAREN.Common.Communication
+{
+    public class ComClient: ComBase
+    {
+        public int Timeout
+        {
+            get {
+                return _timeout;
+            }
+            set { _timeout = value; }
+        }
+
+        /// <summary>
+        /// Up to three attempts, stopping once connected. SocketExceptions are swallowed, so
+        /// callers must check Connected afterwards. Receiving starts right after a successful
+        /// connect.
+        /// </summary>
+        public void Connect()
+        {
+            for (int i = 0; !Socket.Connected && i < 3; i++)
+            {
+                try
+                {
+                    Socket.Connect(IPEndPoint);
+                    buffer = new byte[Socket.ReceiveBufferSize];
+                    Socket.BeginReceive(buffer, 0, buffer.Length, SocketFlags.None, ReceiveCallBack, null);
+                }
+                catch (SocketException)
+                {
+                }
+            }
+        }
+
+        public T SendAndReceive<T>(RequestBase request, string methodName) where T : ResponseBase
+        {
+            return SendAndReceive<T>(request, methodName, this.Socket);
+        }
+
+        /// <summary>
+        /// Any socket error disconnects, which raises AfterDisconnected.
+        /// </summary>
+        private void ReceiveCallBack(IAsyncResult asyncResult)
+        {
+            SocketError error;
+            var lenght = this.Socket.EndReceive(asyncResult, out error);
+            if (error == SocketError.Success) {
+                byte[] data = null;
+                int index = 0;
+                // Unread bytes from the last read go ahead of the new ones, so a frame split
+                // across reads is parsed whole.
+                if (this.receiveInfo != null && this.receiveInfo.RemainingLength > 0)
+                {
+                    data = new byte[this.receiveInfo.RemainingLength + lenght];
+                    Array.Copy(this.receiveInfo.Data, this.receiveInfo.StartIndex, data, 0, this.receiveInfo.RemainingLength);                    
+                    index += this.receiveInfo.RemainingLength;
+                }
+                else {
+                    data = new byte[lenght];
+                }
+                if (this.receiveInfo == null)
+                {
+                    this.receiveInfo = new ReceiveInfo();
+                }
+                Array.Copy(buffer, 0, data, index, lenght);
+                this.receiveInfo.Data = data;
+                // The merged array starts with the leftover bytes, so reading restarts at 0.
+                this.receiveInfo.StartIndex = 0;
+                var responses = this.DeserializeResponse(this.receiveInfo);
+                // Re-armed only after parsing, because the next read reuses the same buffer.
+                Socket.BeginReceive(this.buffer, 0, this.buffer.Length, SocketFlags.None, ReceiveCallBack, null);
+            }
+            else
+            {
+                this.Disconnect();
+            }
+        }
+
+        private byte[] buffer;
+        private int _timeout = 10000;
+        private ReceiveInfo receiveInfo;
+
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using Newtonsoft.Json;
+
+namespace PRISAREN.Common.Communication.Requests
+{
+    /// <summary>
+    /// کلاس پایه درخواست ها
+    /// </summary>
+    public abstract class RequestBase
+    {
+        /// <summary>
+        /// کد درخواست
+        /// </summary>
+        public Guid RequestId { get; set; }
+        /// <summary>
+        /// کد ارتباط
+        /// </summary>
+        public Guid ConnectionId { get; set; }
+    }
+}

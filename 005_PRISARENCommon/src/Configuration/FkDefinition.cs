@@ -1,0 +1,40 @@
+using Newtonsoft.Json;
+
+namespace PRISAREN.Common.Configuration
+{
+    /// <summary>
+    /// A foreign key on one property of a collection, named by its dotted property path.
+    /// </summary>
+    public class FkDefinition
+    {
+        [JsonIgnore]
+        public string FkName
+        {
+            get
+            {
+                // Built once and cached; later changes to FkProperty or PropertyList do not change
+                // the name. Example: PropertyList {a, b, c} and FkProperty "x" give "b.a.x", since
+                // the last list entry is skipped and each earlier one is prepended in turn.
+                if (_fkName == null)
+                {
+                    _fkName = this.FkProperty;
+
+                    for (int i = 0; i < this.PropertyList.Length - 1; i++)
+                    {
+                        _fkName = $"{this.PropertyList[i]}.{_fkName}";
+                    }
+                }
+                return _fkName;
+            }
+        }
+
+        [JsonIgnore]
+        private string _fkName;
+
+        public string[] PropertyList { get; set; }
+
+        public string CollectionName { get; set; }
+
+        public string FkProperty { get; set; }
+    }
+}

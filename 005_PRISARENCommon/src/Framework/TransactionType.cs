@@ -1,0 +1,12 @@
+namespace PRISAREN.Common.Framework
+{
+    /// <summary>
+    /// Implicit values start at zero, so a default TransactionType reads as Create.
+    /// </summary>
+    public enum TransactionType
+    {
+        Create,
+        Update,
+        Delete
+    }
+}
