@@ -5,7 +5,6 @@ using PRISAREN.Common.Communication.Requests;
 using PRISAREN.Common.Communication.Response;
 using System;
 using System.Collections.Generic;
-using PRISAREN.Common.Transactions;
 
 namespace PRISAREN.Common.Cahcing
 {

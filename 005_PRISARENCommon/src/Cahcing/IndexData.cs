@@ -1,5 +1,4 @@
 using PRISAREN.Common.Configuration;
-using PRISAREN.Common.Database;
 using PRISAREN.Common.Framework;
 using PRISAREN.Common.Locking;
 using PRISAREN.Common.Operation;

@@ -46,7 +46,7 @@ namespace PRISAREN.Common.Cahcing
         /// Load runs before the powers are set, so the tables it creates are sized only by
         /// clusterlist.
         /// </summary>
-        public NodeCollection( int[] clusterlist, int minResizePow, int maxResizePow)
+        public NodeCollection( int[] clusterlist, int minResizePow = 4, int maxResizePow = 16)
         {
             // Each entry in clusterlist becomes the slot count of that cluster's table, and its
             // stored count starts at 0.

@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PRISAREN.Common.Communication.Requests;
-using PRISAREN.Common.Communication.Responses;
 using PRISAREN.Common.Framework;
 using System;
 using System.Collections.Generic;

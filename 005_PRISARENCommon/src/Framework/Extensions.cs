@@ -3,7 +3,7 @@ using System.Net.Sockets;
 
 namespace PRISAREN.Common.Framework
 {
-    public class Extensions
+    public static class Extensions
     {
        
 
@@ -19,7 +19,7 @@ namespace PRISAREN.Common.Framework
         /// The sign is reversed from the usual: 1 means a sorts before b, so {1,2} vs {1,3} gives
         /// 1. The value -10 means a or b is null.
         /// </summary>
-        public static int Compare(byte[] a, byte[] b, bool compareLen)
+        public static int Compare(this byte[] a, byte[] b, bool compareLen)
         {
             if(a!=null && b != null)
             {

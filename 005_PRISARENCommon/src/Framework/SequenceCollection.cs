@@ -335,14 +335,14 @@ namespace PRISAREN.Common.Framework
             SequenceCollection seq = null;
             if (Database != null && Database.Storage != null && File != null)
             {
-                seq = Database.Storage.Read<SequenceCollection>(File.FullFileName);
+                seq = Database.Storage.Read<SequenceCollection>(File.FullFileName, true, false);
             }
 
             if (seq != null)
             {
                 // The value for the counter with Id n is kept at index n - 1. Ids start at 1, so
                 // index 0 holds DbTime.
-                seqNoById = Database.Storage.ReadStreamAsLogArray(DataFile.FullFileName);
+                seqNoById = Database.Storage.ReadStreamAsLogArray(DataFile.FullFileName, true);
                 if (seqNoById != null)
                 {
                     DataFile.Exists = true;

@@ -6,6 +6,7 @@ namespace PRISAREN.Common.Framework
     public enum TransactionType
     {
         Create,
+        Insert = Create,
         Update,
         Delete
     }

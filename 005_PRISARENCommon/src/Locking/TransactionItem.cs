@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
 using PRISAREN.Common.Cahcing;
-using PRISAREN.Common.Communication.Responses;
 using PRISAREN.Common.Configuration;
 using PRISAREN.Common.Framework;
-using PRISAREN.Common.Manager;
 using PRISAREN.Common.Storage;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

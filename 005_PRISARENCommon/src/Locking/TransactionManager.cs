@@ -132,7 +132,7 @@ namespace PRISAREN.Common.Locking
                                     try
                                     {
                                         //Read all log file.
-                                        byte[] buffer = Storage.Read(tranLogFileName, false);
+                                        byte[] buffer = Storage.Read(tranLogFileName, false, false);
                                         // An unreadable file is skipped, but the finally block
                                         // still registers it with the context.
                                         if (buffer == null)
@@ -400,7 +400,7 @@ namespace PRISAREN.Common.Locking
         /// <param name="fileName">Transaction log file.</param>
         private long LoadTransactionLogs(RecoveryContext context, string fileName)
         {
-            byte[] buffer = Storage.Read(fileName, false);
+            byte[] buffer = Storage.Read(fileName, false, false);
             long endDatetime = 0;
             if (buffer != null)
             {

@@ -1,4 +1,3 @@
-using PRISAREN.Common.Communication.ResourcesPlan;
 using PRISAREN.Common.Framework;
 using PRISAREN.Common.Operation.Parsing;
 using Newtonsoft.Json.Linq;

@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using PRISAREN.Common.Framework;
 using System.IO;
 using System.Linq;
-using PRISAREN.Common.Cahcing.Queries;
 
 namespace PRISAREN.Common.Storage
 {

@@ -1,5 +1,6 @@
 using PRISAREN.Common.Cahcing;
 using PRISAREN.Common.Configuration;
+using PRISAREN.Common.Framework;
 using PRISAREN.Common.Operation.Filters;
 using PRISAREN.Common.Operation.Logical;
 using PRISAREN.Common.Operation.Plan;
