@@ -58,6 +58,18 @@ namespace PRISAREN.Common.Configuration
 
         public string Name { get; set; }
 
+        /// <summary>
+        /// Where a client reaches the database: in-process, or the server at Ip:Port. Not stored.
+        /// </summary>
+        [JsonIgnore]
+        public bool IsLocal { get; set; } = true;
+
+        [JsonIgnore]
+        public string Ip { get; set; }
+
+        [JsonIgnore]
+        public int Port { get; set; }
+
         #endregion properties
 
         #region Collections

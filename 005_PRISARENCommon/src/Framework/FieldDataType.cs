@@ -13,6 +13,10 @@ namespace PRISAREN.Common.Framework
         Char,
         String,
         Bool,
-        Guid
+        Guid,
+        DynamicType,
+        Text = String,
+        Boolean = Bool,
+        Number = Long
     }
 }

@@ -7,6 +7,7 @@ namespace PRISAREN.Common.Communication.Response
     {
         Success,
         Error,
-        NotValid
+        NotValid,
+        Ok = Success
     }
 }
