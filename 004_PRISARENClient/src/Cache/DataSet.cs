@@ -5,14 +5,11 @@ using PRISAREN.Client.Framework.Enum;
 using PRISAREN.Common.Framework;
 using System;
 using System.Threading.Tasks;
-using PRISAREN.Common.Framework.Query;
 using System.Reflection;
 using Newtonsoft.Json.Serialization;
 using Newtonsoft.Json;
 using PRISAREN.Common.Configuration;
-using PRISAREN.Client.Cache.Extension;
 using PRISAREN.Common.Communication.Requests;
-using PRISAREN.Common.Communication.Responses;
 using PRISAREN.Client.Cache;
 
 namespace PRISAREN.Client.Cache

@@ -2,12 +2,8 @@ using System;
 using System.ComponentModel;
 using System.Reflection;
 using PRISAREN.Client.Cache;
-using PRISAREN.Client.Cache.Filter;
 using PRISAREN.Client.Configuration;
-using PRISAREN.Common.Cache;
 using PRISAREN.Common.Framework;
-using PRISAREN.Common.Framework.Dynamic;
-using PRISAREN.Common.Framework.DynamicExpress;
 
 namespace PRISAREN.Client.Cache
 {

@@ -244,12 +244,18 @@ namespace PRISAREN.Client.Cache
             return true;
         }
 
-        public void AddFilter(FilterBase filter)
+        public FilterBase this[int index]
+        {
+            get { return Items[index]; }
+        }
+
+        public FilterContext AddFilter(FilterBase filter)
         {
             Items.Add(filter);
             // The filter keeps a back reference so its own value changes can reach this context.
             filter.Context = this;
             ConditionChanged = true;
+            return this;
         }
 
         public void AddChild(FilterContext context)

@@ -1,5 +1,4 @@
 using PRISAREN.Client.Framework;
-using PRISAREN.Common.Framework.Query;
 
 namespace PRISAREN.Client.Cache
 {

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using PRISAREN.Common;
 using PRISAREN.Common.Communication.Requests;
-using PRISAREN.Common.Communication.Responses;
-using PRISAREN.Common.Enum;
 using PRISAREN.Common.Communication;
 
 namespace PRISAREN.Client.Framework
