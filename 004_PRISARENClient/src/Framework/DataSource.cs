@@ -81,6 +81,14 @@ namespace PRISAREN.Client.Framework
 
         #endregion Private Properties
 
+        /// <summary>
+        /// True while a transaction begun here is open, so saves are not yet committed.
+        /// </summary>
+        public bool InTransaction
+        {
+            get { return TransactionId.HasValue; }
+        }
+
         #region Public Methods
 
         /// <summary>

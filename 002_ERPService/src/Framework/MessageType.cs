@@ -1,0 +1,11 @@
+namespace ERP.Service.Framework
+{
+    public enum MessageType
+    {
+        // Messages are shown as Info and alerts read Information: one value.
+        Info,
+        Information = Info,
+        Warning,
+        Error
+    }
+}
