@@ -1,9 +1,7 @@
 namespace ERP.Service.Framework
 {
-    using ERP.DataAccess;
     using ERP.Model.Authentication;
     using ERP.Model.Catalog;
-    using ERP.Model.Extensions;
     using ERP.Model.Framework;
     using ERP.Service.Authentication;
     using ERP.Service.Catalog;

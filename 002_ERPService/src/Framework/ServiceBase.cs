@@ -1,4 +1,3 @@
-using ERP.DataAccess;
 using ERP.Model.Framework;
 using Newtonsoft.Json;
 using System;

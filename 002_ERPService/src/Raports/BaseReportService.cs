@@ -1,6 +1,5 @@
 using ERP.Model;
 using ERP.Model.Authentication;
-using ERP.Model.Crm;
 using PRISAREN.Client;
 using ERP.Service.Exports;
 using ERP.Service.Framework;

@@ -1,5 +1,4 @@
 using ERP.Model.Framework;
-using ERP.Model.Product;
 using ERP.Model.Sales;
 using ERP.Model.Sales.Campaign;
 using ERP.Model.Stock;

@@ -3,7 +3,6 @@ using ERP.Model.Catalog;
 using ERP.Model.Finance;
 using ERP.Model.Framework;
 using ERP.Model.Stock;
-using ERP.Model.Transfer;
 using ERP.Service.Finance;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;

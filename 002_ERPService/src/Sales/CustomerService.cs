@@ -1,6 +1,5 @@
 using ERP.Service.Framework;
 using ERP.Model.Catalog;
-using ERP.Model.Orders;
 using PRISAREN.Client.Cache;
 using System.Collections.Generic;
 using System.Linq;

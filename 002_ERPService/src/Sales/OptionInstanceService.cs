@@ -1,5 +1,4 @@
 using ERP.Model.Catalog;
-using ERP.Model.Orders;
 using ERP.Model.Sales;
 using ERP.Service.Framework;
 using ERP.Service.Orders;

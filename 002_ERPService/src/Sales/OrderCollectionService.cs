@@ -1,4 +1,3 @@
-using ERP.Model.Orders;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;
 using PRISAREN.Client.Cache;

@@ -1,4 +1,3 @@
-using ERP.Model.Orders;
 using ERP.Service.Framework;
 using PRISAREN.Client.Cache;
 using System.Collections.Generic;

@@ -1,5 +1,4 @@
 using ERP.Model.Catalog;
-using ERP.Model.Orders;
 using ERP.Service.Framework;
 
 namespace ERP.Service.Sales

@@ -1,4 +1,5 @@
 using ERP.Model;
+using ERP.Model.Authentication;
 using ERP.Model.Catalog;
 using ERP.Model.Framework;
 using ERP.Model.Sales;

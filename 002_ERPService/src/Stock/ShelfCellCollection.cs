@@ -1,5 +1,4 @@
 using ERP.Model.Catalog;
-using ERP.Model.Securities;
 using ERP.Model.Stock;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;

@@ -6,7 +6,6 @@ namespace ERP.Service.Sales.Card
     using System.Linq;
     using System.Windows.Input;
     using ERP.Model.Sales;
-    using ERP.Model.Sales.CashRegisterManagement;
     using ERP.Service.Framework;
     using ERP.Service.Framework.Attributes;
     using PRISAREN.Client.Cache;
