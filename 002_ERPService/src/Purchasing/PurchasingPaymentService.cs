@@ -11,7 +11,6 @@ using ERP.Model.Purchasing;
 using PRISAREN.Client;
 using PRISAREN.Client.Cache;
 using ERP.Service.Framework.Attributes;
-using ERP.Service.Global;
 
 namespace ERP.Service.Purchasing
 {

@@ -1,7 +1,6 @@
 using ERP.Model;
 using ERP.Model.Authentication;
 using PRISAREN.Client;
-using ERP.Service.Exports;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;
 using System;

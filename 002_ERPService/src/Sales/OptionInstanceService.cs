@@ -1,7 +1,6 @@
 using ERP.Model.Catalog;
 using ERP.Model.Sales;
 using ERP.Service.Framework;
-using ERP.Service.Orders;
 using System;
 using System.Collections.Generic;
 using System.Linq;

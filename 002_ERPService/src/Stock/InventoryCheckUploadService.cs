@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows;
 using ERP.Model.Catalog;
 using ERP.Model.Stock;
-using ERP.Service.Catalog.Exceptions;
 using ERP.Service.Catalog.Migration.Model;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;

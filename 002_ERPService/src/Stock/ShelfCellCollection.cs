@@ -2,7 +2,6 @@ using ERP.Model.Catalog;
 using ERP.Model.Stock;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;
-using ERP.Service.Stock.HistoryLog;
 using PRISAREN.Client.Cache;
 using System;
 using System.Collections;

@@ -1,6 +1,5 @@
 using System.Windows;
 using ERP.Model.Stock;
-using ERP.Service.Catalog.Erp.Extension;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;
 using PRISAREN.Client.Cache;
