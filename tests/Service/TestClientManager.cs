@@ -20,6 +20,15 @@ namespace ERP.Tests.Service
         public string ClipboardText { get; private set; }
         public bool ShutdownCalled { get; private set; }
 
+        /// <summary>
+        /// When set, the host's clock (LocalNow and ServerNow) stands still at this time.
+        /// </summary>
+        public DateTime? Now { get; set; }
+
+        public override DateTime LocalNow => Now ?? base.LocalNow;
+
+        public override DateTime ServerNow => Now ?? base.ServerNow;
+
         public override double WindowActualHeight => 800;
         public override double WindowActualWidth => 1200;
 

@@ -542,9 +542,9 @@ namespace ERP.Service.Raports
         /// <summary>
         /// Returns the index of the bucket whose start is at or before datetime, where periods
         /// holds ascending bucket starts. Values before the first start map to 0 and values after
-        /// the last start map to the last index. A value equal to a later boundary goes to the
-        /// earlier bucket: with starts {1, 2, 3}, both 2.5 and 3 return 1. periods must not be
-        /// empty, since periods[0] is read first.
+        /// the last start map to the last index. A value equal to a boundary starts that bucket:
+        /// with starts {1, 2, 3}, 2.5 returns 1 and 3 returns 2. periods must not be empty, since
+        /// periods[0] is read first.
         /// </summary>
         protected int GetTimePeriodIndex(DateTime datetime, DateTime[] periods)
         {
@@ -555,7 +555,7 @@ namespace ERP.Service.Raports
 
             for (int i = 1; i < periods.Length; i++)
             {
-                if (periods[i] >= datetime)
+                if (periods[i] > datetime)
                 {
                     if (periods[i - 1] > datetime)
                     {
@@ -662,9 +662,10 @@ namespace ERP.Service.Raports
 
         /// <summary>
         /// Sets the main range, and the comparison range when Compare is set, for the preset. Each
-        /// end date is midnight after today, so today is included. Each comparison period ends
-        /// where the main range starts. Returns false for Special and for any preset not handled
-        /// here, leaving the dates as they are, so callers fall back to the existing range.
+        /// end date of a Last preset is midnight after today, so today is included; a Next preset
+        /// starts at today's midnight. Each comparison period ends where the main range starts.
+        /// Returns false for Special, leaving the dates as they are, so callers fall back to the
+        /// existing range.
         /// </summary>
         protected virtual bool SetDate()
         {
@@ -735,12 +736,42 @@ namespace ERP.Service.Raports
                         ComparePeriodEndDate = StartDate;
                     }
                     break;
+                case ReportDateTimeFilter.NextWeek:
+                    SetNextDates(Client.LocalNow.Date.AddDays(7));
+                    break;
+                case ReportDateTimeFilter.NextTwoWeek:
+                    SetNextDates(Client.LocalNow.Date.AddDays(14));
+                    break;
+                case ReportDateTimeFilter.NextMonth:
+                    SetNextDates(Client.LocalNow.Date.AddDays(30));
+                    break;
+                case ReportDateTimeFilter.NextQuarter:
+                    SetNextDates(Client.LocalNow.Date.AddDays(90));
+                    break;
+                case ReportDateTimeFilter.NextYear:
+                    SetNextDates(Client.LocalNow.Date.AddYears(1));
+                    break;
                 case ReportDateTimeFilter.Special:
                     return false;
                 default:
                     return false;
             }
             return true;
+        }
+
+        /// <summary>
+        /// A Next preset runs from today's midnight to endDate; its comparison period is as long
+        /// and ends today.
+        /// </summary>
+        private void SetNextDates(DateTime endDate)
+        {
+            StartDate = Client.LocalNow.Date;
+            EndDate = endDate;
+            if (Compare)
+            {
+                ComparePeriodStartDate = StartDate.Value.AddDays(StartDate.Value.Subtract(endDate).TotalDays);
+                ComparePeriodEndDate = StartDate;
+            }
         }
 
         /// <summary>

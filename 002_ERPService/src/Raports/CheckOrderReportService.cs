@@ -96,6 +96,7 @@ namespace ERP.Service.Raports
 
         private DataList<CheckOrder> _checkOrders;
         private Dictionary<PaymentType, int> _reportIndexByPaymentType;
+        private readonly Dictionary<int, int> _itemIndexs = new Dictionary<int, int>();
 
         protected override List<ReportDateTimeFilter> GetDateTimeFilters()
         {
@@ -140,6 +141,7 @@ namespace ERP.Service.Raports
             // _reportIndexByPaymentType stays valid across recalculations.
             ResultsByPayment.ForEach(i => i.Clear());
             ResultsBySales.Clear();
+            _itemIndexs.Clear();
         }
 
         protected override void CalculateResultSets()
@@ -158,10 +160,9 @@ namespace ERP.Service.Raports
         {
             if (item.OrderItems != null)
             {
-                // This map is local to one order. A menu item seen in an earlier order is not
-                // found here and gets another ResultsBySales entry; only repeats within the same
-                // order are merged.
-                Dictionary<int, int> itemIndexs = new Dictionary<int, int>();
+                // The map lives across orders until Clear, so each menu item gets one
+                // ResultsBySales entry in total.
+                Dictionary<int, int> itemIndexs = _itemIndexs;
                 foreach (var checkOrderItem in item.OrderItems)
                 {
                     int index;

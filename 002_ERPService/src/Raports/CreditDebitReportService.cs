@@ -486,11 +486,11 @@ namespace ERP.Service.Raports
                     {
                         CacheIncomeResult.AddResult(index, item.Amount);
                     }
-                    else if (item.PaymentType == PaymentType.Card)
+                    else if (item.PaymentType == PaymentType.Card || item.PaymentType == PaymentType.POS)
                     {
                         CreditCardIncomeResult.AddResult(index, item.Amount);
                     }
-                    else if (item.PaymentType == PaymentType.OnTrust)
+                    else if (item.PaymentType == PaymentType.OnTrust || item.PaymentType == PaymentType.Promissory)
                     {
                         OnTrustPaidResult.AddResult(index, item.Amount);
                         if (item.PaymentDetails != null)

@@ -59,6 +59,11 @@ namespace ERP.Service.Raports
     #endregion
     protected override bool SetDate()
     {
+      // A Next preset sets the end date; otherwise the chosen end date is kept
+      if (DateTimeFilters.Contains(DateTimeFilter))
+      {
+        base.SetDate();
+      }
       // Nem számítható, így a mai naptól indulunk
       this.StartDate = Client.LocalNow.Date;
       return true;
@@ -138,7 +143,7 @@ namespace ERP.Service.Raports
     }
     protected override List<ReportDateTimeFilter> GetDateTimeFilters()
     {
-      List<ReportDateTimeFilter> list = new List<ReportDateTimeFilter>();
+      List<ReportDateTimeFilter> list = new List<ReportDateTimeFilter>() { ReportDateTimeFilter.NextWeek, ReportDateTimeFilter.NextTwoWeek, ReportDateTimeFilter.NextMonth, ReportDateTimeFilter.NextQuarter, ReportDateTimeFilter.NextYear };
       return list;
     }
     protected override Task<BaseReportService> GetDetailService()

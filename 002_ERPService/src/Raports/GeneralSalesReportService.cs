@@ -461,10 +461,10 @@ namespace ERP.Service.Raports
             {
                 foreach (var parameter in AvailableParameters)
                 {
-                    // Every payment type gets a fixed slot in this order: Cash, CreditCard, Tick,
-                    // None. Later code pairs the lists of different parameters by position, so
-                    // every list must keep this order.
-                    ResultsByPaymentType.Add(parameter, new List<ReportGroupByResult<PaymentType>>() { new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Cash }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.CreditCard }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Tick }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.None } });
+                    // Every payment type gets a fixed slot in this order: Cash, CreditCard, POS,
+                    // OnTrust, Tick, None. Later code pairs the lists of different parameters by
+                    // position, so every list must keep this order.
+                    ResultsByPaymentType.Add(parameter, new List<ReportGroupByResult<PaymentType>>() { new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Cash }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.CreditCard }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.POS }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.OnTrust }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Tick }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.None } });
                     if (CampaignEnabled)
                     {
                         // Campaign lists start empty. Entries are appended on first use by
@@ -474,7 +474,7 @@ namespace ERP.Service.Raports
                     }
                     if (Compare)
                     {
-                        CompareResultsByPaymentType.Add(parameter, new List<ReportGroupByResult<PaymentType>>() { new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Cash }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.CreditCard }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Tick }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.None } });
+                        CompareResultsByPaymentType.Add(parameter, new List<ReportGroupByResult<PaymentType>>() { new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Cash }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.CreditCard }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.POS }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.OnTrust }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.Tick }, new ReportGroupByResult<PaymentType>() { Parameter = parameter, Value = PaymentType.None } });
                         if (CampaignEnabled)
                         {
                             CompareResultsByCampaign.Add(parameter, new List<ReportGroupByResult<SalesCampaign>>());
@@ -646,7 +646,7 @@ namespace ERP.Service.Raports
 
                                 foreach (var detail in orderDetails)
                                 {
-                                    detail.TotalDiscount = (order.TotalDiscount - salesOrderDiscount);
+                                    detail.TotalDiscount += (order.TotalDiscount - salesOrderDiscount);
                                 }
                             }
 
@@ -941,7 +941,7 @@ namespace ERP.Service.Raports
                                     continue;
                                 }
                             }
-                            item.AddResult(value);
+                            groupBy = item;
                             break;
                         }
                     }

@@ -444,8 +444,9 @@ namespace ERP.Service.Raports
                                 }
                             }
                             // Stores the running stock amount after this transaction, keyed by
-                            // transaction id, for the period slot.
-                            info.StockValues[i].SetAmount(transaction.Id, transaction.CurrentStockAmount);
+                            // transaction id, for the period slot. A transaction keeps the level
+                            // before it (StockAmount); an exit lowers it, any other type raises it.
+                            info.StockValues[i].SetAmount(transaction.Id, transaction.StockAmount + (transaction.Type == TransactionType.Exit ? -transaction.Amount : transaction.Amount));
                             if (time >= transaction.TransactionDate)
                             {
                                 // Weights each movement by how long it sits before the period end:
