@@ -1,5 +1,6 @@
 using ERP.Model.Framework;
 using ERP.Service.Framework;
+using Newtonsoft.Json;
 using PRISAREN.Client.Framework.Attributes;
 using System;
 using System.Collections.Generic;
@@ -15,6 +16,12 @@ namespace ERP.Model.Purchasing
         public int Id { get; set; }
         public string BillNo { get; set; }
         public DateTime Date { get; set; }
+        public int FirmId { get; set; }
+
+        [FKProperty(PropertyName = "FirmId", AutoLoad = true)]
+        [JsonIgnore]
+        public Firm Firm { get; set; }
+
         public OrderStatus Status { get; set; }
         public List<PurchasingOrderItem> OrderItems { get; set; }
         public decimal Price { get; set; }
