@@ -95,7 +95,7 @@ namespace PRISAREN.Common
         }
         /// <summary>
         /// Creates the collection if needed, then ensures the identity sequence plus any configured
-        /// sequential properties and foreign keys. A null config is ignored.
+        /// sequential properties, foreign keys and indexes. A null config is ignored.
         /// </summary>
         public void ConfigureCollection(DataSetConfigurationBase config)
         {
@@ -120,6 +120,11 @@ namespace PRISAREN.Common
                 foreach (var fk in config.FkDefinitionList)
                 {
                     col.CreateForeignKey(fk);
+                }
+                // An index that already exists is left as it is.
+                foreach (var index in config.IndexDefinitions)
+                {
+                    CreateIndex(new IndexRequest() { CollectionName = col.Name, IndexName = index.Name, Fields = index.Fields, IsUnique = index.IsUnique, BitmapIndex = index.BitmapIndex });
                 }
             }
         }

@@ -311,8 +311,8 @@ namespace PRISAREN.Common.Cahcing
 
         /// <summary>
         /// Sequence columns that are missing or zero get the next sequence value; dotted nested
-        /// names are skipped. The identity column is forced to equal the item id. The text is
-        /// rebuilt from the object only when something was set.
+        /// names and the identity column are skipped, since the identity column is forced to
+        /// equal the item id. The text is rebuilt from the object only when something was set.
         /// </summary>
         private void setSequenceProperties(DataItem data)
         {
@@ -322,19 +322,19 @@ namespace PRISAREN.Common.Cahcing
                 foreach (var item in Definition.SequenceColumns)
                 {
                     var sequence = Definition.GetSequence(item);
-                    if (sequence != null && !item.Contains('.'))
+                    if (sequence != null && !item.Contains('.') && item != DbConfiguration.IdentityColumn)
                     {
                         if (data.JsonObject[item] == null)
                             data.JsonObject[item] = new JValue(sequence.GetObjectId());
                         else if (data.JsonObject.GetPropertyValue<long>(item) == 0)
-                            ((JValue)data.JsonObject[item]).Value = sequence.GetObjectId();
+                            data.JsonObject[item] = new JValue(sequence.GetObjectId());
                         dataUpdated = true;
                     }
                 }
             }
             if (data.JsonObject[DbConfiguration.IdentityColumn] == null || data.JsonObject.GetPropertyValue<int>(DbConfiguration.IdentityColumn) != data.Id)
             {
-                data.JsonObject[DbConfiguration.IdentityColumn] = data.Id;
+                data.JsonObject[DbConfiguration.IdentityColumn] = new JValue(data.Id);
                 dataUpdated = true;
             }
             if (dataUpdated)
@@ -692,6 +692,7 @@ namespace PRISAREN.Common.Cahcing
             finally
             {
                 dataItem.Data = null;
+                dataItem.DataLoaded = false;
                 dataItem.Transaction = null;
             }
         }

@@ -296,9 +296,11 @@ namespace PRISAREN.Common.Cahcing
                 if (!replace)
                 {
                     JObject jItem = JObject.Parse(updateData);
+                    JObject current = JObject.Parse(Transaction.JsonObject.GetData());
                     foreach (var p in jItem.Properties())
-                        UpdateProperty(p, Transaction.JsonObject);
-                    Transaction.Data = Transaction.JsonObject.GetData();
+                        UpdateProperty(p, current);
+                    Transaction.Data = current.ToString(Formatting.None);
+                    Transaction.JsonObject = new JsonObject(Transaction.Data);
                 }
                 else
                 {
@@ -333,19 +335,14 @@ namespace PRISAREN.Common.Cahcing
         /// A dotted name sets a nested value, creating missing or non-object steps as empty
         /// objects; any value already at such a step is overwritten.
         /// </summary>
-        private void UpdateProperty(JProperty property, JsonObject currentObject)
+        private void UpdateProperty(JProperty property, JObject currentObject)
         {
             var propertyNames = property.Name.Split(QueryOperation.PropertySplit);
             for (int i = 0; i < propertyNames.Length - 1; i++)
             {
-                var jProperty = currentObject[propertyNames[i]];
-                if (jProperty != null && jProperty is JsonObject)
-                    currentObject = (JsonObject)jProperty;
-                else
-                {
+                if (!(currentObject[propertyNames[i]] is JObject))
                     currentObject[propertyNames[i]] = new JObject();
-                    currentObject = currentObject[propertyNames[i]] as JsonObject;
-                }
+                currentObject = (JObject)currentObject[propertyNames[i]];
             }
             currentObject[propertyNames.Last()] = property.Value;
         }

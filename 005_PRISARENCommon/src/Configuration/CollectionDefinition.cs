@@ -30,7 +30,7 @@ namespace PRISAREN.Common.Configuration
             {
                 // Configuration must be set before this is read; LoadCollections and
                 // CreateCollection set it.
-                return $"{this.Configuration.DataDireacory}\\{this.Name}";
+                return System.IO.Path.Combine(this.Configuration.DataDireacory, this.Name);
             }
         }
 
@@ -82,7 +82,7 @@ namespace PRISAREN.Common.Configuration
                     lock (this)
                     {
                         if (_idSequence == null)
-                            _idSequence = this.Configuration.Database.Sequences.GetSequence(DbConfiguration.IdentityColumn);
+                            _idSequence = this.GetSequence(DbConfiguration.IdentityColumn);
                     }
                 }
 

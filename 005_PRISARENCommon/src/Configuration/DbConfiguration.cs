@@ -253,13 +253,13 @@ namespace PRISAREN.Common.Configuration
                     dbConfiguration.StatisticsDefRowCount = 200;
 
                 if (string.IsNullOrEmpty(dbConfiguration.DataDireacory))
-                    dbConfiguration.DataDireacory = $"{dbConfiguration.Name}\\Data";
+                    dbConfiguration.DataDireacory = System.IO.Path.Combine(dbConfiguration.Name, "Data");
 
                 if (string.IsNullOrEmpty(dbConfiguration.LogDiretcory))
-                    dbConfiguration.LogDiretcory = $"{dbConfiguration.Name}\\Log";
+                    dbConfiguration.LogDiretcory = System.IO.Path.Combine(dbConfiguration.Name, "Log");
 
                 if (string.IsNullOrEmpty(dbConfiguration.TransactionLogDiretcory))
-                    dbConfiguration.TransactionLogDiretcory = $"{dbConfiguration.Name}\\TransactionLog";
+                    dbConfiguration.TransactionLogDiretcory = System.IO.Path.Combine(dbConfiguration.Name, "TransactionLog");
 
                 if (dbConfiguration.JsonLoadSettings == null)
                     dbConfiguration.JsonLoadSettings = new JsonLoadSettings()

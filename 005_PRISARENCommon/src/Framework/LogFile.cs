@@ -35,7 +35,7 @@ namespace PRISAREN.Common.Framework
                 // or FileType do not alter it.
                 if(_fullFileName == null && FileNo > 0)
                 {
-                    _fullFileName = string.Format("{0}\\{1}.{2}", Directory, FileNo, FileType);
+                    _fullFileName = Path.Combine(Directory, string.Format("{0}.{1}", FileNo, FileType));
                 }
                 return _fullFileName;
             }

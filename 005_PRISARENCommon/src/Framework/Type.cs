@@ -76,7 +76,7 @@ namespace PRISAREN.Common.Framework
 
         public static string GetFullFileName(string directory,string fileName,string fileType)
         {
-            return string.Format("{0}\\{1}.{2}", directory, fileName, fileType);
+            return Path.Combine(directory, string.Format("{0}.{1}", fileName, fileType));
         }
         [JsonIgnore]
         public bool Compress { get; set; }

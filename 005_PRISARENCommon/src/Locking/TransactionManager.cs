@@ -122,6 +122,7 @@ namespace PRISAREN.Common.Locking
                         if (_itemsByStorage == null)
                         {
                             //Get Tran log files by chronological orders.
+                            Storage.CreateDirectory(DataBase.Configuration.TransactionLogDiretcory);
                             string[] tranLogFiles = Storage.GetFiles(DataBase.Configuration.TransactionLogDiretcory, LogFileType);
 
                             var context = new RecoveryContext();
@@ -352,9 +353,9 @@ namespace PRISAREN.Common.Locking
                     ///Backup wal files mneaning data has written in to database data file successfully.
                     if (endTime > 0)
                     {
-                        // Format slots: 0 directory, 1 position in this run, 2 extension, 3 latest
-                        // end time, e.g. dir\\1700_R_2.tran for index 2, end time 1700.
-                        BackupLogFile(tranLogFileName, string.Format("{0}\\{3}_R_{1}.{2}", DataBase.Configuration.TransactionLogDiretcory, index, LogFileType, endTime), false);
+                        // Format slots: 0 position in this run, 1 extension, 2 latest
+                        // end time, e.g. dir/1700_R_2.tran for index 2, end time 1700.
+                        BackupLogFile(tranLogFileName, Path.Combine(DataBase.Configuration.TransactionLogDiretcory, string.Format("{2}_R_{0}.{1}", index, LogFileType, endTime)), false);
                     }
                 }
             }
@@ -623,7 +624,7 @@ namespace PRISAREN.Common.Locking
 
             // The backup name ends in the current DbTime, so backups of the same file number at
             // different times do not collide.
-            BackupLogFile(fullfileName, string.Format("{0}\\{3}_{1}.{2}", DataBase.Configuration.TransactionLogDiretcory, fileNo, LogFileType, DataBase.Sequences.DbTime.CurrentValue), delete);
+            BackupLogFile(fullfileName, Path.Combine(DataBase.Configuration.TransactionLogDiretcory, string.Format("{2}_{0}.{1}", fileNo, LogFileType, DataBase.Sequences.DbTime.CurrentValue)), delete);
 
         }
 
@@ -660,7 +661,7 @@ namespace PRISAREN.Common.Locking
             // Backs up every file number from the counter down to 1 and deletes each one.
             for (int i = _fileCounter; i > 0; i--)
             {
-                BackupLogFile(string.Format("{0}\\{1}.{2}", DataBase.Configuration.LogDiretcory, i, LogFileType), i);
+                BackupLogFile(Path.Combine(DataBase.Configuration.LogDiretcory, string.Format("{0}.{1}", i, LogFileType)), i);
             }
         }
 

@@ -18,7 +18,7 @@ namespace PRISAREN.Common.Operation
         /// parameter value, or against any element of a parameter array. A missing item, property
         /// or parameter always yields false.
         /// </summary>
-        public bool Filter(JsonObject item, FilterElement filterElement, PlanContext context)
+        public virtual bool Filter(JsonObject item, FilterElement filterElement, PlanContext context)
         {
             if (item != null && !string.IsNullOrEmpty(filterElement.Property))
             {

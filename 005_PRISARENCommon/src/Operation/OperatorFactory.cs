@@ -36,6 +36,7 @@ namespace PRISAREN.Common.Operation
                             {
                                 {EqualOperator.OperatorCode, new EqualOperator()},
                                 {InOperator.OperatorCode, new InOperator()},
+                                {NotInOperator.OperatorCode, new NotInOperator()},
                                 {GreaterOperator.OperatorCode, new GreaterOperator()},
                                 {GreaterAndEqualOperator.OperatorCode, new GreaterAndEqualOperator()},
                                 {LessOperator.OperatorCode, new LessOperator()},

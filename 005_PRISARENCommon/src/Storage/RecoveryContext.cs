@@ -205,7 +205,7 @@ namespace PRISAREN.Common.Storage
             // Joins the local time to the second with the database time. With DbTime 5000 this
             // gives "Recovery<yyyyMMddHHmmss>-5000".
             Identity = string.Format("Recovery{0}-{1}", DateTime.Now.ToString("yyyyMMddHHmmss"), StartDbTime);
-            RecoveryDirectory = string.Format(@"{0}\{1}", Db.Configuration.LogDiretcory, Identity);
+            RecoveryDirectory = System.IO.Path.Combine(Db.Configuration.LogDiretcory, Identity);
         }
 
         public void WriteRecovery()

@@ -100,7 +100,7 @@ namespace PRISAREN.Common.Storage
             get
             {
                 if (_persistThread == null)
-                    _persistThread = new Thread(persist);
+                    _persistThread = new Thread(persist) { IsBackground = true };
                 return _persistThread;
             }
         }
@@ -110,7 +110,7 @@ namespace PRISAREN.Common.Storage
             get
             {
                 if (_logThread == null)
-                    _logThread = new Thread(logChanges);
+                    _logThread = new Thread(logChanges) { IsBackground = true };
                 return _logThread;
             }
         }
@@ -592,7 +592,7 @@ namespace PRISAREN.Common.Storage
                 using (var writer = new BsonDataWriter(ms))
                 {
                     JsonSerializer.Serialize(writer, items);
-                    write(string.Format("{0}\\{1}.error", DataBase.Configuration.LogDiretcory, WriteQueue.ErrorCounter.GetObjectId()), ms.ToArray(), DataBase.Configuration.CompressLogFiles);
+                    write(Path.Combine(DataBase.Configuration.LogDiretcory, string.Format("{0}.error", WriteQueue.ErrorCounter.GetObjectId())), ms.ToArray(), DataBase.Configuration.CompressLogFiles);
                 }
             }
         }
@@ -1193,12 +1193,12 @@ namespace PRISAREN.Common.Storage
 
         public string GetRecoveryFileName(DbFileInfo file, string subDirectory)
         {
-            return string.Format("{0}\\{1}\\{2}.{3}", DataBase.Recovery.RecoveryDirectory, subDirectory, file.FileName, file.FileType);
+            return Path.Combine(DataBase.Recovery.RecoveryDirectory, subDirectory, string.Format("{0}.{1}", file.FileName, file.FileType));
         }
 
         public string GetRecoveryFileName(string subDirectory)
         {
-            return string.Format("{0}\\{1}", DataBase.Recovery.RecoveryDirectory, subDirectory);
+            return Path.Combine(DataBase.Recovery.RecoveryDirectory, subDirectory);
         }
 
         #endregion
@@ -1214,7 +1214,7 @@ namespace PRISAREN.Common.Storage
             {
                 lock (ioLocker)
                 {
-                    File.AppendAllText(string.Format("{0}\\info.log", DataBase.Configuration.LogDiretcory), string.Format("{0}  \n", infoLine));
+                    File.AppendAllText(Path.Combine(DataBase.Configuration.LogDiretcory, "info.log"), string.Format("{0}  \n", infoLine));
                 }
             }
             catch (Exception ex) { }
@@ -1226,7 +1226,7 @@ namespace PRISAREN.Common.Storage
             {
                 lock (ioLocker)
                 {
-                    File.AppendAllText(string.Format("{0}\\exceptions.log", DataBase.Configuration.LogDiretcory), string.Format("Exception:{0}, Date:{1}, StackTrace: {2} \n", ex.Message, DateTime.Now, ex.StackTrace));
+                    File.AppendAllText(Path.Combine(DataBase.Configuration.LogDiretcory, "exceptions.log"), string.Format("Exception:{0}, Date:{1}, StackTrace: {2} \n", ex.Message, DateTime.Now, ex.StackTrace));
                 }
             }
             catch (Exception e) { }
@@ -1261,6 +1261,9 @@ namespace PRISAREN.Common.Storage
                         }
                     }
                 }
+                // Changes still only in the update logs are written to the data files first, so
+                // the archive holds them.
+                writeToFile();
                 // When nothing has been persisted yet since start-up, the current DbTime value is
                 // used instead. The default backup name therefore always carries the time the data
                 // on disk reflects.
@@ -1272,9 +1275,9 @@ namespace PRISAREN.Common.Storage
                 {
                     backupFileName = lastWrittenDBtime.ToString();
                 }
-                // The archive is written as "<backupDirectory>\<name>.lbbak". If backupFileName is
+                // The archive is written as "<backupDirectory>/<name>.lbbak". If backupFileName is
                 // empty, the name is the DbTime, so a DbTime of 1523 gives "1523.lbbak".
-                string newBackupFile = string.Format("{0}\\{1}.lbbak", backupDirectory, backupFileName);
+                string newBackupFile = Path.Combine(backupDirectory, backupFileName + ".lbbak");
                 CompressAllFiles(backupDirectory, newBackupFile);
             }
             catch
@@ -1332,7 +1335,7 @@ namespace PRISAREN.Common.Storage
                 if (lastWrittenDBtime == 0)
                     lastWrittenDBtime = DataBase.Sequences.DbTime.CurrentValue;
                 string lastWrittenDBtimeStr = lastWrittenDBtime.ToString();
-                string bakckup = string.Format("{0}\\restore_{1}.lbbak", request.BackupDirectory, lastWrittenDBtimeStr);
+                string bakckup = Path.Combine(request.BackupDirectory, string.Format("restore_{0}.lbbak", lastWrittenDBtimeStr));
                 CompressAllFiles(request.BackupDirectory, bakckup);
                 // This deletes the whole database folder recursively. Any file not present in the
                 // backup, or filtered out below, is gone after restore.
@@ -1375,10 +1378,10 @@ namespace PRISAREN.Common.Storage
                             if (!IsInDatabaseDirectory(fileName))
                                 continue;
 
-                            // The path up to the last backslash is the target folder. Log and
+                            // The folder of the stored path is the target folder. Log and
                             // transaction-log folders are skipped unless the request asks for
                             // them.
-                            string directory = fileName.Substring(0, fileName.LastIndexOf("\\"));
+                            string directory = Path.GetDirectoryName(fileName);
                             if (!request.RestoreLogs && directory.StartsWith(DataBase.Configuration.LogDiretcory))
                                 continue;
                             if (!request.RestoreTransactionLogs && directory.StartsWith(DataBase.Configuration.TransactionLogDiretcory))

@@ -1,0 +1,251 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using PRISAREN.Common;
+using PRISAREN.Common.Communication.Requests;
+using PRISAREN.Common.Communication.Response;
+using PRISAREN.Common.Configuration;
+using PRISAREN.Common.Framework;
+using Xunit;
+
+namespace ERP.Tests.Engine
+{
+    public class EngineTests : IDisposable
+    {
+        private readonly string _folder = Path.Combine(Path.GetTempPath(), "engine-" + Guid.NewGuid().ToString("N"));
+        private readonly string _oldDirectory = Environment.CurrentDirectory;
+        private readonly Db _db = new Db();
+
+        public EngineTests()
+        {
+            Directory.CreateDirectory(_folder);
+            Environment.CurrentDirectory = _folder;
+            _db.Start("testdb");
+        }
+
+        public void Dispose()
+        {
+            _db.Stop();
+            Environment.CurrentDirectory = _oldDirectory;
+            Directory.Delete(_folder, true);
+        }
+
+        internal static void Configure(Db db, string collection, string[] sequential, FkDefinition[] fks, params IndexDefinition[] indexes)
+        {
+            db.ConfigureCollection(new DataSetConfigurationBase() { CollectionName = collection, SequentialProperties = sequential.ToList(), FkDefinitionList = fks, IndexDefinitions = indexes });
+        }
+
+        internal static IndexDefinition Index(string name, string field, bool unique)
+        {
+            return new IndexDefinition() { Name = name, IsUnique = unique, Fields = new List<IndexKeyField>() { new IndexKeyField() { FieldName = field, FieldType = FieldDataType.String, Size = 20 } } };
+        }
+
+        private InsertResponse Insert(string collection, params string[] json)
+        {
+            return _db.Insert(new InsertRequest() { CollectionName = collection, Data = json });
+        }
+
+        private SelectResponse Select(string condition, string parameters = null, Guid? transactionId = null, long maxDbTime = 0)
+        {
+            SelectResponse response = _db.Read(new SelectRequest() { CollectionName = "Customer", Condition = condition, ParameterCollection = parameters, TransactionId = transactionId, MaxDbTime = maxDbTime });
+            Assert.Equal(ResponseStatus.Success, response.Status);
+            return response;
+        }
+
+        private List<JObject> Items(string condition, string parameters = null, Guid? transactionId = null)
+        {
+            return Select(condition, parameters, transactionId).Items.Select(JObject.Parse).OrderBy(i => (int)i["Id"]).ToList();
+        }
+
+        private string Names(string condition, string parameters = null, Guid? transactionId = null)
+        {
+            return string.Join(",", Items(condition, parameters, transactionId).Select(i => (string)i["Name"]));
+        }
+
+        private void SeedCustomers()
+        {
+            Configure(_db, "City", new string[0], new FkDefinition[0]);
+            Insert("City", "{\"Name\":\"Ankara\"}", "{\"Name\":\"Izmir\"}");
+            Configure(_db, "Customer", new string[0], new[] { new FkDefinition() { CollectionName = "City", FkProperty = "CityId", PropertyList = new[] { "City" } } });
+            Insert("Customer",
+                "{\"Name\":\"Ali\",\"Age\":30,\"CityId\":1,\"Addr\":{\"Street\":\"Gul\"}}",
+                "{\"Name\":\"Veli\",\"Age\":40,\"CityId\":2,\"Addr\":{\"Street\":\"Lale\"}}",
+                "{\"Name\":\"Ayse\",\"Age\":50,\"CityId\":1,\"Addr\":{\"Street\":\"Gul\"}}");
+        }
+
+        [Fact]
+        public void ConfiguresACollectionAndInsertsDocumentsWithAndWithoutId()
+        {
+            Configure(_db, "Customer", new[] { "No" }, new FkDefinition[0], Index("IX_Code", "Code", true));
+
+            Assert.Equal(new[] { 1, 2 }, Insert("Customer", "{\"Name\":\"Ali\",\"Code\":\"A\"}", "{\"Name\":\"Veli\",\"Code\":\"B\",\"Id\":7,\"No\":0}").InsertedIdentities);
+            InsertResponse withId = _db.Insert(new InsertRequest() { CollectionName = "Customer", Id = 10, Data = new[] { "{\"Name\":\"Ayse\",\"Code\":\"C\",\"No\":5}" } });
+            Assert.Equal(new[] { 10 }, withId.InsertedIdentities);
+
+            List<JObject> items = Items("{}");
+            Assert.Equal(new[] { 1, 2, 10 }, items.Select(i => (int)i["Id"]));
+            Assert.Equal(new[] { 1, 2, 5 }, items.Select(i => (int)i["No"]));
+            // The unique index given in the configuration refuses a second "A".
+            Assert.Equal(ResponseStatus.Error, Insert("Customer", "{\"Name\":\"Can\",\"Code\":\"A\"}").Status);
+        }
+
+        [Fact]
+        public void ReadsWithTheQueryLanguage()
+        {
+            SeedCustomers();
+
+            Assert.Equal("Ali,Veli,Ayse", Names("{}"));
+            Assert.Equal("Veli", Names("{\"Name\":\"Veli\"}"));
+            Assert.Equal("Ayse", Names("{\"Age\":{\"*gt\":40}}"));
+            Assert.Equal("Veli,Ayse", Names("{\"Age\":{\"*gte\":40}}"));
+            Assert.Equal("Ali", Names("{\"Age\":{\"*lt\":40}}"));
+            Assert.Equal("Ali,Veli", Names("{\"Age\":{\"*lte\":40}}"));
+            Assert.Equal("Ali,Ayse", Names("{\"Age\":{\"*neq\":40}}"));
+            Assert.Equal("Ali,Ayse", Names("{\"Name\":{\"*in\":[\"Ali\",\"Ayse\"]}}"));
+            Assert.Equal("Veli", Names("{\"Name\":{\"*nin\":[\"Ali\",\"Ayse\"]}}"));
+            Assert.Equal("Ali,Ayse", Names("{\"Name\":{\"*like\":\"A%\"}}"));
+            Assert.Equal("Ali,Ayse", Names("{\"*or\":{\"Name\":\"Ali\",\"Age\":{\"*gt\":40}}}"));
+            Assert.Equal("Ali,Ayse", Names("{\"Addr.Street\":\"Gul\"}"));
+            Assert.Equal("Veli", Names("{\"CityId.Name\":\"Izmir\"}"));
+            Assert.Equal("Veli,Ayse", Names("{\"Age\":{\"*gte\":\"@age\"}}", "[{\"@age\":35}]"));
+            Assert.Equal("Ali,Veli", Names("{\"Name\":{\"*nin\":\"@names\"}}", "[{\"@names\":[\"Ayse\"],\"Type\":5,\"Array\":1}]"));
+
+            // An incremental read returns only what changed after the given MaxDbTime.
+            long maxDbTime = Select("{}").MaxDbTime;
+            Assert.Empty(Select("{}", maxDbTime: maxDbTime).Items);
+            int id = Insert("Customer", "{\"Name\":\"Can\",\"Age\":20}").InsertedIdentities[0];
+            SelectResponse changed = Select("{}", maxDbTime: maxDbTime);
+            Assert.Equal("Can", (string)JObject.Parse(changed.Items.Single())["Name"]);
+            Assert.Equal(new[] { id }, changed.ChangedItems);
+        }
+
+        [Fact]
+        public void UpdatesAndDeletes()
+        {
+            SeedCustomers();
+
+            UpdateResponse merged = _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 1, UpdatePart = "{\"Age\":31,\"Addr.Street\":\"Lale\"}" });
+            Assert.Equal(1, merged.UpdateCount);
+            JObject ali = Items("{\"Name\":\"Ali\"}").Single();
+            Assert.Equal(31, (int)ali["Age"]);
+            Assert.Equal("Lale", (string)ali["Addr"]["Street"]);
+            Assert.Equal("Ali,Veli", Names("{\"Addr.Street\":\"Lale\"}"));
+
+            UpdateResponse replaced = _db.Update(new UpdateRequest() { CollectionName = "Customer", Condition = "{\"Age\":{\"*gt\":45}}", UpdatePart = "{\"Id\":3,\"Name\":\"Zeynep\"}", Replace = true });
+            Assert.Equal(1, replaced.UpdateCount);
+            Assert.Equal("{\"Id\":3,\"Name\":\"Zeynep\"}", Select("{\"Name\":\"Zeynep\"}").Items.Single());
+
+            Assert.Equal(new[] { 2 }, _db.Delete(new DeleteRequest() { CollectionName = "Customer", GetById = true, Id = 2 }).DeletedIdentities);
+            Assert.Equal(new[] { 3 }, _db.Delete(new DeleteRequest() { CollectionName = "Customer", Condition = "{\"Name\":\"Zeynep\"}" }).DeletedIdentities);
+            Assert.Equal("Ali", Names("{}"));
+        }
+
+        [Fact]
+        public void CreatesDropsAndUpdatesIndexesAndAUniqueIndexRefusesADuplicate()
+        {
+            SeedCustomers();
+            IndexRequest request = new IndexRequest() { CollectionName = "Customer", IndexName = "IX_Name", IsUnique = true, Fields = Index("IX_Name", "Name", true).Fields };
+
+            IndexResponse created = _db.CreateIndex(request);
+            Assert.Equal(ResponseStatus.Success, created.Status);
+            Assert.True(created.Valid);
+            Assert.Equal("IndexAllreadyExists", _db.CreateIndex(request).ErrorMessage);
+            Assert.Equal(ResponseStatus.Error, Insert("Customer", "{\"Name\":\"Ali\"}").Status);
+            Assert.Equal("Veli", Names("{\"Name\":\"Veli\"}"));
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(request).Status);
+
+            Assert.Equal(ResponseStatus.Success, _db.DropIndex(request).Status);
+            Assert.Equal(ResponseStatus.Success, Insert("Customer", "{\"Name\":\"Ali\"}").Status);
+            Assert.Equal(ResponseStatus.Error, _db.DropIndex(request).Status);
+        }
+
+        [Fact]
+        public void TransactionsCommitAndRollBack()
+        {
+            SeedCustomers();
+
+            Guid tran = _db.BeginTransaction().TransactionId;
+            Insert("Customer", "{\"Name\":\"Can\"}");
+            _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
+            Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}", null, tran));
+            Assert.Equal("", Names("{\"Name\":\"Deniz\"}"));
+            Assert.Equal(ResponseStatus.Success, _db.RollbackTransaction(tran).Status);
+            Assert.Equal("", Names("{\"Name\":\"Deniz\"}"));
+
+            tran = _db.BeginTransaction().TransactionId;
+            _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
+            Assert.Equal(ResponseStatus.Success, _db.CommitTransaction(tran).Status);
+            Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}"));
+        }
+
+        [Fact]
+        public void HandsOutSequenceNumbers()
+        {
+            Configure(_db, "Order", new[] { "No" }, new FkDefinition[0]);
+
+            long first = _db.GetSequenceNumber("Order", "No").SequenceNumber;
+            Assert.Equal(first + 1, _db.GetSequenceNumber("Order", "No").SequenceNumber);
+            Assert.Equal(1, _db.GetSequenceNumber("Order", "Id").SequenceNumber);
+            Assert.Equal("SequenceNotFound", _db.GetSequenceNumber("Order", "Total").ErrorMessage);
+        }
+
+        [Fact]
+        public void KeepsDataAcrossStopAndStart()
+        {
+            SeedCustomers();
+            _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 2, UpdatePart = "{\"Age\":41}" });
+
+            _db.Stop();
+            _db.Start("testdb");
+
+            Assert.Equal("Ali,Veli,Ayse", Names("{}"));
+            Assert.Equal("Veli", Names("{\"Age\":41}"));
+            Assert.Equal(new[] { 4 }, Insert("Customer", "{\"Name\":\"Can\"}").InsertedIdentities);
+        }
+
+        [Fact]
+        public void RecoversTheLogOfAProcessThatDiedWithoutStop()
+        {
+            ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = _folder };
+            info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ERP.Tests.dll"));
+            info.ArgumentList.Add(EngineCrashProgram.Command);
+            using (Process process = Process.Start(info))
+            {
+                // The engine's threads are background threads, so the process ends without Stop.
+                Assert.True(process.WaitForExit(60000));
+                Assert.Equal(0, process.ExitCode);
+            }
+
+            Db db = new Db();
+            db.Start(EngineCrashProgram.DatabaseName);
+            try
+            {
+                SelectResponse response = db.Read(new SelectRequest() { CollectionName = "Customer", Condition = "{}" });
+                Assert.Equal(new[] { "Ayse", "Veli" }, response.Items.Select(i => (string)JObject.Parse(i)["Name"]).OrderBy(n => n));
+            }
+            finally
+            {
+                db.Stop();
+            }
+        }
+
+        [Fact]
+        public void RestoresABackupWithItsRecentChangesAndShrinks()
+        {
+            SeedCustomers();
+            Assert.Equal(ResponseStatus.Success, _db.Shrink(new ShrinkRequest() { CollectionName = "Customer" }).Status);
+            string backups = Path.Combine(_folder, "backups");
+            Assert.Equal(ResponseStatus.Success, _db.Backup(new BackupRequest() { BackupDirectory = backups, BackupFileName = "first" }).Status);
+            Insert("Customer", "{\"Name\":\"Can\"}");
+            _db.Delete(new DeleteRequest() { CollectionName = "Customer", GetById = true, Id = 1 });
+
+            RestoreResponse restored = _db.Restore(new RestoreRequest() { BackupDirectory = backups, BackupFileName = Path.Combine(backups, "first.lbbak") });
+
+            Assert.Equal(ResponseStatus.Success, restored.Status);
+            Assert.Equal("Ali,Veli,Ayse", Names("{}"));
+        }
+    }
+}
