@@ -117,6 +117,8 @@ namespace PRISAREN.Common
                 {
                     col.CreateSequence(prop);
                 }
+                // CreateSequence does not save the configuration, so it is saved here.
+                Configuration.Persist();
                 foreach (var fk in config.FkDefinitionList)
                 {
                     col.CreateForeignKey(fk);

@@ -168,9 +168,9 @@ namespace ERP.Tests.Engine
             SeedCustomers();
 
             Guid tran = _db.BeginTransaction().TransactionId;
-            Insert("Customer", "{\"Name\":\"Can\"}");
-            _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
+            int id = _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } }).InsertedIdentities[0];
             Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}", null, tran));
+            Assert.Single(_db.Read(new SelectRequest() { CollectionName = "Customer", GetById = true, Id = id, TransactionId = tran }).Items);
             Assert.Equal("", Names("{\"Name\":\"Deniz\"}"));
             Assert.Equal(ResponseStatus.Success, _db.RollbackTransaction(tran).Status);
             Assert.Equal("", Names("{\"Name\":\"Deniz\"}"));
@@ -182,13 +182,17 @@ namespace ERP.Tests.Engine
         }
 
         [Fact]
-        public void HandsOutSequenceNumbers()
+        public void HandsOutSequenceNumbersAndKeepsThemAcrossARestart()
         {
             Configure(_db, "Order", new[] { "No" }, new FkDefinition[0]);
+            Insert("Order", "{\"No\":0}");
+            Assert.Equal(2, _db.GetSequenceNumber("Order", "No").SequenceNumber);
 
-            long first = _db.GetSequenceNumber("Order", "No").SequenceNumber;
-            Assert.Equal(first + 1, _db.GetSequenceNumber("Order", "No").SequenceNumber);
-            Assert.Equal(1, _db.GetSequenceNumber("Order", "Id").SequenceNumber);
+            _db.Stop();
+            _db.Start("testdb");
+
+            Assert.Equal(3, _db.GetSequenceNumber("Order", "No").SequenceNumber);
+            Assert.Equal(2, _db.GetSequenceNumber("Order", "Id").SequenceNumber);
             Assert.Equal("SequenceNotFound", _db.GetSequenceNumber("Order", "Total").ErrorMessage);
         }
 
@@ -215,7 +219,10 @@ namespace ERP.Tests.Engine
             using (Process process = Process.Start(info))
             {
                 // The engine's threads are background threads, so the process ends without Stop.
-                Assert.True(process.WaitForExit(60000));
+                bool exited = process.WaitForExit(60000);
+                if (!exited)
+                    process.Kill();
+                Assert.True(exited);
                 Assert.Equal(0, process.ExitCode);
             }
 

@@ -156,7 +156,7 @@ namespace PRISAREN.Common.Cahcing
                 // By-id lookup; a missing item leaves Status as Error.
                 if (request.GetById && request.Id > 0)
                 {
-                    DataItem dataItem = GetCollection(request.CollectionName).GetItem(request.Id);
+                    DataItem dataItem = GetCollection(request.CollectionName).GetItem(request.Id, request.TransactionId);
                     if (dataItem != null)
                     {
                         response.AddItem(dataItem);
@@ -254,7 +254,7 @@ namespace PRISAREN.Common.Cahcing
                 if (request.GetById && request.Id > 0)
                 {
                     var collection = GetCollection(request.CollectionName);
-                    DataItem item = collection.GetItem(request.Id);
+                    DataItem item = collection.GetItem(request.Id, request.TransactionId);
                     if (item != null)
                     {
                         response.UpdateItem = collection.UpdateItem;
@@ -305,7 +305,7 @@ namespace PRISAREN.Common.Cahcing
                 if (request.GetById && request.Id > 0)
                 {
                     var collection = GetCollection(request.CollectionName);
-                    DataItem item = collection.GetItem(request.Id);
+                    DataItem item = collection.GetItem(request.Id, request.TransactionId);
                     if (item != null)
                     {
                         // The callback is set before AddItem, which runs the delete.
