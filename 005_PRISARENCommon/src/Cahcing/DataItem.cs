@@ -283,8 +283,8 @@ namespace PRISAREN.Common.Cahcing
 
         /// <summary>
         /// Expects Transaction to be set already. It saves the current state as the before image,
-        /// then either merges the top-level properties of updateData into the transaction copy or
-        /// replaces it outright.
+        /// then either merges the properties of updateData (dotted names into nested objects) into
+        /// the transaction copy or replaces it outright.
         /// </summary>
         public bool Update(string updateData, bool replace)
         {
