@@ -21,7 +21,7 @@ namespace PRISAREN.Client
         public Db Database { get; private set; }
 
         /// <summary>
-        /// A Db that was stopped by a Close is started again.
+        /// Takes the started Db of this process for the database name.
         /// </summary>
         public void OpenConnection(DbConfiguration configuration)
         {
@@ -31,7 +31,6 @@ namespace PRISAREN.Client
                 throw new NotSupportedException("Veritabanı sunucusuna bağlantı desteklenmiyor.");
             }
             Database = PRISAREN.Client.Framework.ConnectionManager.GetInstance().GetDbInstance(configuration.Name);
-            Database.Start(configuration.Name);
         }
 
         public void ConfigureCollection(DataSetConfigurationBase configuration)

@@ -56,8 +56,8 @@ namespace PRISAREN.Client.Cache
         #region Performance settings
         
         /// <summary>
-        /// Built on first access. If a load is in progress, the caller first blocks until ReadData
-        /// or ReadDataAsync pulses the lock.
+        /// Built on first access. If a load is in progress on another thread, the caller first
+        /// blocks until ReadData or ReadDataAsync pulses the lock.
         /// </summary>
         public IdentityCollection<int, int> ItemsById
         {
@@ -65,13 +65,12 @@ namespace PRISAREN.Client.Cache
             {
                 if (this._itemsById == null && this.DataSet != null ) 
                 {
-                     if (this.dataLoading && !this.dataLoaded)
+                     if (this.dataLoading && !this.dataLoaded && this.loadingThreadId != Thread.CurrentThread.GetHashCode())
                     {
                         lock (this.dataLoadingLockObject)
                         {
                             if (this.dataLoading && !this.dataLoaded)
                             {
-                                Thread.CurrentThread.GetHashCode();
                                 this.waitingForData = true;
                                 Monitor.Wait(this.dataLoadingLockObject);
                             }
@@ -164,8 +163,8 @@ namespace PRISAREN.Client.Cache
 
         #region Data Loading logic
         /// <summary>
-        /// True whenever a DataSet is attached. While a load runs, the caller blocks until it
-        /// finishes.
+        /// True whenever a DataSet is attached. While a load runs, a caller on another thread
+        /// blocks until it finishes.
         /// </summary>
         public bool LoadByDataSet
         {
@@ -173,8 +172,7 @@ namespace PRISAREN.Client.Cache
             {
                 if (DataSet != null)
                 {
-                    Thread.CurrentThread.GetHashCode();
-                    if (this.dataLoading)
+                    if (this.dataLoading && this.loadingThreadId != Thread.CurrentThread.GetHashCode())
                     {
                         lock (this.dataLoadingLockObject)
                         {
@@ -281,6 +279,8 @@ namespace PRISAREN.Client.Cache
                 else
                 {
                     var objectData = await this.DataSet.DataSource.ReadAsync(this.DataSet.Configuration.CollectionName, this.CurrentCondition, this.MaxDbTime);
+                    // The merge below runs on the thread the await resumed on.
+                    this.loadingThreadId = Thread.CurrentThread.GetHashCode();
                     if (objectData != null && objectData.Items != null)
                     {
                         collctionReset = this.UpdateDataSource(objectData);
@@ -452,7 +452,7 @@ namespace PRISAREN.Client.Cache
                 index = 0;
                 if (this.DataSource != null)
                 {
-                    foreach (var i in deletedIndexes)
+                    foreach (var i in deletedIndexes.OrderBy(x => x))
                     {
                         this.DataSource.RemoveAt(i - index);
                         index++;
@@ -965,7 +965,8 @@ namespace PRISAREN.Client.Cache
                     var newItems = new T[this.Count + 1];
                     var newidByIndex = new int[this.Count + 1];
                     this._items.CopyTo(newItems, 0);
-                    if (this._idByIndex != null)
+                    // ItemsById is read first, as it builds _idByIndex for the rows read so far.
+                    if (this.ItemsById != null && this._idByIndex != null)
                     {
                         this._idByIndex.CopyTo(newidByIndex, 0);
                     }

@@ -641,11 +641,13 @@ namespace PRISAREN.Client.Cache
         #region InitializedConfiguration
 
         /// <summary>
-        /// Used when filling existing instances; null values are included so they overwrite.
+        /// Used when filling existing instances; null values are included and lists are replaced,
+        /// so they overwrite.
         /// </summary>
         JsonSerializerSettings _updateSettings = new JsonSerializerSettings()
         {
             NullValueHandling = NullValueHandling.Include,
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
             ContractResolver = new ModelUpdateContractResolver()
         };
 

@@ -61,13 +61,13 @@ namespace PRISAREN.Client.Cache
                     case FilterType.NotEqual:
                         return (DateTime)propertyValue != this.Value.Value;
                     case FilterType.Greater:
-                        return (DateTime)propertyValue < this.Value.Value;
-                    case FilterType.Less:
                         return (DateTime)propertyValue > this.Value.Value;
+                    case FilterType.Less:
+                        return (DateTime)propertyValue < this.Value.Value;
                     case FilterType.GreaterAndEqual:
-                        return (DateTime)propertyValue <= this.Value.Value;
-                    case FilterType.LessAndEqual:
                         return (DateTime)propertyValue >= this.Value.Value;
+                    case FilterType.LessAndEqual:
+                        return (DateTime)propertyValue <= this.Value.Value;
                     default:
                         return null;
                 }

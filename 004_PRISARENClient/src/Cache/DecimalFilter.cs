@@ -60,13 +60,13 @@ namespace PRISAREN.Client.Cache
                     case FilterType.NotEqual:
                         return (decimal)propertyValue != this.Value.Value;
                     case FilterType.Greater:
-                        return (decimal)propertyValue < this.Value.Value;
-                    case FilterType.Less:
                         return (decimal)propertyValue > this.Value.Value;
+                    case FilterType.Less:
+                        return (decimal)propertyValue < this.Value.Value;
                     case FilterType.GreaterAndEqual:
-                        return (decimal)propertyValue <= this.Value.Value;
-                    case FilterType.LessAndEqual:
                         return (decimal)propertyValue >= this.Value.Value;
+                    case FilterType.LessAndEqual:
+                        return (decimal)propertyValue <= this.Value.Value;
                     default:
                         return null;
                 }

@@ -169,18 +169,20 @@ namespace PRISAREN.Client.Cache
 
             foreach (var cont in ChildContexts)
             {
+                StringBuilder child = new StringBuilder();
+                cont.GetCondition(child);
+                // A child is keyed by its operator only when that differs from this context's;
+                // with the same operator its members join this object directly.
+                string text = cont.Operator != this.Operator ? string.Format("{1}{0}{1} : {2}", cont.Operator, FilterBase.FieldSplitter, child) : child.ToString(1, child.Length - 2);
+                if (text.Length == 0)
+                {
+                    continue;
+                }
                 if (continueChar)
                 {
                     builder.Append(FilterBase.CommaChar);
                 }
-
-                // A child is keyed by its operator only when that differs from this context's;
-                // with the same operator its object is appended directly.
-                if (cont.Operator != this.Operator)
-                {
-                    builder.Append(string.Format("{1}{0}{1} : ", cont.Operator, FilterBase.FieldSplitter));
-                }
-                cont.GetCondition(builder);
+                builder.Append(text);
 
                 continueChar = true;
             }

@@ -48,8 +48,8 @@ namespace PRISAREN.Client.Cache
 
         /// <summary>
         /// A property that is not a boxed int never matches. Comparisons are written with the
-        /// stored value on the left side, so Greater is true when the filter value exceeds the
-        /// property value: with Value 5, a property of 3 passes Greater.
+        /// stored value on the left side, as the engine does: with Value 5, a property of 7
+        /// passes Greater.
         /// </summary>
         protected override bool? ExecuteProperty(object propertyValue)
         {
@@ -62,13 +62,13 @@ namespace PRISAREN.Client.Cache
                     case FilterType.NotEqual:
                         return (int)propertyValue != Value;
                     case FilterType.Greater:
-                        return (int)propertyValue < Value;
-                    case FilterType.Less:
                         return (int)propertyValue > Value;
+                    case FilterType.Less:
+                        return (int)propertyValue < Value;
                     case FilterType.GreaterAndEqual:
-                        return (int)propertyValue <= Value;
-                    case FilterType.LessAndEqual:
                         return (int)propertyValue >= Value;
+                    case FilterType.LessAndEqual:
+                        return (int)propertyValue <= Value;
                     // Any other filter type, such as Like, gives null.
                     default:
                         return null;

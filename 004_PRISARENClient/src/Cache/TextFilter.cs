@@ -1,3 +1,4 @@
+using Newtonsoft.Json;
 using PRISAREN.Common.Framework;
 using System;
 using System.Linq;
@@ -40,8 +41,9 @@ namespace PRISAREN.Client.Cache
             if (HasValue)
             {
                 // The prefix and suffix are added only when the value does not already start or
-                // end with them, so a value typed with them is not doubled.
-                return string.Format("{3}{0}{1}{2}{3}", !string.IsNullOrEmpty(ValuePrefix) && !Value.StartsWith(ValuePrefix) ? ValuePrefix : null, Value, !string.IsNullOrEmpty(ValueSuffix) && !Value.EndsWith(ValueSuffix) ? ValueSuffix : null, FieldSplitter);
+                // end with them, so a value typed with them is not doubled. Quotes and
+                // backslashes in the text are escaped.
+                return JsonConvert.ToString(string.Format("{0}{1}{2}", !string.IsNullOrEmpty(ValuePrefix) && !Value.StartsWith(ValuePrefix) ? ValuePrefix : null, Value, !string.IsNullOrEmpty(ValueSuffix) && !Value.EndsWith(ValueSuffix) ? ValueSuffix : null), FieldSplitter[0]);
             }
             return null;
         }

@@ -300,12 +300,17 @@ namespace PRISAREN.Client.Configuration
                             if (listValue != null)
                             {
                                 // The list property type needs a public parameterless constructor;
-                                // each element is copied into a new instance of the property's
-                                // model type.
+                                // each model element is copied into a new instance of the
+                                // property's model type, strings and values are added as they are.
                                 var li = (System.Collections.IList)Activator.CreateInstance(pi.PropertyType);
                                 pi.SetValue(destinationItem, li);
                                 foreach (var item in listValue)
                                 {
+                                    if (item == null || item is string || item.GetType().IsValueType)
+                                    {
+                                        li.Add(item);
+                                        continue;
+                                    }
                                     var liItem = Activator.CreateInstance(propertyModelType);
                                     CloneProperties(item, liItem, propertyModelType);
                                     li.Add(liItem);
@@ -315,10 +320,10 @@ namespace PRISAREN.Client.Configuration
                             else
                             {
                                 // Objects whose type is in the model's assembly are copied deeply;
-                                // values of other types, and foreign-key objects, are assigned as
-                                // they are.
+                                // enums and other values, values of other types, and foreign-key
+                                // objects are assigned as they are.
                                 if (pi.PropertyType.Assembly.FullName == ModelType.Assembly.FullName
-                                    && !fkModel)
+                                    && !fkModel && !pi.PropertyType.IsValueType)
                                 {
                                     var otherItem = Activator.CreateInstance(pi.PropertyType);
                                     CloneProperties(sourceValue, otherItem, pi.PropertyType);

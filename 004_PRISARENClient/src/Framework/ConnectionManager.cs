@@ -66,15 +66,16 @@ namespace PRISAREN.Client.Framework
                 }
             }
             // The lookup, start and add happen under the lock, so each name is started only once.
+            // A Db stopped by DataSource.Close is started again.
             lock (lockobject)
             {
                 Db db;
                 if (!_dbInstances.TryGetValue(databaseName, out db))
                 {
                     db = new Db();
-                    db.Start(databaseName);
                     _dbInstances.Add(databaseName, db);   
                 }
+                db.Start(databaseName);
 
                 
             }

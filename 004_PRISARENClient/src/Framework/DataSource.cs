@@ -266,8 +266,8 @@ namespace PRISAREN.Client.Framework
 
         /// <summary>
         /// Sends all pending changes inside one transaction, or a nested one if a transaction is
-        /// already open. It returns true when there was nothing to send. Any failure rolls back and
-        /// rethrows.
+        /// already open. It returns true when there was nothing to send. Any failure, or a change
+        /// the engine refuses, rolls back and rethrows.
         /// </summary>
         public bool SaveChanges()
         {
@@ -287,12 +287,17 @@ namespace PRISAREN.Client.Framework
                             // Read after BeginTransaction so each request carries the server id,
                             // which is still unset if the begin was refused.
                             request.TransactionId = TransactionId;
+                            ResponseBase response = null;
                             if (request is InsertRequest)
-                                Client.Insert(request as InsertRequest);
+                                response = Client.Insert(request as InsertRequest);
                             else if (request is UpdateRequest)
-                                Client.Update(request as UpdateRequest);
+                                response = Client.Update(request as UpdateRequest);
                             else if (request is DeleteRequest)
-                                Client.Delete(request as DeleteRequest);
+                                response = Client.Delete(request as DeleteRequest);
+                            // A change the engine refuses ends the save, so the transaction rolls
+                            // back.
+                            if (response != null && response.Status != PRISAREN.Common.Communication.Response.ResponseStatus.Ok)
+                                throw new Exception(response.ErrorMessage);
                         }
 
                         CommitTransaction();
