@@ -70,7 +70,7 @@ namespace ERP.Tests.Client
             Assert.Equal(1, db.Customers.GetSequence("Id"));
             Assert.Equal(1, db.Orders.GetSequence("Lines.Id"));
             Assert.Equal(2, db.Orders.GetSequence("Lines.Id"));
-            Assert.ThrowsAny<Exception>(() => db.GetSequenceNumber("Missing", "Id"));
+            Assert.Equal("SequenceNotFound", Assert.Throws<Exception>(() => db.GetSequenceNumber("Missing", "Id")).Message);
         }
 
         [Fact]
@@ -134,14 +134,13 @@ namespace ERP.Tests.Client
             Assert.Equal(new[] { o1.Id, o3.Id }, orders(new FilterBase[] { new EntityListFilter<Customer> { FieldName = "CustomerId", ValueProperty = "Id", FilterType = FilterType.In, Value = new List<Customer> { ali, can } } }));
             Assert.Equal(new[] { o3.Id }, orders(new FilterBase[] { new TextFilter { FieldName = "CustomerId.Name", Value = "Can" } }));
 
-            // Quantity >= 1 and Total < 20 and (customer Ali or Quantity 5): a child group with
-            // the same operator joins its parent, another is keyed by its operator.
-            FilterContext root = new FilterContext().AddFilter(new IntFilter { FieldName = "Quantity", FilterType = FilterType.GreaterAndEqual, Value = 1 });
-            root.AddChild(new FilterContext().AddFilter(new DecimalFilter { FieldName = "Total", FilterType = FilterType.Less, Value = 20m }));
-            FilterContext either = new FilterContext { Operator = "*or" };
-            either.AddFilter(new IntFilter { FieldName = "CustomerId", Value = ali.Id }).AddFilter(new IntFilter { FieldName = "Quantity", Value = 5 });
-            root.AddChild(either);
-            Assert.Equal(new[] { o1.Id }, Ids(Read(db.Orders, root)));
+            // Total > 5.5 and (customer Ali or Quantity 3) and (Quantity 3 or 5): a child group
+            // with the same operator joins its parent, the others are keyed by their operator.
+            FilterContext root = new FilterContext();
+            root.AddChild(new FilterContext().AddFilter(new DecimalFilter { FieldName = "Total", FilterType = FilterType.Greater, Value = 5.5m }));
+            root.AddChild(new FilterContext { Operator = "*or" }.AddFilter(new IntFilter { FieldName = "CustomerId", Value = ali.Id }).AddFilter(new IntFilter { FieldName = "Quantity", Value = 3 }));
+            root.AddChild(new FilterContext { Operator = "*or" }.AddFilter(new IntFilter { FieldName = "Quantity", Value = 3 }).AddFilter(new IntFilter { FieldName = "Quantity", Value = 5 }));
+            Assert.Equal(new[] { o2.Id }, Ids(Read(db.Orders, root)));
             FilterContext orRoot = new FilterContext { Operator = "*or" };
             orRoot.AddFilter(new IntFilter { FieldName = "Quantity", Value = 1 }).AddFilter(new IntFilter { FieldName = "Quantity", Value = 5 });
             Assert.Equal(new[] { o1.Id, o3.Id }, Ids(Read(db.Orders, orRoot)));
@@ -201,7 +200,7 @@ namespace ERP.Tests.Client
             db.Customers.Update(ali);
             db.Customers.Add(new Customer { Name = "Deniz" });
             db.Customers.Add(new Customer { Name = "Ali" });
-            Assert.ThrowsAny<Exception>(() => db.SaveChanges());
+            Assert.Throws<Exception>(() => db.SaveChanges());
 
             Assert.Equal(Kind.None, ali.Kind);
             Assert.Equal(new[] { "Ali" }, Read(Connect().Customers).Select(c => c.Name));

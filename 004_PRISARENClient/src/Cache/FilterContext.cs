@@ -167,8 +167,19 @@ namespace PRISAREN.Client.Cache
                 }
             }
 
+            List<string> keys = new List<string>();
+            FilterContext deeper = null;
             foreach (var cont in ChildContexts)
             {
+                // Keys must differ, so a child keyed like an earlier one goes one level down, into
+                // a group with this context's operator.
+                if (cont.Operator != this.Operator && keys.Contains(cont.Operator))
+                {
+                    deeper = deeper ?? new FilterContext() { Operator = this.Operator, Parent = this };
+                    deeper.ChildContexts.Add(cont);
+                    continue;
+                }
+                keys.Add(cont.Operator);
                 StringBuilder child = new StringBuilder();
                 cont.GetCondition(child);
                 // A child is keyed by its operator only when that differs from this context's;
@@ -185,6 +196,13 @@ namespace PRISAREN.Client.Cache
                 builder.Append(text);
 
                 continueChar = true;
+            }
+
+            if (deeper != null)
+            {
+                builder.Append(FilterBase.CommaChar);
+                builder.Append(string.Format("{1}{0}{1} : ", Operator, FilterBase.FieldSplitter));
+                deeper.GetCondition(builder);
             }
 
             if (firstextra)
