@@ -642,7 +642,7 @@ namespace PRISAREN.Client.Cache
 
         /// <summary>
         /// Used when filling existing instances; null values are included and lists are replaced,
-        /// so the stored values overwrite instead of being appended.
+        /// so they overwrite.
         /// </summary>
         JsonSerializerSettings _updateSettings = new JsonSerializerSettings()
         {
