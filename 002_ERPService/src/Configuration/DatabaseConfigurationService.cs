@@ -645,6 +645,10 @@ namespace ERP.Service.Configuration
                 config.AppSettings.Settings["DataBaseServer"].Value = DataBaseServer;
             else
                 config.AppSettings.Settings.Add(new KeyValueConfigurationElement("DataBaseServer", DataBaseServer));
+            if (config.AppSettings.Settings.AllKeys.Contains("ServerPort"))
+                config.AppSettings.Settings["ServerPort"].Value = ServerPort.ToString();
+            else
+                config.AppSettings.Settings.Add(new KeyValueConfigurationElement("ServerPort", ServerPort.ToString()));
             config.Save();
             // Without the refresh, ConfigurationManager would keep serving the cached values until
             // restart.
@@ -755,6 +759,7 @@ namespace ERP.Service.Configuration
         public void ConfigureDataSource()
         {
             // A null name selects the local database, and localhost selects the local service.
+            DataSourceFactory.GetInstance().DBServerPort = ServerPort;
             if (UseLocalDataBase)
                 DataSourceFactory.GetInstance().DBServerName = null;
             else if (UseLocalServer)

@@ -73,14 +73,7 @@ namespace ERP.Service.Configuration
                     }
                     if (CurrentServiceInfo != null)
                     {
-                        if (Environment.Is64BitOperatingSystem)
-                        {
-                            _databasePackage.SetUrl(CurrentServiceInfo.releasePackageUrl);
-                        }
-                        else
-                        {
-                            _databasePackage.SetUrl(CurrentServiceInfo.releaseChangeLogUrl);
-                        }
+                        _databasePackage.SetUrl(CurrentServiceInfo.releasePackageUrl);
                     }
                     _databasePackage.OnDownloadFileCompleted = OnDatabasePackageDownloaded;
                 }

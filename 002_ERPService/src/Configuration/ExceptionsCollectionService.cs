@@ -146,9 +146,10 @@ namespace ERP.Service.Configuration
                     return null;
                 }
             }
-            catch
+            catch (Exception)
             {
-                throw;
+                Client.ShowMessage("İnternet bağlantısı yok!", MessageType.Info, false, null, null);
+                return null;
             }
             finally
             {
@@ -157,25 +158,16 @@ namespace ERP.Service.Configuration
         }
         public string ExceptionData(LogInfo log, int i)
         {
-            char c = '"';
-            var objectData = new StringBuilder();
-            objectData.Append("{");
-            objectData.Append(string.Format("{0}account_uid{0}:", c));
-            objectData.Append(string.Format("{1}{0}{1}", Account.AccountId, c));
-            objectData.Append(string.Format(",{0}error_stackTrace{0}:", c));
-            objectData.Append(string.Format("{1}{0}{1}", log.FormattedStackTrace, c));
-            objectData.Append(string.Format(",{0}error_message{0}:", c));
-            objectData.Append(string.Format("{1}{0}{1}", log.Message, c));
-            objectData.Append(string.Format(",{0}version_info{0}:", c));
-            objectData.Append(string.Format("{1}{0}{1}", Assembly.GetEntryAssembly().GetName().Version.ToString(), c));
-            objectData.Append(string.Format(",{0}error_quantity{0}:", c));
-            objectData.Append(string.Format("{0}", i));
-            objectData.Append(string.Format(",{0}error_date{0}:", c));
-            objectData.Append(string.Format("{0}", JsonConvert.ToString(log.Date)));
-            objectData.Append(string.Format(",{0}product_code{0}:", c));
-            objectData.Append(string.Format("{0}BD_A{0}", c));
-            objectData.Append("}");
-            return objectData.ToString();
+            return JsonConvert.SerializeObject(new
+            {
+                account_uid = Account.AccountId,
+                error_stackTrace = log.FormattedStackTrace,
+                error_message = log.Message,
+                version_info = Assembly.GetEntryAssembly().GetName().Version.ToString(),
+                error_quantity = i,
+                error_date = log.Date,
+                product_code = Account.ProductCode
+            });
         }
         public IssueInfo SendExceptions(string requestData)
         {

@@ -23,6 +23,7 @@ namespace ERP.Service.Framework
                 if (_configurationService == null)
                 {
                     _configurationService = GetService<ConfigurationService>();
+                    _configurationService.Load();
                 }
                 return _configurationService;
             }

@@ -98,12 +98,12 @@ namespace ERP.Service.Framework
                 _dBServerName = value;
                 if (_dataSource != null)
                 {
-                    // Holds the previous IsLocal value, so a reconnect happens only when switching
-                    // between local and server mode, not when only the address changes.
+                    // Holds the previous IsLocal value: switching between local and server mode
+                    // reconnects, and so does any server name (its address or port may be new).
                     var isLocalChanged = _dataSource.Configuration.IsLocal;
                     _dataSource.Configuration.Ip = value;
                     _dataSource.Configuration.IsLocal = string.IsNullOrEmpty(DBServerName);
-                    if (isLocalChanged != _dataSource.Configuration.IsLocal)
+                    if (isLocalChanged != _dataSource.Configuration.IsLocal || !_dataSource.Configuration.IsLocal)
                     {
                         _dataSource.ReConnect();
                         _dataSource.RefreshDataSets();
@@ -120,8 +120,9 @@ namespace ERP.Service.Framework
                 _dBServerPort = value;
                 if (_dataSource != null)
                 {
-                    // The port is updated on the live configuration without reconnecting, so it
-                    // only takes effect on a later connect.
+                    // The port is updated on the live configuration without reconnecting; it takes
+                    // effect when the server name is set next (DatabaseConfigurationService sets
+                    // the port first).
                     _dataSource.Configuration.Port = value;
                 }
             }
