@@ -26,6 +26,9 @@ namespace ERP.Tests.Configuration
             settings.DeleteItemsEnabled = true;
             settings.BillConfiguration.BillFooter = "Teşekkürler \"iyi günler\"";
             settings.BillConfiguration.InfoBillWidth = 5.8m;
+            settings.SalesOrderConfiguration.DefaultPaymentType = PaymentType.POS;
+            settings.SalesOrderConfiguration.SelectedpaymentTypes.Add(PaymentType.Cash);
+            settings.SalesOrderConfiguration.SelectedpaymentTypes.Add(PaymentType.POS);
             settings.SaveCommand.Execute(null);
             DataSource.Logs.Add(new LogInfo { Message = "yerel" });
             DataSource.SaveChanges();
@@ -51,6 +54,8 @@ namespace ERP.Tests.Configuration
             Assert.True(restarted.DeleteItemsEnabled);
             Assert.Equal(5.8m, restarted.BillConfiguration.InfoBillWidth);
             Assert.Equal("Teşekkürler \"iyi günler\"", restarted.BillConfiguration.BillFooter);
+            Assert.Equal(PaymentType.POS, restarted.SalesOrderConfiguration.DefaultPaymentType);
+            Assert.Equal(new[] { PaymentType.Cash, PaymentType.POS }, restarted.SalesOrderConfiguration.SelectedpaymentTypes);
             Assert.True(restarted.DatabaseConfigurationService.UseLocalDataBase);
             Assert.Equal(port, restarted.DatabaseConfigurationService.ServerPort);
         }

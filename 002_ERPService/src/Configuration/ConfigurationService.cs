@@ -1,5 +1,6 @@
 using ERP.Service.Framework;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Configuration;
 using System.Globalization;
@@ -166,17 +167,37 @@ namespace ERP.Service.Configuration
         }
 
         /// <summary>
-        /// The settable text, number, flag and enum properties that the type itself declares.
+        /// The properties that the type itself declares and that hold settings: settable text,
+        /// number, flag and enum values, and lists of them (saved comma separated).
         /// </summary>
         private static IEnumerable<PropertyInfo> SettingProperties(object target)
         {
             return target.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance | BindingFlags.DeclaredOnly)
-                .Where(p => p.CanRead && p.GetSetMethod() != null && p.GetIndexParameters().Length == 0)
-                .Where(p =>
-                {
-                    Type type = Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType;
-                    return type == typeof(string) || type == typeof(decimal) || type.IsPrimitive || type.IsEnum;
-                });
+                .Where(p => p.CanRead && p.GetIndexParameters().Length == 0 && IsSettingType(ValueType(p))
+                    && (p.GetSetMethod() != null || typeof(IList).IsAssignableFrom(p.PropertyType)));
+        }
+
+        /// <summary>
+        /// The type of the value, or of the list's items.
+        /// </summary>
+        private static Type ValueType(PropertyInfo property)
+        {
+            Type type = property.PropertyType;
+            if (typeof(IList).IsAssignableFrom(type) && type.IsGenericType)
+                type = type.GetGenericArguments()[0];
+            return Nullable.GetUnderlyingType(type) ?? type;
+        }
+
+        private static bool IsSettingType(Type type)
+        {
+            return type == typeof(string) || type == typeof(decimal) || type.IsPrimitive || type.IsEnum;
+        }
+
+        private static object Parse(string text, Type type)
+        {
+            if (string.IsNullOrEmpty(text))
+                return null;
+            return type.IsEnum ? Enum.Parse(type, text) : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
         }
 
         private static void LoadValues(KeyValueConfigurationCollection settings, string prefix, object target)
@@ -184,15 +205,18 @@ namespace ERP.Service.Configuration
             foreach (PropertyInfo property in SettingProperties(target))
             {
                 KeyValueConfigurationElement element = settings[prefix + property.Name];
-                if (element != null)
+                if (element == null)
+                    continue;
+                IList list = property.GetValue(target) as IList;
+                if (list != null)
                 {
-                    Type type = Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType;
-                    object value = null;
-                    if (!string.IsNullOrEmpty(element.Value))
-                    {
-                        value = type.IsEnum ? Enum.Parse(type, element.Value) : Convert.ChangeType(element.Value, type, CultureInfo.InvariantCulture);
-                    }
-                    property.SetValue(target, value);
+                    list.Clear();
+                    foreach (string item in element.Value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+                        list.Add(Parse(item, ValueType(property)));
+                }
+                else
+                {
+                    property.SetValue(target, Parse(element.Value, ValueType(property)));
                 }
             }
         }
@@ -201,11 +225,12 @@ namespace ERP.Service.Configuration
         {
             foreach (PropertyInfo property in SettingProperties(target))
             {
-                string value = Convert.ToString(property.GetValue(target), CultureInfo.InvariantCulture);
+                object value = property.GetValue(target);
+                string text = value is IList ? string.Join(",", ((IList)value).Cast<object>().Select(i => Convert.ToString(i, CultureInfo.InvariantCulture))) : Convert.ToString(value, CultureInfo.InvariantCulture);
                 if (settings.AllKeys.Contains(prefix + property.Name))
-                    settings[prefix + property.Name].Value = value;
+                    settings[prefix + property.Name].Value = text;
                 else
-                    settings.Add(new KeyValueConfigurationElement(prefix + property.Name, value));
+                    settings.Add(new KeyValueConfigurationElement(prefix + property.Name, text));
             }
         }
 
