@@ -1,10 +1,11 @@
 using ERP.Model.Catalog;
-using ERP.Model.Finance;
 using ERP.Model.Framework;
 using ERP.Model.Purchasing;
 using ERP.Model.Sales;
 using ERP.Model.Sales.Campaign;
 using ERP.Model.Stock;
+using ERP.Service.Finance;
+using ERP.Service.Purchasing;
 using ERP.Service.Raports;
 using ERP.Service.Sales;
 using ERP.Service.Stock;
@@ -37,7 +38,8 @@ namespace ERP.Tests.Raports
         }
 
         /// <summary>
-        /// Tea (10, İçecek) and sugar (25, Gıda), bought on the 1st at 4 and 15, and two customers.
+        /// Tea (10, İçecek) and sugar (25, Gıda), bought from Anadolu on the 1st at 4 and 15, and
+        /// two customers.
         /// </summary>
         private void StockTheShop(string teaShelf = null, string sugarShelf = null, DateTime? bought = null)
         {
@@ -47,9 +49,11 @@ namespace ERP.Tests.Raports
             _mehmet = new Customer { Name = "Mehmet", Surname = "Demir", Phone = "5554445566" };
             DataSource.Customers.Add(_ayse);
             DataSource.Customers.Add(_mehmet);
+            var firm = new Firm { Name = "Anadolu" };
+            DataSource.Firms.Add(firm);
             DataSource.SaveChanges();
-            Purchase(bought ?? new DateTime(2024, 3, 1, 10, 0, 0), new PurchasingOrderItem { Product = _tea, Amount = 20, Price = 4, ShelfCell = teaShelf });
-            Purchase(bought ?? new DateTime(2024, 3, 1, 10, 0, 0), new PurchasingOrderItem { Product = _sugar, Amount = 10, Price = 15, ShelfCell = sugarShelf });
+            Purchase(bought ?? new DateTime(2024, 3, 1, 10, 0, 0), firm, new PurchasingOrderItem { Product = _tea, Amount = 20, Price = 4, ShelfCell = teaShelf });
+            Purchase(bought ?? new DateTime(2024, 3, 1, 10, 0, 0), firm, new PurchasingOrderItem { Product = _sugar, Amount = 10, Price = 15, ShelfCell = sugarShelf });
         }
 
         private Product NewProduct(string name, decimal salesPrice, string category)
@@ -65,19 +69,35 @@ namespace ERP.Tests.Raports
             };
             DataSource.Categories.Add(product.Category);
             DataSource.Products.Add(product);
+            DataSource.SaveChanges();
             return product;
         }
 
         /// <summary>
-        /// A completed purchase; the stock service books it into stock.
+        /// A purchase through the purchasing screen, completed at date, which books its goods into
+        /// stock. Its total is due on the day unless plans are given.
         /// </summary>
-        private PurchasingOrder Purchase(DateTime date, PurchasingOrderItem item, params PurchasingPaymentPlan[] plans)
+        private void Purchase(DateTime date, Firm firm, PurchasingOrderItem line, params PurchasingPaymentPlan[] plans)
         {
-            var order = new PurchasingOrder { Date = date, Status = OrderStatus.Completed, OrderItems = new List<PurchasingOrderItem> { item }, PaymentPlans = plans.ToList() };
-            DataSource.PurchasingOrders.Add(order);
-            GetService<StockService>().UpdateStock(order);
-            DataSource.SaveChanges();
-            return order;
+            Client.Now = date;
+            GetService<PurchasingService>().OrderCollection.AddItemCommand.Execute(null);
+            var order = (PurchasingOrderService)Client.OpenedWindows.Last();
+            order.Firm = firm;
+            var item = (PurchasingOrderItemService)order.EmptyOrderItem;
+            item.Product = line.Product;
+            item.Amount = line.Amount;
+            item.Price = line.Price;
+            item.ExpirationDate = line.ExpirationDate;
+            item.ShelfCell = line.ShelfCell;
+            foreach (var plan in plans.DefaultIfEmpty(new PurchasingPaymentPlan { Amount = order.TotalPrice, Date = date.Date }))
+            {
+                order.PlanAmount = plan.Amount;
+                order.PlanDate = plan.Date;
+                order.AddPaymentPlanCommand.Execute(null);
+            }
+            order.CompleteOrderCommand.Execute(null);
+            Assert.Equal(OrderStatus.Completed, order.Status);
+            Client.Now = Now;
         }
 
         /// <summary>
@@ -211,14 +231,23 @@ namespace ERP.Tests.Raports
             payment.Amount = 4;
             payment.CalculatePayment();
             payment.Pay();
-            Client.Now = Now;
-            Purchase(new DateTime(2024, 3, 1), new PurchasingOrderItem { Product = _tea, Amount = 10, Price = 4 },
-                new PurchasingPaymentPlan { Amount = 30, Date = new DateTime(2024, 3, 10), Paid = true, PaidDate = new DateTime(2024, 3, 12) },
+            var marmara = new Firm { Name = "Marmara" };
+            DataSource.Firms.Add(marmara);
+            DataSource.SaveChanges();
+            Purchase(new DateTime(2024, 3, 1), marmara, new PurchasingOrderItem { Product = _tea, Amount = 25, Price = 4 },
+                new PurchasingPaymentPlan { Amount = 30, Date = new DateTime(2024, 3, 10) },
                 new PurchasingPaymentPlan { Amount = 20, Date = new DateTime(2024, 3, 14) },
                 new PurchasingPaymentPlan { Amount = 50, Date = new DateTime(2024, 3, 20) });
-            DataSource.BasicDebitAccounts.Add(new BasicDebitAccount { Description = "Kira", Amount = 12, Date = new DateTime(2024, 3, 11) });
-            DataSource.BasicDebitAccounts.Add(new BasicDebitAccount { Description = "Elektrik", Amount = 7, Date = new DateTime(2024, 3, 10), Paid = true, PaidDate = new DateTime(2024, 3, 12) });
-            DataSource.SaveChanges();
+            Client.Now = new DateTime(2024, 3, 12, 10, 0, 0);
+            var firmPayment = GetService<PurchasingPaymentService>();
+            firmPayment.CreateNewItem();
+            firmPayment.Firm = marmara;
+            firmPayment.Amount = 30;
+            firmPayment.CalculatePaymentCommand.Execute(null);
+            firmPayment.PayCommand.Execute(null);
+            Debit("Kira", 12, new DateTime(2024, 3, 11));
+            Debit("Elektrik", 7, new DateTime(2024, 3, 10), new DateTime(2024, 3, 12));
+            Client.Now = Now;
 
             var report = LastWeekByDay(GetService<CreditDebitReportService>());
             await report.Refresh();
@@ -231,7 +260,26 @@ namespace ERP.Tests.Raports
             Assert.Equal(onAccount.Id, report.CreditDetails.Single(d => !d.Paid).Order.Id);
             Assert.Equal(37, report.ExpensePaidResult.AggregationResult);
             Assert.Equal(32, report.ExpenseNotPaidResult.AggregationResult);
-            Assert.Equal((49m, 82m, 12m), (report.TotalCredit, report.TotalDebit, report.Balance));
+            // The debts: 70 of Marmara's plans, the rent, and the shop's first purchases (230).
+            Assert.Equal((49m, 312m, 12m), (report.TotalCredit, report.TotalDebit, report.Balance));
+        }
+
+        /// <summary>
+        /// An expense entered on the finance screen, confirmed paid on the paid date if given.
+        /// </summary>
+        private void Debit(string description, decimal amount, DateTime date, DateTime? paid = null)
+        {
+            var form = GetService<BasicDebitAccountService>();
+            form.CreateNewItem();
+            form.Description = description;
+            form.Date = date;
+            form.Amount = amount;
+            form.SaveCommand.Execute(null);
+            if (paid.HasValue)
+            {
+                Client.Now = paid;
+                form.ConfirmCommand.Execute(null);
+            }
         }
 
         [Fact]
@@ -277,9 +325,10 @@ namespace ERP.Tests.Raports
             GiveAccount("BD_A");
             StockTheShop();
             var milk = NewProduct("Süt", 30, "Süt Ürünleri");
-            Purchase(new DateTime(2024, 3, 1), new PurchasingOrderItem { Product = milk, Amount = 3, Price = 20, ExpirationDate = new DateTime(2024, 3, 14) });
-            Purchase(new DateTime(2024, 3, 1), new PurchasingOrderItem { Product = _tea, Amount = 5, Price = 6, ExpirationDate = new DateTime(2024, 3, 20) });
-            Purchase(new DateTime(2024, 3, 1), new PurchasingOrderItem { Product = _sugar, Amount = 5, Price = 16, ExpirationDate = new DateTime(2024, 6, 1) });
+            var firm = DataSource.Firms.GetItems().Single();
+            Purchase(new DateTime(2024, 3, 1), firm, new PurchasingOrderItem { Product = milk, Amount = 3, Price = 20, ExpirationDate = new DateTime(2024, 3, 14) });
+            Purchase(new DateTime(2024, 3, 1), firm, new PurchasingOrderItem { Product = _tea, Amount = 5, Price = 6, ExpirationDate = new DateTime(2024, 3, 20) });
+            Purchase(new DateTime(2024, 3, 1), firm, new PurchasingOrderItem { Product = _sugar, Amount = 5, Price = 16, ExpirationDate = new DateTime(2024, 6, 1) });
 
             var report = GetService<ExpirationDateReportService>();
             report.DateTimeFilter = ReportDateTimeFilter.NextWeek;
