@@ -214,6 +214,13 @@ namespace ERP.Tests.Raports
             Assert.Equal((80 * 3 + 68 * 3, 150 * 6), (heat[1, 0], heat[0, 1]));
             var drinks = ((GroupedReportResult<StockReportDetail, StockItem>)report.GroupedReports.Single(g => g.Name == "Kategori")).Results[_tea.Category.Id];
             Assert.Equal((17m, 68m, 170m), (drinks.StockAmount, drinks.StockPrice, drinks.PotentialGiro));
+
+            // A range that ends before the sale shows the stock as it was then.
+            report.DateTimeFilter = ReportDateTimeFilter.Special;
+            report.StartDate = new DateTime(2024, 3, 9);
+            report.EndDate = new DateTime(2024, 3, 12);
+            await report.Refresh();
+            Assert.Equal(new decimal[] { 0, 30, 30 }, report.StockAmountResult.Result);
         }
 
         [Fact]

@@ -300,15 +300,17 @@ namespace ERP.Service.Raports
             };
             var endDateFilter = new DateTimeFilter
             {
-                FieldName = "Date",
+                FieldName = "TransactionDate",
                 FilterType = FilterType.LessOrEqual,
                 Value = EndDate
             };
 
+            // Stock carries forward, so transactions before the start count too; those after the
+            // end are left out.
             filterContext.AddFilter(endDateFilter);
 
             stocks = await DataSource.StockItems.GetItemsAsync();
-            transactions = await DataSource.Transactions.GetItemsAsync();
+            transactions = await DataSource.Transactions.GetItemsAsync(filterContext);
 
             // Freshly loaded data needs the grouped details rebuilt on the next calculation.
             CalculateDetails = true;
