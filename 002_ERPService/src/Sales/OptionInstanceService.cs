@@ -315,14 +315,11 @@ namespace ERP.Service.Sales
         /// </summary>
         private void OnValidChanged(bool loading = false)
         {
-            // Listeners hear of validity changes only for titles that affect validity, amount or
-            // price.
-            if (Title.IsMandatory || Title.IsAmount || Title.PriceFactorIsMultiplier)
+            // Any title's selection can change the line's validity, amount or price (a priced
+            // extra as well), so the listener hears of every change.
+            if (ValidChanged != null)
             {
-                if (ValidChanged != null)
-                {
-                    ValidChanged(loading);
-                }
+                ValidChanged(loading);
             }
         }
 

@@ -1,0 +1,148 @@
+using ERP.Model.Catalog;
+using ERP.Model.Framework;
+using ERP.Model.Sales;
+using ERP.Service.Sales;
+using ERP.Tests.Service;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace ERP.Tests.Checks
+{
+    public class CheckTests : ServiceTestBase
+    {
+        private readonly Category _food = new Category { Code = "01", Name = "Yemek" };
+
+        public CheckTests()
+        {
+            GiveAccount("BD_D");
+            DataSource.Sections.Add(new DomainSection { Name = "Bahçe", TableCount = 3 });
+            DataSource.Categories.Add(_food);
+            DataSource.Categories.Add(new Category { Code = "02", Name = "İçecek" });
+            DataSource.SaveChanges();
+        }
+
+        private Product AddMenuItem(string name, decimal price, params OptionTitle[] options)
+        {
+            var product = new Product
+            {
+                Name = name,
+                SalesPrice = price,
+                Category = _food,
+                CategoryId = _food.Id,
+                Price = new Price { TaxType = new TaxType { Rate = 8 } },
+                QuantityType = new QuantityType { IsInteger = true, UpdateQuantity = true, DefaultValue = 1 },
+                Options = options.ToList()
+            };
+            DataSource.Products.Add(product);
+            DataSource.SaveChanges();
+            return product;
+        }
+
+        /// <summary>
+        /// Opens the table's check in the manager and saves one line of the menu item, choosing the
+        /// named options first.
+        /// </summary>
+        private CheckOrderItemService AddLine(CheckManagerService manager, AccountService table, Product menuItem, params string[] choices)
+        {
+            manager.ManageOrderCommand.Execute(table);
+            manager.SelectCategoryCommand.Execute(manager.Categories.Single(c => c.Code == "01"));
+            manager.SelectMenuItemCommand.Execute(manager.MenuItems.Single(p => p.Name == menuItem.Name));
+            var line = (CheckOrderItemService)Client.OpenedWindows.Last();
+            foreach (var choice in choices)
+            {
+                var instance = line.OptionInstances.First(i => i.Options.Any(o => o.Name == choice));
+                instance.SelectOptionCommand.Execute(instance.Options.Single(o => o.Name == choice));
+            }
+            line.SaveCommand.Execute(null);
+            return line;
+        }
+
+        private AccountService Table(CheckManagerService manager, int no)
+        {
+            return manager.AccountsBySection[manager.Sections.Single()].Single(a => a.TableNo == no);
+        }
+
+        [Fact]
+        public void TablesAreListedAFreeTableGetsANewCheckAndAnOpenCheckKeepsItsTable()
+        {
+            var soup = AddMenuItem("Çorba", 30);
+            var manager = GetService<CheckManagerService>();
+            Assert.True(manager.Enabled);
+            manager.SelectSectionCommand.Execute(manager.Sections.Single());
+            Assert.Equal(new[] { "Bahçe 1", "Bahçe 2", "Bahçe 3" }, manager.CurrentAccounts.Select(a => a.Description));
+
+            var table = manager.CurrentAccounts[1];
+            manager.ManageOrderCommand.Execute(table);
+            Assert.True(manager.SelectedOrder.IsNew);
+            Assert.Same(table.CurrentOrder, manager.SelectedOrder);
+            AddLine(manager, table, soup);
+            Assert.True(table.IsNotNull);
+
+            // Another manager on a fresh read of the data (as after a restart).
+            DataSource.RefreshDataSets();
+            var again = GetService<CheckManagerService>();
+            Assert.Equal(new[] { false, true, false }, again.AccountsBySection[again.Sections.Single()].Select(a => a.IsNotNull));
+            again.ManageOrderCommand.Execute(Table(again, 2));
+            Assert.Equal(table.CurrentOrder.CurrentItem.Id, again.SelectedOrder.CurrentItem.Id);
+            Assert.Equal(30, again.SelectedOrder.TotalPrice);
+            Assert.Equal("Çorba", ((CheckOrderItemService)again.SelectedOrder.OrderItems.Single()).MenuItem.Name);
+        }
+
+        private static OptionTitle Title(bool multiple, params OptionItem[] items)
+        {
+            return new OptionTitle { MultipleSelect = multiple, Options = items.ToList() };
+        }
+
+        [Fact]
+        public void OptionsPriceTheLineAndSendingMovesOnlyWaitingLinesToTheKitchen()
+        {
+            var size = Title(false, new OptionItem { Name = "Küçük", Price = 1 }, new OptionItem { Name = "Büyük", Price = 1.5m });
+            size.IsMandatory = true;
+            size.PriceFactorIsMultiplier = true;
+            size.RoundPrice = true;
+            size.FixPrice = 5;
+            var extras = Title(true, new OptionItem { Name = "Peynir", Price = 6 }, new OptionItem { Name = "Zeytin", Price = 4, IsDefault = true });
+            var sauce = Title(false, new OptionItem { Name = "Acı", Price = 3 });
+            sauce.IsFree = true;
+            var pizza = AddMenuItem("Pizza", 40, size, extras, sauce);
+            var portion = Title(false, new OptionItem { Name = "Tam", Amount = 1 }, new OptionItem { Name = "Buçuk", Amount = 1.5m });
+            portion.IsAmount = true;
+            var meatballs = AddMenuItem("Köfte", 100, portion);
+            var weight = Title(false, new OptionItem { Name = "500 gr", Amount = 0.5m, Price = 30 });
+            weight.IsAmount = true;
+            var cheese = AddMenuItem("Peynir Tabağı", 80, weight);
+
+            var manager = GetService<CheckManagerService>();
+            var table = Table(manager, 1);
+            manager.ManageOrderCommand.Execute(table);
+            manager.SelectCategoryCommand.Execute(manager.Categories.Single(c => c.Code == "01"));
+            Assert.Equal(new[] { "Köfte", "Peynir Tabağı", "Pizza" }, manager.MenuItems.Select(p => p.Name).OrderBy(n => n));
+            manager.SelectMenuItemCommand.Execute(manager.MenuItems.Single(p => p.Name == "Pizza"));
+            var unsized = (CheckOrderItemService)Client.OpenedWindows.Last();
+            Assert.False(unsized.CanBeSave);
+            unsized.SaveCommand.Execute(null);
+            Assert.Empty(manager.SelectedOrder.OrderItems);
+
+            // (40 - 5) * 1.5 + 5 = 57.5, rounded up to 58; extras 6 + 4; the free sauce 0.
+            var large = AddLine(manager, table, pizza, "Büyük", "Peynir", "Acı");
+            Assert.Equal(68, large.Price);
+            Assert.Equal(68, large.TotalPrice);
+            var check = manager.SelectedOrder;
+            check.SendCommand.Execute(null);
+
+            var portions = AddLine(manager, table, meatballs, "Buçuk");
+            Assert.Equal(1.5m, portions.Amount);
+            portions.PlusQuantityCommand.Execute(null);
+            Assert.Equal(300, portions.TotalPrice);
+            var plate = AddLine(manager, table, cheese, "500 gr");
+            Assert.Equal(60, plate.Price);
+            Assert.Equal(30, plate.TotalPrice);
+            Assert.Equal(new[] { OrderStatus.Preparing, OrderStatus.WaitingSummary, OrderStatus.WaitingSummary }, check.OrderItems.Cast<CheckOrderItemService>().Select(i => i.Status));
+
+            check.SendCommand.Execute(null);
+            Assert.All(check.OrderItems.Cast<CheckOrderItemService>(), i => Assert.Equal(OrderStatus.Preparing, i.Status));
+            Assert.Equal(398, check.TotalPrice);
+        }
+    }
+}
