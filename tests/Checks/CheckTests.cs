@@ -41,9 +41,9 @@ namespace ERP.Tests.Checks
 
         /// <summary>
         /// Opens the table's check in the manager and saves one line of the menu item, choosing the
-        /// named options first.
+        /// named options and the quantity first.
         /// </summary>
-        private CheckOrderItemService AddLine(CheckManagerService manager, AccountService table, Product menuItem, params string[] choices)
+        private CheckOrderItemService AddLine(CheckManagerService manager, AccountService table, Product menuItem, int quantity, params string[] choices)
         {
             manager.ManageOrderCommand.Execute(table);
             manager.SelectCategoryCommand.Execute(manager.Categories.Single(c => c.Code == "01"));
@@ -53,6 +53,10 @@ namespace ERP.Tests.Checks
             {
                 var instance = line.OptionInstances.First(i => i.Options.Any(o => o.Name == choice));
                 instance.SelectOptionCommand.Execute(instance.Options.Single(o => o.Name == choice));
+            }
+            for (int i = 1; i < quantity; i++)
+            {
+                line.PlusQuantityCommand.Execute(null);
             }
             line.SaveCommand.Execute(null);
             return line;
@@ -76,7 +80,7 @@ namespace ERP.Tests.Checks
             manager.ManageOrderCommand.Execute(table);
             Assert.True(manager.SelectedOrder.IsNew);
             Assert.Same(table.CurrentOrder, manager.SelectedOrder);
-            AddLine(manager, table, soup);
+            AddLine(manager, table, soup, 1);
             Assert.True(table.IsNotNull);
 
             // Another manager on a fresh read of the data (as after a restart).
@@ -125,17 +129,16 @@ namespace ERP.Tests.Checks
             Assert.Empty(manager.SelectedOrder.OrderItems);
 
             // (40 - 5) * 1.5 + 5 = 57.5, rounded up to 58; extras 6 + 4; the free sauce 0.
-            var large = AddLine(manager, table, pizza, "Büyük", "Peynir", "Acı");
+            var large = AddLine(manager, table, pizza, 1, "Büyük", "Peynir", "Acı");
             Assert.Equal(68, large.Price);
             Assert.Equal(68, large.TotalPrice);
             var check = manager.SelectedOrder;
             check.SendCommand.Execute(null);
 
-            var portions = AddLine(manager, table, meatballs, "Buçuk");
-            Assert.Equal(1.5m, portions.Amount);
-            portions.PlusQuantityCommand.Execute(null);
+            var portions = AddLine(manager, table, meatballs, 2, "Buçuk");
+            Assert.Equal(3, portions.Amount);
             Assert.Equal(300, portions.TotalPrice);
-            var plate = AddLine(manager, table, cheese, "500 gr");
+            var plate = AddLine(manager, table, cheese, 1, "500 gr");
             Assert.Equal(60, plate.Price);
             Assert.Equal(30, plate.TotalPrice);
             Assert.Equal(new[] { OrderStatus.Preparing, OrderStatus.WaitingSummary, OrderStatus.WaitingSummary }, check.OrderItems.Cast<CheckOrderItemService>().Select(i => i.Status));
@@ -143,6 +146,109 @@ namespace ERP.Tests.Checks
             check.SendCommand.Execute(null);
             Assert.All(check.OrderItems.Cast<CheckOrderItemService>(), i => Assert.Equal(OrderStatus.Preparing, i.Status));
             Assert.Equal(398, check.TotalPrice);
+        }
+
+        [Fact]
+        public void PaymentsAndDiscountsCloseTheCheckWhenNothingIsLeftToPay()
+        {
+            var meatballs = AddMenuItem("Köfte", 100);
+            DataSource.StockItems.Add(new ERP.Model.Stock.StockItem { Product = meatballs, ProductId = meatballs.Id, Amount = 10 });
+            DataSource.SaveChanges();
+            var manager = GetService<CheckManagerService>();
+            var table = Table(manager, 1);
+            AddLine(manager, table, meatballs, 2);
+            var check = manager.SelectedOrder;
+            check.SendCommand.Execute(null);
+            Assert.Equal(200, check.TotalPrice);
+
+            check.SelectedDiscountRate = 2;
+            Assert.Equal(160, check.TotalPrice);
+            check.SelectedDiscountRate = 1;
+            Assert.Equal(180, check.RemainingTotal);
+            check.PaymentCommand.Execute(null);
+            Assert.Equal(180, check.PaymentAmount);
+
+            check.SelectedPaymentType = 1;
+            check.PaymentAmount = 50;
+            check.AddPaymentCommand.Execute(null);
+            check.RemovePaymentCommand.Execute(check.Payments.Single());
+            Assert.Equal(180, check.RemainingTotal);
+            check.SelectedPaymentType = 0;
+            check.PaymentAmount = 100;
+            check.AddPaymentCommand.Execute(null);
+            check.PaymentAmount = 81;
+            check.AddPaymentCommand.Execute(null);
+            Assert.Equal(80, check.RemainingTotal);
+            Assert.Equal(OrderStatus.OPEN, check.CurrentItem.Status);
+
+            check.SelectedPaymentType = 1;
+            check.PaymentAmount = 80;
+            check.AddPaymentCommand.Execute(null);
+            CheckOrder stored = check.CurrentItem;
+            Assert.Equal(OrderStatus.Completed, stored.Status);
+            Assert.True(stored.OrderNo > 0);
+            Assert.Equal(new[] { PaymentType.CreditCard, PaymentType.Cash }, stored.Payments.Select(p => p.PaymentType));
+            Assert.Equal(8, DataSource.StockItems.GetItems().Single().Amount);
+            Assert.NotSame(check, table.CurrentOrder);
+            Assert.False(table.IsNotNull);
+            DataSource.RefreshDataSets();
+            Assert.Empty(GetService<CheckManagerService>().Orders);
+        }
+
+        [Fact]
+        public void AWaitingLineIsRemovedASentLineIsCancelledAndACancelledCheckFreesItsTable()
+        {
+            var soup = AddMenuItem("Çorba", 30);
+            var meatballs = AddMenuItem("Köfte", 100);
+            var salad = AddMenuItem("Salata", 20);
+            var manager = GetService<CheckManagerService>();
+            var table = Table(manager, 3);
+            var soupLine = AddLine(manager, table, soup, 1);
+            AddLine(manager, table, meatballs, 1);
+            var check = manager.SelectedOrder;
+            check.SendCommand.Execute(null);
+            var saladLine = AddLine(manager, table, salad, 1);
+            Assert.Equal(150, check.TotalPrice);
+
+            check.SelectedOrderItem = saladLine;
+            check.CancelItemCommand.Execute(null);
+            check.SelectedOrderItem = soupLine;
+            check.CancelItemCommand.Execute(null);
+            Assert.Equal(100, check.TotalPrice);
+            DataSource.RefreshDataSets();
+            CheckOrder stored = DataSource.CheckOrders.GetItems().Single();
+            Assert.Equal(new[] { OrderStatus.Canceled, OrderStatus.Preparing }, stored.OrderItems.Select(i => i.Status));
+            Assert.Equal(100, stored.TotalPrice);
+
+            check.CancelOrderCommand.Execute(null);
+            Assert.Equal(OrderStatus.Canceled, check.CurrentItem.Status);
+            Assert.NotSame(check, table.CurrentOrder);
+            var again = GetService<CheckManagerService>();
+            Assert.False(Table(again, 3).IsNotNull);
+            Assert.Empty(again.Orders);
+        }
+
+        [Fact]
+        public void AReopenedCheckKeepsTheChosenOptionsOfItsLines()
+        {
+            var size = Title(false, new OptionItem { Name = "Küçük", Price = 1 }, new OptionItem { Name = "Büyük", Price = 2 });
+            size.IsMandatory = true;
+            size.PriceFactorIsMultiplier = true;
+            var extras = Title(true, new OptionItem { Name = "Peynir", Price = 6 }, new OptionItem { Name = "Zeytin", Price = 4 });
+            var pizza = AddMenuItem("Pizza", 40, size, extras);
+            var soup = AddMenuItem("Çorba", 30);
+            var manager = GetService<CheckManagerService>();
+            AddLine(manager, Table(manager, 2), pizza, 1, "Büyük", "Zeytin");
+            manager.SelectedOrder.SendCommand.Execute(null);
+
+            DataSource.RefreshDataSets();
+            var again = GetService<CheckManagerService>();
+            AddLine(again, Table(again, 2), soup, 1);
+            var check = again.SelectedOrder;
+            var line = (CheckOrderItemService)check.OrderItems.First();
+            Assert.Equal(new[] { "Büyük", "Zeytin" }, line.OptionInstances.Select(i => i.Description));
+            Assert.True(check.PaymentEnabled);
+            Assert.Equal(84 + 30, check.TotalPrice);
         }
     }
 }

@@ -201,12 +201,11 @@ namespace ERP.Service.Sales
             {
                 if (_orders == null)
                 {
-                    // Orders are loaded once. The status filter built below is not passed to
-                    // GetItems, so orders with any status are loaded.
+                    // Orders are loaded once, only the open ones.
                     LoadAccounts();
                     FilterContext filter = new FilterContext();
                     filter.AddFilter(new EnumFilter<OrderStatus> { FieldName = "Status", Value = OrderStatus.Active, FilterType = FilterType.Equal });
-                    var items = DataSource.CheckOrders.GetItems(null);
+                    var items = DataSource.CheckOrders.GetItems(filter);
                     _orders = new List<CheckOrderService>();
                     if (items != null)
                     {
