@@ -250,5 +250,38 @@ namespace ERP.Tests.Checks
             Assert.True(check.PaymentEnabled);
             Assert.Equal(84 + 30, check.TotalPrice);
         }
+
+        private class FailingClock : TestClientManager
+        {
+            public bool Fail { get; set; }
+
+            public override System.DateTime ServerNow
+            {
+                get { return Fail ? throw new System.InvalidOperationException("saat yok") : base.ServerNow; }
+            }
+        }
+
+        [Fact]
+        public void ACheckWhoseCompletionFailsStaysOpenOnItsTable()
+        {
+            var soup = AddMenuItem("Çorba", 30);
+            var client = new FailingClock();
+            client.ConfigurationService.AccountService.ProductCode = "BD_D";
+            var manager = client.GetService<CheckManagerService>();
+            var table = Table(manager, 1);
+            manager.ManageOrderCommand.Execute(table);
+            var line = manager.SelectedOrder.GetItemService(soup);
+            line.SaveCommand.Execute(null);
+            var check = manager.SelectedOrder;
+            check.PaymentAmount = 30;
+            client.Fail = true;
+            Assert.Throws<System.InvalidOperationException>(() => check.AddPaymentCommand.Execute(null));
+
+            client.Fail = false;
+            Assert.True(table.IsNotNull);
+            Assert.True(check.CompleteOrderEnabled);
+            check.CompleteOrderCommand.Execute(null);
+            Assert.Equal(OrderStatus.Completed, check.CurrentItem.Status);
+        }
     }
 }

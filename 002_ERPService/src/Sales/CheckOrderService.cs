@@ -154,8 +154,8 @@ namespace ERP.Service.Sales
             }
 
             // The order number, completed status, stock update and save all run in one
-            // transaction. On failure the check goes back to waiting and a new check gets its id
-            // reset, so the next save inserts it again.
+            // transaction. On failure the check is open again on its table and a new check gets
+            // its id reset, so the next save inserts it again.
             try
             {
                 DataSource.BeginTransaction();
@@ -174,7 +174,7 @@ namespace ERP.Service.Sales
             catch
             {
                 DataSource.RollbackTransaction();
-                CurrentItem.Status = OrderStatus.WaitingSummary;
+                CurrentItem.Status = OrderStatus.Active;
                 if (IsNew && CurrentItem.Id > 0)
                 {
                     CurrentItem.Id = 0;
