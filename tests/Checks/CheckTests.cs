@@ -3,7 +3,6 @@ using ERP.Model.Framework;
 using ERP.Model.Sales;
 using ERP.Service.Sales;
 using ERP.Tests.Service;
-using System.Collections.Generic;
 using System.Linq;
 using Xunit;
 
@@ -12,13 +11,14 @@ namespace ERP.Tests.Checks
     public class CheckTests : ServiceTestBase
     {
         private readonly Category _food = new Category { Code = "01", Name = "Yemek" };
+        private readonly Category _drinks = new Category { Code = "02", Name = "İçecek" };
 
         public CheckTests()
         {
             GiveAccount("BD_D");
             DataSource.Sections.Add(new DomainSection { Name = "Bahçe", TableCount = 3 });
             DataSource.Categories.Add(_food);
-            DataSource.Categories.Add(new Category { Code = "02", Name = "İçecek" });
+            DataSource.Categories.Add(_drinks);
             DataSource.SaveChanges();
         }
 
@@ -116,6 +116,8 @@ namespace ERP.Tests.Checks
             var weight = Title(false, new OptionItem { Name = "500 gr", Amount = 0.5m, Price = 30 });
             weight.IsAmount = true;
             var cheese = AddMenuItem("Peynir Tabağı", 80, weight);
+            DataSource.Products.Add(new Product { Name = "Ayran", SalesPrice = 10, Category = _drinks, CategoryId = _drinks.Id });
+            DataSource.SaveChanges();
 
             var manager = GetService<CheckManagerService>();
             var table = Table(manager, 1);
@@ -163,6 +165,8 @@ namespace ERP.Tests.Checks
 
             check.SelectedDiscountRate = 2;
             Assert.Equal(160, check.TotalPrice);
+            check.SelectedDiscountRate = 0;
+            Assert.Equal(200, check.TotalPrice);
             check.SelectedDiscountRate = 1;
             Assert.Equal(180, check.RemainingTotal);
             check.PaymentCommand.Execute(null);
