@@ -177,6 +177,7 @@ namespace ERP.Tests.Checks
             check.AddPaymentCommand.Execute(null);
             check.RemovePaymentCommand.Execute(check.Payments.Single());
             Assert.Equal(180, check.RemainingTotal);
+            Assert.Empty(Newtonsoft.Json.JsonConvert.DeserializeObject<CheckOrder>(DataSource.Read("CheckOrder", check.CurrentItem.Id)).Payments);
             check.SelectedPaymentType = 0;
             check.PaymentAmount = 100;
             check.AddPaymentCommand.Execute(null);

@@ -491,6 +491,8 @@ namespace ERP.Service.Sales
         {
             Payments.Remove(payment);
             CurrentItem.Payments.Remove(payment);
+            // Saved like an added payment, so the stored check does not keep the removed one.
+            this.Save();
             OnPropertyChanged("PaymentTotal");
             OnPropertyChanged("RemainingTotal");
             OnPropertyChanged("CloseOrderEnabled");
