@@ -1,18 +1,24 @@
 using PRISAREN.Common;
+using PRISAREN.Common.Communication;
 using PRISAREN.Common.Communication.Requests;
 using PRISAREN.Common.Communication.Response;
 using PRISAREN.Common.Configuration;
 using System;
+using System.Linq;
 using System.Net.Sockets;
 
 namespace PRISAREN.Client
 {
     /// <summary>
     /// A data source's door to the engine. With a local configuration it calls the Db of this
-    /// process, one per database name.
+    /// process, one per database name; otherwise it sends every call to the database server at
+    /// Ip:Port.
     /// </summary>
     public class DbClient
     {
+        private ComClient _server;
+        private Guid _connectionId;
+
         public DbConfiguration Configuration { get; private set; }
 
         /// <summary>
@@ -21,56 +27,99 @@ namespace PRISAREN.Client
         public Db Database { get; private set; }
 
         /// <summary>
-        /// Takes the started Db of this process for the database name.
+        /// Takes the started Db of this process for the database name, or connects to the
+        /// database server and opens a connection to the database there.
         /// </summary>
         public void OpenConnection(DbConfiguration configuration)
         {
             Configuration = configuration;
             if (!configuration.IsLocal)
             {
-                throw new NotSupportedException("Veritabanı sunucusuna bağlantı desteklenmiyor.");
+                Database = null;
+                _server = new ComClient() { IP = configuration.Ip, Port = configuration.Port };
+                _server.Connect();
+                _connectionId = Send<ConnectionResponse>(new ConnectionRequest()
+                {
+                    DatabaseName = configuration.Name,
+                    HostName = Environment.MachineName,
+                    ApplicationName = AppDomain.CurrentDomain.FriendlyName
+                }, "Connect").ConnectionId;
+                return;
             }
             Database = PRISAREN.Client.Framework.ConnectionManager.GetInstance().GetDbInstance(configuration.Name);
         }
 
+        /// <summary>
+        /// Runs the request on the server under a new RequestId and this connection; throws when
+        /// no answer comes within the client's Timeout.
+        /// </summary>
+        private T Send<T>(RequestBase request, string methodName) where T : ResponseBase
+        {
+            request.RequestId = Guid.NewGuid();
+            request.ConnectionId = _connectionId;
+            T response = _server.SendAndReceive<T>(request, methodName);
+            if (response == null)
+            {
+                throw new TimeoutException("Veritabanı sunucusu cevap vermedi.");
+            }
+            return response;
+        }
+
         public void ConfigureCollection(DataSetConfigurationBase configuration)
         {
-            Database.ConfigureCollection(configuration);
+            if (Configuration.IsLocal)
+            {
+                Database.ConfigureCollection(configuration);
+                return;
+            }
+            ConfigurationResponse response = Send<ConfigurationResponse>(new ConfigurationRequest()
+            {
+                CollectionName = configuration.CollectionName,
+                IndexDefinitions = configuration.IndexDefinitions.ToList(),
+                SequentialProperties = configuration.SequentialProperties,
+                FkDefinitions = configuration.FkDefinitionList.ToList()
+            }, "ConfigureCollection");
+            if (response.Status != ResponseStatus.Ok)
+            {
+                throw new Exception(response.ErrorMessage);
+            }
         }
 
         public InsertResponse Insert(InsertRequest request)
         {
-            return Database.Insert(request);
+            return Configuration.IsLocal ? Database.Insert(request) : Send<InsertResponse>(request, "Insert");
         }
 
         public UpdateResponse Update(UpdateRequest request)
         {
-            return Database.Update(request);
+            return Configuration.IsLocal ? Database.Update(request) : Send<UpdateResponse>(request, "Update");
         }
 
         public DeleteResponse Delete(DeleteRequest request)
         {
-            return Database.Delete(request);
+            return Configuration.IsLocal ? Database.Delete(request) : Send<DeleteResponse>(request, "Delete");
         }
 
         public SelectResponse Read(SelectRequest request)
         {
-            return Database.Read(request);
+            return Configuration.IsLocal ? Database.Read(request) : Send<SelectResponse>(request, "Read");
         }
 
         public BeginTranResponse BeginTransaction()
         {
-            return Database.BeginTransaction();
+            return Configuration.IsLocal ? Database.BeginTransaction() : Send<BeginTranResponse>(new BeginTranRequest(), "BeginTransaction");
         }
 
         public TransactionResponse CommitTransaction(Guid transactionId)
         {
-            return Database.CommitTransaction(transactionId);
+            return Configuration.IsLocal ? Database.CommitTransaction(transactionId)
+                : Send<TransactionResponse>(new TransactionRequest() { TransactionId = transactionId }, "CommitTransaction");
         }
 
         public TransactionResponse RollbackTransaction(Guid transactionId)
         {
-            return Database.RollbackTransaction(transactionId);
+            return Configuration.IsLocal ? Database.RollbackTransaction(transactionId)
+                : Send<TransactionResponse>(new TransactionRequest() { TransactionId = transactionId }, "RollbackTransaction");
         }
 
         /// <summary>
@@ -78,7 +127,8 @@ namespace PRISAREN.Client
         /// </summary>
         public long GetSequenceNumber(string collectionName, string sequenceName)
         {
-            SequenceResponse response = Database.GetSequenceNumber(collectionName, sequenceName);
+            SequenceResponse response = Configuration.IsLocal ? Database.GetSequenceNumber(collectionName, sequenceName)
+                : Send<SequenceResponse>(new SequenceRequest() { CollectionName = collectionName, SequenceName = sequenceName }, "GetSequenceNumber");
             if (response.Status != ResponseStatus.Ok)
             {
                 throw new Exception(response.ErrorMessage);
@@ -88,27 +138,27 @@ namespace PRISAREN.Client
 
         public IndexResponse CreateIndex(IndexRequest request)
         {
-            return Database.CreateIndex(request);
+            return Configuration.IsLocal ? Database.CreateIndex(request) : Send<IndexResponse>(request, "CreateIndex");
         }
 
         public IndexResponse DropIndex(IndexRequest request)
         {
-            return Database.DropIndex(request);
+            return Configuration.IsLocal ? Database.DropIndex(request) : Send<IndexResponse>(request, "DropIndex");
         }
 
         public IndexResponse UpdateIndexStatistics(IndexRequest request)
         {
-            return Database.UpdateIndexStatistics(request);
+            return Configuration.IsLocal ? Database.UpdateIndexStatistics(request) : Send<IndexResponse>(request, "UpdateIndexStatistics");
         }
 
         public BackupResponse Backup(BackupRequest request)
         {
-            return Database.Backup(request);
+            return Configuration.IsLocal ? Database.Backup(request) : Send<BackupResponse>(request, "Backup");
         }
 
         public RestoreResponse Restore(RestoreRequest request)
         {
-            return Database.Restore(request);
+            return Configuration.IsLocal ? Database.Restore(request) : Send<RestoreResponse>(request, "Restore");
         }
 
         /// <summary>

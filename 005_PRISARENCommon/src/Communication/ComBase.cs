@@ -5,8 +5,10 @@ using PRISAREN.Common.Framework.Attributes;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 
@@ -37,7 +39,8 @@ namespace PRISAREN.Common.Communication
 
         /// <summary>
         /// Built once from IP and Port. Later changes to either are ignored until Dispose clears
-        /// it. IPAddress.Parse throws on a null or malformed IP.
+        /// it. IP is an address or a host name; a host name is taken at its first IPv4 address,
+        /// as the socket is IPv4.
         /// </summary>
         protected IPEndPoint IPEndPoint
         {
@@ -45,7 +48,7 @@ namespace PRISAREN.Common.Communication
             {
                 if (_iPEndPoint == null)
                 {
-                    _iPEndPoint = new IPEndPoint(IPAddress.Parse(IP), Port);
+                    _iPEndPoint = new IPEndPoint(Dns.GetHostAddresses(IP).First(a => a.AddressFamily == AddressFamily.InterNetwork), Port);
                 }
                 return _iPEndPoint;
             }
@@ -97,33 +100,73 @@ namespace PRISAREN.Common.Communication
             get { return Socket.Connected; }
         }
 
+        /// <summary>
+        /// The service that runs the requests a server receives, as a TypeManager name.
+        /// </summary>
+        public string ServiceName
+        {
+            get;
+            set;
+        } = "PRISAREN.Common~PRISAREN.Common.Communication.DbService";
+
         #endregion
         #region public methods
         public const int BufferLenght = 1024;
 
+        /// <summary>
+        /// One frame as the readers expect it: the request flag, the TypeManager name of the
+        /// object's type ("Assembly~Namespace.Type") and its JSON. A request carries methodName,
+        /// the service method that runs it.
+        /// </summary>
         public byte[] Serialize(Object obj, string methodName)
         {
-            string json = JsonConvert.SerializeObject(obj);
-            return Encoding.UTF8.GetBytes(json);
+            RequestBase request = obj as RequestBase;
+            if (request != null)
+            {
+                request.MethodName = methodName;
+            }
+            byte[] type = Encoding.UTF8.GetBytes(obj.GetType().Assembly.GetName().Name + "~" + obj.GetType().FullName);
+            byte[] data = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(obj));
+            List<byte> frame = new List<byte>();
+            frame.Add(Convert.ToByte(request != null));
+            frame.AddRange(BitConverter.GetBytes(type.Length));
+            frame.AddRange(type);
+            frame.AddRange(BitConverter.GetBytes(data.Length));
+            frame.AddRange(data);
+            return frame.ToArray();
         }
+
+        /// <summary>
+        /// The bytes left unparsed by the last read go ahead of the new ones; what is still
+        /// unparsed afterwards goes back to remainingData.
+        /// </summary>
         public List<T> DeserializeRequest<T>(byte[] json, ref byte[] remainingData) where T : RequestBase
         {
-            string strJson = Encoding.UTF8.GetString(json);
             if (remainingData != null)
             {
-                strJson = string.Format("{0}{1}", remainingData, strJson);
+                json = remainingData.Concat(json).ToArray();
             }
-            return null;
+            ReceiveInfo receiveInfo = new ReceiveInfo() { Data = json };
+            List<T> result = DeserializeFrames(receiveInfo).OfType<T>().ToList();
+            remainingData = receiveInfo.RemainingLength > 0 ? json.Skip(receiveInfo.StartIndex).ToArray() : null;
+            return result;
+        }
+
+        public List<ResponseBase> DeserializeResponse(ReceiveInfo receiveInfo)
+        {
+            return DeserializeFrames(receiveInfo).OfType<ResponseBase>().ToList();
         }
 
         /// <summary>
         /// Frame layout: 1 flag byte, int32 type-name length, UTF-8 type name, int32 data length,
-        /// UTF-8 data. Type "A" with data "{}" takes 1+4+1+4+2 = 12 bytes. A field whose bytes have
-        /// not all arrived stops the loop with CurrentIndex at that field, so parsing resumes there
-        /// once more data is appended.
+        /// UTF-8 data. Type "A" with data "{}" takes 1+4+1+4+2 = 12 bytes. Each whole frame gives
+        /// the object of its type and moves StartIndex past it. A field whose bytes have not all
+        /// arrived stops the loop with CurrentIndex at that field, and the frame is read again
+        /// from StartIndex once more data is appended.
         /// </summary>
-        public List<ResponseBase> DeserializeResponse(ReceiveInfo receiveInfo)
+        private List<object> DeserializeFrames(ReceiveInfo receiveInfo)
         {
+            List<object> result = new List<object>();
             while (receiveInfo.CurrentIndex < receiveInfo.Data.Length)
             {
                 // The loop condition already guarantees this one byte exists.
@@ -139,7 +182,7 @@ namespace PRISAREN.Common.Communication
                     receiveInfo.TypeInfoLength = BitConverter.ToInt32(receiveInfo.Data, receiveInfo.CurrentIndex);
                     receiveInfo.CurrentIndex += 4;
                 }
-                if (receiveInfo.TypeLengthCanLoad)
+                if (receiveInfo.TypeDataCanLoad)
                 {
                     if (!HasBytes(receiveInfo.Data, receiveInfo.CurrentIndex, receiveInfo.TypeInfoLength)) break;
                     receiveInfo.TypeData = Encoding.UTF8.GetString(receiveInfo.Data, receiveInfo.CurrentIndex, receiveInfo.TypeInfoLength);
@@ -157,9 +200,11 @@ namespace PRISAREN.Common.Communication
                     receiveInfo.RequestData = Encoding.UTF8.GetString(receiveInfo.Data, receiveInfo.CurrentIndex, receiveInfo.DataLength);
                     receiveInfo.CurrentIndex += receiveInfo.DataLength;
                 }
-                TypeManager.GetInstance().LoadClass(receiveInfo.TypeData);
+                if (receiveInfo.RequestData == null) break;
+                result.Add(JsonConvert.DeserializeObject(receiveInfo.RequestData, TypeManager.GetInstance().LoadClass(receiveInfo.TypeData)));
+                receiveInfo.StartIndex = receiveInfo.CurrentIndex;
             }
-            return null;
+            return result;
         }
 
         /// <summary>
@@ -203,33 +248,52 @@ namespace PRISAREN.Common.Communication
         }
 
         /// <summary>
-        /// Blocks until addResponses stores a response with this RequestId, or the socket
-        /// disconnects. There is no time limit. Returns null on disconnect. A stored response of
-        /// another type makes the cast throw.
+        /// Blocks until addResponses stores a response with this RequestId, the socket
+        /// disconnects or timeout milliseconds pass; the last two return null. The response is
+        /// taken out of the table. A stored response of another type makes the cast throw.
         /// </summary>
-        public T SendAndReceive<T>(RequestBase request, string methodName, Socket socket) where T : ResponseBase
+        public T SendAndReceive<T>(RequestBase request, string methodName, Socket socket, int timeout) where T : ResponseBase
         {
             byte[] jsonData = Serialize(request, methodName);
             socket.Send(jsonData);
+            DateTime end = DateTime.Now.AddMilliseconds(timeout);
             lock (ResponsesLockObject)
             {
                 // PulseAll wakes every waiter for any response, so each one rechecks for its own
                 // id.
-                while (!Responses.ContainsKey(request.RequestId) && socket.Connected)
+                while (!Responses.ContainsKey(request.RequestId) && socket.Connected && DateTime.Now < end)
                 {
-                    Monitor.Wait(ResponsesLockObject);
+                    Monitor.Wait(ResponsesLockObject, Math.Max(0, (int)(end - DateTime.Now).TotalMilliseconds));
                 }
-                if (Responses.ContainsKey(request.RequestId))
-                    return (T)((Object)Responses[request.RequestId]);
+                ResponseBase response;
+                if (Responses.Remove(request.RequestId, out response))
+                    return (T)((Object)response);
                 else
                     return null;
             }
 
         }
 
-        protected void ExecuteRequest(System.Reflection.MethodInfo method, Object instance, RequestBase request,
+        /// <summary>
+        /// Runs the [ServiceMethod] with the request, and the client socket too when IncludeSocket
+        /// is set. An exception in the method gives a response of the method's type with status
+        /// Error and the exception's message.
+        /// </summary>
+        protected ResponseBase ExecuteRequest(System.Reflection.MethodInfo method, Object instance, RequestBase request,
             Socket client)
         {
+            ServiceMethodAttribute attribute = method.GetCustomAttribute<ServiceMethodAttribute>();
+            try
+            {
+                return (ResponseBase)method.Invoke(instance, attribute.IncludeSocket ? new object[] { request, client } : new object[] { request });
+            }
+            catch (TargetInvocationException ex)
+            {
+                ResponseBase response = (ResponseBase)Activator.CreateInstance(method.ReturnType);
+                response.Status = ResponseStatus.Error;
+                response.ErrorMessage = ex.InnerException.Message;
+                return response;
+            }
         }
 
         /// <summary>
@@ -248,9 +312,17 @@ namespace PRISAREN.Common.Communication
             }
         }
 
+        /// <summary>
+        /// Runs the request on the method of the ServiceName service that it names, and answers
+        /// under its RequestId.
+        /// </summary>
         public ResponseBase RunRequest(RequestBase request, Socket client)
         {
-            return null;
+            TypeManager typeManager = TypeManager.GetInstance();
+            ResponseBase response = ExecuteRequest(typeManager.GetServiceMethod(ServiceName, request.MethodName),
+                typeManager.GetService(ServiceName), request, client);
+            response.RequestId = request.RequestId;
+            return response;
         }
 
         /// <summary>

@@ -38,19 +38,23 @@ namespace PRISAREN.Common.Communication
             }
         }
 
+        /// <summary>
+        /// Null when no answer comes within Timeout milliseconds.
+        /// </summary>
         public T SendAndReceive<T>(RequestBase request, string methodName) where T : ResponseBase
         {
-            return SendAndReceive<T>(request, methodName, this.Socket);
+            return SendAndReceive<T>(request, methodName, this.Socket, Timeout);
         }
 
         /// <summary>
-        /// Any socket error disconnects, which raises AfterDisconnected.
+        /// Any socket error, or the server closing the connection, disconnects, which raises
+        /// AfterDisconnected. Each whole response is handed to its waiting sender.
         /// </summary>
         private void ReceiveCallBack(IAsyncResult asyncResult)
         {
             SocketError error;
             var lenght = this.Socket.EndReceive(asyncResult, out error);
-            if (error == SocketError.Success) {
+            if (error == SocketError.Success && lenght > 0) {
                 byte[] data = null;
                 int index = 0;
                 // Unread bytes from the last read go ahead of the new ones, so a frame split
@@ -72,7 +76,10 @@ namespace PRISAREN.Common.Communication
                 this.receiveInfo.Data = data;
                 // The merged array starts with the leftover bytes, so reading restarts at 0.
                 this.receiveInfo.StartIndex = 0;
-                var responses = this.DeserializeResponse(this.receiveInfo);
+                foreach (var response in this.DeserializeResponse(this.receiveInfo))
+                {
+                    addResponses(response);
+                }
                 // Re-armed only after parsing, because the next read reuses the same buffer.
                 Socket.BeginReceive(this.buffer, 0, this.buffer.Length, SocketFlags.None, ReceiveCallBack, null);
             }

@@ -32,8 +32,8 @@ namespace PRISAREN.Common.Communication
 
         /// <summary>
         /// Null or empty names return null. The first request for a name creates and starts its Db
-        /// inside the lock, so concurrent first requests start it only once. Names compare
-        /// case-sensitively.
+        /// inside the lock, so concurrent first requests start it only once. A Db stopped by
+        /// Close is started again. Names compare case-sensitively.
         /// </summary>
         public Db GetDbInstance(string databaseName) {
             if (String.IsNullOrEmpty(databaseName)) return null;
@@ -53,8 +53,8 @@ namespace PRISAREN.Common.Communication
             lock (lockobject) {
                 if (!_dbInstances.ContainsKey(databaseName)) {
                     _dbInstances[databaseName] = new Db();
-                    _dbInstances[databaseName].Start(databaseName);
                 }
+                _dbInstances[databaseName].Start(databaseName);
             }
             return _dbInstances[databaseName];
         }

@@ -3,7 +3,7 @@ namespace PRISAREN.Common.Communication.Requests
     /// <summary>
     /// درخواست اتصال به پایگاه داده
     /// </summary>
-    public class ConnectionRequest
+    public class ConnectionRequest : RequestBase
     {
         /// <summary>
         /// نام کاربر

@@ -36,22 +36,16 @@ namespace PRISAREN.Common.Communication.Requests
                 return _startIndex;
             }
 
-            // Setting a start equal to the current index clears all parsed fields so the next
-            // message starts fresh.
+            // Parsing restarts at the new start with all parsed fields cleared: past a whole
+            // message for the next one, or at 0 when the unparsed bytes are moved to the front.
             set
             {
-                if (CurrentIndex > _startIndex)
-                {
-                    CurrentIndex = _startIndex - value;
-                }
+                CurrentIndex = value;
                 _startIndex = value;
-                if (CurrentIndex == _startIndex)
-                {
-                    TypeInfoLength = 0;
-                    TypeData = null;
-                    DataLength = 0;
-                    RequestData = null;
-                }
+                TypeInfoLength = 0;
+                TypeData = null;
+                DataLength = 0;
+                RequestData = null;
             }
         }
         /// <summary>

@@ -16,5 +16,9 @@ namespace PRISAREN.Common.Communication.Requests
         /// کد ارتباط
         /// </summary>
         public Guid ConnectionId { get; set; }
+        /// <summary>
+        /// The service method that runs the request on a server; Serialize sets it.
+        /// </summary>
+        public string MethodName { get; set; }
     }
 }
