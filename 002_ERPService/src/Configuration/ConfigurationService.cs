@@ -5,8 +5,21 @@ namespace ERP.Service.Configuration
     /// <summary>
     /// The program's settings.
     /// </summary>
-    public class ConfigurationService : ServiceBase
+    public partial class ConfigurationService : ServiceBase
     {
+        private SalesOrderConfigurationService _salesOrderConfiguration;
+        public SalesOrderConfigurationService SalesOrderConfiguration
+        {
+            get
+            {
+                if (_salesOrderConfiguration == null)
+                {
+                    _salesOrderConfiguration = new SalesOrderConfigurationService();
+                }
+                return _salesOrderConfiguration;
+            }
+        }
+
         private AccountService _accountService;
         public AccountService AccountService
         {

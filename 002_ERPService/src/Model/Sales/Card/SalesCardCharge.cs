@@ -1,4 +1,6 @@
+using Newtonsoft.Json;
 using PRISAREN.Client.Framework.Attributes;
+using System;
 
 namespace ERP.Model.Sales.Card
 {
@@ -9,5 +11,13 @@ namespace ERP.Model.Sales.Card
     {
         [PKProperty]
         public int Id { get; set; }
+        public int CardId { get; set; }
+
+        [FKProperty(PropertyName = "CardId", AutoLoad = true)]
+        [JsonIgnore]
+        public SalesCard Card { get; set; }
+
+        public DateTime Date { get; set; }
+        public decimal Amount { get; set; }
     }
 }
