@@ -334,8 +334,7 @@ namespace ERP.Service.Framework
         {
             get
             {
-                // True only when the selected item reports RemoveEnabled as false.
-                return SelectedOrderItem != null && !SelectedOrderItem.RemoveEnabled;
+                return SelectedOrderItem != null && SelectedOrderItem.RemoveEnabled;
             }
         }
 

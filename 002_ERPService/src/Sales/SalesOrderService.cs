@@ -1402,9 +1402,12 @@ namespace ERP.Service.Sales
         {
             base.OnOrderItemsLoaded();
             // New orders start with the configured default payment type, or Cash when none is set,
-            // and any card selection from the previous order is cleared.
+            // and any card selection and discount from the previous order is cleared.
             if (IsNew)
             {
+                SelectedDiscountRate = 0;
+                FixDiscount = 0;
+
                 if (SalesConfiguration.DefaultPaymentType.HasValue)
                 {
                     CurrentItem.PaymentType = SalesConfiguration.DefaultPaymentType.Value;

@@ -1,0 +1,145 @@
+using ERP.Model.Catalog;
+using ERP.Model.Framework;
+using ERP.Model.Sales;
+using ERP.Model.Stock;
+using ERP.Service.Sales;
+using ERP.Tests.Service;
+using System.Linq;
+using Xunit;
+
+namespace ERP.Tests.Sales
+{
+    public class SalesTests : ServiceTestBase
+    {
+        private Product _tea;
+        private Product _cheese;
+
+        /// <summary>
+        /// Tea: 10 a piece, 18% tax included, 5 in stock. Cheese: 100 a piece, 8% tax on top, 3 in
+        /// stock.
+        /// </summary>
+        private void AddProducts()
+        {
+            _tea = new Product { Name = "Çay", Barcode = "8690001", SalesPrice = 10, QuantityType = new QuantityType { UpdateQuantity = true, IsInteger = true, DefaultValue = 1 }, Price = new Price { TaxType = new TaxType { Rate = 18 } } };
+            _cheese = new Product { Name = "Peynir", Barcode = "8690002", SalesPrice = 100, QuantityType = new QuantityType { UpdateQuantity = true, IsInteger = true, DefaultValue = 1 }, Price = new Price { TaxType = new TaxType { Rate = 8 }, WithoutTax = true } };
+            DataSource.Products.Add(_tea);
+            DataSource.Products.Add(_cheese);
+            DataSource.StockItems.Add(new StockItem { Product = _tea, Amount = 5, Price = 6 });
+            DataSource.StockItems.Add(new StockItem { Product = _cheese, Amount = 3, Price = 70 });
+            DataSource.SaveChanges();
+        }
+
+        private SalesOrderService OpenSalesOrder()
+        {
+            GetService<SalesService>().OrderCollection.AddItemCommand.Execute(null);
+            return (SalesOrderService)Client.OpenedWindows.Last();
+        }
+
+        private decimal Stock(Product product)
+        {
+            return DataSource.StockItems.GetItems().Where(s => s.Product.Id == product.Id).Sum(s => s.Amount);
+        }
+
+        [Fact]
+        public void APosSaleIsTotalledCompletedWithCashAndOnAccount()
+        {
+            GiveAccount("BD_K");
+            AddProducts();
+            var customer = new Customer { Name = "Ayşe", Surname = "Kaya", Phone = "5551112233" };
+            DataSource.Customers.Add(customer);
+            DataSource.SaveChanges();
+
+            var pos = OpenSalesOrder();
+            Assert.Equal(OrderStatus.OPEN, pos.Status);
+            Assert.Equal(PaymentType.Cash, pos.PaymentType);
+
+            // By search: the picked product goes on the blank row.
+            pos.Products.SearchText = "ça";
+            pos.EmptyOrderItem.Product = (Product)pos.Products.Items.Cast<Product>().Single();
+            // By barcode, on the new blank row the screen selects; the same product again adds one.
+            pos.SelectedOrderItem = pos.EmptyOrderItem;
+            pos.SearchProduct("8690002");
+            pos.SelectedOrderItem = pos.EmptyOrderItem;
+            pos.SearchProduct("8690001");
+
+            var lines = pos.OrderItems.Where(i => i.Product != null).ToList();
+            Assert.Equal(2, lines.Count);
+            Assert.Equal(2, lines[0].Amount);
+            Assert.Equal(20, lines[0].TotalPrice);
+            Assert.Equal(3.05m, lines[0].TaxAmount);
+            Assert.Equal(108, lines[1].TotalPrice);
+            Assert.Equal(128, pos.TotalPrice);
+            Assert.Equal(11.05m, pos.TotalTax);
+
+            pos.SelectedDiscountRate = 1;
+            pos.FixDiscount = 5;
+            Assert.Equal(128 - 12.80m - 5, pos.TotalPrice);
+
+            pos.CompleteOrderCommand.Execute(null);
+
+            var sold = DataSource.SalesOrders.GetItems().Single();
+            Assert.Equal(OrderStatus.Completed, sold.Status);
+            Assert.True(sold.OrderNo > 0);
+            Assert.Equal(110.20m, sold.TotalPrice);
+            var payment = DataSource.SalesPayments.GetItems().Single();
+            Assert.True(payment.Paid);
+            Assert.Equal(110.20m, payment.Amount);
+            Assert.Equal(3, Stock(_tea));
+            Assert.Equal(2, Stock(_cheese));
+            Assert.NotSame(sold, pos.CurrentItem);
+            Assert.True(pos.IsNew);
+
+            // On account: needs a customer, who then owes the order.
+            pos.PaymentType = PaymentType.Account;
+            pos.EmptyOrderItem.Product = _tea;
+            pos.SelectedOrderItem = pos.EmptyOrderItem;
+            Assert.False(pos.RemoveItemEnabled);
+            pos.EmptyOrderItem.Product = _cheese;
+            pos.SelectedOrderItem = pos.OrderItems.First(i => i.Product == _tea);
+            Assert.True(pos.RemoveItemEnabled);
+            pos.RemoveItemCommand.Execute(null);
+            Assert.False(pos.CompleteOrderEnabled);
+            pos.Customers.SearchText = "555";
+            pos.Customer = (Customer)pos.Customers.Items[0];
+            pos.CompleteOrderCommand.Execute(null);
+
+            var owed = DataSource.SalesOrders.GetItems().Single(o => o.Id != sold.Id);
+            Assert.Equal(OrderStatus.PackageOut, owed.Status);
+            Assert.Single(DataSource.SalesPayments.GetItems());
+            var payments = GetService<PaymentService>();
+            payments.CreateNewItem();
+            payments.SelectedCustomer = customer;
+            Assert.Equal(108, owed.TotalPrice);
+            Assert.Equal(customer.Id, owed.CustomerId);
+            Assert.Equal(108, payments.Debit);
+        }
+
+        [Fact]
+        public void AnOrderIsCancelledAndAKeptDraftIsTakenUpAgain()
+        {
+            GiveAccount("BD_K");
+            AddProducts();
+            var pos = OpenSalesOrder();
+            pos.EmptyOrderItem.Product = _tea;
+            pos.SaveCommand.Execute(null);
+            var draft = pos.CurrentItem;
+
+            pos.AddItemCommand.Execute(null);
+            Assert.Same(draft, pos.DraftOrderList.Single());
+            pos.EmptyOrderItem.Product = _cheese;
+            pos.CancelOrderCommand.Execute(null);
+            var cancelled = pos.CurrentItem;
+            Assert.Equal(OrderStatus.Canceled, DataSource.SalesOrders.GetItems().Single(o => o.Id == cancelled.Id).Status);
+            Assert.False(pos.IsEditable);
+            Assert.Equal(3, Stock(_cheese));
+
+            pos.ChangeOrderCommand.Execute(draft);
+            Assert.Same(draft, pos.CurrentItem);
+            Assert.Empty(pos.DraftOrderList);
+            Assert.Equal(10, pos.TotalPrice);
+            pos.CompleteOrderCommand.Execute(null);
+            Assert.Equal(OrderStatus.Completed, draft.Status);
+            Assert.Equal(4, Stock(_tea));
+        }
+    }
+}
