@@ -141,5 +141,45 @@ namespace ERP.Tests.Sales
             Assert.Equal(OrderStatus.Completed, draft.Status);
             Assert.Equal(4, Stock(_tea));
         }
+
+        private SalesReturnOrderService OpenReturn(int orderNo)
+        {
+            GetService<SalesService>().ReturnOrderCollection.AddItemCommand.Execute(null);
+            var salesReturn = (SalesReturnOrderService)Client.OpenedWindows.Last();
+            salesReturn.BillNo = orderNo.ToString();
+            return salesReturn;
+        }
+
+        [Fact]
+        public void ACompletedOrdersLinesAreReturnedUpToTheSoldAmountIntoStock()
+        {
+            GiveAccount("BD_K");
+            AddProducts();
+            var pos = OpenSalesOrder();
+            pos.EmptyOrderItem.Product = _tea;
+            pos.OrderItems.First().PlusQuantityCommand.Execute(null);
+            pos.CompleteOrderCommand.Execute(null);
+            var sold = DataSource.SalesOrders.GetItems().Single();
+            Assert.Equal(3, Stock(_tea));
+
+            var salesReturn = OpenReturn(sold.OrderNo);
+            var line = (ReturnOrderItemService)salesReturn.OrderItems.Single();
+            Assert.Equal(2, line.SalesOrderAmount);
+            line.Amount = 3;
+            Assert.False(salesReturn.CompleteOrderEnabled);
+            line.Amount = 1;
+            Assert.Equal(10, salesReturn.TotalPrice);
+            salesReturn.CompleteOrderCommand.Execute(null);
+            Assert.Equal(OrderStatus.Completed, DataSource.SalesReturnOrders.GetItems().Single().Status);
+            Assert.Equal(4, Stock(_tea));
+
+            // A second return of the order finds only what the first one left.
+            line = (ReturnOrderItemService)OpenReturn(sold.OrderNo).OrderItems.Single();
+            Assert.Equal(1, line.SalesOrderAmount);
+            line.ReturnAllCommand.Execute(null);
+            Assert.False(line.PlusQuantityEnabled);
+            ((SalesReturnOrderService)line.OrderService).CompleteOrderCommand.Execute(null);
+            Assert.Equal(5, Stock(_tea));
+        }
     }
 }
