@@ -181,5 +181,50 @@ namespace ERP.Tests.Sales
             ((SalesReturnOrderService)line.OrderService).CompleteOrderCommand.Execute(null);
             Assert.Equal(5, Stock(_tea));
         }
+
+        private CustomerService NewCustomer(CustomerCollectionService customers, string name, string surname, string phone)
+        {
+            customers.AddItemCommand.Execute(null);
+            var form = (CustomerService)Client.OpenedWindows.Last();
+            form.Name = name;
+            form.Surname = surname;
+            form.Phone = phone;
+            form.SaveCommand.Execute(null);
+            return form;
+        }
+
+        [Fact]
+        public void CustomersNeedNameSurnameAndAUniquePhoneAndAreNotDeletedWithOrders()
+        {
+            GiveAccount("BD_K");
+            var customers = GetService<SalesService>().CustomerCollection;
+            var form = NewCustomer(customers, "Ali", "Demir", null);
+            Assert.DoesNotContain(form.Id, Client.ClosedDialogs);
+            Assert.NotEmpty(form.GetErrors("Phone"));
+            form.Phone = "5551112233";
+            form.SaveCommand.Execute(null);
+            Assert.Contains(form.Id, Client.ClosedDialogs);
+
+            var twin = NewCustomer(customers, "Veli", "Demir", "5551112233");
+            Assert.DoesNotContain(twin.Id, Client.ClosedDialogs);
+            Assert.Equal("Aynı telefon numarasına sahip müşteri kaydı bulunmaktadır!", twin.GetErrors("Phone").Cast<string>().Single());
+            Assert.Single(DataSource.Customers.GetItems());
+
+            customers.GetItemsCommand.Execute(null);
+            customers.SelectedItem = customers.Items.Single();
+            customers.EditItemCommand.Execute(null);
+            var edit = (CustomerService)Client.OpenedWindows.Last();
+            edit.Address = "İzmir";
+            edit.SaveCommand.Execute(null);
+            Assert.Equal("İzmir", DataSource.Customers.GetItems().Single().Address);
+
+            DataSource.SalesOrders.Add(new SalesOrder { Customer = customers.SelectedItem, Status = OrderStatus.Completed });
+            DataSource.SaveChanges();
+            customers.SelectedItem = customers.Items.Single();
+            Assert.False(customers.CanBeDeletedItem);
+            customers.DeleteItemCommand.Execute(null);
+            Assert.Empty(Client.Messages);
+            Assert.Single(DataSource.Customers.GetItems());
+        }
     }
 }

@@ -174,11 +174,9 @@ namespace ERP.Service.Framework
                 {
                     _deleteItemCommand = new RelayCommand(p =>
                     {
-                        if (Client.ShowComfirmation("Bu kaydı silmek istediğinize emin misiniz?", "Silme İşlemi"))
+                        if (CanBeDeletedItem && Client.ShowComfirmation("Bu kaydı silmek istediğinize emin misiniz?", "Silme İşlemi"))
                         {
                             DeleteItem();
-                            // The success message is shown after DeleteItem returns, even if
-                            // CanBeDeletedItem was false and no record was removed.
                             Client.ShowMessage(string.Format("{0} Başarıyla Silindi!", Client.GetLocalText(typeof(T).FullName.Replace('.', '_'))), MessageType.Info, false, null, null);
                         }
                     });
