@@ -226,5 +226,58 @@ namespace ERP.Tests.Sales
             Assert.Empty(Client.Messages);
             Assert.Single(DataSource.Customers.GetItems());
         }
+
+        private void SellOnAccount(Customer customer, Product product)
+        {
+            var pos = OpenSalesOrder();
+            pos.PaymentType = PaymentType.Account;
+            pos.Customer = customer;
+            pos.EmptyOrderItem.Product = product;
+            pos.CompleteOrderCommand.Execute(null);
+        }
+
+        private PaymentService OpenPayment(Customer customer)
+        {
+            GetService<SalesService>().PaymentCollection.AddItemCommand.Execute(null);
+            var payment = (PaymentService)Client.OpenedWindows.Last();
+            payment.Customers.SearchText = customer.Phone;
+            payment.CustomerChanged(payment.Customers.Items[0]);
+            return payment;
+        }
+
+        [Fact]
+        public void ACustomerPaymentIsSpreadOverTheOpenDebtsAndKeepsItsDetails()
+        {
+            GiveAccount("BD_K");
+            AddProducts();
+            var customer = new Customer { Name = "Ayşe", Surname = "Kaya", Phone = "5551112233" };
+            DataSource.Customers.Add(customer);
+            DataSource.SaveChanges();
+            SellOnAccount(customer, _cheese);
+            SellOnAccount(customer, _tea);
+
+            var payment = OpenPayment(customer);
+            Assert.Equal(new decimal[] { 10, 108 }, payment.Orders.Select(o => o.TotalPrice).OrderBy(p => p));
+            Assert.Equal(118, payment.Debit);
+            var first = payment.Orders[0];
+            var second = payment.Orders[1];
+            payment.Amount = first.TotalPrice + 4;
+            payment.CalculatePaymentCommand.Execute(null);
+            Assert.Equal(new[] { first.TotalPrice, 4 }, payment.PaymentDetails.Select(d => d.Amount));
+            payment.PayCommand.Execute(null);
+            Assert.Equal(OrderStatus.Paid, DataSource.SalesOrders.GetItems().Single(o => o.Id == first.Id).Status);
+            Assert.Equal(OrderStatus.PackageOut, DataSource.SalesOrders.GetItems().Single(o => o.Id == second.Id).Status);
+
+            var list = GetService<SalesService>().PaymentCollection;
+            list.GetItemsCommand.Execute(null);
+            list.SelectedItem = list.Items.Single();
+            list.EditItemCommand.Execute(null);
+            var stored = (PaymentService)Client.OpenedWindows.Last();
+            Assert.Equal(new[] { first.Id, second.Id }, stored.PaymentDetails.Select(d => d.Order.Id));
+            stored.SaveCommand.Execute(null);
+            Assert.Equal(new[] { first.Id, second.Id }, DataSource.SalesPayments.GetItems().Single().PaymentDetails.Select(d => d.SalesOrderId));
+
+            Assert.Equal(second.TotalPrice - 4, OpenPayment(customer).Debit);
+        }
     }
 }

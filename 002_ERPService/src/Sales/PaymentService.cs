@@ -91,8 +91,8 @@ namespace ERP.Service.Sales
             if (!string.IsNullOrEmpty(searchKey))
             {
                 searchKey = searchKey.ToUpper();
-                int n;
-                return int.TryParse(searchKey, out n)
+                long n;
+                return long.TryParse(searchKey, out n)
                     ? DataSource.Customers.GetItems().Where(c => c.Phone.ToUpper().Contains(searchKey)).ToList()
                     : DataSource.Customers.GetItems().Where(c => c.FullName.ToUpper().Contains(searchKey)).ToList();
             }
@@ -437,28 +437,29 @@ namespace ERP.Service.Sales
         }
 
         /// <summary>
-        /// Debit is rebuilt from the stored amount plus remainder; setting Debit before Amount
-        /// keeps the Amount clamp from cutting the stored value.
+        /// The previous payment's lists are dropped, and setting the customer reloads the orders
+        /// and gives an empty detail list, which the stored details then fill. Debit is rebuilt
+        /// from the stored amount plus remainder; setting Debit before Amount keeps the Amount
+        /// clamp from cutting the stored value.
         /// </summary>
         protected override void OnCurrentItemChanged()
         {
             base.OnCurrentItemChanged();
-            Debit = CurrentItem.Amount + CurrentItem.RemainingAmount;
-            Amount = CurrentItem.Amount;
-            // Setting the customer reloads orders and details, which the following lines then
-            // clear.
-            SelectedCustomer = CurrentItem.Customer;
             _paymentDetails = null;
             _orders = null;
             _debitsByOrder = null;
+            SelectedCustomer = CurrentItem.Customer;
+            Debit = CurrentItem.Amount + CurrentItem.RemainingAmount;
+            Amount = CurrentItem.Amount;
             if (CurrentItem.PaymentDetails != null && PaymentDetails != null)
             {
                 foreach (var paymentDetail in CurrentItem.PaymentDetails)
                 {
+                    // An order this payment closed is no longer among the open ones.
                     PaymentDetails.Add(new PaymentDetailService()
                     {
                         Item = paymentDetail,
-                        Order = Orders.FirstOrDefault(o => o.Id == paymentDetail.SalesOrderId)
+                        Order = Orders.FirstOrDefault(o => o.Id == paymentDetail.SalesOrderId) ?? (SalesOrder)DataSource.SalesOrders.GetItemById(paymentDetail.SalesOrderId)
                     });
                 }
             }
@@ -466,8 +467,8 @@ namespace ERP.Service.Sales
         }
 
         /// <summary>
-        /// New detail rows get a sequence id when attached; afterwards any row whose id was not
-        /// assigned in this pass is removed from the entity's list.
+        /// New detail rows get a sequence id when attached; afterwards any row that is no longer
+        /// among PaymentDetails is removed from the entity's list.
         /// </summary>
         private void updatePaymentDetails()
         {
@@ -485,8 +486,8 @@ namespace ERP.Service.Sales
                     {
                         CurrentItem.PaymentDetails.Add(paymentDetailService.Item);
                         paymentDetailService.Item.Id = Dataset.GetSequence(PaymentDetailIdentity);
-                        ids.Add(paymentDetailService.Item.Id);
                     }
+                    ids.Add(paymentDetailService.Item.Id);
                 }
 
                 var index = 0;

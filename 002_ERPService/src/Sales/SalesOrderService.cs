@@ -1303,8 +1303,8 @@ namespace ERP.Service.Sales
             {
                 searchKey = searchKey.ToUpper();
 
-                int key = 0;
-                if (int.TryParse(searchKey, out key))
+                long key = 0;
+                if (long.TryParse(searchKey, out key))
                 {
                     return DataSource.Customers.GetItems().Where(c => !c.Deactive && c.Phone != null && c.Phone.Contains(searchKey)).ToList();
                 }

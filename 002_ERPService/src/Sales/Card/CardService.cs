@@ -179,10 +179,10 @@ namespace ERP.Service.Sales.Card
             {
                 // Upper-cased so name search ignores case.
                 searchKey = searchKey.ToUpper();
-                int searchId = 0;
+                long searchId = 0;
                 // An all-digit key is taken as part of a phone number; anything else searches
                 // names. Deactivated customers are always left out.
-                if (int.TryParse(searchKey, out searchId))
+                if (long.TryParse(searchKey, out searchId))
                 {
                     return DataSource.Customers.GetItems(null).Where(c => !c.Deactive && c.Phone != null && c.Phone.Contains(searchKey)).ToList();
                 }
