@@ -3,6 +3,8 @@ using ERP.Model.Framework;
 using ERP.Model.Sales;
 using ERP.Model.Stock;
 using ERP.Service.Sales;
+using ERP.Service.Sales.Card;
+using ERP.Model.Sales.Card;
 using ERP.Tests.Service;
 using System.Linq;
 using Xunit;
@@ -278,6 +280,70 @@ namespace ERP.Tests.Sales
             Assert.Equal(new[] { first.Id, second.Id }, DataSource.SalesPayments.GetItems().Single().PaymentDetails.Select(d => d.SalesOrderId));
 
             Assert.Equal(second.TotalPrice - 4, OpenPayment(customer).Debit);
+        }
+
+        private CardService NewCard(SalesCardService cards, string cardNo, string identityNo, Customer customer)
+        {
+            cards.CardCollection.AddItemCommand.Execute(null);
+            var form = (CardService)Client.OpenedWindows.Last();
+            form.CardNo = cardNo;
+            form.IdentityNo = identityNo;
+            form.Customer = customer;
+            form.SaveCommand.Execute(null);
+            return form;
+        }
+
+        [Fact]
+        public void ASalesCardIsChargedPaysAnOrderAndChangesItsNumberWithAReason()
+        {
+            GiveAccount("BD_K", "SalesCardOperation");
+            AddProducts();
+            var customer = new Customer { Name = "Ayşe", Surname = "Kaya", Phone = "5551112233" };
+            DataSource.Customers.Add(customer);
+            DataSource.SaveChanges();
+            var cards = GetService<SalesCardService>();
+            Assert.True(cards.Enabled);
+            Assert.Contains(NewCard(cards, "K1", "111", customer).Id, Client.ClosedDialogs);
+            Assert.DoesNotContain(NewCard(cards, "K1", "222", null).Id, Client.ClosedDialogs);
+            Assert.DoesNotContain(NewCard(cards, "K2", "111", null).Id, Client.ClosedDialogs);
+            Assert.Single(DataSource.SalesCards.GetItems());
+
+            cards.CardCollection.GetItemsCommand.Execute(null);
+            cards.CardCollection.SelectedItem = cards.CardCollection.Items.Single();
+            cards.CardCollection.EditItemCommand.Execute(null);
+            var form = (CardService)Client.OpenedWindows.Last();
+            form.CardChargeCommand.Execute(null);
+            var charge = (CardChargeService)Client.OpenedWindows.Last();
+            charge.Amount = 50;
+            charge.SaveCommand.Execute(null);
+            Assert.Equal(50, form.Balance);
+
+            var pos = OpenSalesOrder();
+            pos.PaymentType = PaymentType.Card;
+            pos.EmptyOrderItem.Product = _cheese;
+            pos.Cards.SearchText = "k1";
+            Assert.Null(pos.Cards.Items);
+            Assert.Equal(customer.Id, pos.Customer.Id);
+            Assert.True(pos.InsufficientBalance);
+            Assert.False(pos.CompleteOrderEnabled);
+            pos.SelectedOrderItem = pos.OrderItems.First();
+            pos.RemoveItemCommand.Execute(null);
+            pos.EmptyOrderItem.Product = _tea;
+            pos.CompleteOrderCommand.Execute(null);
+            var paid = DataSource.SalesCardTransactions.GetItems().OrderBy(t => t.Id).Last();
+            Assert.Equal(TransactionType.Payment, paid.Type);
+            Assert.Equal(40, paid.CurrentBalance);
+
+            form.CardNo = "K9";
+            form.SaveCommand.Execute(null);
+            Assert.Equal("K1", DataSource.SalesCards.GetItems().Single().CardNo);
+            form.ChangeReason = "Kayboldu";
+            form.SaveCommand.Execute(null);
+            var card = DataSource.SalesCards.GetItems().Single();
+            Assert.Equal("K9", card.CardNo);
+            var log = card.ChangeLogs.Single();
+            Assert.Equal("K1", log.ExCardNo);
+            Assert.Equal("Kayboldu", log.ChangeReason);
         }
     }
 }
