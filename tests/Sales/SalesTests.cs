@@ -1,4 +1,8 @@
 using ERP.Model.Catalog;
+using ERP.Model.Common.Forms;
+using ERP.Model.Sales.Campaign;
+using ERP.Service.Sales.Campaign;
+using System;
 using ERP.Model.Framework;
 using ERP.Model.Sales;
 using ERP.Model.Stock;
@@ -344,6 +348,48 @@ namespace ERP.Tests.Sales
             var log = card.ChangeLogs.Single();
             Assert.Equal("K1", log.ExCardNo);
             Assert.Equal("Kayboldu", log.ChangeReason);
+        }
+
+        private SalesCampaign NewCampaign(string name, decimal rate, decimal amount, int? fromHour, int toHour)
+        {
+            var campaigns = GetService<SalesService>().CampaignCollection;
+            campaigns.AddItemCommand.Execute(null);
+            var form = (SalesCampaignService)Client.OpenedWindows.Last();
+            form.Name = name;
+            form.DiscountRate = rate;
+            form.DiscountAmount = amount;
+            if (fromHour.HasValue)
+            {
+                form.AddDateTimeConditionCommand.Execute(null);
+                var rule = form.DateTimeConditions.Single();
+                rule.DatePeriod = DatePeriod.Weekly;
+                rule.Days.Add(DataSource.DatePeriodWeekDays.Single(d => d.Value == Client.Now.Value.DayOfWeek));
+                rule.FullDay = false;
+                rule.StartTime = DateTime.MinValue.AddHours(fromHour.Value);
+                rule.EndTime = DateTime.MinValue.AddHours(toHour);
+            }
+            form.SaveCommand.Execute(null);
+            return form.CurrentItem;
+        }
+
+        [Fact]
+        public void TheBestCampaignValidNowIsOfferedAndAppliedToAnOrder()
+        {
+            GiveAccount("BD_K", "CampaignManagement");
+            Client.Now = new DateTime(2026, 3, 4, 14, 0, 0);
+            AddProducts();
+            var afternoon = NewCampaign("Öğleden sonra", 10, 0, 13, 15);
+            NewCampaign("Akşam", 0, 50, 16, 18);
+            var always = NewCampaign("Her zaman", 0, 5, null, 0);
+            Assert.Equal(DayOfWeek.Wednesday, DataSource.SalesCampaigns.GetItems().Single(c => c.Id == afternoon.Id).DateTimeConditions.Single().Days.Single());
+
+            var pos = OpenSalesOrder();
+            Assert.Equal(new[] { afternoon.Id, always.Id }, Client.CampaignManager.GetAvailableCampaigns(pos).Select(c => c.Id).OrderBy(i => i));
+            pos.EmptyOrderItem.Product = _cheese;
+            Assert.Equal(afternoon.Id, pos.Discount.CampaignId);
+            Assert.Equal(108 - 10.80m, pos.TotalPrice);
+            pos.CompleteOrderCommand.Execute(null);
+            Assert.Equal(afternoon.Id, DataSource.SalesOrders.GetItems().Single().DiscountItem.CampaignId);
         }
     }
 }

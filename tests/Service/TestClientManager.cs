@@ -20,6 +20,15 @@ namespace ERP.Tests.Service
         public string ClipboardText { get; private set; }
         public bool ShutdownCalled { get; private set; }
 
+        /// <summary>
+        /// A fixed clock for the test, when set.
+        /// </summary>
+        public DateTime? Now { get; set; }
+
+        public override DateTime LocalNow => Now ?? DateTime.Now;
+
+        public override DateTime ServerNow => Now ?? DateTime.Now;
+
         public override double WindowActualHeight => 800;
         public override double WindowActualWidth => 1200;
 

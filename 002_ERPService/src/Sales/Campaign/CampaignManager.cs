@@ -39,13 +39,12 @@ namespace ERP.Service.Sales.Campaign
 
             FilterContext campaignFilter = new FilterContext();
 
-            // Start date must fall strictly before today, so a campaign starting today is not yet
-            // offered.
+            // Start date is inclusive: a campaign starting today is offered.
             campaignFilter.AddFilter(new DateTimeFilter
             {
                 FieldName = "StartDate",
                 Value = now.Date,
-                FilterType = FilterType.Less
+                FilterType = FilterType.LessOrEqual
             });
 
             // End date is inclusive: a campaign ending today is still offered.
