@@ -391,5 +391,33 @@ namespace ERP.Tests.Sales
             pos.CompleteOrderCommand.Execute(null);
             Assert.Equal(afternoon.Id, DataSource.SalesOrders.GetItems().Single().DiscountItem.CampaignId);
         }
+
+        [Fact]
+        public void ACardPaymentThatTheStoredBalanceNoLongerCoversIsRolledBack()
+        {
+            GiveAccount("BD_K", "SalesCardOperation");
+            AddProducts();
+            var card = new SalesCard { CardNo = "K1", IdentityNo = "111", Active = true };
+            DataSource.SalesCards.Add(card);
+            DataSource.SalesCardTransactions.Add(new SalesCardTransaction { Card = card, Type = TransactionType.Input, Amount = 50, CurrentBalance = 50 });
+            DataSource.SaveChanges();
+
+            var pos = OpenSalesOrder();
+            pos.PaymentType = PaymentType.Card;
+            pos.EmptyOrderItem.Product = _tea;
+            pos.Cards.SearchText = "K1";
+            Assert.Null(pos.Cards.Items);
+            Assert.True(pos.CompleteOrderEnabled);
+            // Spent elsewhere meanwhile.
+            DataSource.SalesCardTransactions.Add(new SalesCardTransaction { Card = card, Type = TransactionType.Payment, Amount = 45, Balance = 50, CurrentBalance = 5 });
+            DataSource.SaveChanges();
+
+            Assert.Equal("Bakiye Yetersiz!", Assert.ThrowsAny<Exception>(() => pos.CompleteOrderCommand.Execute(null)).Message);
+            Assert.Equal(OrderStatus.OPEN, pos.Status);
+            Assert.Equal(0, pos.CurrentItem.Id);
+            Assert.Empty(DataSource.SalesOrders.GetItems());
+            Assert.Empty(DataSource.SalesPayments.GetItems());
+            Assert.Equal(5, Stock(_tea));
+        }
     }
 }
