@@ -1402,12 +1402,9 @@ namespace ERP.Service.Sales
         {
             base.OnOrderItemsLoaded();
             // New orders start with the configured default payment type, or Cash when none is set,
-            // and any card selection and discount from the previous order is cleared.
+            // and any card selection from the previous order is cleared.
             if (IsNew)
             {
-                SelectedDiscountRate = 0;
-                FixDiscount = 0;
-
                 if (SalesConfiguration.DefaultPaymentType.HasValue)
                 {
                     CurrentItem.PaymentType = SalesConfiguration.DefaultPaymentType.Value;
@@ -1429,10 +1426,20 @@ namespace ERP.Service.Sales
             OpenSerialPort();
         }
 
+        /// <summary>
+        /// A new order starts without the previous order's discounts; its totals are zeroed after
+        /// this.
+        /// </summary>
         protected override void ClearProperties()
         {
             base.ClearProperties();
             SelectedCard = null;
+            if (IsNew)
+            {
+                SelectedDiscountRate = 0;
+                FixDiscount = 0;
+                Discount = null;
+            }
         }
 
         protected override void OnAfterClosed()
