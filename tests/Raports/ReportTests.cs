@@ -117,9 +117,10 @@ namespace ERP.Tests.Raports
             }
             sales.Customer = customer;
             sales.PaymentType = paymentType;
+            SalesOrder order = sales.CurrentItem;
             sales.CompleteOrder();
             Client.Now = Now;
-            return sales.CurrentItem;
+            return order;
         }
 
         private static T LastWeekByDay<T>(T report) where T : BaseReportService
@@ -236,8 +237,8 @@ namespace ERP.Tests.Raports
             payment.CreateNewItem();
             payment.SelectedCustomer = _mehmet;
             payment.Amount = 4;
-            payment.CalculatePayment();
-            payment.Pay();
+            payment.CalculatePaymentCommand.Execute(null);
+            payment.PayCommand.Execute(null);
             var marmara = new Firm { Name = "Marmara" };
             DataSource.Firms.Add(marmara);
             DataSource.SaveChanges();

@@ -21,13 +21,13 @@ namespace ERP.Tests.Service
         public bool ShutdownCalled { get; private set; }
 
         /// <summary>
-        /// When set, the host's clock (LocalNow and ServerNow) stands still at this time.
+        /// A fixed clock for the test, when set.
         /// </summary>
         public DateTime? Now { get; set; }
 
-        public override DateTime LocalNow => Now ?? base.LocalNow;
+        public override DateTime LocalNow => Now ?? DateTime.Now;
 
-        public override DateTime ServerNow => Now ?? base.ServerNow;
+        public override DateTime ServerNow => Now ?? DateTime.Now;
 
         public override double WindowActualHeight => 800;
         public override double WindowActualWidth => 1200;
