@@ -95,6 +95,8 @@ namespace ERP.Model.Framework
         Belirsiz = 0,
         // Being prepared: deletable while Hazırlanıyor, editable while Begin.
         Begin = 1,
-        Hazırlanıyor = Begin
+        Hazırlanıyor = Begin,
+        // Moved: set when the transfer is started (StockTransferService), no longer editable.
+        Completed = 2
     }
 }
