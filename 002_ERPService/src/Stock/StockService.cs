@@ -952,6 +952,13 @@ namespace ERP.Service.Stock
                     if (item.Difference > 0)
                     {
                         StockItem checkItem = stockItems.FirstOrDefault(i => i.ShelfCell == item.ShelfCell);
+                        // The product's items may all lie on other shelves (a count without a
+                        // shelf, say), so the surplus then opens a zero item on the counted shelf.
+                        if (checkItem == null)
+                        {
+                            checkItem = GetStockItem(item.Product, item.ExpirationDate, item.ShelfCell);
+                            DataSource.StockItems.Add(checkItem);
+                        }
                         AddInventoryCheckTransaction(checkItem, item.Difference, item.Id, inventoryCheck.ApproveDate.Value);
                     }
                     else if (item.Difference < 0)

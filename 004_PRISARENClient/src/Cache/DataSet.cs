@@ -641,11 +641,13 @@ namespace PRISAREN.Client.Cache
         #region InitializedConfiguration
 
         /// <summary>
-        /// Used when filling existing instances; null values are included so they overwrite.
+        /// Used when filling existing instances; null values are included so they overwrite, and
+        /// lists are replaced rather than appended to, so child lines are not doubled.
         /// </summary>
         JsonSerializerSettings _updateSettings = new JsonSerializerSettings()
         {
             NullValueHandling = NullValueHandling.Include,
+            ObjectCreationHandling = ObjectCreationHandling.Replace,
             ContractResolver = new ModelUpdateContractResolver()
         };
 

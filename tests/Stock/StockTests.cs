@@ -1,0 +1,123 @@
+using ERP.Model.Catalog;
+using ERP.Model.Framework;
+using ERP.Model.Sales;
+using ERP.Model.Stock;
+using ERP.Service.Stock;
+using ERP.Tests.Service;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Xunit;
+
+namespace ERP.Tests.Stock
+{
+    public class StockTests : ServiceTestBase
+    {
+        private Product AddProduct(string name, string barcode, decimal purchasingPrice)
+        {
+            var product = new Product { Name = name, Barcode = barcode, Price = new Price { PurchasingPrice = purchasingPrice } };
+            DataSource.Products.Add(product);
+            return product;
+        }
+
+        private StockItem AddStock(Product product, decimal amount, string shelfCell, decimal price = 5)
+        {
+            var item = new StockItem { Product = product, Amount = amount, ShelfCell = shelfCell, Price = price };
+            DataSource.StockItems.Add(item);
+            return item;
+        }
+
+        private void AddScheme(string code, int columns, int rows)
+        {
+            DataSource.StockSchemes.Add(new StockScheme { Code = code, Name = code, ColumnCount = columns, RowCount = rows });
+            DataSource.SaveChanges();
+            DataSource.ShelfCells.Refresh();
+        }
+
+        private static void AddLine(InventoryCheckService check, Product product, decimal amount, ShelfCell shelfCell)
+        {
+            var row = check.EmptyItem;
+            check.SelectedItem = row;
+            row.Product = product;
+            row.Amount = amount;
+            row.ShelfCell = shelfCell;
+        }
+
+        [Fact]
+        public void StockLevelsPerProductAndShelfAndASaleDrawsFromThemWithAnAutomaticCountForAShortage()
+        {
+            GiveAccount("BD_K", "RayonManagement");
+            var tea = AddProduct("Çay", "111", 5);
+            AddStock(tea, 3, "A-1-1");
+            AddStock(tea, 4, "A-1-2");
+            var sugar = AddProduct("Şeker", "222", 2);
+            AddStock(sugar, 10, "A-1-1");
+            DataSource.SaveChanges();
+
+            var stock = GetService<StockService>();
+            Assert.Equal(7, stock.GetStockAmount(tea));
+            Assert.Equal(3, stock.GetStockAmount(tea, null, "A-1-1"));
+            var list = stock.StockItemCollection;
+            var filters = (StockItemFilters)list.FilterContext;
+            filters.Name.Value = "Ça";
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(2, list.Count);
+            filters.ShelfCell.Value = "A-1-2";
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(4, list.Items.Single().Amount);
+
+            var order = new SalesOrder
+            {
+                OrderNo = 7,
+                Date = new DateTime(2026, 1, 5),
+                OrderItems = new List<SalesOrderItem> { new SalesOrderItem { Id = 1, Product = tea, Amount = 10, NetPrice = 20, TotalPrice = 200 } }
+            };
+            stock.UpdateStock(order);
+            DataSource.SaveChanges();
+
+            Assert.Equal(0, stock.GetStockAmount(tea));
+            Assert.Equal(10, stock.GetStockAmount(sugar));
+            var check = DataSource.InventoryCheckList.GetItems().Single();
+            Assert.Equal("Sipariş No: 7", check.Name);
+            Assert.Equal(InventoryCheckStatus.Approved, check.Status);
+            Assert.Equal(3, check.Items.Single().Difference);
+            Assert.Equal(10, DataSource.Transactions.GetItems().Where(t => t.Type == TransactionType.Sales).Sum(t => t.Amount));
+        }
+    
+        [Fact]
+        public void AnApprovedCountSetsTheStockOfEachLineToWhatWasCounted()
+        {
+            GiveAccount("BD_K", "RayonManagement");
+            AddScheme("A", 1, 2);
+            var tea = AddProduct("Çay", "111", 5);
+            AddStock(tea, 3, "A-1-1");
+            AddStock(tea, 4, "A-1-2");
+            var sugar = AddProduct("Şeker", "222", 2);
+            AddStock(sugar, 10, "A-1-1");
+            DataSource.SaveChanges();
+
+            var list = GetService<StockService>().InventoryCheckCollection;
+            list.AddItemCommand.Execute(null);
+            var check = (InventoryCheckService)Client.OpenedWindows.Last();
+            check.CurrentItem.Name = "Yıl sonu";
+            AddLine(check, tea, 5, DataSource.ShelfCells.GetByCode("A-1-1"));
+            AddLine(check, tea, 1, DataSource.ShelfCells.GetByCode("A-1-2"));
+            AddLine(check, sugar, 4, null);
+            Assert.Equal(3, check.CurrentItem.Items.Count);
+            Assert.Equal(4, check.Items.Count);
+            check.ApproveCommand.Execute(null);
+
+            var stock = GetService<StockService>();
+            Assert.Equal(5, stock.GetStockAmount(tea, null, "A-1-1"));
+            Assert.Equal(1, stock.GetStockAmount(tea, null, "A-1-2"));
+            Assert.Equal(14, stock.GetStockAmount(sugar));
+            list.GetItemsCommand.Execute(null);
+            var stored = list.Items.Single();
+            Assert.Equal(InventoryCheckStatus.Approved, stored.Status);
+            Assert.Equal(new decimal[] { 2, -3, 4 }, stored.Items.Select(i => i.Difference));
+            Assert.False(check.CheckListEnabled);
+            list.SelectedItem = stored;
+            Assert.False(list.CanBeDeletedItem);
+        }
+    }
+}
