@@ -6,6 +6,7 @@ using ERP.Service.Stock;
 using ERP.Tests.Service;
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using Xunit;
 
@@ -41,6 +42,16 @@ namespace ERP.Tests.Stock
             row.Product = product;
             row.Amount = amount;
             row.ShelfCell = shelfCell;
+        }
+
+        private static string DataFile(string name)
+        {
+            var folder = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!File.Exists(Path.Combine(folder.FullName, "Stock", "Data", name)))
+            {
+                folder = folder.Parent;
+            }
+            return Path.Combine(folder.FullName, "Stock", "Data", name);
         }
 
         [Fact]
@@ -118,6 +129,44 @@ namespace ERP.Tests.Stock
             Assert.False(check.CheckListEnabled);
             list.SelectedItem = stored;
             Assert.False(list.CanBeDeletedItem);
+        }
+    
+        [Fact]
+        public void ACountUploadFromXlsxOrXlsAddsTheRowsMatchedByBarcodeAndReportsTheOthers()
+        {
+            GiveAccount("BD_K", "RayonManagement");
+            var tea = AddProduct("Çay", "8690000000011", 5);
+            var sugar = AddProduct("Şeker", "8690000000028", 2);
+            AddProduct("Poşet", null, 0);
+            DataSource.SaveChanges();
+
+            foreach (var file in new[] { "count.xlsx", "count.xls" })
+            {
+                var list = GetService<StockService>().InventoryCheckCollection;
+                list.AddItemCommand.Execute(null);
+                var check = (InventoryCheckService)Client.OpenedWindows.Last();
+                check.OpenUploadCommand.Execute(null);
+                var upload = (InventoryCheckUploadService)Client.OpenedWindows.Last();
+                Client.FileToOpen = DataFile(file);
+                upload.OpenExcelFileCommand.Execute(null);
+                upload.MoveNextCommand.Execute(null);
+                foreach (var property in upload.Item.ModelProperties)
+                {
+                    upload.SelectedModelProperty = property;
+                    upload.SelectedColumn = property.Name;
+                    upload.MatchCommand.Execute(null);
+                }
+                upload.MoveNextCommand.Execute(null);
+
+                // Row 2 has a bad amount, row 3 an unknown barcode.
+                Assert.Equal(new[] { sugar, null }, upload.UnvalidItems.Select(i => i.Product));
+                Assert.Equal("Aktarılacak Kayıt sayısı: 2, sorunlu kayıt sayısı: 2", upload.ResultText);
+                upload.CompleteDataLoadingCommand.Execute(null);
+                Assert.Contains(upload.Id, Client.ClosedDialogs);
+                Assert.Equal(new[] { tea, sugar }, check.CurrentItem.Items.Select(i => i.Product));
+                Assert.Equal(new decimal[] { 12, 3 }, check.CurrentItem.Items.Select(i => i.Amount));
+                Assert.Equal(new DateTime?[] { new DateTime(2027, 5, 31), new DateTime(2027, 1, 15) }, check.CurrentItem.Items.Select(i => i.ExpirationDate));
+            }
         }
     }
 }

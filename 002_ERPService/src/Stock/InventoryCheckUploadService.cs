@@ -11,6 +11,7 @@ using System.Linq;
 using ExcelDataReader;
 using System.IO;
 using System.Data;
+using System.Text;
 
 namespace ERP.Service.Stock
 {
@@ -52,8 +53,8 @@ namespace ERP.Service.Stock
                         SetProperty = (model, value) => { model.Product = GetProduct(value); }
                     };
 
-                    // Convert.ToDecimal throws on text that is not a number, so a bad cell aborts
-                    // model generation rather than marking the row faulty.
+                    // Convert.ToDecimal throws on text that is not a number; GenerateModels then
+                    // lists the row as faulty.
                     stockAmountModelProperty = new ModelProperty<InventoryCheckItem>
                     {
                         Name = "Stok",
@@ -193,6 +194,7 @@ namespace ERP.Service.Stock
             for (var r = 0; r < Item.DataPage.Data.Rows.Count; r++)
             {
                 InventoryCheckItem model = new InventoryCheckItem();
+                bool badValue = false;
                 foreach (var prop in Item.ModelProperties)
                 {
                     if (prop.IsMatch)
@@ -205,12 +207,21 @@ namespace ERP.Service.Stock
                         // stays 0 and the row is then invalid.
                         if (value != null && value != DBNull.Value)
                         {
-                            prop.SetProperty?.Invoke(model, value);
+                            // A cell that does not convert, such as text under Stok, makes the
+                            // row faulty.
+                            try
+                            {
+                                prop.SetProperty?.Invoke(model, value);
+                            }
+                            catch (Exception e) when (e is FormatException || e is InvalidCastException || e is OverflowException)
+                            {
+                                badValue = true;
+                            }
                         }
                     }
                 }
 
-                if (ValidateItem(model))
+                if (!badValue && ValidateItem(model))
                 {
                     _availableItems.Add(model);
                 }
@@ -221,7 +232,7 @@ namespace ERP.Service.Stock
 
             }
 
-            ResultText = $"Aktarılacak Kayıt sayısı{AvailableItems?.Count}, sorunlu kayıt sayısı: {UnvalidItems?.Count}";
+            ResultText = $"Aktarılacak Kayıt sayısı: {AvailableItems?.Count}, sorunlu kayıt sayısı: {UnvalidItems?.Count}";
             OnPropertyChanged(nameof(AvailableItems));
             OnPropertyChanged(nameof(UnvalidItems));
         }
@@ -256,9 +267,9 @@ namespace ERP.Service.Stock
                 if (_productsByBarcode == null)
                 {
                     var products = this.DataSource.Products.GetItems();
-                    // ToDictionary throws if two products share a barcode, and a null barcode also
-                    // throws.
-                    _productsByBarcode = products.ToDictionary(p => p.Barcode, p => p);
+                    // Products without a barcode can match no row; of products sharing a barcode
+                    // the first is taken.
+                    _productsByBarcode = products.Where(p => !String.IsNullOrEmpty(p.Barcode)).GroupBy(p => p.Barcode).ToDictionary(g => g.Key, g => g.First());
                 }
                 return _productsByBarcode;
             }
@@ -293,6 +304,10 @@ namespace ERP.Service.Stock
                             {
                                 return;
                             }
+
+                            // The reader falls back to code page 1252 and .xls files name theirs,
+                            // which .NET has only once the code pages are registered.
+                            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
 
                             using (var stream = File.Open(fileLocation, FileMode.Open, FileAccess.Read))
                             {
