@@ -168,5 +168,46 @@ namespace ERP.Tests.Stock
                 Assert.Equal(new DateTime?[] { new DateTime(2027, 5, 31), new DateTime(2027, 1, 15) }, check.CurrentItem.Items.Select(i => i.ExpirationDate));
             }
         }
+    
+        [Fact]
+        public void AStartedTransferMovesPackagesIntoUnitsOfAnotherProductOnAnotherShelf()
+        {
+            GiveAccount("BD_K", "RayonManagement");
+            AddScheme("A", 1, 1);
+            AddScheme("B", 1, 1);
+            var box = AddProduct("Çay 12'li Koli", "100", 24);
+            var boxes = AddStock(box, 5, "A-1-1", 25);
+            var tea = AddProduct("Çay", "111", 2);
+            DataSource.SaveChanges();
+            var stock = GetService<StockService>();
+            var list = stock.StockTransferCollection;
+
+            foreach (var packages in new decimal[] { 2, 1 })
+            {
+                list.AddItemCommand.Execute(null);
+                var transfer = (StockTransferService)Client.OpenedWindows.Last();
+                transfer.CurrentItem.Name = "Reyon dolumu";
+                var entry = transfer.EmptyItem;
+                transfer.SelectedItem = entry;
+                entry.StockItem = boxes;
+                entry.Amount = packages;
+                entry.PackageCount = 12;
+                entry.NewProductId = tea.Id;
+                entry.NewShelfCell = DataSource.ShelfCells.GetByCode("B-1-1");
+                Assert.True(transfer.StartTransferEnabled);
+                transfer.StartTransferCommand.Execute(null);
+                Assert.False(entry.RemoveEnabled);
+            }
+
+            Assert.Equal(2, stock.GetStockAmount(box));
+            var units = DataSource.StockItems.GetItems().Single(i => i.ShelfCell == "B-1-1");
+            Assert.Same(tea, units.Product);
+            Assert.Equal(36, units.Amount);
+            Assert.Equal(25m / 12, units.Price);
+            list.GetItemsCommand.Execute(null);
+            Assert.All(list.Items, t => Assert.Equal(StockTransferStatus.Completed, t.Status));
+            list.SelectedItem = list.Items.First();
+            Assert.False(list.CanBeDeletedItem);
+        }
     }
 }

@@ -650,7 +650,9 @@ namespace ERP.Service.Stock
                         ((IntFilter) filters[0]).Value = entry.NewProductId;
                         ((TextFilter) filters[3]).Value = entry.NewShelfCell;
 
-                        ((DecimalFilter)filters[1]).Value = entry.StockItem.Price;
+                        // The target is found by the unit price it is created with.
+                        decimal unitPrice = entry.StockItem.Price / entry.PackageCount;
+                        ((DecimalFilter)filters[1]).Value = unitPrice;
                         ((DateTimeFilter)filters[2]).Value = entry.StockItem.ExpirationDate;
 
                         DataList<StockItem> stockItems = DataSource.StockItems.GetItems(filters);
@@ -660,10 +662,10 @@ namespace ERP.Service.Stock
                         {
                             item = new StockItem
                             {
-                                Product = entry.StockItem.Product,
+                                Product = (Product)DataSource.Products.GetItemById(entry.NewProductId),
                                 ExpirationDate = entry.StockItem.ExpirationDate,
                                 ShelfCell = entry.NewShelfCell,
-                                Price = entry.StockItem.Price / entry.PackageCount
+                                Price = unitPrice
                             };
                             DataSource.StockItems.Add(item);
                         }

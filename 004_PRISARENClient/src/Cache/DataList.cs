@@ -173,8 +173,9 @@ namespace PRISAREN.Client.Cache
             {
                 if (DataSet != null)
                 {
-                    Thread.CurrentThread.GetHashCode();
-                    if (this.dataLoading)
+                    // The loading thread reads the list itself while it merges a response, so
+                    // only other threads wait.
+                    if (this.dataLoading && this.loadingThreadId != Thread.CurrentThread.GetHashCode())
                     {
                         lock (this.dataLoadingLockObject)
                         {
