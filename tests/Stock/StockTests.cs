@@ -209,5 +209,60 @@ namespace ERP.Tests.Stock
             list.SelectedItem = list.Items.First();
             Assert.False(list.CanBeDeletedItem);
         }
+    
+        [Fact]
+        public void AShelfLayoutHasAUniqueCodeAndCannotShrinkOverCellsThatHoldStock()
+        {
+            GiveAccount("BD_K", "RayonManagement");
+            var list = GetService<StockService>().StockSchemeCollection;
+            StockSchemeService Open(StockScheme scheme)
+            {
+                if (scheme == null)
+                {
+                    list.AddItemCommand.Execute(null);
+                }
+                else
+                {
+                    list.SelectedItem = scheme;
+                    list.EditItemCommand.Execute(null);
+                }
+                return (StockSchemeService)Client.OpenedWindows.Last();
+            }
+
+            var form = Open(null);
+            form.Name = "Raf A";
+            form.Code = "A";
+            form.ColumnCount = 3;
+            form.RowCount = 2;
+            Assert.True(form.Save());
+            var twin = Open(null);
+            twin.Name = "Raf A2";
+            twin.Code = "A";
+            twin.ColumnCount = twin.RowCount = 1;
+            Assert.False(twin.Save());
+            Assert.Equal(new[] { "Aynı koda sahip reyon bulunmaktadır!" }, twin.GetErrors("Code"));
+            Assert.Equal(2, DataSource.ShelfCells.GetByCode("A-3-2").Row);
+            Assert.Equal(6, DataSource.ShelfCells.GetByScheme("A").Count);
+
+            var scheme = form.CurrentItem;
+            Open(scheme).RowCount = 1;
+            var stockItem = AddStock(AddProduct("Çay", "111", 5), 4, "A-2-2");
+            DataSource.SaveChanges();
+            var shrink = Open(scheme);
+            shrink.RowCount = 1;
+            Assert.False(shrink.Save());
+            Assert.Equal(new[] { "Raflar dolu olduğu için satır azaltamazsınız!" }, shrink.GetErrors("RowCount"));
+            shrink.RowCount = 2;
+            shrink.ColumnCount = 1;
+            Assert.False(shrink.Save());
+
+            stockItem.Amount = 0;
+            DataSource.StockItems.Update(stockItem);
+            DataSource.SaveChanges();
+            shrink = Open(scheme);
+            shrink.RowCount = 1;
+            Assert.True(shrink.Save());
+            Assert.Equal(3, DataSource.ShelfCells.GetByScheme("A").Count);
+        }
     }
 }

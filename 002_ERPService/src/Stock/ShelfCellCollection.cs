@@ -41,8 +41,8 @@ namespace ERP.Service.Stock
         {
             get
             {
-                // Built once and not cleared by Refresh, so stock moved later is not reflected
-                // here.
+                // Built on first read after ContainsStock clears it, so each check sees the
+                // stock as it is then.
                 if (_stockItemsByShelfCell == null)
                 {
                     _stockItemsByShelfCell = new Dictionary<string, List<StockItem>>();
@@ -51,8 +51,8 @@ namespace ERP.Service.Stock
                     foreach (var stockItem in stockItems)
                     {
                         // Stock without a shelf cell is ignored so it never counts as occupying a
-                        // cell.
-                        if (String.IsNullOrEmpty(stockItem.ShelfCell))
+                        // cell, and so is an emptied item, which stays on record.
+                        if (String.IsNullOrEmpty(stockItem.ShelfCell) || stockItem.Amount <= 0)
                         {
                             continue;
                         }
@@ -162,6 +162,7 @@ namespace ERP.Service.Stock
         /// </summary>
         public bool ContainsStock(StockScheme scheme, int? minRow, int? minColumn)
         {
+            _stockItemsByShelfCell = null;
             var result = GetByScheme(scheme.Code);
 
             if(result != null)
