@@ -1,5 +1,6 @@
 using ERP.Model.Catalog;
 using ERP.Model.Framework;
+using ERP.Model.Purchasing;
 using ERP.Model.Sales;
 using ERP.Model.Stock;
 using ERP.Service.Stock;
@@ -263,6 +264,51 @@ namespace ERP.Tests.Stock
             shrink.RowCount = 1;
             Assert.True(shrink.Save());
             Assert.Equal(3, DataSource.ShelfCells.GetByScheme("A").Count);
+        }
+    
+        [Fact]
+        public void TheTransactionListIsFilteredByProductNameDateAndType()
+        {
+            GiveAccount("BD_K", "RayonManagement");
+            var tea = AddProduct("Çay", "111", 5);
+            AddStock(tea, 10, "A-1-1");
+            var sugar = AddProduct("Şeker", "222", 2);
+            AddStock(sugar, 10, "A-1-1");
+            DataSource.SaveChanges();
+            var stock = GetService<StockService>();
+            foreach (var (product, day) in new[] { (tea, 5), (sugar, 6) })
+            {
+                stock.UpdateStock(new SalesOrder
+                {
+                    Date = new DateTime(2026, 1, day),
+                    OrderItems = new List<SalesOrderItem> { new SalesOrderItem { Id = day, Product = product, Amount = 2 } }
+                });
+            }
+            stock.UpdateStock(new PurchasingOrder
+            {
+                Date = new DateTime(2026, 1, 7),
+                OrderItems = new List<PurchasingOrderItem> { new PurchasingOrderItem { Id = 1, Product = tea, Amount = 5, Price = 5, ShelfCell = "A-1-1" } }
+            });
+            DataSource.SaveChanges();
+
+            var list = stock.TransactionCollection;
+            var filters = (TransactionFilters)list.FilterContext;
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(3, list.Count);
+            filters.Type.Value = TransactionType.Sales;
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(new[] { tea, sugar }, list.Items.Select(t => t.StockItem.Product));
+            filters.Name.Value = "Ça";
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(new DateTime(2026, 1, 5), list.Items.Single().TransactionDate);
+            filters.Type.Value = default(TransactionType);
+            filters.TransactionStartDate.Value = new DateTime(2026, 1, 6);
+            filters.TransactionEndDate.Value = new DateTime(2026, 1, 7);
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(TransactionType.Purchasing, list.Items.Single().Type);
+            Assert.Equal(13, list.Items.Single().StockItem.Amount);
+            Assert.True(list.ShelfCellVisible);
+            Assert.False(list.CanBeEditItem);
         }
     }
 }

@@ -425,6 +425,9 @@ namespace PRISAREN.Client.Cache
                     {
                         JsonConvert.PopulateObject(data, iv.Item, _updateSettings);
                         iv.Data = data;
+                        // Kept, so the same stored version read again does not overwrite
+                        // changes made to the instance since.
+                        iv.MaxDbTime = version;
                     }
                     item = iv.Item;
                 }
