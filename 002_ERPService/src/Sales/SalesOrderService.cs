@@ -1303,8 +1303,8 @@ namespace ERP.Service.Sales
             {
                 searchKey = searchKey.ToUpper();
 
-                int key = 0;
-                if (int.TryParse(searchKey, out key))
+                long key = 0;
+                if (long.TryParse(searchKey, out key))
                 {
                     return DataSource.Customers.GetItems().Where(c => !c.Deactive && c.Phone != null && c.Phone.Contains(searchKey)).ToList();
                 }
@@ -1426,10 +1426,20 @@ namespace ERP.Service.Sales
             OpenSerialPort();
         }
 
+        /// <summary>
+        /// A new order starts without the previous order's discounts; its totals are zeroed after
+        /// this.
+        /// </summary>
         protected override void ClearProperties()
         {
             base.ClearProperties();
             SelectedCard = null;
+            if (IsNew)
+            {
+                SelectedDiscountRate = 0;
+                FixDiscount = 0;
+                Discount = null;
+            }
         }
 
         protected override void OnAfterClosed()

@@ -644,8 +644,8 @@ namespace PRISAREN.Client.Cache
         #region InitializedConfiguration
 
         /// <summary>
-        /// Used when filling existing instances; null values are included so they overwrite, and
-        /// lists are replaced rather than appended to, so child lines are not doubled.
+        /// Used when filling existing instances; null values are included and lists are replaced,
+        /// so they overwrite.
         /// </summary>
         JsonSerializerSettings _updateSettings = new JsonSerializerSettings()
         {
