@@ -3,6 +3,7 @@ using ERP.Model.Framework;
 using ERP.Model.Purchasing;
 using ERP.Model.Sales;
 using ERP.Model.Stock;
+using ERP.Service.Sales;
 using ERP.Service.Stock;
 using ERP.Tests.Service;
 using System;
@@ -17,7 +18,14 @@ namespace ERP.Tests.Stock
     {
         private Product AddProduct(string name, string barcode, decimal purchasingPrice)
         {
-            var product = new Product { Name = name, Barcode = barcode, Price = new Price { PurchasingPrice = purchasingPrice } };
+            var product = new Product
+            {
+                Name = name,
+                Barcode = barcode,
+                SalesPrice = 10,
+                QuantityType = new QuantityType { UpdateQuantity = true, IsInteger = true, DefaultValue = 1 },
+                Price = new Price { PurchasingPrice = purchasingPrice, TaxType = new TaxType { Rate = 18 } }
+            };
             DataSource.Products.Add(product);
             return product;
         }
@@ -78,19 +86,17 @@ namespace ERP.Tests.Stock
             list.GetItemsCommand.Execute(null);
             Assert.Equal(4, list.Items.Single().Amount);
 
-            var order = new SalesOrder
-            {
-                OrderNo = 7,
-                Date = new DateTime(2026, 1, 5),
-                OrderItems = new List<SalesOrderItem> { new SalesOrderItem { Id = 1, Product = tea, Amount = 10, NetPrice = 20, TotalPrice = 200 } }
-            };
-            stock.UpdateStock(order);
-            DataSource.SaveChanges();
+            // A POS sale of 10 with 7 in stock.
+            GetService<SalesService>().OrderCollection.AddItemCommand.Execute(null);
+            var pos = (SalesOrderService)Client.OpenedWindows.Last();
+            pos.EmptyOrderItem.Product = tea;
+            pos.OrderItems.First().Amount = 10;
+            pos.CompleteOrderCommand.Execute(null);
 
             Assert.Equal(0, stock.GetStockAmount(tea));
             Assert.Equal(10, stock.GetStockAmount(sugar));
             var check = DataSource.InventoryCheckList.GetItems().Single();
-            Assert.Equal("Sipariş No: 7", check.Name);
+            Assert.Equal("Sipariş No: " + DataSource.SalesOrders.GetItems().Single().OrderNo, check.Name);
             Assert.Equal(InventoryCheckStatus.Approved, check.Status);
             Assert.Equal(3, check.Items.Single().Difference);
             Assert.Equal(10, DataSource.Transactions.GetItems().Where(t => t.Type == TransactionType.Sales).Sum(t => t.Amount));
