@@ -6,6 +6,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using ERP.Model.Sales;
+using ERP.Service.Framework;
 using ERP.Tests.Server.Model;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -151,6 +153,30 @@ namespace ERP.Tests.Server
             local.Connect();
             Assert.Equal(JsonConvert.SerializeObject(read), JsonConvert.SerializeObject(Read(local)));
             Assert.Equal(2, local.Products.GetSequence("Parts.Id"));
+        }
+
+        [Fact]
+        public void TheErpDataSourceStoresAndReadsOnTheServerWhatItWouldInProcess()
+        {
+            ComServer server = StartServer();
+            DataSourceFactory factory = DataSourceFactory.GetInstance();
+            factory.DataBaseName = "erp" + Guid.NewGuid().ToString("N");
+            factory.DBServerPort = server.Port;
+            factory.DBServerName = "127.0.0.1";
+            try
+            {
+                Assert.False(factory.DataSource.Configuration.IsLocal);
+                factory.DataSource.Customers.Add(new Customer() { Name = "Ayşe", Surname = "Kaya" });
+                factory.DataSource.SaveChanges();
+                Assert.Equal("Ayşe Kaya", factory.DataSource.Customers.GetItems().Single().FullName);
+            }
+            finally
+            {
+                ServerConnections.GetInstance().Close();
+                factory.DBServerName = null;
+            }
+            Assert.Equal("Ayşe Kaya", factory.DataSource.Customers.GetItems().Single().FullName);
+            factory.DataSource.Close();
         }
 
         [Fact]
