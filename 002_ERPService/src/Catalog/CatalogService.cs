@@ -1,5 +1,6 @@
 using ERP.Model.Catalog;
 using ERP.Service.Framework;
+using ERP.Service.Framework.Attributes;
 
 namespace ERP.Service.Catalog
 {
@@ -8,6 +9,12 @@ namespace ERP.Service.Catalog
     /// </summary>
     public class CatalogService : ServiceBase
     {
+        /// <summary>
+        /// The catalog page of the sales product's side menu is usable.
+        /// </summary>
+        [Permission(AvailablePackages = "BD_A,BD_B,BD_K")]
+        public bool Enabled { get { return ActionAllowed(); } }
+
         private QuantityType _defaultQuantityType;
         /// <summary>
         /// Quantity type of a line that has no product yet: counted in whole units, one by default,

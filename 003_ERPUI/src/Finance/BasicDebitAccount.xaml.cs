@@ -1,11 +1,8 @@
 using ERP.Model;
 using ERP.Model.Common;
-using ERP.Service.Banking;
 using ERP.Service.Framework;
-using ERP.UI.Data;
 using System.Windows;
 using System.Windows.Controls;
-using ERP.UI.Banking;
 
 namespace ERP.UI.Finance
 {

@@ -277,6 +277,12 @@ namespace ERP.UI.Framework
             control.SetDisplayText(e.NewValue);
         }
 
+        public ControlTemplate ContentTemplate
+        {
+            get { return (ControlTemplate)GetValue(ContentTemplateProperty); }
+            set { SetValue(ContentTemplateProperty, value); }
+        }
+
         public int MaxPopupHeight
         {
             get { return (int)GetValue(MaxPopUpHeightProperty); }
@@ -683,6 +689,10 @@ namespace ERP.UI.Framework
             ListBox = Template.FindName(PartSelector, this) as ListBox;
             PopupButton = Template.FindName(PartOpenPopup, this) as Button;
             DataGrid = Template.FindName(PartDataGrid, this) as DataGrid;
+            if (PopupButton != null)
+            {
+                PopupButton.Click += (s, e) => IsDropDownOpen = !IsDropDownOpen;
+            }
             if (Editor != null)
             {
                 if (MulptipleSelectMode)

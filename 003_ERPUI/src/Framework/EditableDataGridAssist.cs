@@ -16,7 +16,7 @@ namespace ERP.UI.Framework
         DependencyProperty.RegisterAttached("EnableEditOnFocus", typeof(bool), typeof(EditableDataGridAssist), new PropertyMetadata(false, EnableEditOnFocusPropertyChangedCallback));
 
 
-        public static void SetEnableEditBoxAssist(DependencyObject element, bool value)
+        public static void SetEnableEditOnFocus(DependencyObject element, bool value)
         {
             element.SetValue(EnableEditOnFocusProperty, value);
         }

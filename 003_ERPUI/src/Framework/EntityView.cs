@@ -16,7 +16,7 @@ namespace ERP.UI.Framework
         public static readonly DependencyProperty FunctionsContentProperty = DependencyProperty.Register("FunctionsContent", typeof(object), typeof(EntityView), new FrameworkPropertyMetadata(null));
         public static readonly DependencyProperty HelpContentProperty = DependencyProperty.Register("HelpContent", typeof(object), typeof(EntityView), new FrameworkPropertyMetadata(null));
         public static readonly DependencyProperty InformationContentProperty = DependencyProperty.Register("InformationContent", typeof(object), typeof(EntityView), new FrameworkPropertyMetadata(null));
-        public static readonly DependencyProperty FunctionsPanelHeightProperty = DependencyProperty.Register("FunctionsPanelHeight", typeof(double), typeof(EntityView), new FrameworkPropertyMetadata(null));
+        public static readonly DependencyProperty FunctionsPanelHeightProperty = DependencyProperty.Register("FunctionsPanelHeight", typeof(double), typeof(EntityView), new FrameworkPropertyMetadata(double.NaN));
         /// <summary>
         /// Defaults to an empty string rather than null, so title bindings get text even when
         /// unset.
@@ -101,11 +101,14 @@ namespace ERP.UI.Framework
         }
 
 
-        public object FunctionsPanelHeight
+        /// <summary>
+        /// NaN (the default) sizes the functions panel to its content.
+        /// </summary>
+        public double FunctionsPanelHeight
         {
             get
             {
-                return this.GetValue(FunctionsPanelHeightProperty);
+                return (double)this.GetValue(FunctionsPanelHeightProperty);
             }
             set
             {

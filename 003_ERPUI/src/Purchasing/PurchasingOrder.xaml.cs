@@ -1,7 +1,5 @@
 using ERP.Model.Purchasing;
 using ERP.Service.Purchasing;
-using ERP.Service.Purchasing.Model;
-using ERP.Service.Purchasing.ProxyService;
 using ERP.UI.Framework;
 using System.Windows;
 using System.Windows.Controls;

@@ -1,4 +1,3 @@
-using ERP.Service.Sales.Model;
 using System.Windows;
 using System.Windows.Controls;
 

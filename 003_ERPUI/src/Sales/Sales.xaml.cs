@@ -1,6 +1,4 @@
 using ERP.Model.Sales;
-using ERP.Service.Sales.Model;
-using ERP.Service.Sales.ProxyService;
 using ERP.UI.Framework;
 using System.Windows;
 using System.Windows.Controls;

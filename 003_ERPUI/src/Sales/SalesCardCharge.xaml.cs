@@ -1,6 +1,5 @@
 using ERP.Model.Sales;
 using ERP.Service.Sales;
-using ERP.Service.Sales.Model;
 using ERP.UI.Framework;
 using System;
 using System.Windows;

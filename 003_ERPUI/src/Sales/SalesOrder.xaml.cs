@@ -3,8 +3,6 @@ using ERP.Model.Sales;
 using ERP.Service.Framework;
 using ERP.Service.Purchasing;
 using ERP.Service.Sales;
-using ERP.Service.Sales.Model;
-using ERP.Service.Sales.ProxyService;
 using ERP.UI.Framework;
 using PRISAREN.Client.Proxy;
 using System;

@@ -1,8 +1,6 @@
 using ERP.Model.Purchasing;
 using ERP.Model.Sales;
 using ERP.Service.Purchasing;
-using ERP.Service.Sales.Model;
-using ERP.Service.Sales.ProxyService;
 using ERP.UI.Framework;
 using System.Windows;
 using System.Windows.Controls;

@@ -60,6 +60,24 @@ namespace ERP.UI.Framework.Containers
         }
 
         /// <summary>
+        /// Maps the report services whose details the home page opens to their report pages; any
+        /// other service type gets null.
+        /// </summary>
+        public override Type GetPageTypeByServiceType(Type serviceType)
+        {
+            switch (serviceType)
+            {
+                case Type _ when serviceType == typeof(ERP.Service.Raports.GeneralStockReportService):
+                    return typeof(ERP.UI.Raports.GeneralStockReport);
+                case Type _ when serviceType == typeof(ERP.Service.Raports.ExpirationDateReportService):
+                    return typeof(ERP.UI.Raports.ExpirationDateReport);
+                case Type _ when serviceType == typeof(ERP.Service.Raports.CreditDebitReportService):
+                    return typeof(ERP.UI.Raports.CreditDebitReport);
+            }
+            return null;
+        }
+
+        /// <summary>
         /// Maps a page type to the service it is bound to. Unlisted page types return null. Each
         /// call asks Client directly and does not read the lazily cached properties below.
         /// </summary>
@@ -157,9 +175,13 @@ namespace ERP.UI.Framework.Containers
                 }
 
                 // DataContext is set before AddControl, so the control is registered already bound
-                // to its service. It is registered under service.Id.
-                control.DataContext = service;
-                this.AddControl(service.Id, control);
+                // to its service. It is registered under service.Id. A service without a view
+                // returns null and registers nothing.
+                if (control != null)
+                {
+                    control.DataContext = service;
+                    this.AddControl(service.Id, control);
+                }
             }
 
             return control;

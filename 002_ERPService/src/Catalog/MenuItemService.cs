@@ -1,0 +1,12 @@
+using ERP.Service.Framework;
+
+namespace ERP.Service.Catalog
+{
+    /// <summary>
+    /// The service of the menu item dialog of the restaurant product. The screens' containers map it to its view; nothing in the
+    /// services opens it or uses a member of it yet.
+    /// </summary>
+    public class MenuItemService : ServiceBase
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace ERP.UI.Catalog
+{
+    /// <summary>
+    /// The dialog of the Catalog.PrintProductLabelService, which has no members yet: its title and a close button.
+    /// </summary>
+    public partial class PrintProductLabel : UserControl
+    {
+        public PrintProductLabel()
+        {
+            InitializeComponent();
+        }
+    }
+}
