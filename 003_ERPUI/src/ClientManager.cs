@@ -156,8 +156,16 @@ namespace ERP.UI
             });
         }
 
+        /// <summary>
+        /// Shows the page of the service; a report without details hands over no service and
+        /// opens nothing.
+        /// </summary>
         public override void OpenPage(ServiceBase service)
         {
+            if (service == null)
+            {
+                return;
+            }
             DispatcherInvoke(() => Container.GetPage(service));
         }
 

@@ -706,6 +706,9 @@ namespace ERP.UI.Framework
                 Editor.PreviewKeyDown += OnEditorKeyDown;
                 Editor.TextChanged += Editor_TextChanged;
                 Editor.LostFocus += OnEditorLostFocus;
+                // Focus given to the control goes on to the editor.
+                GotFocus -= AutoCompleteTextBox_GotFocus;
+                GotFocus += AutoCompleteTextBox_GotFocus;
 
                 FocusManager.SetFocusedElement(this, Editor);
                 if (IsFocused)
