@@ -300,15 +300,17 @@ namespace ERP.Service.Raports
             };
             var endDateFilter = new DateTimeFilter
             {
-                FieldName = "Date",
+                FieldName = "TransactionDate",
                 FilterType = FilterType.LessOrEqual,
                 Value = EndDate
             };
 
+            // Stock carries forward, so transactions before the start count too; those after the
+            // end are left out.
             filterContext.AddFilter(endDateFilter);
 
             stocks = await DataSource.StockItems.GetItemsAsync();
-            transactions = await DataSource.Transactions.GetItemsAsync();
+            transactions = await DataSource.Transactions.GetItemsAsync(filterContext);
 
             // Freshly loaded data needs the grouped details rebuilt on the next calculation.
             CalculateDetails = true;
@@ -444,8 +446,9 @@ namespace ERP.Service.Raports
                                 }
                             }
                             // Stores the running stock amount after this transaction, keyed by
-                            // transaction id, for the period slot.
-                            info.StockValues[i].SetAmount(transaction.Id, transaction.CurrentStockAmount);
+                            // transaction id, for the period slot. A transaction keeps the level
+                            // before it (StockAmount); an exit lowers it, any other type raises it.
+                            info.StockValues[i].SetAmount(transaction.Id, transaction.StockAmount + (transaction.Type == TransactionType.Exit ? -transaction.Amount : transaction.Amount));
                             if (time >= transaction.TransactionDate)
                             {
                                 // Weights each movement by how long it sits before the period end:
