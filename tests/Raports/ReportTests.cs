@@ -296,7 +296,8 @@ namespace ERP.Tests.Raports
             GiveAccount("BD_D");
             StockTheShop();
             PayCheck(new DateTime(2024, 3, 13, 20, 0, 0), 1, (_tea, 2));
-            PayCheck(new DateTime(2024, 3, 14, 20, 0, 0), 2, (_tea, 1), (_sugar, 1));
+            PayCheck(new DateTime(2024, 3, 14, 20, 0, 0), 2, (_tea, 1), (_sugar, 1), (_tea, -1));
+            PayCheck(new DateTime(2024, 3, 14, 21, 0, 0), -1, (_tea, 3));
 
             var report = LastWeekByDay(GetService<CheckOrderReportService>());
             await report.Refresh();
@@ -306,8 +307,8 @@ namespace ERP.Tests.Raports
         }
 
         /// <summary>
-        /// A restaurant check: the lines are sent to the kitchen, then paid in full in cash (1) or
-        /// by card.
+        /// A restaurant check: the lines are sent to the kitchen (a negative quantity is cancelled
+        /// after sending), then paid in full in cash (1) or by card, or cancelled (-1).
         /// </summary>
         private void PayCheck(DateTime date, int paymentType, params (Product MenuItem, decimal Quantity)[] lines)
         {
@@ -317,13 +318,27 @@ namespace ERP.Tests.Raports
             foreach (var line in lines)
             {
                 var item = check.GetItemService(line.MenuItem);
-                item.Quantity = line.Quantity;
+                item.Quantity = Math.Abs(line.Quantity);
                 item.SaveCommand.Execute(null);
             }
             check.SendCommand.Execute(null);
-            check.SelectedPaymentType = paymentType;
-            check.PaymentAmount = check.RemainingTotal;
-            check.AddPayment();
+            for (int i = 0; i < lines.Length; i++)
+            {
+                if (lines[i].Quantity < 0)
+                {
+                    ((CheckOrderItemService)check.OrderItems[i]).Cancel();
+                }
+            }
+            if (paymentType < 0)
+            {
+                check.CancelOrderCommand.Execute(null);
+            }
+            else
+            {
+                check.SelectedPaymentType = paymentType;
+                check.PaymentAmount = check.RemainingTotal;
+                check.AddPayment();
+            }
             Client.Now = Now;
         }
 

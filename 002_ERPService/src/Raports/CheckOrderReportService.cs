@@ -146,7 +146,8 @@ namespace ERP.Service.Raports
 
         protected override void CalculateResultSets()
         {
-            foreach (var item in _checkOrders)
+            // Cancelled checks are left out.
+            foreach (var item in _checkOrders.Where(o => o.Status != OrderStatus.Canceled))
             {
                 CheckOrderLoading(item);
             }
@@ -163,7 +164,7 @@ namespace ERP.Service.Raports
                 // The map lives across orders until Clear, so each menu item gets one
                 // ResultsBySales entry in total.
                 Dictionary<int, int> itemIndexs = _itemIndexs;
-                foreach (var checkOrderItem in item.OrderItems)
+                foreach (var checkOrderItem in item.OrderItems.Where(i => i.Status != OrderStatus.Canceled))
                 {
                     int index;
                     if (!itemIndexs.TryGetValue(checkOrderItem.MenuItem.Id, out index))

@@ -872,8 +872,8 @@ namespace ERP.Service.Stock
                 for (int i = 0; i < checkorder.OrderItems.Count; i++)
                 {
                     CheckOrderItem orderItem = checkorder.OrderItems[i];
-                    // Lines without a menu item or a positive amount are ignored.
-                    if (orderItem.MenuItem != null && orderItem.Amount > 0)
+                    // Lines without a menu item or a positive amount, and cancelled lines, are ignored.
+                    if (orderItem.MenuItem != null && orderItem.Amount > 0 && orderItem.Status != OrderStatus.Canceled)
                     {
                         FilterContext filters = new FilterContext();
                         filters.AddFilter(new EntityFilter<Product> {FieldName = "ProductId", Value = orderItem.MenuItem, ValueProperty = "Id", FilterType = FilterType.Equal});
