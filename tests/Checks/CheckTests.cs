@@ -161,6 +161,10 @@ namespace ERP.Tests.Checks
             AddLine(manager, table, meatballs, 2);
             var check = manager.SelectedOrder;
             check.SendCommand.Execute(null);
+            // A sent line cancelled later draws no stock when the check completes.
+            check.SelectedOrderItem = AddLine(manager, table, meatballs, 1);
+            check.SendCommand.Execute(null);
+            check.CancelItemCommand.Execute(null);
             Assert.Equal(200, check.TotalPrice);
 
             check.SelectedDiscountRate = 2;
@@ -171,6 +175,9 @@ namespace ERP.Tests.Checks
             Assert.Equal(180, check.RemainingTotal);
             check.PaymentCommand.Execute(null);
             Assert.Equal(180, check.PaymentAmount);
+            // "Ödeme" inside the open check window opens no second copy of it.
+            check.PaymentCommand.Execute(null);
+            Assert.Single(Client.OpenedWindows, w => w == check);
 
             check.SelectedPaymentType = 1;
             check.PaymentAmount = 50;
@@ -234,7 +241,7 @@ namespace ERP.Tests.Checks
         }
 
         [Fact]
-        public void AReopenedCheckKeepsTheChosenOptionsOfItsLines()
+        public void AReopenedCheckKeepsTheChosenOptionsOfItsLinesAndItsDiscount()
         {
             var size = Title(false, new OptionItem { Name = "Küçük", Price = 1 }, new OptionItem { Name = "Büyük", Price = 2 });
             size.IsMandatory = true;
@@ -244,6 +251,7 @@ namespace ERP.Tests.Checks
             var soup = AddMenuItem("Çorba", 30);
             var manager = GetService<CheckManagerService>();
             AddLine(manager, Table(manager, 2), pizza, 1, "Büyük", "Zeytin");
+            manager.SelectedOrder.SelectedDiscountRate = 1;
             manager.SelectedOrder.SendCommand.Execute(null);
 
             DataSource.RefreshDataSets();
@@ -253,7 +261,8 @@ namespace ERP.Tests.Checks
             var line = (CheckOrderItemService)check.OrderItems.First();
             Assert.Equal(new[] { "Büyük", "Zeytin" }, line.OptionInstances.Select(i => i.Description));
             Assert.True(check.PaymentEnabled);
-            Assert.Equal(84 + 30, check.TotalPrice);
+            Assert.Equal(1, check.SelectedDiscountRate);
+            Assert.Equal((84 + 30) * 0.9m, check.TotalPrice);
         }
 
         private class FailingClock : TestClientManager

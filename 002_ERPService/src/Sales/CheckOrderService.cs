@@ -274,6 +274,7 @@ namespace ERP.Service.Sales
         #region Payment
 
         private ICommand _paymentCommand;
+        private bool _windowOpened;
 
         public ICommand PaymentCommand
         {
@@ -283,9 +284,14 @@ namespace ERP.Service.Sales
                 {
                     _paymentCommand = new RelayCommand(p =>
                     {
-                        // The payment window opens with the full remaining total as the amount.
+                        // The payment window opens with the full remaining total as the amount,
+                        // and only when it is not open already.
                         PaymentAmount = this.RemainingTotal;
-                        Client.OpenWindow(this, true);
+                        if (!_windowOpened)
+                        {
+                            _windowOpened = true;
+                            Client.OpenWindow(this, true);
+                        }
                     });
                 }
                 return _paymentCommand;
@@ -336,6 +342,14 @@ namespace ERP.Service.Sales
             {
                 CurrentItem.Payments = new List<SalesPaymentBase>();
             }
+            // The stored rate (0, 10 or 20) is shown again as its index.
+            SelectedDiscountRate = (int)(CurrentItem.DiscountRate / 10);
+        }
+
+        protected override void OnAfterClosed()
+        {
+            base.OnAfterClosed();
+            _windowOpened = false;
         }
 
         private int _selectedPaymentType;
@@ -543,6 +557,7 @@ namespace ERP.Service.Sales
             {
                 CurrentItem.StartDate = this.Client.ServerNow;
             }
+            CurrentItem.DiscountRate = DiscountRate;
             _paymentAmmountList = null;
             OnPropertyChanged("SendEnabled");
             OnPropertyChanged("PaymentEnabled");

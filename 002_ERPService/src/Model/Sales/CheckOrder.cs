@@ -23,6 +23,7 @@ namespace ERP.Model.Sales
         public List<CheckOrderItem> OrderItems { get; set; }
         public decimal Price { get; set; }
         public decimal TotalDiscount { get; set; }
+        public decimal DiscountRate { get; set; }
         public decimal TotalPrice { get; set; }
         public decimal TotalTaxAmount { get; set; }
     }
