@@ -138,6 +138,9 @@ namespace ERP.UI.Framework.Containers
                     case Service.Sales.CheckOrderService _:
                         control = new UI.Sales.CheckOrder();
                         break;
+                    case Service.Sales.PaymentService _:
+                        control = new UI.Sales.SalesPayment();
+                        break;
 
                     //Purchasing
                     case Service.Purchasing.PurchasingOrderService _:
@@ -163,6 +166,14 @@ namespace ERP.UI.Framework.Containers
                         break;
                     case Service.Stock.StockTransferService _:
                         control = new UI.Stock.StockTransfer();
+                        break;
+                    case Service.Stock.InventoryCheckUploadService _:
+                        control = new UI.Stock.InventoryCheckUpload();
+                        break;
+
+                    //Finance
+                    case Service.Finance.BasicDebitAccountService _:
+                        control = new UI.Finance.BasicDebitAccount();
                         break;
 
                     //Authentication
