@@ -1,6 +1,8 @@
 using ERP.Service.Configuration;
+using ERP.Service.Framework;
 using ERP.UI.Framework.Containers;
 using System.Windows;
+using System.Windows.Threading;
 
 namespace ERP.UI
 {
@@ -20,6 +22,7 @@ namespace ERP.UI
             ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
             Client = new ClientManager();
+            DispatcherUnhandledException += OnDispatcherUnhandledException;
             // The first read loads the settings (ConfigurationService.Load), which configure the
             // data source.
             AccountService account = Client.ConfigurationService.AccountService;
@@ -35,6 +38,29 @@ namespace ERP.UI
                 return;
             }
             ShowShell();
+        }
+
+        /// <summary>
+        /// An exception that a command throws is logged and shown as the services show theirs, and
+        /// the program goes on. While no window is shown (before the login, and between the login
+        /// and the main window) there is nothing to go on with, and it ends the program.
+        /// </summary>
+        private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
+        {
+            if (MainWindow == null || !MainWindow.IsVisible)
+            {
+                return;
+            }
+            e.Handled = true;
+            try
+            {
+                Client.LogAndShowException(e.Exception);
+            }
+            catch
+            {
+                // The log goes to the database; when that fails too, the message is still shown.
+                Client.ShowMessage(e.Exception.Message, MessageType.Error);
+            }
         }
 
         /// <summary>

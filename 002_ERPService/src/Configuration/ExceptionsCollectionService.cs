@@ -25,6 +25,11 @@ namespace ERP.Service.Configuration
                 return false;
             }
         }
+        // An entry is not opened for adding or editing: the list has no entry screen.
+        [Permission(Disabled = true)]
+        public override bool CanBeAddNewItem { get { return false; } }
+        [Permission(Disabled = true)]
+        public override bool CanBeEditItem { get { return false; } }
 
         public AccountService Account
         {
