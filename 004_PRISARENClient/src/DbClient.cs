@@ -170,12 +170,11 @@ namespace PRISAREN.Client
         }
 
         /// <summary>
-        /// True when a database server answers on the server name (host or IP) at the configured
-        /// port.
+        /// True when a database server answers on the server name (host or IP) at the port.
         /// </summary>
-        public bool TestConnection(string server)
+        public static bool TestConnection(string server, int port)
         {
-            if (string.IsNullOrEmpty(server) || Configuration == null)
+            if (string.IsNullOrEmpty(server))
             {
                 return false;
             }
@@ -183,7 +182,7 @@ namespace PRISAREN.Client
             {
                 using (TcpClient client = new TcpClient())
                 {
-                    return client.ConnectAsync(server, Configuration.Port).Wait(3000) && client.Connected;
+                    return client.ConnectAsync(server, port).Wait(3000) && client.Connected;
                 }
             }
             catch (Exception)

@@ -5,9 +5,12 @@ using ERP.Tests.Service;
 using Newtonsoft.Json.Linq;
 using System;
 using System.ComponentModel;
+using System.Configuration;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using Xunit;
 
@@ -38,11 +41,11 @@ namespace ERP.Tests.Configuration
             database.UseServer = true;
             database.DataBaseServer = "127.0.0.1";
             database.ServerPort = port;
-            // Nothing listens there (and 004 has no server connection yet): the reconnect fails.
-            Record.Exception(() => database.SaveCommand.Execute(null));
-            Assert.False(DataSource.Configuration.IsLocal);
-            Assert.Equal("127.0.0.1", DataSource.Configuration.Ip);
-            Assert.Equal(port, DataSource.Configuration.Port);
+            // Nothing listens there: refused with the message before anything is saved or reconnected.
+            database.SaveCommand.Execute(null);
+            Assert.Equal("Bağlantı başarısız! Veri tabanınına Bağlanılamadı!", database.ServerTest);
+            Assert.True(DataSource.Configuration.IsLocal);
+            Assert.Null(ConfigurationManager.AppSettings["DataBaseServer"]);
 
             database.UseLocalDataBase = true;
             database.SaveCommand.Execute(null);
@@ -58,6 +61,22 @@ namespace ERP.Tests.Configuration
             Assert.Equal(new[] { PaymentType.Cash, PaymentType.POS }, restarted.SalesOrderConfiguration.SelectedpaymentTypes);
             Assert.True(restarted.DatabaseConfigurationService.UseLocalDataBase);
             Assert.Equal(port, restarted.DatabaseConfigurationService.ServerPort);
+        }
+
+        [Fact]
+        public void TheConnectionTestTriesTheTypedServerAndPort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var database = Client.ConfigurationService.DatabaseConfigurationService;
+            database.UseServer = true;
+            database.DataBaseServer = "127.0.0.1";
+            database.ServerPort = ((IPEndPoint)listener.LocalEndpoint).Port;
+
+            database.TestConnectionCommand.Execute(null);
+            listener.Stop();
+
+            Assert.Equal("Bağlantı başarılı", database.ServerTest);
         }
 
         [Fact]

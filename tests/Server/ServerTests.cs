@@ -186,9 +186,8 @@ namespace ERP.Tests.Server
             DbClient client = new DbClient();
             client.OpenConnection(new DbConfiguration() { Name = "ServerDb", IsLocal = false, Ip = "127.0.0.1", Port = server.Port });
 
-            Assert.True(client.TestConnection("127.0.0.1"));
-            client.Configuration.Port = FreePort();
-            Assert.False(client.TestConnection("127.0.0.1"));
+            Assert.True(DbClient.TestConnection("127.0.0.1", server.Port));
+            Assert.False(DbClient.TestConnection("127.0.0.1", FreePort()));
             Assert.Equal(typeof(Db).Assembly.GetName().Version, client.PackageVersion());
         }
 

@@ -595,10 +595,7 @@ namespace ERP.Service.Configuration
                        (p) =>
                        {
                            // Tests the name as typed, whatever mode is selected.
-                           if (DataSourceFactory.GetInstance().DataSource.Client.TestConnection(DataBaseServer))
-                               ServerTest = "Bağlantı başarılı";
-                           else
-                               ServerTest = "Bağlantı başarısız! Veri tabanınına Bağlanılamadı!";
+                           TestConnection(DataBaseServer);
                        });
                 return _testConnectionCommand;
             }
@@ -628,6 +625,9 @@ namespace ERP.Service.Configuration
         /// </summary>
         public void Save()
         {
+            // A server that does not answer is refused before anything is saved or reconnected.
+            if (!UseLocalDataBase && !TestConnection(UseLocalServer ? LocalHost : DataBaseServer))
+                return;
             // Setting the settings in the config file
             System.Configuration.Configuration config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
 
@@ -656,6 +656,19 @@ namespace ERP.Service.Configuration
             // The data source is pointed at the new choice before the accounts are loaded from it.
             ConfigureDataSource();
             Configuration.AccountService.Load();
+        }
+
+        /// <summary>
+        /// Tests the server at the port on the screen and shows the result in ServerTest.
+        /// </summary>
+        private bool TestConnection(string server)
+        {
+            bool connected = PRISAREN.Client.DbClient.TestConnection(server, ServerPort);
+            if (connected)
+                ServerTest = "Bağlantı başarılı";
+            else
+                ServerTest = "Bağlantı başarısız! Veri tabanınına Bağlanılamadı!";
+            return connected;
         }
 
         bool validated = false;
