@@ -153,6 +153,40 @@ namespace ERP.Tests.Client
         }
 
         [Fact]
+        public void ANewItemJoinsAFilteredListOnlyWhenItMatches()
+        {
+            ShopDataSource db = Connect();
+            db.Customers.Add(new Customer { Name = "Anka" });
+            db.SaveChanges();
+            DataList<Customer> found = db.Customers.GetItems(new FilterContext().AddFilter(new TextFilter { FieldName = "Name", FilterType = FilterType.Like, Value = "An", ValueSuffix = FilterBase.LikeChar }));
+
+            db.Customers.Add(new Customer { Name = "Zeta Yapı" });
+            db.Customers.Add(new Customer { Name = "Antalya" });
+            db.SaveChanges();
+
+            Assert.Equal(new[] { "Anka", "Antalya" }, found.Select(c => c.Name));
+        }
+
+        [Fact]
+        public void AnEditOfAnItemReadByIdSurvivesAReadOfItsSet()
+        {
+            ShopDataSource db = Connect();
+            Customer ali = new Customer { Name = "Ali" };
+            db.Customers.Add(ali);
+            db.Customers.Add(new Customer { Name = "Can" });
+            db.SaveChanges();
+            ShopDataSource other = Connect();
+            Customer read = (Customer)other.Customers.GetItemById(ali.Id);
+            read.Name = "Ali Veli";
+            other.Customers.Update(read);
+
+            Read(other.Customers);
+            other.SaveChanges();
+
+            Assert.Equal("Ali Veli", ((Customer)Connect().Customers.GetItemById(ali.Id)).Name);
+        }
+
+        [Fact]
         public void NestedTransactionsCommitOrRollBackTheEngineAndTheCache()
         {
             ShopDataSource db = Connect();

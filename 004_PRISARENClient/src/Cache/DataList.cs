@@ -344,13 +344,13 @@ namespace PRISAREN.Client.Cache
         }
 
         /// <summary>
-        /// Always returns true. The filter result is not used.
+        /// Whether the item matches the list's filters; a list without filters takes every item.
         /// </summary>
         public bool? CheckFilters(T item)
         {
             if (FilterContext != null)
             {
-                FilterContext.ExecuteFilter(item as object);
+                return FilterContext.ExecuteFilter(item as object);
             }
             return true;
         }

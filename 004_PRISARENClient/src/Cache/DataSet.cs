@@ -164,11 +164,11 @@ namespace PRISAREN.Client.Cache
             var ci = ChangeSet.AddItem(item, ChangeState.Deleted);
             if (ci != null)
             {
-                // Removal from the current list depends on the item still matching the filter at
-                // commit time.
+                // Removed from the current list whether or not it still matches the filter: an
+                // item edited since the list was read may no longer match it.
                 ci.CommitAction = () =>
                 {
-                    if (CurrentList != null && CurrentList.CheckFilters(item) == true)
+                    if (CurrentList != null)
                         CurrentList.Remove(item);
                     if (AllItemsList != null)
                         if (CurrentList == null || CurrentList != AllItemsList)
@@ -396,9 +396,12 @@ namespace PRISAREN.Client.Cache
             if (ItemsById.TryGetValue(id, out iv) && iv.Item != null)
                 return iv.Item;
 
-            var data = DataSource.Read(Configuration.CollectionName, id);
+            // Built with the version it is read at, so a read of the set at that version does not
+            // overwrite changes made to it since.
+            long version;
+            var data = DataSource.Read(Configuration.CollectionName, id, out version);
             if (!string.IsNullOrEmpty(data))
-                return CreateInstance(data, (int)id);
+                return CreateInstance(data, (int)id, true, version);
 
             return (T)default(T);
         }

@@ -345,13 +345,20 @@ namespace PRISAREN.Client.Framework
             return Client.GetSequenceNumber(collectionName, sequenceName);
         }
 
-        /// <summary>
-        /// Returns the first raw item for the id, or null on a non-Ok status or an empty result; it
-        /// never throws on a server status.
-        /// </summary>
         public string Read(string collectionName, int id)
         {
+            long version;
+            return Read(collectionName, id, out version);
+        }
+
+        /// <summary>
+        /// Returns the first raw item for the id, or null on a non-Ok status or an empty result; it
+        /// never throws on a server status. The version is the database time it was read at.
+        /// </summary>
+        public string Read(string collectionName, int id, out long version)
+        {
             SelectResponse selrsp = Client.Read(new SelectRequest() { CollectionName = collectionName, TransactionId = TransactionId, GetById = true, Id = id });
+            version = selrsp != null ? selrsp.MaxDbTime : 0;
 
             if (selrsp != null && selrsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Ok &&
                 selrsp.Items != null && selrsp.Items.Count > 0)

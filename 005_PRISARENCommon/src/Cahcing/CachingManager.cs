@@ -161,6 +161,8 @@ namespace PRISAREN.Common.Cahcing
                     {
                         response.AddItem(dataItem);
                         response.Status = ResponseStatus.Success;
+                        // The item is read as of the collection's last update, as a list read is.
+                        response.MaxDbTime = GetCollection(request.CollectionName).LastUpdateTime;
                     }
                 }
                 else
