@@ -30,7 +30,7 @@ namespace ERP.Service.Purchasing
                 base.Product = value;
                 if (value != null)
                 {
-                    Amount = QuantityType.DefaultValue;
+                    Amount = (value.QuantityType ?? OrderService.Catalog.DefaultQuantityType).DefaultValue;
                     Price = value.Price != null ? value.Price.PurchasingPrice : 0;
                 }
                 OnPropertyChanged("Product");

@@ -7,6 +7,7 @@ namespace ERP.Model.Catalog
     /// </summary>
     public class OptionTitle
     {
+        public string Name { get; set; }
         public bool MultipleSelect { get; set; }
         public bool PriceFactorIsMultiplier { get; set; }
         public bool IsAmount { get; set; }
