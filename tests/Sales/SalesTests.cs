@@ -59,21 +59,23 @@ namespace ERP.Tests.Sales
             Assert.Equal(OrderStatus.OPEN, pos.Status);
             Assert.Equal(PaymentType.Cash, pos.PaymentType);
 
-            // By search: the picked product goes on the blank row.
-            pos.Products.SearchText = "ça";
-            pos.EmptyOrderItem.Product = (Product)pos.Products.Items.Cast<Product>().Single();
-            // By barcode, on the new blank row the screen selects; the same product again adds one.
+            // Picked by name in the product box: the product goes on the blank row.
+            pos.Products.SearchText = "pey";
+            pos.Products.SelectedItem = pos.Products.Items.Cast<Product>().Single();
+            // By barcode, on the new blank row the screen selects; the same barcode read twice
+            // adds one.
             pos.SelectedOrderItem = pos.EmptyOrderItem;
-            pos.SearchProduct("8690002");
+            pos.Products.SearchText = "8690001";
+            Assert.Empty(pos.Products.Items);
             pos.SelectedOrderItem = pos.EmptyOrderItem;
-            pos.SearchProduct("8690001");
+            Assert.Empty(pos.Products.Items);
 
             var lines = pos.OrderItems.Where(i => i.Product != null).ToList();
             Assert.Equal(2, lines.Count);
-            Assert.Equal(2, lines[0].Amount);
-            Assert.Equal(20, lines[0].TotalPrice);
-            Assert.Equal(3.05m, lines[0].TaxAmount);
-            Assert.Equal(108, lines[1].TotalPrice);
+            Assert.Equal(2, lines[1].Amount);
+            Assert.Equal(20, lines[1].TotalPrice);
+            Assert.Equal(3.05m, lines[1].TaxAmount);
+            Assert.Equal(108, lines[0].TotalPrice);
             Assert.Equal(128, pos.TotalPrice);
             Assert.Equal(11.05m, pos.TotalTax);
 
@@ -127,10 +129,12 @@ namespace ERP.Tests.Sales
             AddProducts();
             var pos = OpenSalesOrder();
             pos.EmptyOrderItem.Product = _tea;
-            pos.SaveCommand.Execute(null);
             var draft = pos.CurrentItem;
 
-            pos.AddItemCommand.Execute(null);
+            // Kept, and a new order started in the same window.
+            pos.KeepOrderCommand.Execute(null);
+            Assert.DoesNotContain(pos.Id, Client.ClosedDialogs);
+            Assert.True(pos.IsNew);
             Assert.Same(draft, pos.DraftOrderList.Single());
             pos.EmptyOrderItem.Product = _cheese;
             pos.CancelOrderCommand.Execute(null);
@@ -164,6 +168,7 @@ namespace ERP.Tests.Sales
             var pos = OpenSalesOrder();
             pos.EmptyOrderItem.Product = _tea;
             pos.OrderItems.First().PlusQuantityCommand.Execute(null);
+            pos.FixDiscount = 5;
             pos.CompleteOrderCommand.Execute(null);
             var sold = DataSource.SalesOrders.GetItems().Single();
             Assert.Equal(3, Stock(_tea));
@@ -174,7 +179,8 @@ namespace ERP.Tests.Sales
             line.Amount = 3;
             Assert.False(salesReturn.CompleteOrderEnabled);
             line.Amount = 1;
-            Assert.Equal(10, salesReturn.TotalPrice);
+            // What was paid: 15.00 for the two.
+            Assert.Equal(7.50m, salesReturn.TotalPrice);
             salesReturn.CompleteOrderCommand.Execute(null);
             Assert.Equal(OrderStatus.Completed, DataSource.SalesReturnOrders.GetItems().Single().Status);
             Assert.Equal(4, Stock(_tea));
@@ -350,7 +356,7 @@ namespace ERP.Tests.Sales
             Assert.Equal("Kayboldu", log.ChangeReason);
         }
 
-        private SalesCampaign NewCampaign(string name, decimal rate, decimal amount, int? fromHour, int toHour)
+        private SalesCampaign NewCampaign(string name, decimal rate, decimal amount, int? fromHour, int toHour, DiscountItem lineDiscount = null)
         {
             var campaigns = GetService<SalesService>().CampaignCollection;
             campaigns.AddItemCommand.Execute(null);
@@ -367,6 +373,10 @@ namespace ERP.Tests.Sales
                 rule.FullDay = false;
                 rule.StartTime = DateTime.MinValue.AddHours(fromHour.Value);
                 rule.EndTime = DateTime.MinValue.AddHours(toHour);
+            }
+            if (lineDiscount != null)
+            {
+                form.DiscountConditions.Add(lineDiscount);
             }
             form.SaveCommand.Execute(null);
             return form.CurrentItem;
@@ -390,6 +400,24 @@ namespace ERP.Tests.Sales
             Assert.Equal(108 - 10.80m, pos.TotalPrice);
             pos.CompleteOrderCommand.Execute(null);
             Assert.Equal(afternoon.Id, DataSource.SalesOrders.GetItems().Single().DiscountItem.CampaignId);
+        }
+
+        [Fact]
+        public void AWeekdayCampaignsLineDiscountAppliesOnThatWeekdayOnly()
+        {
+            GiveAccount("BD_K", "CampaignManagement");
+            Client.Now = new DateTime(2026, 3, 4, 14, 0, 0);
+            AddProducts();
+            NewCampaign("Çarşamba çayı", 0, 0, 0, 23, new DiscountItem { ProductId = _tea.Id, DiscountRate = 20 });
+
+            var wednesday = OpenSalesOrder();
+            wednesday.EmptyOrderItem.Product = _tea;
+            Assert.Equal(8, wednesday.TotalPrice);
+
+            Client.Now = Client.Now.Value.AddDays(1);
+            var thursday = OpenSalesOrder();
+            thursday.EmptyOrderItem.Product = _tea;
+            Assert.Equal(10, thursday.TotalPrice);
         }
 
         [Fact]

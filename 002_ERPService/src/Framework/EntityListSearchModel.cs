@@ -6,12 +6,11 @@ namespace ERP.Service.Framework
 {
     /// <summary>
     /// Feeds a search box: the items found for the search text by SearchFunction, and the chosen
-    /// item handed to SelectedItemChanged. The last search is kept so an unchanged text is not
-    /// searched again.
+    /// item handed to SelectedItemChanged. Each read of Items searches again, so the same barcode
+    /// read twice is matched twice.
     /// </summary>
     public class EntityListSearchModel
     {
-        private SearchKeyValue _lastSearch;
         private object _selectedItem;
 
         public Func<string, IList> SearchFunction { get; set; }
@@ -24,11 +23,7 @@ namespace ERP.Service.Framework
         {
             get
             {
-                if (_lastSearch == null || _lastSearch.Key != SearchText)
-                {
-                    _lastSearch = new SearchKeyValue { Key = SearchText, Result = SearchFunction(SearchText) };
-                }
-                return (IList)_lastSearch.Result;
+                return SearchFunction(SearchText);
             }
         }
 

@@ -407,9 +407,13 @@ namespace ERP.Service.Sales
             }
         }
 
+        /// <summary>
+        /// A product picked in the search box goes on the blank row, as a read barcode does.
+        /// </summary>
         public void ProductSelected(object product)
         {
             SelectedProduct = (Product)product;
+            SetProduct(SelectedProduct);
         }
 
         private string _cardDisplayText;
@@ -754,6 +758,32 @@ namespace ERP.Service.Sales
                     });
                 }
                 return _draftOrdersCommand;
+            }
+        }
+        #endregion.
+
+        #region KeepOrderCommand
+        private ICommand _keepOrderCommand;
+
+        /// <summary>
+        /// Keeps the open order and starts a new one; the kept order is listed in DraftOrderList
+        /// and taken up again with ChangeOrderCommand.
+        /// </summary>
+        public ICommand KeepOrderCommand
+        {
+            get
+            {
+                if (_keepOrderCommand == null)
+                {
+                    _keepOrderCommand = new RelayCommand(p =>
+                    {
+                        if (IsEditable && TotalPrice > 0 && Save())
+                        {
+                            CreateNewItem();
+                        }
+                    });
+                }
+                return _keepOrderCommand;
             }
         }
         #endregion.

@@ -1,8 +1,10 @@
 using ERP.Model.Framework;
 using ERP.Model.Sales;
+using ERP.Model.Sales.Campaign;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;
 using PRISAREN.Client.Cache;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -108,6 +110,30 @@ namespace ERP.Service.Sales
             }
             CalculateTotalPrice();
             OnPropertyChanged("OrderItems");
+        }
+
+        /// <summary>
+        /// A returned line is refunded what was paid for it: the sold line's own discount and its
+        /// share of the order discount come off, as a discount on the return line. Example: a
+        /// line of 20.00 in an order paid 130.00 for 155.50 of lines, returned whole, gives 16.72.
+        /// </summary>
+        public override DiscountItem GetAvailableDiscount(OrderItemService<SalesOrderItem> orderItemService)
+        {
+            var item = (ReturnOrderItemService)orderItemService;
+            var sold = item.SalesOrderItem;
+            var linesTotal = _salesOrder?.OrderItems.Sum(i => i.TotalPrice) ?? 0;
+            if (sold == null || sold.Amount <= 0 || linesTotal <= 0 || item.CatalogPrice == null)
+            {
+                return null;
+            }
+            var paid = Math.Round(sold.TotalPrice * item.Amount * _salesOrder.TotalPrice / (sold.Amount * linesTotal), Decimalplaces);
+            if (item.CatalogPrice.WithoutTax)
+            {
+                // The line adds its tax on top of the discounted net, so the discount is taken
+                // off the net.
+                paid = Math.Round(paid * 100 / (100 + item.TaxRate), Decimalplaces);
+            }
+            return new DiscountItem { TotalDiscount = Math.Round(item.Amount * item.Price, Decimalplaces) - paid };
         }
 
         protected override OrderItemService<SalesOrderItem> CreateNewOrderItem(SalesOrderItem orderItem = null)

@@ -1,3 +1,4 @@
+using ERP.Model.Catalog;
 using ERP.Model.Sales.Campaign;
 using ERP.Service.Framework;
 using ERP.Service.Framework.Attributes;
@@ -80,6 +81,32 @@ namespace ERP.Service.Sales.Campaign
                 return _dateTimeConditions;
             }
         }
+
+        private ObservableCollection<DiscountItem> _discountConditions;
+        /// <summary>
+        /// The line discounts, by product or category, that the sale applies to matching lines.
+        /// </summary>
+        public ObservableCollection<DiscountItem> DiscountConditions
+        {
+            get
+            {
+                if (_discountConditions == null)
+                {
+                    _discountConditions = new ObservableCollection<DiscountItem>();
+                }
+                return _discountConditions;
+            }
+        }
+
+        public List<Product> Products
+        {
+            get { return DataSource.Products.GetItems().ToList(); }
+        }
+
+        public List<Category> Categories
+        {
+            get { return DataSource.Categories.GetItems().ToList(); }
+        }
         #endregion
 
         #region Validation
@@ -133,6 +160,14 @@ namespace ERP.Service.Sales.Campaign
                     DateTimeConditions.Add(new DateTimeConditionService(this) { Item = condition });
                 }
             }
+            DiscountConditions.Clear();
+            if (CurrentItem.DiscountConditions != null)
+            {
+                foreach (var condition in CurrentItem.DiscountConditions)
+                {
+                    DiscountConditions.Add(condition);
+                }
+            }
         }
 
         /// <summary>
@@ -158,6 +193,7 @@ namespace ERP.Service.Sales.Campaign
             CurrentItem.DiscountRate = DiscountRate;
             CurrentItem.DiscountAmount = DiscountAmount;
             CurrentItem.DateTimeConditions = DateTimeConditions.Select(c => c.GetItem()).ToList();
+            CurrentItem.DiscountConditions = DiscountConditions.ToList();
         }
         #endregion
 
