@@ -119,6 +119,11 @@ namespace ERP.Tests.Purchasing
             Assert.Equal(43.2m, order.TotalPrice);
             Assert.Equal(7.2m, order.TotalTax);
             Assert.Equal(43.2m, order.PlanAmount);
+            // The 10 % is taken again, not added onto, when a line changes.
+            line.Amount = 6;
+            Assert.Equal(54m, order.TotalPrice);
+            line.Amount = 5;
+            Assert.Equal(43.2m, order.TotalPrice);
 
             order.PlanAmount = 20;
             order.AddPaymentPlanCommand.Execute(null);
@@ -145,10 +150,7 @@ namespace ERP.Tests.Purchasing
             var flour = NewProduct("Un", 10, 0);
             var bought = CompletedOrder(hub, firm, flour, 5, 50);
 
-            hub.ReturnOrderCollection.AddItemCommand.Execute(null);
-            var ret = (CanceledOrderService)Client.OpenedWindows.Last();
-            ret.Orders.SearchText = bought.OrderNo.ToString();
-            ret.Orders.SelectedItem = ret.Orders.Items.Cast<PurchasingOrder>().Single();
+            var ret = NewReturn(hub, bought);
             var line = (ReturnOrderItemService)ret.OrderItems.First();
             Assert.Equal(0m, line.Amount);
             line.ReturnAllCommand.Execute(null);
@@ -164,6 +166,24 @@ namespace ERP.Tests.Purchasing
             Assert.Equal(bought.OrderNo.ToString(), stored.BillNo);
             Assert.Equal(firm.Id, stored.FirmId);
             Assert.Equal(3m, GetService<StockService>().GetStockAmount(flour));
+
+            // A second return of the same order takes at most what the first left.
+            ret = NewReturn(hub, bought);
+            line = (ReturnOrderItemService)ret.OrderItems.First();
+            line.Amount = 4;
+            Assert.False(ret.CompleteOrderEnabled);
+            line.ReturnAllCommand.Execute(null);
+            Assert.Equal(3m, line.Amount);
+            Assert.True(ret.CompleteOrderEnabled);
+        }
+
+        private CanceledOrderService NewReturn(PurchasingService hub, PurchasingOrder bought)
+        {
+            hub.ReturnOrderCollection.AddItemCommand.Execute(null);
+            var ret = (CanceledOrderService)Client.OpenedWindows.Last();
+            ret.Orders.SearchText = bought.OrderNo.ToString();
+            ret.Orders.SelectedItem = ret.Orders.Items.Cast<PurchasingOrder>().Single();
+            return ret;
         }
 
         [Fact]

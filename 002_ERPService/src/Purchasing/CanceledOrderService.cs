@@ -10,7 +10,8 @@ namespace ERP.Service.Purchasing
 {
     /// <summary>
     /// Purchasing return: lines of a completed purchasing order go back to its firm, each at most
-    /// the bought amount. Completing it takes the goods out of stock.
+    /// what the completed returns of that order left of the bought amount. Completing it takes the
+    /// goods out of stock.
     /// </summary>
     public class CanceledOrderService : OrderServiceBase<PurchasingCanceledOrder, PurchasingOrderItem>
     {
@@ -44,11 +45,14 @@ namespace ERP.Service.Purchasing
                     CurrentItem.BillNo = value.OrderNo.ToString();
                     CurrentItem.Firm = value.Firm;
                     CurrentItem.FirmId = value.FirmId;
+                    var returned = DataSource.PurchasingReturnOrders.GetItems(new FilterContext().AddFilter(new TextFilter { FieldName = "BillNo", Value = CurrentItem.BillNo, FilterType = FilterType.Equal }))
+                        .Where(r => r.Status == OrderStatus.Completed && r.Id != CurrentItem.Id && r.OrderItems != null).SelectMany(r => r.OrderItems).ToList();
                     foreach (var sourceItem in value.OrderItems ?? Enumerable.Empty<PurchasingOrderItem>())
                     {
+                        sourceItem.RemainingAmount = sourceItem.Amount - returned.Where(i => i.OrderItemId == sourceItem.Id).Sum(i => i.Amount);
                         var item = new ReturnOrderItemService(this)
                         {
-                            OrderItem = new PurchasingOrderItem { ExpirationDate = sourceItem.ExpirationDate, ShelfCell = sourceItem.ShelfCell },
+                            OrderItem = new PurchasingOrderItem { ExpirationDate = sourceItem.ExpirationDate, ShelfCell = sourceItem.ShelfCell, OrderItemId = sourceItem.Id },
                             PurchasingOrderItem = sourceItem
                         };
                         OrderItems.Add(item);
@@ -77,7 +81,7 @@ namespace ERP.Service.Purchasing
         }
 
         /// <summary>
-        /// No line may return more than its source line bought.
+        /// No line may return more than is left of its source line.
         /// </summary>
         public override bool CompleteOrderEnabled
         {
@@ -101,6 +105,14 @@ namespace ERP.Service.Purchasing
                 filters.AddFilter(new IntFilter { FieldName = "OrderNo", Value = orderNo, FilterType = FilterType.Equal });
             }
             return DataSource.PurchasingOrders.GetItems(filters).Where(o => o.Status == OrderStatus.Completed || o.Status == OrderStatus.Paid).ToList();
+        }
+
+        /// <summary>
+        /// No order-level discount of its own; the base adds the rate and fixed discounts onto this.
+        /// </summary>
+        protected override void CalculateDiscountAmount()
+        {
+            DiscountAmount = 0;
         }
 
         protected override OrderItemService<PurchasingOrderItem> CreateNewOrderItem(PurchasingOrderItem orderItem = null)

@@ -14,8 +14,8 @@ namespace ERP.Service.Purchasing
         }
 
         /// <summary>
-        /// Set when the return line comes from an existing purchase line; that line's quantity then
-        /// limits how much can be returned.
+        /// Set when the return line comes from an existing purchase line; what is left of that line's
+        /// quantity then limits how much can be returned.
         /// </summary>
         PurchasingOrderItem _purchasingOrderItem;
         public PurchasingOrderItem PurchasingOrderItem
@@ -42,7 +42,7 @@ namespace ERP.Service.Purchasing
                 if (PurchasingOrderItem == null)
                     return 0;
 
-                return PurchasingOrderItem.Amount;
+                return PurchasingOrderItem.RemainingAmount;
             }
         }
         
@@ -67,7 +67,7 @@ namespace ERP.Service.Purchasing
             get
             {
                 // Without a source line there is no limit; with one, the quantity may rise only
-                // while it is below the purchased quantity.
+                // while it is below what is left of the purchased quantity.
                 return QuantityChangeEnabled && (!IsAutoInit || PurchasingOrderAmount > Amount);
             }
         }
@@ -91,7 +91,7 @@ namespace ERP.Service.Purchasing
             {
                 return _returnAllCommand ?? (_returnAllCommand = new RelayCommand(p =>
                 {
-                    // Returns the whole purchased quantity, or 0 when there is no source line.
+                    // Returns all that is left of the purchased quantity, or 0 when there is no source line.
                     Amount = PurchasingOrderAmount;
                 }));
             }

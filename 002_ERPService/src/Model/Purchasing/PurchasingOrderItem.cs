@@ -7,7 +7,7 @@ using System;
 namespace ERP.Model.Purchasing
 {
     /// <summary>
-    /// A line of a purchasing or purchasing return order.
+    /// A line of a purchasing or purchasing return order. On a return line OrderItemId is the bought line.
     /// </summary>
     public class PurchasingOrderItem : IOrderItem
     {
@@ -28,5 +28,11 @@ namespace ERP.Model.Purchasing
         public decimal TotalDiscount { get; set; }
         public DateTime? ExpirationDate { get; set; }
         public string ShelfCell { get; set; }
+
+        /// <summary>
+        /// Amount that may still be returned.
+        /// </summary>
+        public decimal RemainingAmount { get; set; }
+        public int? OrderItemId { get; set; }
     }
 }
