@@ -123,6 +123,9 @@ namespace ERP.Tests.Stock
             AddLine(check, sugar, 4, null);
             Assert.Equal(3, check.CurrentItem.Items.Count);
             Assert.Equal(4, check.Items.Count);
+            // Before approval each row shows the stock of its shelf and the difference it will book.
+            Assert.Equal(new decimal[] { 3, 4, 0, 0 }, check.Items.Select(i => i.StockAmount));
+            Assert.Equal(new decimal[] { 2, -3, 4, 0 }, check.Items.Select(i => i.Difference));
             check.ApproveCommand.Execute(null);
 
             var stock = GetService<StockService>();

@@ -2,8 +2,10 @@ using ERP.Model.Catalog;
 using ERP.Model.Framework;
 using ERP.Model.Stock;
 using ERP.Service.Framework;
+using PRISAREN.Client.Cache;
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Windows.Input;
 
 namespace ERP.Service.Stock {
@@ -40,6 +42,7 @@ namespace ERP.Service.Stock {
                     }
                 }
 
+                LoadStockAmount();
                 OnPropertyChanged("Product");
                 OnPropertyChanged("QuantityType");
             }
@@ -55,6 +58,9 @@ namespace ERP.Service.Stock {
             }
             set {
                 _item = value;
+                if (IsEditable) {
+                    LoadStockAmount();
+                }
                 OnPropertyChanged("Item");
                 OnPropertyChanged("RemoveEnabled");
                 OnPropertyChanged("QuantityChangeEnabled");
@@ -63,12 +69,20 @@ namespace ERP.Service.Stock {
 
         public decimal Amount {
             get { return Item.Amount; }
-            // Changing the counted amount does not recalculate Difference. Call
-            // CalculateDifference afterwards.
             set {
                 Item.Amount = value;
+                CalculateDifference();
                 OnPropertyChanged("Amount");
             }
+        }
+
+        /// <summary>
+        /// The stock of the row's product, expiry date and shelf, looked up when one of them changes.
+        /// As the approval counts it, a row without a shelf counts only the stock without a shelf.
+        /// </summary>
+        private void LoadStockAmount() {
+            StockAmount = Product == null ? 0 : InventoryCheck.DataSource.StockItems.GetItems(new FilterContext().AddFilter(new EntityFilter<Product> { FieldName = "ProductId", Value = Product, ValueProperty = "Id", FilterType = FilterType.Equal }))
+                .Where(i => (!ExpirationDate.HasValue || i.ExpirationDate == ExpirationDate) && i.ShelfCell == Item.ShelfCell).Sum(i => i.Amount);
         }
 
         /// <summary>
@@ -107,7 +121,7 @@ namespace ERP.Service.Stock {
 
         public DateTime? ExpirationDate {
             get { return Item.ExpirationDate; }
-            set { Item.ExpirationDate = value; OnPropertyChanged("ExpirationDate"); }
+            set { Item.ExpirationDate = value; LoadStockAmount(); OnPropertyChanged("ExpirationDate"); }
         }
 
         public ShelfCell ShelfCell {
@@ -122,6 +136,7 @@ namespace ERP.Service.Stock {
             set {
                 _shelfCell = value;
                 Item.ShelfCell = _shelfCell != null ? _shelfCell.Code : null;
+                LoadStockAmount();
                 OnPropertyChanged("ShelfCell");
             }
         }
