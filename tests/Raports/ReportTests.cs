@@ -253,6 +253,13 @@ namespace ERP.Tests.Raports
             firmPayment.Amount = 30;
             firmPayment.CalculatePaymentCommand.Execute(null);
             firmPayment.PayCommand.Execute(null);
+            // Anadolu is paid its 230 in full, so both its orders become Paid.
+            firmPayment = GetService<PurchasingPaymentService>();
+            firmPayment.CreateNewItem();
+            firmPayment.Firm = DataSource.Firms.GetItems().Single(f => f.Name == "Anadolu");
+            firmPayment.Amount = 230;
+            firmPayment.CalculatePaymentCommand.Execute(null);
+            firmPayment.PayCommand.Execute(null);
             Debit("Kira", 12, new DateTime(2024, 3, 11));
             Debit("Elektrik", 7, new DateTime(2024, 3, 10), new DateTime(2024, 3, 12));
             Client.Now = Now;
@@ -266,10 +273,10 @@ namespace ERP.Tests.Raports
             Assert.Equal(6, report.OnTrustNotPaidResult.AggregationResult);
             Assert.Equal(6, report.CreditDetails.Single(d => !d.Paid).Amount);
             Assert.Equal(onAccount.Id, report.CreditDetails.Single(d => !d.Paid).Order.Id);
-            Assert.Equal(37, report.ExpensePaidResult.AggregationResult);
+            Assert.Equal(267, report.ExpensePaidResult.AggregationResult);
             Assert.Equal(32, report.ExpenseNotPaidResult.AggregationResult);
-            // The debts: 70 of Marmara's plans, the rent, and the shop's first purchases (230).
-            Assert.Equal((49m, 312m, 12m), (report.TotalCredit, report.TotalDebit, report.Balance));
+            // The debts: 70 of Marmara's plans and the rent.
+            Assert.Equal((49m, 82m, -218m), (report.TotalCredit, report.TotalDebit, report.Balance));
         }
 
         /// <summary>

@@ -573,7 +573,8 @@ namespace ERP.Service.Raports
             foreach (var item in purchasingOrders)
             {
                 if (item.Status == OrderStatus.PaymentProcessing ||
-                    item.Status == OrderStatus.Completed)
+                    item.Status == OrderStatus.Completed ||
+                    item.Status == OrderStatus.Paid)
                 {
                     // The order date and each plan's paid or due date are checked separately
                     // against the period. An order outside the period can still add plan amounts.
