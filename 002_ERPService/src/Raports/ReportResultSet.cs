@@ -18,6 +18,11 @@ namespace ERP.Service.Raports
 
         public decimal AggregationResult { get; set; }
 
+        /// <summary>
+        /// The value of the last bucket: for a stock level, the level at the end of the range.
+        /// </summary>
+        public decimal LastResult => Result.Count > 0 ? Result[Result.Count - 1] : 0;
+
         public decimal AggregationComparePeriodResult { get; set; }
 
         /// <summary>
