@@ -38,9 +38,9 @@ namespace ERP.Tests.Engine
             db.ConfigureCollection(new DataSetConfigurationBase() { CollectionName = collection, SequentialProperties = sequential.ToList(), FkDefinitionList = fks, IndexDefinitions = indexes });
         }
 
-        internal static IndexDefinition Index(string name, string field, bool unique)
+        internal static IndexDefinition Index(string name, string field, bool unique, FieldDataType type = FieldDataType.String)
         {
-            return new IndexDefinition() { Name = name, IsUnique = unique, Fields = new List<IndexKeyField>() { new IndexKeyField() { FieldName = field, FieldType = FieldDataType.String, Size = 20 } } };
+            return new IndexDefinition() { Name = name, IsUnique = unique, Fields = new List<IndexKeyField>() { new IndexKeyField() { FieldName = field, FieldType = type, Size = 20 } } };
         }
 
         private InsertResponse Insert(string collection, params string[] json)
@@ -160,6 +160,25 @@ namespace ERP.Tests.Engine
             Assert.Equal(ResponseStatus.Success, _db.DropIndex(request).Status);
             Assert.Equal(ResponseStatus.Success, Insert("Customer", "{\"Name\":\"Ali\"}").Status);
             Assert.Equal(ResponseStatus.Error, _db.DropIndex(request).Status);
+        }
+
+        [Fact]
+        public void UpdatesAfterUpdatesThatDroppedIndexedFields()
+        {
+            // Integer keys have a fixed size, so twelve rows fill more than one index node.
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_No", "No", false, FieldDataType.Intager), Index("IX_Code", "Code", true, FieldDataType.Intager));
+            for (int i = 1; i <= 12; i++)
+                Insert("Customer", "{\"Name\":\"N" + i + "\",\"No\":" + i + ",\"Code\":" + i + "}");
+            // Every second update drops the indexed fields, so index nodes lose their last keys.
+            for (int i = 1; i <= 12; i++)
+            {
+                string fields = i % 2 == 1 ? "" : ",\"No\":" + (i + 20) + ",\"Code\":" + (i + 20);
+                Assert.Equal(ResponseStatus.Success, _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = i, UpdatePart = "{\"Id\":" + i + ",\"Name\":\"N" + i + "\"" + fields + "}", Replace = true }).Status);
+            }
+
+            Assert.Equal(1, _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 1, UpdatePart = "{\"No\":5}" }).UpdateCount);
+            Assert.Equal("N1", Names("{\"No\":5}"));
+            Assert.Equal("N12", Names("{\"Code\":32}"));
         }
 
         [Fact]

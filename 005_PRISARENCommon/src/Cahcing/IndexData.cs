@@ -1133,13 +1133,34 @@ namespace PRISAREN.Common.Cahcing
             }
 
 
+            // The only key's left child is what remains of the node once that key goes.
+            NodePointer remaining = node.KeyCount == 1 ? node.GetKeys()[index].LeftPointer : null;
             if (node.RemoveEntry(index, true))
             {
-                // A sparse node left with no keys is kept and only logged. Nothing here collapses
-                // the root.
+                // A sparse node left with no keys is kept and only logged, unless it is the root:
+                // then its remaining child becomes the root, or the index is a single leaf again.
                 if (node.KeyCount == 0)
                 {
                     Collection.StorageCollection.Manager.LogInfo($"Sparse Node Keycount 0 : {node.Pointer.Position}");
+                    if (remaining != null && node.Pointer == RootNode.Pointer)
+                    {
+                        IndexNodeBase child = GetNode(remaining);
+                        node.Delete();
+                        AddChangeHistory(node, transaction);
+                        child.ParentNode = null;
+                        if (child.IsLeaf)
+                        {
+                            RootNode = null;
+                            Header.RootNodePointer = null;
+                        }
+                        else
+                        {
+                            child.Level = (short)(node.Level - 1);
+                            RootNode = (IndexSparseNode)child;
+                        }
+                        AddChangeHistory(child, transaction);
+                        return true;
+                    }
                 }
                 AddChangeHistory(node, transaction);
                 return true;

@@ -331,7 +331,8 @@ namespace PRISAREN.Common.Cahcing
 				entries[pos] = Keys[i];
 				pos--;
 			}
-			if (replacePointer)
+			// A node losing its only key keeps no pointer; the caller places its remaining child.
+			if (replacePointer && entries.Length > 0)
 			{
 				if (index == Keys.Length - 1)
 				{
