@@ -156,6 +156,9 @@ namespace ERP.Tests.Engine
             Assert.Equal(ResponseStatus.Error, Insert("Customer", "{\"Name\":\"Ali\"}").Status);
             Assert.Equal("Veli", Names("{\"Name\":\"Veli\"}"));
             Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(request).Status);
+            // A deleted row's value is free again.
+            _db.Delete(new DeleteRequest() { CollectionName = "Customer", GetById = true, Id = 2 });
+            Assert.Equal(ResponseStatus.Success, Insert("Customer", "{\"Name\":\"Veli\"}").Status);
 
             Assert.Equal(ResponseStatus.Success, _db.DropIndex(request).Status);
             Assert.Equal(ResponseStatus.Success, Insert("Customer", "{\"Name\":\"Ali\"}").Status);

@@ -448,6 +448,7 @@ namespace PRISAREN.Common.Cahcing
                     DbTime = Manager.DataBase.Sequences.DbTime.GetObjectId(),
                     Type = TransactionType.Delete,
                     Commit = DeleteCommit,
+                    JsonObject = data.JsonObject,
                     TransactionId = request.TransactionId
                 };
                 ValidateIndexes(data);
@@ -666,7 +667,8 @@ namespace PRISAREN.Common.Cahcing
                     {
                         Item = dataItem,
                         DbTime = updateTime,
-                        Type = TransactionType.Delete
+                        Type = TransactionType.Delete,
+                        JsonObject = dataItem.JsonObject
                     };
                 }
                 else
