@@ -128,6 +128,11 @@ namespace PRISAREN.Common
                 {
                     CreateIndex(new IndexRequest() { CollectionName = col.Name, IndexName = index.Name, Fields = index.Fields, IsUnique = index.IsUnique, BitmapIndex = index.BitmapIndex });
                 }
+                // The data files are written every 30 s; the configuration and the storage item
+                // the first rows go to are written now, so the update log can be replayed onto
+                // them after a crash.
+                _ = Storage.GetCollection(col).CurrentStorageItem;
+                Storage.writeToFile();
             }
         }
 

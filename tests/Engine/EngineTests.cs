@@ -232,28 +232,57 @@ namespace ERP.Tests.Engine
             Assert.Equal(new[] { 4 }, Insert("Customer", "{\"Name\":\"Can\"}").InsertedIdentities);
         }
 
-        [Fact]
-        public void RecoversTheLogOfAProcessThatDiedWithoutStop()
+        private Db Crash(params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = _folder };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ERP.Tests.dll"));
             info.ArgumentList.Add(EngineCrashProgram.Command);
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
             using (Process process = Process.Start(info))
             {
                 // The engine's threads are background threads, so the process ends without Stop.
-                bool exited = process.WaitForExit(60000);
+                bool exited = process.WaitForExit(90000);
                 if (!exited)
                     process.Kill();
                 Assert.True(exited);
                 Assert.Equal(0, process.ExitCode);
             }
-
             Db db = new Db();
             db.Start(EngineCrashProgram.DatabaseName);
+            return db;
+        }
+
+        private static string CrashNames(Db db)
+        {
+            SelectResponse response = db.Read(new SelectRequest() { CollectionName = "Customer", Condition = "{}" });
+            return string.Join(",", (response.Items ?? new List<string>()).Select(i => (string)JObject.Parse(i)["Name"]).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void RecoversTheLogOfAProcessThatDiedWithoutStop()
+        {
+            Db db = Crash();
             try
             {
-                SelectResponse response = db.Read(new SelectRequest() { CollectionName = "Customer", Condition = "{}" });
-                Assert.Equal(new[] { "Ayse", "Veli" }, response.Items.Select(i => (string)JObject.Parse(i)["Name"]).OrderBy(n => n));
+                Assert.Equal("Ayse,Veli", CrashNames(db));
+                // The unique index was rebuilt from the log.
+                Assert.Equal(ResponseStatus.Error, db.Insert(new InsertRequest() { CollectionName = "Customer", Data = new[] { "{\"Name\":\"Ayse\"}" } }).Status);
+            }
+            finally
+            {
+                db.Stop();
+            }
+        }
+
+        [Fact]
+        public void RecoversAWriteMadeAfterTheFirstFlush()
+        {
+            Db db = Crash(EngineCrashProgram.Late);
+            try
+            {
+                Assert.Equal("Ayse", CrashNames(db));
+                Assert.Equal(ResponseStatus.Success, db.Insert(new InsertRequest() { CollectionName = "Customer", Data = new[] { "{\"Name\":\"Veli\"}" } }).Status);
             }
             finally
             {

@@ -141,7 +141,8 @@ namespace PRISAREN.Common.Storage
 
                 _mappingStream = StorageCollection.Manager.ReadStream(MappingFile.FullFileName, true, Definition.HeaderSize);
             }
-            return _mappingStream.Count;
+            // A storage item whose rows have not reached the disk yet has no mapping file.
+            return _mappingStream == null ? 0 : _mappingStream.Count;
         }
 
         /// <summary>

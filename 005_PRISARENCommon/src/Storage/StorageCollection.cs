@@ -639,11 +639,11 @@ namespace PRISAREN.Common.Storage
 
         /// <summary>
         /// Replays an item change into the indexes during recovery. It does nothing when the
-        /// collection has no index headers.
+        /// collection defines no indexes.
         /// </summary>
         public void RecoverIndexes(DataItem exItem, DataItem newItem, DataHistory history)
         {
-            if (this.IndexHeaders.Count == 0) return;
+            if (this.Definition.Indexes.Count == 0) return;
 
             if (this.recoveryCollection == null)
             {
@@ -668,7 +668,7 @@ namespace PRISAREN.Common.Storage
                 }
                 else
                 {
-                    recoveryData = recoveryItem.Data;
+                    recoveryData = newItem.Data;
                     transactionType = TransactionType.Update;
                 }
 

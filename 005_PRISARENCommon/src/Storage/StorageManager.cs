@@ -310,7 +310,7 @@ namespace PRISAREN.Common.Storage
         /// then data and mapping files, then sequences with the highest DbTime seen, and last the
         /// update logs up to that time. Logs are cleared only after the data they cover is on disk.
         /// </summary>
-        private void writeToFile()
+        internal void writeToFile()
         {
             // Write() returning false means there is nothing to flush or the queue cannot be
             // switched now. Read() in finally is paired with a successful Write().
@@ -634,12 +634,13 @@ namespace PRISAREN.Common.Storage
                     if (updateLog.Delete)
                     {
                         // A log file is deleted only if it was actually written and has not
-                        // already been removed.
+                        // already been removed. One never written is done with too, so the next
+                        // entries go to a new log.
                         if (!updateLog.Deleted && updateLog.Written)
                         {
                             DeleteFile(updateLog.FullFileName);
-                            updateLog.Deleted = true;
                         }
+                        updateLog.Deleted = true;
                     }
                     else if (updateLog.Write)
                     {                        
