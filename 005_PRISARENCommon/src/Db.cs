@@ -7,6 +7,7 @@ using PRISAREN.Common.Communication.Requests;
 using PRISAREN.Common.Framework;
 using PRISAREN.Common.Operation;
 using System;
+using System.IO;
 
 namespace PRISAREN.Common
 {
@@ -251,8 +252,10 @@ namespace PRISAREN.Common
             return res;
         }
         /// <summary>
-        /// Storage and transactions are closed before the files are replaced, then all managers are
-        /// rebuilt from the restored files. If Restore throws, the managers stay closed.
+        /// The backup is "&lt;BackupDirectory&gt;/&lt;name&gt;.lbbak" as Backup names it, or the path
+        /// given; without it nothing is touched. Storage and transactions are closed before the
+        /// files are replaced, then all managers are rebuilt from the restored files. If Restore
+        /// throws after that, the managers stay closed.
         /// </summary>
         public RestoreResponse Restore(RestoreRequest request)
         {
@@ -264,6 +267,11 @@ namespace PRISAREN.Common
             };
             try
             {
+                string backupFile = Path.Combine(request.BackupDirectory, request.BackupFileName + ".lbbak");
+                if (File.Exists(backupFile))
+                    request.BackupFileName = backupFile;
+                else if (!File.Exists(request.BackupFileName))
+                    throw new FileNotFoundException("Backup not found", backupFile);
                 Storage.Close();
                 TransactionManager.Close();
                 this.Storage.Restore(request);

@@ -107,6 +107,29 @@ namespace ERP.Tests.Client
         }
 
         [Fact]
+        public void ARestoreByNameBringsTheBackedUpRowsBack()
+        {
+            ShopDataSource db = Connect();
+            Customer ali = new Customer { Name = "Ali" };
+            db.Customers.Add(ali);
+            db.SaveChanges();
+            string backups = Path.Combine(_folder, "backups");
+            db.Backup("first", backups);
+            db.Customers.Add(new Customer { Name = "Can" });
+            db.SaveChanges();
+            Assert.Equal(2, Read(db.Customers).Count);
+
+            // A name with no backup is refused before the database is touched.
+            Assert.Throws<Exception>(() => db.Restore("missing", null, backups));
+            Assert.Equal(2, Read(Connect().Customers).Count);
+            db.Restore("first", null, backups);
+
+            Assert.Equal(new[] { ali.Id }, Ids(Read(db.Customers)));
+            db.Customers.Add(new Customer { Name = "Deniz" });
+            Assert.True(db.SaveChanges());
+        }
+
+        [Fact]
         public void FiltersSelectTheMatchingRows()
         {
             ShopDataSource db = Connect();

@@ -501,7 +501,11 @@ namespace PRISAREN.Client.Framework
             RestoreResponse bkprsp = Client.Restore(request);
 
             if (bkprsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Ok)
+            {
+                // The sets still hold the rows from before the restore.
+                RefreshDataSets();
                 return bkprsp;
+            }
             else if (bkprsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Error)
                 throw new Exception(bkprsp.ErrorMessage);
             else
