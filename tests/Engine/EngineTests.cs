@@ -38,9 +38,9 @@ namespace ERP.Tests.Engine
             db.ConfigureCollection(new DataSetConfigurationBase() { CollectionName = collection, SequentialProperties = sequential.ToList(), FkDefinitionList = fks, IndexDefinitions = indexes });
         }
 
-        internal static IndexDefinition Index(string name, string field, bool unique)
+        internal static IndexDefinition Index(string name, string field, bool unique, FieldDataType type = FieldDataType.String)
         {
-            return new IndexDefinition() { Name = name, IsUnique = unique, Fields = new List<IndexKeyField>() { new IndexKeyField() { FieldName = field, FieldType = FieldDataType.String, Size = 20 } } };
+            return new IndexDefinition() { Name = name, IsUnique = unique, Fields = new List<IndexKeyField>() { new IndexKeyField() { FieldName = field, FieldType = type, Size = 20 } } };
         }
 
         private InsertResponse Insert(string collection, params string[] json)
@@ -156,10 +156,32 @@ namespace ERP.Tests.Engine
             Assert.Equal(ResponseStatus.Error, Insert("Customer", "{\"Name\":\"Ali\"}").Status);
             Assert.Equal("Veli", Names("{\"Name\":\"Veli\"}"));
             Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(request).Status);
+            // A deleted row's value is free again.
+            _db.Delete(new DeleteRequest() { CollectionName = "Customer", GetById = true, Id = 2 });
+            Assert.Equal(ResponseStatus.Success, Insert("Customer", "{\"Name\":\"Veli\"}").Status);
 
             Assert.Equal(ResponseStatus.Success, _db.DropIndex(request).Status);
             Assert.Equal(ResponseStatus.Success, Insert("Customer", "{\"Name\":\"Ali\"}").Status);
             Assert.Equal(ResponseStatus.Error, _db.DropIndex(request).Status);
+        }
+
+        [Fact]
+        public void UpdatesAfterUpdatesThatDroppedIndexedFields()
+        {
+            // Integer keys have a fixed size, so twelve rows fill more than one index node.
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_No", "No", false, FieldDataType.Intager), Index("IX_Code", "Code", true, FieldDataType.Intager));
+            for (int i = 1; i <= 12; i++)
+                Insert("Customer", "{\"Name\":\"N" + i + "\",\"No\":" + i + ",\"Code\":" + i + "}");
+            // Every second update drops the indexed fields, so index nodes lose their last keys.
+            for (int i = 1; i <= 12; i++)
+            {
+                string fields = i % 2 == 1 ? "" : ",\"No\":" + (i + 20) + ",\"Code\":" + (i + 20);
+                Assert.Equal(ResponseStatus.Success, _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = i, UpdatePart = "{\"Id\":" + i + ",\"Name\":\"N" + i + "\"" + fields + "}", Replace = true }).Status);
+            }
+
+            Assert.Equal(1, _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 1, UpdatePart = "{\"No\":5}" }).UpdateCount);
+            Assert.Equal("N1", Names("{\"No\":5}"));
+            Assert.Equal("N12", Names("{\"Code\":32}"));
         }
 
         [Fact]
@@ -210,28 +232,57 @@ namespace ERP.Tests.Engine
             Assert.Equal(new[] { 4 }, Insert("Customer", "{\"Name\":\"Can\"}").InsertedIdentities);
         }
 
-        [Fact]
-        public void RecoversTheLogOfAProcessThatDiedWithoutStop()
+        private Db Crash(params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = _folder };
             info.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "ERP.Tests.dll"));
             info.ArgumentList.Add(EngineCrashProgram.Command);
+            foreach (string arg in args)
+                info.ArgumentList.Add(arg);
             using (Process process = Process.Start(info))
             {
                 // The engine's threads are background threads, so the process ends without Stop.
-                bool exited = process.WaitForExit(60000);
+                bool exited = process.WaitForExit(90000);
                 if (!exited)
                     process.Kill();
                 Assert.True(exited);
                 Assert.Equal(0, process.ExitCode);
             }
-
             Db db = new Db();
             db.Start(EngineCrashProgram.DatabaseName);
+            return db;
+        }
+
+        private static string CrashNames(Db db)
+        {
+            SelectResponse response = db.Read(new SelectRequest() { CollectionName = "Customer", Condition = "{}" });
+            return string.Join(",", (response.Items ?? new List<string>()).Select(i => (string)JObject.Parse(i)["Name"]).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void RecoversTheLogOfAProcessThatDiedWithoutStop()
+        {
+            Db db = Crash();
             try
             {
-                SelectResponse response = db.Read(new SelectRequest() { CollectionName = "Customer", Condition = "{}" });
-                Assert.Equal(new[] { "Ayse", "Veli" }, response.Items.Select(i => (string)JObject.Parse(i)["Name"]).OrderBy(n => n));
+                Assert.Equal("Ayse,Veli", CrashNames(db));
+                // The unique index was rebuilt from the log.
+                Assert.Equal(ResponseStatus.Error, db.Insert(new InsertRequest() { CollectionName = "Customer", Data = new[] { "{\"Name\":\"Ayse\"}" } }).Status);
+            }
+            finally
+            {
+                db.Stop();
+            }
+        }
+
+        [Fact]
+        public void RecoversAWriteMadeAfterTheFirstFlush()
+        {
+            Db db = Crash(EngineCrashProgram.Late);
+            try
+            {
+                Assert.Equal("Ayse", CrashNames(db));
+                Assert.Equal(ResponseStatus.Success, db.Insert(new InsertRequest() { CollectionName = "Customer", Data = new[] { "{\"Name\":\"Veli\"}" } }).Status);
             }
             finally
             {
