@@ -601,8 +601,13 @@ namespace ERP.Service.Framework
 
         public virtual DiscountItem GetAvailableDiscount(OrderItemService<K> orderItemService) { return null; }
 
+        /// <summary>
+        /// The order's own discount before the rate and fixed discounts are added onto it: none here,
+        /// so each recalculation starts from 0.
+        /// </summary>
         protected virtual void CalculateDiscountAmount()
         {
+            DiscountAmount = 0;
         }
 
         /// <summary>

@@ -107,14 +107,6 @@ namespace ERP.Service.Purchasing
             return DataSource.PurchasingOrders.GetItems(filters).Where(o => o.Status == OrderStatus.Completed || o.Status == OrderStatus.Paid).ToList();
         }
 
-        /// <summary>
-        /// No order-level discount of its own; the base adds the rate and fixed discounts onto this.
-        /// </summary>
-        protected override void CalculateDiscountAmount()
-        {
-            DiscountAmount = 0;
-        }
-
         protected override OrderItemService<PurchasingOrderItem> CreateNewOrderItem(PurchasingOrderItem orderItem = null)
         {
             return new ReturnOrderItemService(this) { OrderItem = orderItem ?? new PurchasingOrderItem() };

@@ -167,14 +167,6 @@ namespace ERP.Service.Purchasing
             }
         }
 
-        /// <summary>
-        /// No order-level discount of its own; the base adds the rate and fixed discounts onto this.
-        /// </summary>
-        protected override void CalculateDiscountAmount()
-        {
-            DiscountAmount = 0;
-        }
-
         protected override OrderItemService<PurchasingOrderItem> CreateNewOrderItem(PurchasingOrderItem orderItem = null)
         {
             return new PurchasingOrderItemService(this) { OrderItem = orderItem ?? new PurchasingOrderItem() };
