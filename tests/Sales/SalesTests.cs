@@ -6,6 +6,7 @@ using System;
 using ERP.Model.Framework;
 using ERP.Model.Sales;
 using ERP.Model.Stock;
+using ERP.Service.Catalog;
 using ERP.Service.Sales;
 using ERP.Service.Sales.Card;
 using ERP.Model.Sales.Card;
@@ -120,6 +121,23 @@ namespace ERP.Tests.Sales
             Assert.Equal(108, owed.TotalPrice);
             Assert.Equal(customer.Id, owed.CustomerId);
             Assert.Equal(108, payments.Debit);
+
+            // A product saved from its window without its unit is read on the POS: one of it at its price.
+            GetService<CatalogService>().ProductCollection.AddItemCommand.Execute(null);
+            var salt = (ProductService)Client.OpenedWindows.Last();
+            salt.Name = "Tuz";
+            salt.Barcode = "8690003";
+            salt.SalesPrice = 3;
+            salt.TaxRate = 8;
+            salt.SaveCommand.Execute(null);
+            pos.SelectedOrderItem = pos.EmptyOrderItem;
+            pos.Products.SearchText = "8690003";
+            Assert.Empty(pos.Products.Items);
+            var saltLine = pos.OrderItems.Single(i => i.Product != null);
+            Assert.Equal(1, saltLine.Amount);
+            Assert.Equal(3, pos.TotalPrice);
+            pos.CompleteOrderCommand.Execute(null);
+            Assert.Equal(3, DataSource.SalesOrders.GetItems().Single(o => o.Id != sold.Id && o.Id != owed.Id).TotalPrice);
         }
 
         [Fact]

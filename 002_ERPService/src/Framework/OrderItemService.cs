@@ -103,13 +103,13 @@ namespace ERP.Service.Framework
         }
 
         /// <summary>
-        /// With no product chosen, the catalog default decides whether the quantity can be changed.
+        /// With no product chosen, or a product without a unit, the catalog default decides whether the quantity can be changed.
         /// </summary>
         public virtual QuantityType QuantityType
         {
             get
             {
-                if (Product != null)
+                if (Product != null && Product.QuantityType != null)
                     return Product.QuantityType;
                 else
                     return OrderService.Catalog.DefaultQuantityType;

@@ -30,7 +30,7 @@ namespace ERP.Service.Purchasing
                 base.Product = value;
                 if (value != null)
                 {
-                    Amount = (value.QuantityType ?? OrderService.Catalog.DefaultQuantityType).DefaultValue;
+                    Amount = QuantityType.DefaultValue;
                     Price = value.Price != null ? value.Price.PurchasingPrice : 0;
                 }
                 OnPropertyChanged("Product");
