@@ -1,6 +1,7 @@
 using ERP.Model.Catalog;
 using ERP.Model.Framework;
 using ERP.Model.Sales;
+using ERP.Service.Catalog;
 using ERP.Service.Sales;
 using ERP.Tests.Service;
 using System.Linq;
@@ -91,6 +92,15 @@ namespace ERP.Tests.Checks
             Assert.Equal(table.CurrentOrder.CurrentItem.Id, again.SelectedOrder.CurrentItem.Id);
             Assert.Equal(30, again.SelectedOrder.TotalPrice);
             Assert.Equal("Çorba", ((CheckOrderItemService)again.SelectedOrder.OrderItems.Single()).MenuItem.Name);
+
+            // A hall made in the definitions while the page is open shows its tables when chosen.
+            GetService<DomainConfigurationService>().SectionCollection.AddItemCommand.Execute(null);
+            var terrace = (DomainSectionService)Client.OpenedWindows.Last();
+            terrace.Name = "Teras";
+            terrace.TableCount = 2;
+            terrace.SaveCommand.Execute(null);
+            again.SelectSectionCommand.Execute(again.Sections.Single(s => s.Name == "Teras"));
+            Assert.Equal(new[] { "Teras 1", "Teras 2" }, again.CurrentAccounts.Select(a => a.Description));
         }
 
         private static OptionTitle Title(bool multiple, params OptionItem[] items)

@@ -123,6 +123,11 @@ namespace ERP.Service.Sales
         {
             get
             {
+                if (SelectedSection != null && !AccountsBySection.ContainsKey(SelectedSection))
+                {
+                    // A hall made after the tables were built gets its tables when it is shown.
+                    LoadAccounts(SelectedSection);
+                }
                 if (SelectedSection != null && AccountsBySection.ContainsKey(SelectedSection))
                 {
                     return AccountsBySection[SelectedSection];
@@ -141,14 +146,15 @@ namespace ERP.Service.Sales
 
         /// <summary>
         /// Builds one account per table in each section, numbered from 1 to TableCount, and
-        /// attaches any active order whose account equals it. Runs only once.
+        /// attaches any active order whose account equals it. Runs once for all sections; a
+        /// section made later is built alone when it is shown.
         /// </summary>
-        public void LoadAccounts()
+        public void LoadAccounts(DomainSection shown = null)
         {
-            if (_accountsBySection == null)
+            if (_accountsBySection == null || shown != null)
             {
-                _accountsBySection = new Dictionary<DomainSection, List<AccountService>>();
-                foreach (var section in Sections)
+                _accountsBySection = _accountsBySection ?? new Dictionary<DomainSection, List<AccountService>>();
+                foreach (var section in shown != null ? new List<DomainSection> { shown } : Sections.ToList())
                 {
                     _accountsBySection[section] = new List<AccountService>();
                     for (int i = 0; i < section.TableCount; i++)
