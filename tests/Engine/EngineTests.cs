@@ -185,6 +185,41 @@ namespace ERP.Tests.Engine
         }
 
         [Fact]
+        public void DeletesRowsOfAStringIndexWhoseKeysDifferInLength()
+        {
+            // Merges and borrows put delimiting keys of another length into the index's inner
+            // nodes, and one of them no longer fits its node.
+            IndexDefinition index = Index("IX_Code", "Code", false);
+            index.Fields[0].Size = 120;
+            Configure(_db, "Indexed", new string[0], new FkDefinition[0], index);
+            Configure(_db, "Plain", new string[0], new FkDefinition[0]);
+            string[] rows = Enumerable.Range(0, 400).Select(i => "{\"Code\":\"n" + i.ToString("0000") + new string('x', i * 15 % 90) + "\"}").ToArray();
+            Insert("Indexed", rows);
+            Insert("Plain", rows);
+            foreach (int id in Enumerable.Range(1, 400).Where(id => id % 3 != 0))
+            {
+                Assert.Equal(new[] { id }, _db.Delete(new DeleteRequest() { CollectionName = "Indexed", GetById = true, Id = id }).DeletedIdentities);
+                Assert.Equal(new[] { id }, _db.Delete(new DeleteRequest() { CollectionName = "Plain", GetById = true, Id = id }).DeletedIdentities);
+            }
+            // With statistics the planner reads through the index.
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Indexed", IndexName = "IX_Code" }).Status);
+
+            foreach (bool restart in new[] { false, true })
+            {
+                if (restart)
+                {
+                    _db.Stop();
+                    _db.Start("testdb");
+                }
+                foreach (string condition in rows.Append("{\"Code\":{\"*like\":\"n0%\"}}"))
+                {
+                    List<string> plain = _db.Read(new SelectRequest() { CollectionName = "Plain", Condition = condition }).Items;
+                    Assert.Equal(plain.OrderBy(i => i), _db.Read(new SelectRequest() { CollectionName = "Indexed", Condition = condition }).Items.OrderBy(i => i));
+                }
+            }
+        }
+
+        [Fact]
         public void TransactionsCommitAndRollBack()
         {
             SeedCustomers();

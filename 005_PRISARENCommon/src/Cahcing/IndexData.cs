@@ -828,6 +828,22 @@ namespace PRISAREN.Common.Cahcing
         }
 
         /// <summary>
+        /// Records a sparse node whose separator at index was replaced. A separator that no longer
+        /// fits is taken out and inserted again, so the node splits as it does on an insert.
+        /// </summary>
+        void AddReplacedEntry(IndexSparseNode node, int index, TransactionItem transaction)
+        {
+            if (node.Size <= node.MaxSize)
+            {
+                AddChangeHistory(node, transaction);
+                return;
+            }
+            IndexEntryBase entry = node.GetKeys()[index];
+            node.RemoveEntry(index);
+            AddEntry(node, entry, transaction);
+        }
+
+        /// <summary>
         /// Changes are persisted only inside a transaction. Inserts with a null transaction, such
         /// as InsetItem, change only memory.
         /// </summary>
@@ -922,7 +938,7 @@ namespace PRISAREN.Common.Cahcing
                                         {
                                             AddChangeHistory(node, transaction);
                                             AddChangeHistory(node.RightNode, transaction);
-                                            AddChangeHistory(node.ParentNode, transaction);
+                                            AddReplacedEntry(node.ParentNode, delimitingKeyIndex, transaction);
                                             return true;
                                         }
                                         else if (node.Merge(node.RightNode, index, -1))
@@ -1075,7 +1091,7 @@ namespace PRISAREN.Common.Cahcing
                                     AddChangeHistory(rightNode, transaction);
                                     if (node.ParentNode.ReplaceEntryKey(delimitingKeyIndex, redistributedEntry))
                                     {
-                                        AddChangeHistory(node.ParentNode, transaction);
+                                        AddReplacedEntry(node.ParentNode, delimitingKeyIndex, transaction);
                                     }
                                     return true;
                                 }

@@ -179,8 +179,9 @@ namespace PRISAREN.Common.Cahcing
 		}
 
 		/// <summary>
-		/// Replaces only the key bytes at index and keeps both child pointers. Returns false when
-		/// the key is equal, so callers can skip work.
+		/// Replaces only the key bytes at index and keeps both child pointers. Size follows the new
+		/// key and may pass MaxSize; the caller then splits the node. Returns false when the key is
+		/// equal, so callers can skip work.
 		/// </summary>
 		public bool ReplaceEntryKey(int index, IndexEntryBase indexEntry)
 		{
@@ -188,12 +189,14 @@ namespace PRISAREN.Common.Cahcing
 			{
 				return false;
 			}
-			Keys[index] = new IndexEntryBase
+			IndexEntryBase entry = new IndexEntryBase
 			{
 				Key = indexEntry.Key,
 				LeftPointer = Keys[index].LeftPointer,
 				RightPointer = Keys[index].RightPointer
 			};
+			Size += Weight(entry) - Weight(Keys[index]);
+			Keys[index] = entry;
 			return true;
 		}
 
