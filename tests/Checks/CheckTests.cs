@@ -93,6 +93,17 @@ namespace ERP.Tests.Checks
             Assert.Equal(30, again.SelectedOrder.TotalPrice);
             Assert.Equal("Çorba", ((CheckOrderItemService)again.SelectedOrder.OrderItems.Single()).MenuItem.Name);
 
+            // A menu item saved from its window without its unit: + once makes two of it.
+            GetService<DomainConfigurationService>().MenuItemCollection.AddItemCommand.Execute(null);
+            var lentils = (MenuItemService)Client.OpenedWindows.Last();
+            lentils.Name = "Mercimek";
+            lentils.SalesPrice = 40;
+            lentils.Category = lentils.Categories.Single(c => c.Code == "01");
+            lentils.SaveCommand.Execute(null);
+            var line = AddLine(again, Table(again, 3), lentils.CurrentItem, 2);
+            Assert.Equal(2, line.Quantity);
+            Assert.Equal(80, again.SelectedOrder.TotalPrice);
+
             // A hall made in the definitions while the page is open shows its tables when chosen.
             GetService<DomainConfigurationService>().SectionCollection.AddItemCommand.Execute(null);
             var terrace = (DomainSectionService)Client.OpenedWindows.Last();

@@ -27,8 +27,8 @@ namespace ERP.Service.Sales
         {
             get { return OrderItem.MenuItem; }
             // Picking a menu item resets price to the item's sales price and quantity to the
-            // quantity type's default, or 1 when there is none; the default is cast to int, so
-            // fractional defaults are cut.
+            // quantity type's default (the catalog's for an item without a unit); the default is
+            // cast to int, so fractional defaults are cut.
             set
             {
                 OrderItem.MenuItem = value;
@@ -54,7 +54,7 @@ namespace ERP.Service.Sales
 
         public override QuantityType QuantityType
         {
-            get { return MenuItem?.QuantityType; }
+            get { return MenuItem?.QuantityType ?? OrderService.Catalog.DefaultQuantityType; }
         }
 
         public override bool MinusQuantityEnabled
