@@ -193,10 +193,11 @@ namespace ERP.Tests.Engine
             index.Fields[0].Size = 120;
             Configure(_db, "Indexed", new string[0], new FkDefinition[0], index);
             Configure(_db, "Plain", new string[0], new FkDefinition[0]);
-            string[] rows = Enumerable.Range(0, 400).Select(i => "{\"Code\":\"n" + i.ToString("0000") + new string('x', i * 15 % 90) + "\"}").ToArray();
+            string[] rows = Enumerable.Range(0, 400).Select(i => "{\"Code\":\"n" + i.ToString("0000") + new string('x', i * 37 % 90) + "\"}").ToArray();
             Insert("Indexed", rows);
             Insert("Plain", rows);
-            foreach (int id in Enumerable.Range(1, 400).Where(id => id % 3 != 0))
+            // Rows are deleted out of id order, so borrows and merges meet inner nodes anywhere.
+            foreach (int id in Enumerable.Range(0, 400).Where(i => i % 10 != 0).OrderBy(i => i * 7919 % 10007).Select(i => i + 1))
             {
                 Assert.Equal(new[] { id }, _db.Delete(new DeleteRequest() { CollectionName = "Indexed", GetById = true, Id = id }).DeletedIdentities);
                 Assert.Equal(new[] { id }, _db.Delete(new DeleteRequest() { CollectionName = "Plain", GetById = true, Id = id }).DeletedIdentities);

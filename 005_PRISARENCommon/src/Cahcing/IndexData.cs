@@ -828,8 +828,8 @@ namespace PRISAREN.Common.Cahcing
         }
 
         /// <summary>
-        /// Records a sparse node whose separator at index was replaced. A separator that no longer
-        /// fits is taken out and inserted again, so the node splits as it does on an insert.
+        /// Records a sparse node whose key at index was replaced or came down in a borrow. A key
+        /// that no longer fits is taken out and inserted again, so the node splits as on an insert.
         /// </summary>
         void AddReplacedEntry(IndexSparseNode node, int index, TransactionItem transaction)
         {
@@ -1087,11 +1087,22 @@ namespace PRISAREN.Common.Cahcing
                                 IndexEntryBase redistributedEntry = node.Redistribute(rightNode, delimitingKeyIndex, index);
                                 if (redistributedEntry != null)
                                 {
-                                    AddChangeHistory(node, transaction);
                                     AddChangeHistory(rightNode, transaction);
-                                    if (node.ParentNode.ReplaceEntryKey(delimitingKeyIndex, redistributedEntry))
+                                    bool replaced = node.ParentNode.ReplaceEntryKey(delimitingKeyIndex, redistributedEntry);
+                                    // A node that no longer fits the separator it took in splits as on
+                                    // an insert. The key it pushes up writes or splits the parent,
+                                    // replaced separator and all.
+                                    if (node.Size > node.MaxSize)
                                     {
-                                        AddReplacedEntry(node.ParentNode, delimitingKeyIndex, transaction);
+                                        AddReplacedEntry(node, node.KeyCount - 1, transaction);
+                                    }
+                                    else
+                                    {
+                                        AddChangeHistory(node, transaction);
+                                        if (replaced)
+                                        {
+                                            AddReplacedEntry(node.ParentNode, delimitingKeyIndex, transaction);
+                                        }
                                     }
                                     return true;
                                 }

@@ -323,7 +323,8 @@ namespace PRISAREN.Common.Cahcing
 				return false;
 			}
 			IndexEntryBase[] entries = new IndexEntryBase[KeyCount - 1];
-			Size -= Weight(Keys[index]);
+			// The last key takes the trailing pointer with it, as AddKey counts it with the first.
+			Size -= Weight(Keys[index]) + (entries.Length == 0 ? NodePointer.Size : 0);
 			int pos = entries.Length - 1;
 			for (int i = Keys.Length - 1; i >= 0; i--)
 			{
@@ -354,7 +355,7 @@ namespace PRISAREN.Common.Cahcing
 		{
 			// When the two siblings plus the parent separator, minus the removed key, fit in one
 			// node, merging is preferred and null tells the caller so.
-			if (rightNode.Size + Size-Weight(Keys[index])  + ParentNode.Weight(ParentNode.Keys[delimitingKeyIndex] ) <= MaxSize)
+			if (rightNode.Size + Size - HeaderSize - NodePointer.Size - Weight(Keys[index]) + ParentNode.Weight(ParentNode.Keys[delimitingKeyIndex]) <= MaxSize)
 			{
 				return null;
 			}
@@ -379,6 +380,9 @@ namespace PRISAREN.Common.Cahcing
 				delimitingKey.LeftPointer = Keys[Keys.Length-1].RightPointer;
 				Keys[index+1].LeftPointer = Keys[index].LeftPointer;
 			}
+			// The separator takes the removed key's place in Size too, and may pass MaxSize; the
+			// caller then splits this node.
+			Size += Weight(delimitingKey) - Weight(Keys[index]);
 			for (int i = index; i < Keys.Length - 1; i++)
 			{
 				Keys[i] = Keys[i + 1];
@@ -398,7 +402,8 @@ namespace PRISAREN.Common.Cahcing
 		/// </summary>
 		public bool Merge(IndexSparseNode rightNode, int delimitingKeyIndex, int index,int rightIndex=-1)
 		{
-			int newsize = rightNode.Size + Size + ParentNode.Weight(ParentNode.Keys[delimitingKeyIndex]);
+			// Both sizes count a header and a trailing pointer, and the merged node keeps one of each.
+			int newsize = rightNode.Size + Size - HeaderSize - NodePointer.Size + ParentNode.Weight(ParentNode.Keys[delimitingKeyIndex]);
 			if (index > -1)
 			{
 				newsize -= Weight(Keys[index]);
