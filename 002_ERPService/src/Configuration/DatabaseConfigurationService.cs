@@ -262,6 +262,8 @@ namespace ERP.Service.Configuration
                     bool hasAddress = false;
                     foreach (GatewayIPAddressInformation gateway in n.GetIPProperties().GatewayAddresses)
                     {
+                        if (gateway.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
+                            continue;
                         networkaddress = gateway.Address.ToString();
                         hasAddress = true;
                     }
@@ -291,7 +293,7 @@ namespace ERP.Service.Configuration
                 string networkAdd = string.Format("{0}.{1}.{2}.{3}", new object[] { splitaddr[0], splitaddr[1], splitaddr[2], i });
                 // This machine is skipped but still counted, so the progress can still reach 100.
                 if (networkAdd != LocalIpAddress)
-                    tasks.Add(Ping(networkAdd, 1, 4000, null));
+                    tasks.Add(Task.Run(() => Ping(networkAdd, 1, 4000, null)));
                 else
                     lock (this) { pingCount++; ServerListLoadingRate = ((pingCount * 100) / 254); }
             }
@@ -447,9 +449,10 @@ namespace ERP.Service.Configuration
                         // would lack rights to start the service itself; it polls the status
                         // instead.
                         windowsServiceAction("start");
-                        // This loop has no time limit: if the service never reaches Running, the
-                        // calling thread waits for ever.
-                        while (_databaseService.Status != ServiceControllerStatus.Running)
+                        _databaseService.Refresh();
+                        // This loop has no time limit while the service reports that it is
+                        // starting.
+                        while (_databaseService.Status == ServiceControllerStatus.StartPending)
                         {
                             System.Threading.Thread.Sleep(1000);
                             _databaseService.Refresh();
@@ -487,6 +490,8 @@ namespace ERP.Service.Configuration
             try
             {
                 Process proc = Process.Start(processInfo);
+                if (proc != null)
+                    proc.WaitForExit();
             }
             catch (System.ComponentModel.Win32Exception ex)
             {
@@ -510,8 +515,10 @@ namespace ERP.Service.Configuration
                 if (_databaseService.Status == ServiceControllerStatus.Running)
                 {
                     windowsServiceAction("stop");
-                    // Like start, this waits with no time limit until the service reports Stopped.
-                    while (_databaseService.Status != ServiceControllerStatus.Stopped)
+                    _databaseService.Refresh();
+                    // Like start, this waits with no time limit while the service reports that it
+                    // is stopping.
+                    while (_databaseService.Status == ServiceControllerStatus.StopPending)
                     {
                         Thread.Sleep(1000);
                         _databaseService.Refresh();
