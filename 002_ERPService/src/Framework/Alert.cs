@@ -95,8 +95,7 @@ namespace ERP.Service.Framework
                 if (_showAllCommand == null)
                     _showAllCommand = new RelayCommand(p =>
                     {
-                        if (AlertAction != null)
-                            AlertAction.Invoke();
+                        ShowFullMessage = true;
                     });
                 return _showAllCommand;
             }
