@@ -133,9 +133,11 @@ namespace ERP.Service.Framework
                 if (_addItemCommand == null)
                 {
                     _addItemCommand = new RelayCommand(p => {
-                        // Opens the S service for a new T, without any CanBeAddNewItem check at
-                        // this point.
-                        Client.Open<S, T>(true);
+                        // Opens the S service for a new T when CanBeAddNewItem allows it.
+                        if (CanBeAddNewItem)
+                        {
+                            Client.Open<S, T>(true);
+                        }
                     });
                 }
                 return _addItemCommand;
@@ -193,7 +195,7 @@ namespace ERP.Service.Framework
                 {
                     _deleteItemsCommand = new RelayCommand(p =>
                     {
-                        if (Client.ShowComfirmation("Tüm kayıtları silmek istediğinize emin misiniz?", "Silme İşlemi"))
+                        if (DeleteItemsEnabled && ActionAllowed("CanBeDeletedItem") && Client.ShowComfirmation("Tüm kayıtları silmek istediğinize emin misiniz?", "Silme İşlemi"))
                         {
                             DeleteItems();
                             Client.ShowMessage(string.Format("{0} kayıtları başarıyla silindi!", Client.GetLocalText(typeof(T).FullName.Replace('.', '_'))), MessageType.Info, false, null, null);
