@@ -38,6 +38,9 @@ namespace ERP.Service.Purchasing
             {
                 CurrentItem.Firm = value;
                 _paymentPlans = null;
+                paidAmount = 0;
+                Amount = 0;
+                OnPropertyChanged("CanBePaid");
                 if (CurrentItem.Firm != null)
                 {
                     CurrentItem.FirmId = CurrentItem.Firm.Id;
@@ -347,7 +350,8 @@ namespace ERP.Service.Purchasing
                             else if (pp.NewPayment)
                             {
                                 orders[pp.Order.Id] = pp.Order;
-                                pp.Order.PaymentPlans.Add(pp.PaymentPlan);
+                                if (!pp.Order.PaymentPlans.Contains(pp.PaymentPlan))
+                                    pp.Order.PaymentPlans.Add(pp.PaymentPlan);
                             }
                         }
                     }
