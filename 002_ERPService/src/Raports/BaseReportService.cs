@@ -219,8 +219,7 @@ namespace ERP.Service.Raports
         }
 
         /// <summary>
-        /// The lazy lists below use double-checked locking on this object, which is also the
-        /// monitor that GetResult waits on.
+        /// The lazy lists below use double-checked locking on this object.
         /// </summary>
         private List<ReportParameter> _availableParameters;
         public List<ReportParameter> AvailableParameters
@@ -796,11 +795,10 @@ namespace ERP.Service.Raports
             TimesMax = totalTimes;
         }
 
-        private int blockedThreadCounter = 0;
-        private bool _resultCalculating = false;
+        private readonly SemaphoreSlim _resultSemaphore = new SemaphoreSlim(1, 1);
         /// <summary>
-        /// Runs one calculation at a time: a caller that finds another calculation running waits on
-        /// this object's monitor until the finally block pulses it, so Clear and
+        /// Runs one calculation at a time: a caller that finds another calculation running waits
+        /// asynchronously on the semaphore until the finally block releases it, so Clear and
         /// CalculateResultSets never overlap on the shared result sets. Returns without doing
         /// anything when GetResultEnabled is false.
         /// </summary>
@@ -810,20 +808,11 @@ namespace ERP.Service.Raports
                 return;
 
             Loading = true;
+            // Waits without blocking the calling thread, so a running calculation whose
+            // continuation needs this thread can still finish and release the semaphore.
+            await _resultSemaphore.WaitAsync();
             try
             {
-                lock (this)
-                {
-                    while (_resultCalculating)
-                    {
-                        // Counts callers parked in Monitor.Wait so the finally block knows whether
-                        // a Pulse is needed; each release wakes one waiter, which rechecks
-                        // _resultCalculating in the loop.
-                        blockedThreadCounter++;
-                        Monitor.Wait(this);
-                    }
-                    _resultCalculating = true;
-                }
                 Clear();
                 OnBeforeCalculate();
                 await Task.Run(() => CalculateResultSets());
@@ -835,19 +824,8 @@ namespace ERP.Service.Raports
             }
             finally
             {
-                // Releasing the flag and pulsing happen under the same lock as the wait loop; a
-                // pulse sent outside the lock would throw, and an unlocked flag write could let
-                // two calculations start.
-                lock (this)
-                {
-                    _resultCalculating = false;
-
-                    if (blockedThreadCounter > 0)
-                    {
-                        blockedThreadCounter--;
-                        Monitor.Pulse(this);
-                    }
-                }
+                // Releasing the semaphore lets one waiting caller start its calculation.
+                _resultSemaphore.Release();
                 Loading = false;
             }
         }
