@@ -483,7 +483,7 @@ namespace ERP.Service.Raports
                             ResultSets.AddResult(ReportParameter.StockPricePeriod, i, (decimal)stockInfo.StockValues[i].AverageStockPriceDurationByDay);
                             ResultSets.AddResult(ReportParameter.StockAmount, i, stockInfo.StockValues[i].Amount);
 
-                            if (RayonReportEnabled && stockInfo.ShelfCell != null)
+                            if (RayonReportEnabled && stockInfo.ShelfCell != null && i == stockInfo.StockValues.Length - 1)
                             {
                                 AddRayonReport(ReportParameter.StockPrice, stockInfo.ShelfCell, stockInfo.StockValues[i].StockValue);
                                 AddRayonReport(ReportParameter.PotentialGiro, stockInfo.ShelfCell, stockInfo.StockValues[i].Amount * price);
