@@ -42,7 +42,12 @@ namespace ERP.Service.Sales.Campaign
             set
             {
                 _item = value;
+                _days = null;
+                _startTime = null;
+                _endTime = null;
                 OnPropertyChanged("Days");
+                OnPropertyChanged("StartTime");
+                OnPropertyChanged("EndTime");
                 OnPropertyChanged("OrderItem");
                 OnPropertyChanged("RemoveEnabled");
                 OnPropertyChanged("QuantityChangeEnabled");
