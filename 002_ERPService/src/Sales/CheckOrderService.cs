@@ -105,7 +105,8 @@ namespace ERP.Service.Sales
                                 item.Cancel();
                             }
                         }
-                        Client.OpenWindow(SelectedOrderItem, true);
+                        OnPropertyChanged("EditItemEnabled");
+                        OnPropertyChanged("CancelItemEnabled");
                     });
                 }
                 return _cancelItemCommand;
