@@ -231,7 +231,9 @@ namespace ERP.Service.Sales
 
         protected override void OnCurrentItemChanged()
         {
+            _orders = null;
             base.OnCurrentItemChanged();
+            OnPropertyChanged("Orders");
             // Assigning through the properties re-runs the phone duplicate check and error
             // notifications for the newly loaded item.
             Name = CurrentItem.Name;
