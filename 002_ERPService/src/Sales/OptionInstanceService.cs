@@ -95,9 +95,9 @@ namespace ERP.Service.Sales
                     }
                     else
                     {
-                        // Multiplier titles take the single selected price even if MultipleSelect
-                        // is set.
-                        return SelectedItem.Price;
+                        // Multiplier titles take a single selected price even if MultipleSelect
+                        // is set; with multiple selection the first selected one is used.
+                        return (SelectedItem ?? SelectedItems.First()).Price;
                     }
                 }
                 else
