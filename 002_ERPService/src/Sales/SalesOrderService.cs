@@ -1363,7 +1363,7 @@ namespace ERP.Service.Sales
                     return null;
                 }
 
-                card = cards.FirstOrDefault(c => c.Active && c.IdentityNo.ToUpper() == searchKey);
+                card = cards.FirstOrDefault(c => c.Active && c.IdentityNo != null && c.IdentityNo.ToUpper() == searchKey);
                 if (card != null)
                 {
                     SelectedCard = card;
