@@ -154,6 +154,18 @@ namespace ERP.Service.Stock
             // for the newly selected item.
             Name = CurrentItem.Name;
             Code = CurrentItem.Code;
+            _rowCount = null;
+            _columnCount = null;
+            _xPosition = null;
+            _yPosition = null;
+            rowsContainsStock = false;
+            columnsContainsStock = false;
+            OnPropertyChanged("RowCount");
+            OnPropertyChanged("ColumnCount");
+            OnPropertyChanged("XPosition");
+            OnPropertyChanged("YPosition");
+            InvokeErrorsChanged("RowCount");
+            InvokeErrorsChanged("ColumnCount");
         }
 
         /// <summary>
