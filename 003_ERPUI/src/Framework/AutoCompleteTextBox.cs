@@ -795,7 +795,8 @@ namespace ERP.UI.Framework
             if (!ItemsSelector.Items.Contains(dataContext))
                 return;
 
-            ItemsSelector.SelectedItem = dataContext;
+            if (!MulptipleSelectMode)
+                ItemsSelector.SelectedItem = dataContext;
             OnSelectionAdapterCommit();
         }
 
@@ -1061,7 +1062,8 @@ namespace ERP.UI.Framework
         public async void GetSuggestionsAsync(string filterText)
         {
             // A search requested while one is running is skipped. That search's results are then
-            // checked against the current Filter in DisplaySuggestions.
+            // checked against the current Filter in DisplaySuggestions, and the current Filter is
+            // searched once the running search ends.
             if (IsLoading)
                 return;
 
@@ -1082,6 +1084,8 @@ namespace ERP.UI.Framework
             {
                 IsLoading = false;
             }
+            if (Filter != null && filterText != null && Filter != filterText)
+                FilterItems();
         }
 
         public void GetSuggestions(string filterText)
