@@ -420,11 +420,10 @@ DependencyProperty.Register(nameof(IsDetailedDateRange), typeof(bool), typeof(Da
                             if (EndDateTime != _calendarSelectedDate.Value)
                             {
                                 // An end earlier than the start is replaced by the committed
-                                // EndDate. EndDate must then have a value, because .Value is read
-                                // below.
+                                // EndDate, or by the working end while nothing is committed yet.
                                 if (StartDateTime > _calendarSelectedDate.Value)
                                 {
-                                    _calendarSelectedDate = EndDate;
+                                    _calendarSelectedDate = EndDate ?? EndDateTime;
                                 }
 
                                 EndDateTime = _calendarSelectedDate.Value;
@@ -876,6 +875,7 @@ DependencyProperty.Register(nameof(IsDetailedDateRange), typeof(bool), typeof(Da
                         StartDate = StartDateTime;
 
                         EndDate = EndDateTime;
+                        OnPropertyChanged("SelectedDescription");
                         IsDropDownOpen = false;
 
                     });
