@@ -43,7 +43,11 @@ namespace PRISAREN.Client.Cache
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            unchecked
+            {
+                int hash = (Condition == null) ? 0 : Condition.GetHashCode();
+                return (hash * 31) + ((ParameterCollection == null) ? 0 : ParameterCollection.GetHashCode());
+            }
         }
     }
 }
