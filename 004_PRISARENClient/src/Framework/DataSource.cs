@@ -287,13 +287,14 @@ namespace PRISAREN.Client.Framework
                     try
                     {
                         BeginTransaction();
+                        if (!TransactionId.HasValue)
+                            throw new Exception("Transaction could not be started.");
                         foreach (var req in requests)
                         {
                             // Every request built by GetChanges must be a CollectionRequestBase,
                             // or this cast throws and the transaction rolls back.
                             CollectionRequestBase request = (CollectionRequestBase)req;
-                            // Read after BeginTransaction so each request carries the server id,
-                            // which is still unset if the begin was refused.
+                            // Read after BeginTransaction so each request carries the server id.
                             request.TransactionId = TransactionId;
                             ResponseBase response = null;
                             if (request is InsertRequest)
