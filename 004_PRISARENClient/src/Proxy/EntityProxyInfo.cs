@@ -23,8 +23,10 @@ namespace PRISAREN.Client.Proxy
         /// <param name="entityType"></param>
         internal EntityProxyInfo(Type proxyType, DataSetConfiguration typeConfiguration, Type entityType)
         {
-            // Only the proxy type and the model type are kept. The configuration is not stored.
+            // The proxy type, a delegate calling its parameterless constructor and the model type are
+            // kept. The configuration is not stored.
             this._proxyType = proxyType;
+            this._createObject = Expression.Lambda<Func<object>>(Expression.Convert(Expression.New(proxyType), typeof(object))).Compile();
             this._entityType = entityType;           
         }
 
