@@ -158,8 +158,11 @@ namespace PRISAREN.Common.Cahcing
 
         public StatisticsCollection GetStatistics(string name)
         {
-            if (StatisticsByName.ContainsKey(name))
-                return StatisticsByName[name];
+            lock (_lockObject)
+            {
+                if (StatisticsByName.ContainsKey(name))
+                    return StatisticsByName[name];
+            }
             return null;
         }
 
@@ -760,6 +763,12 @@ namespace PRISAREN.Common.Cahcing
             TransactionManager.CheckDeadlock(lockItem, transactionItem);
             lock (item)
             {
+                lock (LockItems)
+                {
+                    if (!LockItems.ContainsKey(item.Id))
+                        LockItems[item.Id] = lockItem;
+                    lockItem = LockItems[item.Id];
+                }
                 while (lockItem.Updating || (lockItem.Transaction != null && transactionItem != null && lockItem.Transaction.Id != transactionItem.Id))
                 {
                     lockItem.BlockedRequests.Add(request);
@@ -828,13 +837,15 @@ namespace PRISAREN.Common.Cahcing
                     else
                         deleteLockItem = true;
                 }
-            }
-            if (deleteLockItem)
-            {
-                lock (LockItems)
+                else if (lockItem.BlockedRequests.Count > 0)
+                    System.Threading.Monitor.PulseAll(item);
+                if (deleteLockItem)
                 {
-                    if (LockItems.ContainsKey(item.Id))
-                        LockItems.Remove(item.Id);
+                    lock (LockItems)
+                    {
+                        if (LockItems.ContainsKey(item.Id))
+                            LockItems.Remove(item.Id);
+                    }
                 }
             }
         }
