@@ -258,6 +258,10 @@ namespace PRISAREN.Common.Cahcing
                         var property = item[properties[0]];
                         if (property != null && property is JValue)
                             values.Add(field.GetValue((JValue)property));
+                        else if (property is IList<JValue>)
+                            foreach (JValue jv in (IList<JValue>)property)
+                                if (jv != null)
+                                    values.Add(field.GetValue(jv));
                     }
                     return values;
                 }
