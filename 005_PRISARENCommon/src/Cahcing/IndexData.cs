@@ -394,7 +394,8 @@ namespace PRISAREN.Common.Cahcing
                             // Ids inserted by the transaction are added after the tree results and
                             // are not checked against them.
                             List<int> valueIds = transactionIndexCollection.GetIndexValues(Definition.Id, indexEntry.Key);
-                            dataPointers.AddRange(valueIds);
+                            if (valueIds != null)
+                                dataPointers.AddRange(valueIds);
                         }
                     }
                 }
@@ -605,6 +606,8 @@ namespace PRISAREN.Common.Cahcing
                         indexLeafNode = indexLeafNode.RightNode;
                     }
                 }
+                else
+                    break;
             }
         }
 
@@ -738,6 +741,7 @@ namespace PRISAREN.Common.Cahcing
         /// </summary>
         public void AddEntry(IndexLeafNode node, IndexEntryBase entry, TransactionItem transaction)
         {
+            lock (node)
             {
                 if (node.AddKey(entry))
                 {
