@@ -278,10 +278,10 @@ namespace PRISAREN.Common.Cahcing
 		public NodePointer GetLeftPointer(NodePointer rightPointer, out int delimitingKeyIndex)
 		{
 			delimitingKeyIndex = -1;
-			// Starts at 1 because the first child has no left sibling.
-			for (int i = 1; i < Keys.Length; i++)
+			// The first child has no left sibling.
+			for (int i = 0; i < Keys.Length; i++)
 			{
-				if (i < Keys.Length - 1 && Keys[i].LeftPointer == rightPointer)
+				if (i > 0 && Keys[i].LeftPointer == rightPointer)
 				{
 					delimitingKeyIndex = i-1;
 					return Keys[i-1].LeftPointer;
@@ -416,7 +416,7 @@ namespace PRISAREN.Common.Cahcing
 			{
 				return false;
 			}
-			IndexEntryBase[] entries=new IndexEntryBase[KeyCount+rightNode.KeyCount];
+			IndexEntryBase[] entries=new IndexEntryBase[KeyCount+rightNode.KeyCount+1-(index > -1 ? 1 : 0)-(rightIndex > -1 ? 1 : 0)];
 			int pos = 0;
 			for (int i = 0; i < Keys.Length; i++)
 			{
