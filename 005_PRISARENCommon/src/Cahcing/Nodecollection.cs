@@ -293,7 +293,7 @@ namespace PRISAREN.Common.Cahcing
                     var keys = node.GetKeys(null);
                     // Every key's left pointer, plus the last key's right pointer, covers all
                     // child references of a sparse node.
-                    for (int i = 0; i < keys.Length - 1; i++)
+                    for (int i = 0; i < keys.Length; i++)
                     {
                         if (keys[i].LeftPointer != null)
                         {
