@@ -88,14 +88,14 @@ namespace PRISAREN.Common.Cahcing
         /// <returns>System.Double.</returns>
         public double CPUCostPerKey(int level)
         {
-            // Both cost terms use integer division before the result becomes double. For example,
-            // 7 / 2 gives 3.
+            // Both cost terms divide as double. For example,
+            // 7 / 2 gives 3.5.
             double senodecost = 0;
             if (SparseNodeCount > 0)
-                senodecost = SparseNodeCompareCount / SparseNodeCount * (level - 1);
+                senodecost = (double)SparseNodeCompareCount / SparseNodeCount * (level - 1);
             double cost = 0;
             if (LeafNodeCount > 0)
-                cost = LeafNodeCompareCount / LeafNodeCount;
+                cost = (double)LeafNodeCompareCount / LeafNodeCount;
             return senodecost + cost;
         }
         /// <summary>

@@ -101,7 +101,7 @@ namespace PRISAREN.Common.Operation
                 {
                     // Average compares per sparse node times the upper levels, plus leaf compares
                     // per leaf node; with no sparse nodes a cost of 1 per level is used.
-                    double cpuCost = ((statisticEntiry.SparseNodeCount > 0 ? (statisticEntiry.SparseNodeCompareCount / statisticEntiry.SparseNodeCount) : 1) * (maxIndexLevel - 1)) + (statisticEntiry.LeafNodeCompareCount / statisticEntiry.LeafNodeCount);
+                    double cpuCost = ((statisticEntiry.SparseNodeCount > 0 ? ((double)statisticEntiry.SparseNodeCompareCount / statisticEntiry.SparseNodeCount) : 1) * (maxIndexLevel - 1)) + ((double)statisticEntiry.LeafNodeCompareCount / statisticEntiry.LeafNodeCount);
                     // Unlike the CPU part, every leaf node's size is counted, because a range scan
                     // reads all leaves.
                     double ioCost = ((statisticEntiry.SparseNodeCount > 0 ? (statisticEntiry.TotalSparseNodeSize / statisticEntiry.SparseNodeCount) : 1) * (maxIndexLevel - 1)) + statisticEntiry.TotalLeafNodeSize;
