@@ -296,6 +296,8 @@ namespace PRISAREN.Common.Cahcing
                 // to raise it, even above maxRow.
                 if (Items.Count > maxRow && diffs.Count > Items.Count - maxRow)
                     difference += diffs[(Items.Count - maxRow) / 2];
+                else
+                    break;
             }
         }
         /// <summary>
