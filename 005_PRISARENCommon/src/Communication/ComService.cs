@@ -163,6 +163,8 @@ namespace PRISAREN.Common.Communication
                 _server.Dispose();
                 _server = null;
             }
+            _isServer = false;
+            _isClient = false;
         }
 
         /// <summary>
