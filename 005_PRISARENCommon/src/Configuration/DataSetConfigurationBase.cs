@@ -83,7 +83,7 @@ namespace PRISAREN.Common.Configuration
                     int intValue = Convert.ToInt32(((long)value.Value));
                     return BitConverter.GetBytes(intValue).Reverse().ToArray();
                 case FieldDataType.Decimal:
-                    return BitConverter.GetBytes(((double)value.Value)).Reverse().ToArray();
+                    return BitConverter.GetBytes(Convert.ToDouble(value.Value)).Reverse().ToArray();
                 case FieldDataType.Char:
                     return BitConverter.GetBytes((char)value.Value);
                 case FieldDataType.String:
