@@ -13,13 +13,13 @@ namespace PRISAREN.Common.Configuration
             get
             {
                 // Built once and cached; later changes to FkProperty or PropertyList do not change
-                // the name. Example: PropertyList {a, b, c} and FkProperty "x" give "b.a.x", since
-                // the last list entry is skipped and each earlier one is prepended in turn.
+                // the name. Example: PropertyList {a, b, c} and FkProperty "x" give "a.b.x", since
+                // the last list entry is skipped and each earlier one is prepended, from the end backwards.
                 if (_fkName == null)
                 {
                     _fkName = this.FkProperty;
 
-                    for (int i = 0; i < this.PropertyList.Length - 1; i++)
+                    for (int i = this.PropertyList.Length - 2; i >= 0; i--)
                     {
                         _fkName = $"{this.PropertyList[i]}.{_fkName}";
                     }
