@@ -293,7 +293,7 @@ namespace PRISAREN.Common.Framework
                 // With the defaults, (1 + 0.1) * 4 / 5 = 0.88. So 5 entries rehash into (int)(5 /
                 // 0.88) = 5 buckets, and 9 entries into 10.
                 double targetAvgEntiryDensity = (MaxAvgEntiryDensity + MinAvgEntiryDensity) * 4 / 5;
-                var newItems = new IdentityIndexEntry[(int)(Count / targetAvgEntiryDensity)];
+                var newItems = new IdentityIndexEntry[Math.Max(1, (int)(Count / targetAvgEntiryDensity))];
                 for (int k = 0; k < _items.Length; k++)
                 {
                     var entry = _items[k];
@@ -302,9 +302,9 @@ namespace PRISAREN.Common.Framework
                     {
                         lastEntry = entry;
                         entry = entry.Next;
-                        // Detached before reinsertion so each entry moves alone instead of
-                        // carrying its old chain into the new bucket.
-                        lastEntry.Next = null;
+                        // Copied before reinsertion so the old chains stay intact for readers
+                        // still walking the previous array.
+                        lastEntry = new IdentityIndexEntry { Key = lastEntry.Key, Value = lastEntry.Value, HashCode = lastEntry.HashCode };
                         Add(lastEntry, newItems);
                     }
                 }
