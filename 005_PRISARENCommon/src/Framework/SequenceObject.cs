@@ -53,6 +53,7 @@ namespace PRISAREN.Common.Framework
         /// </summary>
         public void UpdateCurrentValue(long newValue)
         {
+            lock (this)
             if (CurrentValue < newValue) { 
                 CurrentValue = newValue;
                 Changed = true;
