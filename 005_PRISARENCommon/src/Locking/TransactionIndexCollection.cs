@@ -16,10 +16,35 @@ namespace PRISAREN.Common.Locking
         #region Properties
 
         /// <summary>
-        /// Keys are byte arrays, so the default comparer matches by reference: a lookup only finds
-        /// an entry when given the very same array instance that was stored, not an equal copy.
+        /// Keys are byte arrays, matched by content: a lookup finds an entry when given an array
+        /// with the same bytes as the one that was stored.
         /// </summary>
         private Dictionary<int, Dictionary<byte[], List<int>>> _indexInsert;
+
+        private static readonly ByteArrayComparer KeyComparer = new ByteArrayComparer();
+
+        /// <summary>
+        /// Compares byte array keys by content, length included, as the index compares its keys.
+        /// </summary>
+        private sealed class ByteArrayComparer : IEqualityComparer<byte[]>
+        {
+            public bool Equals(byte[] x, byte[] y)
+            {
+                if (ReferenceEquals(x, y)) return true;
+                return x.Compare(y, true) == 0;
+            }
+
+            public int GetHashCode(byte[] obj)
+            {
+                if (obj == null) return 0;
+                unchecked
+                {
+                    int hash = 17;
+                    foreach (var b in obj) hash = hash * 31 + b;
+                    return hash;
+                }
+            }
+        }
 
         private Dictionary<int, Dictionary<byte[], List<int>>> _indexRemove;
 
@@ -167,7 +192,7 @@ namespace PRISAREN.Common.Locking
         private void AddIndexInsert(int indexId, byte[] key, int id)
         {
             if (!IndexInsert.ContainsKey(indexId))
-            { IndexInsert.Add(indexId, new Dictionary<byte[], List<int>>()); }
+            { IndexInsert.Add(indexId, new Dictionary<byte[], List<int>>(KeyComparer)); }
 
             if (!IndexInsert[indexId].ContainsKey(key))
             { IndexInsert[indexId].Add(key, new List<int>()); }
@@ -205,7 +230,7 @@ namespace PRISAREN.Common.Locking
         private void AddIndexRemove(int indexId, byte[] key, int id)
         {
             if (!IndexRemove.ContainsKey(indexId))
-            { IndexRemove.Add(indexId, new Dictionary<byte[], List<int>>()); }
+            { IndexRemove.Add(indexId, new Dictionary<byte[], List<int>>(KeyComparer)); }
 
             if (!IndexRemove[indexId].ContainsKey(key))
             { IndexRemove[indexId].Add(key, new List<int>()); }
