@@ -474,7 +474,7 @@ namespace PRISAREN.Common.Locking
                     {
                         // Checked again under the lock so a Persist set between the two checks is
                         // not missed, which would leave this thread waiting forever.
-                        if (!prevTransaction.Persist)
+                        while (!prevTransaction.Persist)
                         {
                             // Only one waiter is remembered; a later writer overwrites it.
                             _waitTransaction = transactionInfo;
@@ -500,11 +500,11 @@ namespace PRISAREN.Common.Locking
                 {
                     transactionInfo.Persist = true;
 
-                    // Pulses only when the waiter writes into the same file number as this
-                    // transaction.
-                    if (_waitTransaction != null && _waitTransaction.LogFile.FileNo == transactionInfo.LogFile.FileNo)
+                    // Wakes every waiter; each one checks again whether its previous transaction
+                    // is persisted.
+                    if (_waitTransaction != null)
                     {
-                        System.Threading.Monitor.Pulse(_lockPresist);
+                        System.Threading.Monitor.PulseAll(_lockPresist);
                     }
                 }
             }
@@ -640,8 +640,7 @@ namespace PRISAREN.Common.Locking
             //Take snapshot of wal file for db crash !
 
             DataBase.Storage.CreateDirectory(DataBase.Configuration.TransactionLogDiretcory);
-            // A failed copy is only logged, and the source file is still deleted when delete is
-            // true.
+            // A failed copy is logged, and the source file is then kept.
             try
             {
                 DataBase.Storage.CopyFile(fullfileName, targetFileName, false, true);
@@ -649,6 +648,7 @@ namespace PRISAREN.Common.Locking
             catch (Exception exp)
             {
                 DataBase.Storage.LogException(exp);
+                return;
             }
             if (delete)
             {
