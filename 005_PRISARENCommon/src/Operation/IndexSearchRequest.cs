@@ -75,6 +75,13 @@ namespace PRISAREN.Common.Operation
         {
             if(RangeSearch)
             {
+                // A range bounds one field's bytes only. On an index of several fields the range
+                // would skip the other fields' conditions, so such a search is never chosen.
+                if(FieldCount > 1)
+                {
+                    estimation.Cost = double.MaxValue;
+                    return;
+                }
                 estimation.AddRangeEstimation(data.GetRangeEstimation(StartPoint, EndPoint, StartWith), data.MaxLevel);
                 return;
             }
@@ -113,7 +120,7 @@ namespace PRISAREN.Common.Operation
             else
             {
                 CreateKeys();
-                foreach(var indexKey in IndexKeys)
+                foreach(var indexKey in IndexKeys ?? new IndexEntryBase[0])
                 {
                     estimation.AddEstimation(data.GetEstimation(indexKey.Key), data.MaxLevel, 1);
                 }
@@ -146,12 +153,13 @@ namespace PRISAREN.Common.Operation
         /// <summary>
         /// Builds the cartesian product of the field values; for example 2 values on field 0 and 3
         /// on field 1 give 6 keys. Field 0 varies fastest: the key at position m takes value m mod
-        /// its count. Returns false when any field after the first has no list or the product is
-        /// zero, in which case IndexKeys is left empty or unchanged.
+        /// its count, and each later field m divided by the product of the counts before it, mod
+        /// its own count. Returns false when any field has no list or the product is zero, in which
+        /// case IndexKeys is left empty or unchanged.
         /// </summary>
         public bool CreateKeys()
         {
-            if(Values == null)
+            if(Values == null || Values[0] == null)
             {
                 return false;
             }
@@ -173,17 +181,14 @@ namespace PRISAREN.Common.Operation
             {
                 IndexKeys[l] = new IndexEntryBase();
             }
+            int stride = 1;
             for(int n=0;n<FieldCount;n++)
             {
-                for(int k=0;k< Values[n].Count;k++)
+                for(int m=0;m< i;m++)
                 {
-                    int m = k;
-                    while(m< i)
-                    {
-                        IndexKeys[m].AddKey(Values[n][k]);
-                        m += Values[n].Count;
-                    }
+                    IndexKeys[m].AddKey(Values[n][(m / stride) % Values[n].Count]);
                 }
+                stride *= Values[n].Count;
             }
             return true;
         }
