@@ -143,8 +143,22 @@ namespace PRISAREN.Common.Operation.Parsing
                 else
                 {
                     // A single-segment path returns one entry, which may be null when the property
-                    // is absent.
-                    result.Add((JValue)item[props[0]]);
+                    // is absent; arrays are flattened and nested objects drop out.
+                    var value = item[props[0]];
+                    if (value is IList<JValue>)
+                    {
+                        foreach (var jValue in (IList<JValue>)value)
+                        {
+                            if (jValue != null)
+                            {
+                                result.Add((JValue)jValue);
+                            }
+                        }
+                    }
+                    else if (value == null || value is JValue)
+                    {
+                        result.Add((JValue)value);
+                    }
                 }
                 return result;
             }
