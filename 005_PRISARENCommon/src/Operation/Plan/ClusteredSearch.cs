@@ -66,7 +66,7 @@ namespace PRISAREN.Common.Operation.Plan
                 Available = false;
                 return;
             }
-            if (Filters!=null)
+            if (Filters.Count>0)
             {
                 foreach (var filter in Filters)
                 {
@@ -76,7 +76,7 @@ namespace PRISAREN.Common.Operation.Plan
                         Available = false;
                     }
                 }
-            }else if (Joins!=null)
+            }else if (Joins.Count>0)
             {
                 foreach (var join in Joins)
                 {
