@@ -38,6 +38,7 @@ namespace PRISAREN.Common.Operation.Plan
                     if (!uniqList.Contains(item))
                     {
                         result.Add(item);
+                        uniqList.Add(item);
                     }
                 }
             }
