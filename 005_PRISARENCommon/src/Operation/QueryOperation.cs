@@ -210,7 +210,7 @@ namespace PRISAREN.Common.Operation
                                 {
                                     // i is the first item; the loop stops once too few items
                                     // remain at this stride to reach matchCount.
-                                    for (int i = 0; (items.Count - i) / j >= matchCount; i++)
+                                    for (int i = 0; i + (matchCount - 1) * j < items.Count; i++)
                                     {
                                         PlanItemBase tmpPlanItem = new FilterPlanItem() { Element = query };
                                         var plan = new OperationPlan() { Query = query,
@@ -455,7 +455,7 @@ namespace PRISAREN.Common.Operation
                     // Values starting with "@" are taken as existing parameter names; any other
                     // value is moved into the request parameters and replaced in the JSON by its
                     // generated name, which is what makes the condition text parameterized.
-                    if ((valueProperty.Value is Newtsoft.JValue)&& ((Newtsoft.JValue)valueProperty.Value).Value.ToString().StartsWith("@"))
+                    if ((valueProperty.Value is Newtsoft.JValue)&& ((Newtsoft.JValue)valueProperty.Value).Value != null && ((Newtsoft.JValue)valueProperty.Value).Value.ToString().StartsWith("@"))
                     {
                         name = ((Newtsoft.JValue)valueProperty.Value).Value.ToString();
                     }
@@ -483,7 +483,7 @@ namespace PRISAREN.Common.Operation
                     && (property.Value as Newtsoft.JArray).First is Newtsoft.JValue))
             {
                 string name;
-                if((property.Value is Newtsoft.JValue)&& ((Newtsoft.JValue)property.Value).Value.ToString().StartsWith("@"))
+                if((property.Value is Newtsoft.JValue)&& ((Newtsoft.JValue)property.Value).Value != null && ((Newtsoft.JValue)property.Value).Value.ToString().StartsWith("@"))
                 {
                     name = ((Newtsoft.JValue)property.Value).Value.ToString();
                 }
