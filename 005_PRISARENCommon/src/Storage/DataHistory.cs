@@ -101,21 +101,20 @@ namespace PRISAREN.Common.Storage
         /// </summary>
         public void Write()
         {
-            if (isWriting)
+            lock (_writeLock)
             {
-                lock (_writeLock)
-                    if (isWriting)
-                    {
-                        waitWrite = true;
-                        Monitor.Wait(_writeLock);
-                    }
-            }
-            lock (_itemsLock)
-            {
-                _orderedHeaders = Items.Values.OrderBy(dh => dh.HeaderIndex).ToList();
-                _orderedData = Items.Values.OrderBy(dh => dh.StartIndex).ToList();
-                Items.Clear();
-                isWriting = true;
+                while (isWriting)
+                {
+                    waitWrite = true;
+                    Monitor.Wait(_writeLock);
+                }
+                lock (_itemsLock)
+                {
+                    _orderedHeaders = Items.Values.OrderBy(dh => dh.HeaderIndex).ToList();
+                    _orderedData = Items.Values.OrderBy(dh => dh.StartIndex).ToList();
+                    Items.Clear();
+                    isWriting = true;
+                }
             }
         }
         public IEnumerable<DataHistory> GetItemsByHeader()
@@ -143,7 +142,7 @@ namespace PRISAREN.Common.Storage
                 if (waitWrite)
                 {
                     waitWrite = false;
-                    Monitor.Pulse(_writeLock);
+                    Monitor.PulseAll(_writeLock);
                 }
         }
     }
