@@ -79,20 +79,19 @@ namespace PRISAREN.Common.Storage
         /// </summary>
         public void Write()
         {
-            if (isWriting)
+            lock (_writeLock)
             {
-                lock (_writeLock)
-                    if (isWriting)
-                    {
-                        waitWrite = true;
-                        Monitor.Wait(_writeLock);
-                    }
-            }
-            lock (_itemsLock)
-            {
-                _orderedData = Items.Values.OrderBy(dh => dh.Pointer.Position).ToList();
-                Items.Clear();
-                isWriting = true;
+                while (isWriting)
+                {
+                    waitWrite = true;
+                    Monitor.Wait(_writeLock);
+                }
+                lock (_itemsLock)
+                {
+                    _orderedData = Items.Values.OrderBy(dh => dh.Pointer.Position).ToList();
+                    Items.Clear();
+                    isWriting = true;
+                }
             }
         }
         public IEnumerable<IndexNodeHistory> GetItemsByData()
@@ -114,7 +113,7 @@ namespace PRISAREN.Common.Storage
                 if (waitWrite)
                 {
                     waitWrite = false;
-                    Monitor.Pulse(_writeLock);
+                    Monitor.PulseAll(_writeLock);
                 }
         }
     }
