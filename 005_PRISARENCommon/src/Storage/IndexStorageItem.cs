@@ -101,7 +101,7 @@ namespace PRISAREN.Common.Storage
 
             var list = new List<IndexNodeBase>();
             var pos = 0;
-            while (pos < File.Stream.Length)
+            while (File.Stream != null && pos < File.Stream.Length)
             {
                 var node = LoadNode(File.Stream, new NodePointer() { Position = pos, ClusterIdentity = this.ClusterIdentity });
                 if (node == null || node.Size <= 0)
