@@ -323,7 +323,7 @@ namespace PRISAREN.Common.Storage
                         // next header's position. If it overlaps, the scan goes on, so the header
                         // is appended at the end instead.
                         if (i + 1 < OrderedIndexHeaders.Count &&
-                            OrderedIndexHeaders[i].Position + OrderedIndexHeaders[i].Size > OrderedIndexHeaders[i + 1].Position)
+                            OrderedIndexHeaders[i].Position + header.Size > OrderedIndexHeaders[i + 1].Position)
                         {
                             continue;
                         }
