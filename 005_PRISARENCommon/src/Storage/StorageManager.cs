@@ -86,6 +86,8 @@ namespace PRISAREN.Common.Storage
                 if (splitDescription.Length == 2 && int.TryParse(splitDescription[1], out index))
                 {
                     StorageCollection collection = GetCollection(splitDescription[0]);
+                    if (collection == null)
+                        return null;
                     // Collection data is loaded on first use, before the item is looked up.
                     if (collection.GetDataById() == null)
                         collection.LoadData();
@@ -909,7 +911,7 @@ namespace PRISAREN.Common.Storage
                     {
                         read = fs.Read(temp, 0, temp.Length);
                     }
-                    if (read == 0)
+                    if (read < temp.Length)
                         break;
                     val = BitConverter.ToInt64(temp, 0);
                     longValues[index] = val;
@@ -1027,10 +1029,11 @@ namespace PRISAREN.Common.Storage
                 }
                 else
                 {
-                    // If the description cannot be resolved, the header and data are not skipped,
-                    // so the next length is read from inside this record.
+                    // If the description cannot be resolved, its header and data are not read, so
+                    // parsing stops here instead of reading later lengths from inside this record.
                     string message = string.Format("Storage item yüklenemedi:{0}", storageItemDesciription);
                     LogInfo(message);
+                    break;
                 }
             }
             return index;
@@ -1079,6 +1082,8 @@ namespace PRISAREN.Common.Storage
                         }
                     }
                 }
+                else
+                    break;
             }
             return index;
         }
@@ -1302,9 +1307,9 @@ namespace PRISAREN.Common.Storage
         {
             CreateDirectory(directory);            
             string[] files = Directory.GetFiles(DataBase.Configuration.Name, "*.*", SearchOption.AllDirectories);
-            // OpenOrCreate does not truncate. Writing a shorter archive over an existing file of
-            // the same name leaves the old tail bytes after the new records.
-            using (FileStream backupFile = new FileStream(filename, FileMode.OpenOrCreate, FileAccess.Write))
+            // Create truncates, so writing over an existing file of the same name leaves no old
+            // bytes after the new records.
+            using (FileStream backupFile = new FileStream(filename, FileMode.Create, FileAccess.Write))
             {
                 foreach (string file in files)
                 {
@@ -1338,6 +1343,7 @@ namespace PRISAREN.Common.Storage
                 string lastWrittenDBtimeStr = lastWrittenDBtime.ToString();
                 string bakckup = Path.Combine(request.BackupDirectory, string.Format("restore_{0}.lbbak", lastWrittenDBtimeStr));
                 CompressAllFiles(request.BackupDirectory, bakckup);
+                using (new FileStream(request.BackupFileName, FileMode.Open, FileAccess.Read)) { }
                 // This deletes the whole database folder recursively. Any file not present in the
                 // backup, or filtered out below, is gone after restore.
                 Directory.Delete(DataBase.Configuration.Name, true);
