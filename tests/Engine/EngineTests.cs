@@ -221,6 +221,23 @@ namespace ERP.Tests.Engine
         }
 
         [Fact]
+        public void DeletesRowsOfAStringIndexFromTheLastOneBackwards()
+        {
+            // Each inner node loses its last child first, which then merges with its left sibling.
+            IndexDefinition index = Index("IX_Code", "Code", false);
+            index.Fields[0].Size = 120;
+            Configure(_db, "Indexed", new string[0], new FkDefinition[0], index);
+            string[] rows = Enumerable.Range(0, 400).Select(i => "{\"Code\":\"n" + i.ToString("0000") + new string('x', i * 37 % 90) + "\"}").ToArray();
+            Insert("Indexed", rows);
+            for (int id = 400; id > 1; id--)
+            {
+                Assert.Equal(new[] { id }, _db.Delete(new DeleteRequest() { CollectionName = "Indexed", GetById = true, Id = id }).DeletedIdentities);
+            }
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Indexed", IndexName = "IX_Code" }).Status);
+            Assert.Single(_db.Read(new SelectRequest() { CollectionName = "Indexed", Condition = rows[0] }).Items);
+        }
+
+        [Fact]
         public void TransactionsCommitAndRollBack()
         {
             SeedCustomers();
