@@ -238,6 +238,57 @@ namespace ERP.Tests.Engine
         }
 
         [Fact]
+        public void ReadsThroughAnIndexOfTwoFields()
+        {
+            IndexDefinition index = Index("IX_CityAge", "CityId", false, FieldDataType.Intager);
+            index.Fields.Add(new IndexKeyField() { FieldName = "Age", FieldType = FieldDataType.Intager, Size = 20 });
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], index);
+            Insert("Customer",
+                "{\"Name\":\"Ali\",\"CityId\":1,\"Age\":30}",
+                "{\"Name\":\"Veli\",\"CityId\":1,\"Age\":40}",
+                "{\"Name\":\"Ayse\",\"CityId\":2,\"Age\":30}",
+                "{\"Name\":\"Can\",\"CityId\":2,\"Age\":40}",
+                "{\"Name\":\"Deniz\",\"CityId\":3,\"Age\":30}");
+            // With statistics the planner reads through the index.
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Customer", IndexName = "IX_CityAge" }).Status);
+
+            // Two values on each field make four keys.
+            Assert.Equal("Ali,Veli,Ayse,Can", Names("{\"CityId\":{\"*in\":[1,2]},\"Age\":{\"*in\":[30,40]}}"));
+            Assert.Equal("Ayse,Deniz", Names("{\"CityId\":{\"*gt\":1},\"Age\":30}"));
+        }
+
+        [Fact]
+        public void IndexesAWholeNumberInADecimalField()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_Debt", "Debt", false, FieldDataType.Decimal));
+
+            Assert.Equal(new[] { 1, 2 }, Insert("Customer", "{\"Name\":\"Ali\",\"Debt\":5}", "{\"Name\":\"Veli\",\"Debt\":2.5}").InsertedIdentities);
+            Assert.Equal("Ali", Names("{\"Debt\":5}"));
+        }
+
+        [Fact]
+        public void ReadsAConditionOnNull()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0]);
+            Insert("Customer", "{\"Name\":\"Ali\",\"Age\":30}", "{\"Name\":\"Veli\",\"Age\":null}");
+
+            Assert.Equal("Veli", Names("{\"Age\":null}"));
+            Assert.Equal("Veli", Names("{\"Age\":{\"*eq\":null}}"));
+        }
+
+        [Fact]
+        public void ReadsAndIndexesAPropertyThatHoldsAnArray()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_Tags", "Tags", false));
+            Insert("Customer", "{\"Name\":\"Ali\",\"Tags\":[\"esnaf\",\"veresiye\"]}", "{\"Name\":\"Veli\",\"Tags\":\"esnaf\"}", "{\"Name\":\"Ayse\"}");
+
+            Assert.Equal("Ali", Names("{\"Tags\":\"veresiye\"}"));
+            // With statistics the planner reads through the index, which holds each element.
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Customer", IndexName = "IX_Tags" }).Status);
+            Assert.Equal("Ali,Veli", Names("{\"Tags\":\"esnaf\"}"));
+        }
+
+        [Fact]
         public void TransactionsCommitAndRollBack()
         {
             SeedCustomers();
