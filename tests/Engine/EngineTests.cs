@@ -409,5 +409,50 @@ namespace ERP.Tests.Engine
             Assert.Equal(ResponseStatus.Success, restored.Status);
             Assert.Equal("Ali,Veli,Ayse", Names("{}"));
         }
+
+        [Fact]
+        public void ATransactionReadsItsOwnInsertThroughAnIndex()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_Name", "Name", false));
+            Insert("Customer", "{\"Name\":\"Ali\"}");
+            // With statistics the planner reads through the index.
+            _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Customer", IndexName = "IX_Name" });
+            Guid tran = _db.BeginTransaction().TransactionId;
+            _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
+
+            Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}", null, tran));
+            _db.RollbackTransaction(tran);
+        }
+
+        [Fact]
+        public void RestoresABackupWrittenOverALongerOneOfTheSameName()
+        {
+            SeedCustomers();
+            string backups = Path.Combine(_folder, "backups");
+            _db.Backup(new BackupRequest() { BackupDirectory = backups, BackupFileName = "small" });
+            Insert("Customer", Enumerable.Range(0, 100).Select(i => "{\"Name\":\"" + Guid.NewGuid() + "\"}").ToArray());
+            _db.Backup(new BackupRequest() { BackupDirectory = backups, BackupFileName = "daily" });
+            _db.Restore(new RestoreRequest() { BackupDirectory = backups, BackupFileName = "small" });
+            // This archive is shorter than the one of the same name it replaces.
+            _db.Backup(new BackupRequest() { BackupDirectory = backups, BackupFileName = "daily" });
+
+            Assert.Equal(ResponseStatus.Success, _db.Restore(new RestoreRequest() { BackupDirectory = backups, BackupFileName = "daily" }).Status);
+            Assert.Equal("Ali,Veli,Ayse", Names("{}"));
+        }
+
+        [Fact]
+        public void StartsWhenTheSequenceFileEndsInPartOfAValue()
+        {
+            Configure(_db, "Order", new[] { "No" }, new FkDefinition[0]);
+            Insert("Order", "{\"No\":0}");
+            _db.Stop();
+            // A write cut short by a crash leaves fewer than 8 bytes for the last value.
+            using (FileStream file = new FileStream(Path.Combine("testdb", "sequencesData.lbsys"), FileMode.Append))
+                file.Write(new byte[4], 0, 4);
+
+            _db.Start("testdb");
+
+            Assert.Equal(2, _db.GetSequenceNumber("Order", "No").SequenceNumber);
+        }
     }
 }
