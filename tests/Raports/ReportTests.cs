@@ -212,7 +212,8 @@ namespace ERP.Tests.Raports
             Assert.Equal(new decimal[] { 0, 30, 30, 30, 27, 27, 27 }, report.StockAmountResult.Result);
             Assert.Equal(420, report.PotentialGiroResult.Result[6]);
             decimal[,] heat = report.RayonReportResults.Single().Result.Result;
-            Assert.Equal((80 * 3 + 68 * 3, 150 * 6), (heat[1, 0], heat[0, 1]));
+            // A shelf cell holds its stock's value at the end of the range, as the Kategori row does.
+            Assert.Equal((17 * 4, 10 * 15), (heat[1, 0], heat[0, 1]));
             var drinks = ((GroupedReportResult<StockReportDetail, StockItem>)report.GroupedReports.Single(g => g.Name == "Kategori")).Results[_tea.Category.Id];
             Assert.Equal((17m, 68m, 170m), (drinks.StockAmount, drinks.StockPrice, drinks.PotentialGiro));
 
