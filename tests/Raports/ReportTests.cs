@@ -11,6 +11,7 @@ using ERP.Service.Sales;
 using ERP.Service.Stock;
 using ERP.Tests.Service;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -223,6 +224,46 @@ namespace ERP.Tests.Raports
             report.EndDate = new DateTime(2024, 3, 12);
             await report.Refresh();
             Assert.Equal(new decimal[] { 0, 30, 30 }, report.StockAmountResult.Result);
+
+            // Two calculations started on a window's thread: the second waits for the first
+            // without holding the thread that the first needs to finish.
+            Assert.True(new WindowThread().Run(() => Task.WhenAll(report.GetResult(), report.GetResult())));
+            Assert.Equal(new decimal[] { 0, 30, 30 }, report.StockAmountResult.Result);
+        }
+
+        /// <summary>
+        /// A window's thread: what is posted to it runs on it, one at a time.
+        /// </summary>
+        private sealed class WindowThread : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> _posted = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                _posted.Add(() => callback(state));
+            }
+
+            /// <summary>
+            /// Starts the work on this thread and runs what is posted until the work ends; false
+            /// when it has not ended after ten seconds.
+            /// </summary>
+            public bool Run(Func<Task> work)
+            {
+                var thread = new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    Task task = work();
+                    while (!task.IsCompleted)
+                    {
+                        if (_posted.TryTake(out Action posted, 100))
+                        {
+                            posted();
+                        }
+                    }
+                }) { IsBackground = true };
+                thread.Start();
+                return thread.Join(10000);
+            }
         }
 
         [Fact]
