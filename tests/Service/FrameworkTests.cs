@@ -89,6 +89,15 @@ namespace ERP.Tests.Service
             filters.Name.Value = null;
             list.GetItemsCommand.Execute(null);
             Assert.Equal("Ali", list.Items.Single().Name);
+
+            // Deleting all the listed records waits for the settings to allow it.
+            list.DeleteItemsCommand.Execute(null);
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(1, list.Count);
+            Client.ConfigurationService.DeleteItemsEnabled = true;
+            list.DeleteItemsCommand.Execute(null);
+            list.GetItemsCommand.Execute(null);
+            Assert.Equal(0, list.Count);
         }
 
         [Fact]
