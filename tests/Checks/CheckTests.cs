@@ -169,6 +169,11 @@ namespace ERP.Tests.Checks
             check.SendCommand.Execute(null);
             Assert.All(check.OrderItems.Cast<CheckOrderItemService>(), i => Assert.Equal(OrderStatus.Preparing, i.Status));
             Assert.Equal(398, check.TotalPrice);
+
+            // A multiplier title with multiple choice prices the line by the ticked option: 15 * 2.
+            var cup = Title(true, new OptionItem { Name = "Kupa", Price = 2 });
+            cup.PriceFactorIsMultiplier = true;
+            Assert.Equal(30, AddLine(manager, table, AddMenuItem("Salep", 15, cup), 1, "Kupa").Price);
         }
 
         [Fact]
