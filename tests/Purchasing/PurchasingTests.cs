@@ -208,6 +208,11 @@ namespace ERP.Tests.Purchasing
             Assert.Equal(0m, payment.Amount);
             payment.Amount = 70;
             payment.CalculatePaymentCommand.Execute(null);
+            // Choosing the firm again starts afresh: its plans are unticked and nothing is to pay.
+            payment.Firm = firm;
+            Assert.Equal((0m, false), (payment.Amount, payment.CanBePaid));
+            payment.Amount = 70;
+            payment.CalculatePaymentCommand.Execute(null);
             payment.PayCommand.Execute(null);
 
             var order = DataSource.PurchasingOrders.GetItems().Single();
