@@ -421,6 +421,7 @@ namespace ERP.Tests.Engine
             _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
 
             Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}", null, tran));
+            Assert.Equal("Ali", Names("{\"Name\":\"Ali\"}", null, tran));
             _db.RollbackTransaction(tran);
         }
 
