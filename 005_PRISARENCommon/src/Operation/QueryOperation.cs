@@ -9,7 +9,7 @@ using PRISAREN.Common.Configuration;
 using PRISAREN.Common.Cahcing;
 using PRISAREN.Common.Framework;
 using PRISAREN.Common.Operation.Plan;
-using Newtsoft = Newtonsoft.Json.Linq;
+using Newtonsoft.Json.Linq;
 
 namespace PRISAREN.Common.Operation
 {
@@ -326,26 +326,26 @@ namespace PRISAREN.Common.Operation
         {
             if (searchElement.Value != null)
             {
-                if (searchElement.Value is Newtsoft.JObject)
+                if (searchElement.Value is JObject)
                 {
-                    foreach (var property in searchElement.Value as Newtsoft.JObject)
+                    foreach (var property in searchElement.Value as JObject)
                     {
-                        AddElement(request, searchElement.Value as Newtsoft.JObject, property, searchElement);
+                        AddElement(request, searchElement.Value as JObject, property, searchElement);
                     }
                 }
-                else if (searchElement.Value is Newtsoft.JArray)
+                else if (searchElement.Value is JArray)
                 {
                     // Only arrays that the JSON library exposes as a list of objects are walked;
                     // non-object entries inside are skipped.
-                    if (searchElement.Value is System.Collections.Generic.IList<Newtsoft.JObject>)
+                    if (searchElement.Value is System.Collections.Generic.IList<JObject>)
                     {
-                        foreach (var _value in (searchElement.Value as Newtsoft.JArray))
+                        foreach (var _value in (searchElement.Value as JArray))
                         {
-                            if (_value is Newtsoft.JObject)
+                            if (_value is JObject)
                             {
-                                foreach (var property in _value as Newtsoft.JObject)
+                                foreach (var property in _value as JObject)
                                 {
-                                    AddElement(request, _value as Newtsoft.JObject, property, searchElement);
+                                    AddElement(request, _value as JObject, property, searchElement);
                                 }
                             }
                         }
@@ -354,17 +354,17 @@ namespace PRISAREN.Common.Operation
 
             }
         }
-        private void AddElement(SearchRequest request, Newtsoft.JObject jsonobject, KeyValuePair<string, Newtsoft.JToken> property, SearchElement parent)
+        private void AddElement(SearchRequest request, JObject jsonobject, KeyValuePair<string, JToken> property, SearchElement parent)
         {
             // An empty key or a key with the operator prefix opens a nested logical group and must
             // carry an object value.
             if (property.Key.Length == 0 || property.Key[0] == StarOperatorPrefix)
             {
-                if (!(property.Value is Newtsoft.JObject))
+                if (!(property.Value is JObject))
                 {
                     throw new Exception("Parsing Error");
                 }
-                parent.AddChild(AddSearchElement(request, (Newtsoft.JObject)property.Value, parent, property.Key));
+                parent.AddChild(AddSearchElement(request, (JObject)property.Value, parent, property.Key));
             }
             else
             {
@@ -435,19 +435,19 @@ namespace PRISAREN.Common.Operation
         /// An object value holds operator/value pairs; a plain value or an array of plain values
         /// uses the default filter operator.
         /// </summary>
-        private void AddElement(SearchRequest request, KeyValuePair<string, Newtsoft.JToken> property, 
-            Newtsoft.JObject jsonobject, string propertyName, SearchElement parent)
+        private void AddElement(SearchRequest request, KeyValuePair<string, JToken> property, 
+            JObject jsonobject, string propertyName, SearchElement parent)
         {
-            if (property.Value is Newtsoft.JObject)
+            if (property.Value is JObject)
             {
-                foreach (var valueProperty in (Newtsoft.JObject)property.Value)
+                foreach (var valueProperty in (JObject)property.Value)
                 {
                     if (valueProperty.Key[0] != StarOperatorPrefix)
                     {
                         throw new Exception("Parse Error");
                     }
-                    if (!(valueProperty.Value is Newtsoft.JValue || (valueProperty.Value is Newtsoft.JArray 
-                        && (valueProperty.Value as Newtsoft.JArray).First != null && (valueProperty.Value as Newtsoft.JArray).First is Newtsoft.JValue)))
+                    if (!(valueProperty.Value is JValue || (valueProperty.Value is JArray 
+                        && (valueProperty.Value as JArray).First != null && (valueProperty.Value as JArray).First is JValue)))
                     {
                         throw new Exception("Parse Error");
                     }
@@ -455,14 +455,14 @@ namespace PRISAREN.Common.Operation
                     // Values starting with "@" are taken as existing parameter names; any other
                     // value is moved into the request parameters and replaced in the JSON by its
                     // generated name, which is what makes the condition text parameterized.
-                    if ((valueProperty.Value is Newtsoft.JValue)&& ((Newtsoft.JValue)valueProperty.Value).Value != null && ((Newtsoft.JValue)valueProperty.Value).Value.ToString().StartsWith("@"))
+                    if ((valueProperty.Value is JValue)&& ((JValue)valueProperty.Value).Value != null && ((JValue)valueProperty.Value).Value.ToString().StartsWith("@"))
                     {
-                        name = ((Newtsoft.JValue)valueProperty.Value).Value.ToString();
+                        name = ((JValue)valueProperty.Value).Value.ToString();
                     }
                     else
                     {
                         name = request.Parameters.AddParameter(valueProperty.Value);
-                        ((Newtsoft.JObject)property.Value)[valueProperty.Key] = new Newtsoft.JValue(name);
+                        ((JObject)property.Value)[valueProperty.Key] = new JValue(name);
                     }
                     if (String.IsNullOrEmpty(name))
                     {
@@ -478,19 +478,19 @@ namespace PRISAREN.Common.Operation
                     });
                 }
             }
-            else if(property.Value is Newtsoft.JValue
-                ||(property.Value is Newtsoft.JArray && (property.Value as Newtsoft.JArray).First != null 
-                    && (property.Value as Newtsoft.JArray).First is Newtsoft.JValue))
+            else if(property.Value is JValue
+                ||(property.Value is JArray && (property.Value as JArray).First != null 
+                    && (property.Value as JArray).First is JValue))
             {
                 string name;
-                if((property.Value is Newtsoft.JValue)&& ((Newtsoft.JValue)property.Value).Value != null && ((Newtsoft.JValue)property.Value).Value.ToString().StartsWith("@"))
+                if((property.Value is JValue)&& ((JValue)property.Value).Value != null && ((JValue)property.Value).Value.ToString().StartsWith("@"))
                 {
-                    name = ((Newtsoft.JValue)property.Value).Value.ToString();
+                    name = ((JValue)property.Value).Value.ToString();
                 }
                 else
                 {
                     name = request.Parameters.AddParameter(property.Value);
-                    jsonobject[property.Key] = new Newtsoft.JValue(name);
+                    jsonobject[property.Key] = new JValue(name);
 
                 }
                 if(String.IsNullOrEmpty(name))
@@ -507,7 +507,7 @@ namespace PRISAREN.Common.Operation
                 });
             }
         }
-        private SearchElement AddSearchElement(SearchRequest request, Newtsoft.JObject value, SearchElement parent = null, string operatorCode= null)
+        private SearchElement AddSearchElement(SearchRequest request, JObject value, SearchElement parent = null, string operatorCode= null)
         {
             var result = new SearchElement()
             {
