@@ -13,7 +13,7 @@ namespace ERP.Service.Configuration
             {
                 if (_message == null)
                 {
-                    _message = new TextFilter { FieldName = "Message", ValueSuffix = FilterBase.LikeChar, FilterType = FilterType.Contains };
+                    _message = new TextFilter { FieldName = "Message", ValueSuffix = FilterBase.LikeChar, FilterType = FilterType.Like };
                     AddFilter(_message);
                 }
                 return _message;
@@ -26,7 +26,7 @@ namespace ERP.Service.Configuration
             {
                 if (_startDate == null)
                 {
-                    _startDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterThanOrEqual };
+                    _startDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterAndEqual };
                     AddFilter(_startDate);
                 }
                 return _startDate;
@@ -39,7 +39,7 @@ namespace ERP.Service.Configuration
             {
                 if (_endDate == null)
                 {
-                    _endDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.LessThanOrEqual };
+                    _endDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.LessAndEqual };
                     AddFilter(_endDate);
                 }
                 return _endDate;

@@ -18,7 +18,7 @@ namespace ERP.Service.Finance
                 {
                     // Both date bounds act on the paid date rather than the entry date, so unpaid
                     // entries have no value for this field.
-                    _startDate = new DateTimeFilter { FieldName = "PaidDate", FilterType = FilterType.dfrom };
+                    _startDate = new DateTimeFilter { FieldName = "PaidDate", FilterType = FilterType.GreaterAndEqual };
                     AddFilter(_startDate);
                 }
                 return _startDate;
@@ -32,7 +32,7 @@ namespace ERP.Service.Finance
             {
                 if (_endDate == null)
                 {
-                    _endDate = new DateTimeFilter { FieldName = "PaidDate", FilterType = FilterType.dto };
+                    _endDate = new DateTimeFilter { FieldName = "PaidDate", FilterType = FilterType.LessAndEqual };
                     AddFilter(_endDate);
                 }
                 return _endDate;
@@ -47,7 +47,7 @@ namespace ERP.Service.Finance
                 if (_firm == null)
                 {
                     // Matches the entry's FirmId against the Id of the chosen firm.
-                    _firm = new EntityFilter<Firm> { FieldName = "FirmId", ValueProperty = "Id", FilterType = FilterType.equals };
+                    _firm = new EntityFilter<Firm> { FieldName = "FirmId", ValueProperty = "Id", FilterType = FilterType.Equal };
                     AddFilter(_firm);
                 }
                 return _firm;

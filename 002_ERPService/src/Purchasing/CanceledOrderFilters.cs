@@ -15,7 +15,7 @@ namespace ERP.Service.Purchasing
             {
                 if (_startDate == null)
                 {
-                    _startDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterOrEqual };
+                    _startDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterAndEqual };
                     AddFilter(_startDate);
                 }
                 return _startDate;
@@ -29,7 +29,7 @@ namespace ERP.Service.Purchasing
             {
                 if (_endDate == null)
                 {
-                    _endDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.LessOrEqual };
+                    _endDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.LessAndEqual };
                     AddFilter(_endDate);
                 }
                 return _endDate;

@@ -120,13 +120,13 @@ namespace ERP.Service.Raports
             var startDatefilter = new DateTimeFilter
             {
                 FieldName = "Date",
-                FilterType = FilterType.BiggerEqual,
+                FilterType = FilterType.GreaterAndEqual,
                 Value = StartDate
             };
             var endDatefilter = new DateTimeFilter
             {
                 FieldName = "Date",
-                FilterType = FilterType.SmallerEqual,
+                FilterType = FilterType.LessAndEqual,
                 Value = EndDate
             };
             filterContext.AddFilter(startDatefilter);

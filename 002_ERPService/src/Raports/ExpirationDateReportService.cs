@@ -80,7 +80,7 @@ namespace ERP.Service.Raports
       DateTimeFilter dateTimeFilter = new DateTimeFilter()
       {
         FieldName = nameof(StockItem.ExpirationDate),
-        FilterType = FilterType.LessThanOrEqual,
+        FilterType = FilterType.LessAndEqual,
         Value = this.EndDate
       };
       fc.AddFilter(dateTimeFilter);

@@ -273,13 +273,13 @@ namespace ERP.Service.Raports
             DateTimeFilter startDateFilter = new DateTimeFilter()
             {
                 FieldName = "Date",
-                FilterType = FilterType.GreaterOrEquals,
+                FilterType = FilterType.GreaterAndEqual,
                 Value = StartDate
             };
             DateTimeFilter endDateFilter = new DateTimeFilter()
             {
                 FieldName = "Date",
-                FilterType = FilterType.LessOrEquals,
+                FilterType = FilterType.LessAndEqual,
                 Value = EndDate
             };
             filterContext.AddFilter(startDateFilter);
@@ -304,13 +304,13 @@ namespace ERP.Service.Raports
                 DateTimeFilter compareStartDateFilter = new DateTimeFilter()
                 {
                     FieldName = "Date",
-                    FilterType = FilterType.GreaterOrEquals,
+                    FilterType = FilterType.GreaterAndEqual,
                     Value = ComparePeriodStartDate
                 };
                 DateTimeFilter compareEndDateFilter = new DateTimeFilter()
                 {
                     FieldName = "Date",
-                    FilterType = FilterType.LessOrEquals,
+                    FilterType = FilterType.LessAndEqual,
                     Value = ComparePeriodEndDate
                 };
                 filterContext.AddFilter(compareStartDateFilter);
@@ -328,13 +328,13 @@ namespace ERP.Service.Raports
             DateTimeFilter transactionStartDateFilter = new DateTimeFilter()
             {
                 FieldName = "TransactionDate",
-                FilterType = FilterType.GreaterOrEquals,
+                FilterType = FilterType.GreaterAndEqual,
                 Value = StartDate
             };
             DateTimeFilter transactionEndDateFilter = new DateTimeFilter()
             {
                 FieldName = "TransactionDate",
-                FilterType = FilterType.LessOrEquals,
+                FilterType = FilterType.LessAndEqual,
                 Value = EndDate
             };
             // Only stock exits carry the cost of sold goods. Stock entries are excluded at the
@@ -342,7 +342,7 @@ namespace ERP.Service.Raports
             EnumFilter<TransactionType> typeFilter = new EnumFilter<TransactionType>()
             {
                 FieldName = "Type",
-                FilterType = FilterType.Equals,
+                FilterType = FilterType.Equal,
                 Value = TransactionType.Exit
             };
             filterContext.AddFilter(transactionStartDateFilter);
@@ -383,19 +383,19 @@ namespace ERP.Service.Raports
                 DateTimeFilter compareTransactionStartDateFilter = new DateTimeFilter()
                 {
                     FieldName = "TransactionDate",
-                    FilterType = FilterType.GreaterOrEquals,
+                    FilterType = FilterType.GreaterAndEqual,
                     Value = ComparePeriodStartDate
                 };
                 DateTimeFilter compareTransactionEndDateFilter = new DateTimeFilter()
                 {
                     FieldName = "TransactionDate",
-                    FilterType = FilterType.LessOrEquals,
+                    FilterType = FilterType.LessAndEqual,
                     Value = ComparePeriodEndDate
                 };
                 EnumFilter<TransactionType> compareTypeFilter = new EnumFilter<TransactionType>()
                 {
                     FieldName = "Type",
-                    FilterType = FilterType.Equals,
+                    FilterType = FilterType.Equal,
                     Value = TransactionType.Exit
                 };
                 filterContext.AddFilter(compareTransactionStartDateFilter);

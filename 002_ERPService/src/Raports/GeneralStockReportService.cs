@@ -295,13 +295,13 @@ namespace ERP.Service.Raports
             var startDateFilter = new DateTimeFilter
             {
                 FieldName = "Date",
-                FilterType = FilterType.GreaterOrEqual,
+                FilterType = FilterType.GreaterAndEqual,
                 Value = StartDate
             };
             var endDateFilter = new DateTimeFilter
             {
                 FieldName = "TransactionDate",
-                FilterType = FilterType.LessOrEqual,
+                FilterType = FilterType.LessAndEqual,
                 Value = EndDate
             };
 

@@ -146,7 +146,7 @@ namespace ERP.Service.Sales
                 {
                     _customerFilterContext = new FilterContext();
 
-                    _customerFilter = new IntFilter() { FilterType = FilterType.Eq, FieldName = "CustomerId" };
+                    _customerFilter = new IntFilter() { FilterType = FilterType.Equal, FieldName = "CustomerId" };
                     _customerFilterContext.AddFilter(_customerFilter);
                 }
 

@@ -22,7 +22,7 @@ namespace ERP.Service.Sales
             {
                 if (_paid == null)
                 {
-                    _paid = new PRISAREN.Client.Cache.BoolFilter() { FilterType = PRISAREN.Client.Cache.FilterType.Eq, FieldName = "Paid" };
+                    _paid = new PRISAREN.Client.Cache.BoolFilter() { FilterType = PRISAREN.Client.Cache.FilterType.Equal, FieldName = "Paid" };
                     this.AddFilter(_paid);
                 }
                 return _paid;
@@ -41,7 +41,7 @@ namespace ERP.Service.Sales
                 {
                     // Start and end are both inclusive on Date, so a payment exactly on either
                     // bound is kept.
-                    _startDate = new PRISAREN.Client.Cache.DateTimeFilter() { FilterType = PRISAREN.Client.Cache.FilterType.GtEq, FieldName = "Date" };
+                    _startDate = new PRISAREN.Client.Cache.DateTimeFilter() { FilterType = PRISAREN.Client.Cache.FilterType.GreaterAndEqual, FieldName = "Date" };
                     this.AddFilter(_startDate);
                 }
                 return _startDate;
@@ -58,7 +58,7 @@ namespace ERP.Service.Sales
             {
                 if (_endDate == null)
                 {
-                    _endDate = new PRISAREN.Client.Cache.DateTimeFilter() { FilterType = PRISAREN.Client.Cache.FilterType.LtEq, FieldName = "Date" };
+                    _endDate = new PRISAREN.Client.Cache.DateTimeFilter() { FilterType = PRISAREN.Client.Cache.FilterType.LessAndEqual, FieldName = "Date" };
                     this.AddFilter(_endDate);
                 }
                 return _endDate;
@@ -77,7 +77,7 @@ namespace ERP.Service.Sales
                 {
                     // PaymentType.None acts as the empty value, so choosing it does not restrict
                     // by type.
-                    _types = new EnumFilter<Model.Framework.PaymentType>() { FilterType = PRISAREN.Client.Cache.FilterType.Eq, FieldName = "PaymentType", EmptyValue = ERP.Model.Framework.PaymentType.None };
+                    _types = new EnumFilter<Model.Framework.PaymentType>() { FilterType = PRISAREN.Client.Cache.FilterType.Equal, FieldName = "PaymentType", EmptyValue = ERP.Model.Framework.PaymentType.None };
                     this.AddFilter(_types);
                 }
                 return _types;
@@ -95,7 +95,7 @@ namespace ERP.Service.Sales
                 if (_customer == null)
                 {
                     // Matches CustomerId against the selected customer's Id.
-                    _customer = new EntityFilter<Customer>() { FilterType = FilterType.Eq, FieldName = "CustomerId", ValueProperty = "Id" };
+                    _customer = new EntityFilter<Customer>() { FilterType = FilterType.Equal, FieldName = "CustomerId", ValueProperty = "Id" };
                     this.AddFilter(_customer);
                 }
                 return _customer;

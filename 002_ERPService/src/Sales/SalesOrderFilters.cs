@@ -22,7 +22,7 @@ namespace ERP.Service.Sales
                     _startDate = new DateTimeFilter()
                     {
                         FieldName = "Date",
-                        FilterType = FilterType.GreaterOrEqual,
+                        FilterType = FilterType.GreaterAndEqual,
                     };
                     AddFilter(_startDate);
                 }

@@ -49,7 +49,7 @@ namespace ERP.Service.Stock
                     _approveStartDate = new DateTimeFilter
                     {
                         FieldName = "ApproveDate",
-                        FilterType = FilterType.MoreThanOrEqual
+                        FilterType = FilterType.GreaterAndEqual
                     };
                     AddFilter(_approveStartDate);
                 }
@@ -72,7 +72,7 @@ namespace ERP.Service.Stock
                     _approveEndDate = new DateTimeFilter
                     {
                         FieldName = "ApproveDate",
-                        FilterType = FilterType.LessThanOrEqual
+                        FilterType = FilterType.LessAndEqual
                     };
                     AddFilter(_approveEndDate);
                 }

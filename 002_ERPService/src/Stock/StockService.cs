@@ -165,7 +165,7 @@ namespace ERP.Service.Stock
             {
                 FilterContext filters = new FilterContext();
                 filters.AddFilter(new EntityFilter<Product> { FieldName = "ProductId", Value = product, ValueProperty = "Id", FilterType = FilterType.Equal });
-                filters.AddFilter(new DecimalFilter { FieldName = "Amount", FilterType = FilterType.GreaterThan, Value = 0 });
+                filters.AddFilter(new DecimalFilter { FieldName = "Amount", FilterType = FilterType.Greater, Value = 0 });
 
                 return await DataSource.StockItems.GetItemsAsync(filters);
             }

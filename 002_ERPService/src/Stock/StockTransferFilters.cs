@@ -48,7 +48,7 @@ namespace ERP.Service.Stock
                     _completedStartDate = new DateTimeFilter
                     {
                         FieldName = "CompletedDate",
-                        FilterType = FilterType.MoreThanOrEqual
+                        FilterType = FilterType.GreaterAndEqual
                     };
                     AddFilter(_completedStartDate);
                 }
@@ -71,7 +71,7 @@ namespace ERP.Service.Stock
                     _completedEndDate = new DateTimeFilter
                     {
                         FieldName = "CompletedDate",
-                        FilterType = FilterType.LessThanOrEqual
+                        FilterType = FilterType.LessAndEqual
                     };
                     AddFilter(_completedEndDate);
                 }

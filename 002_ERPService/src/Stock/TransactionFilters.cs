@@ -37,7 +37,7 @@ namespace ERP.Service.Stock
                 {
                     // The start and end filters both use TransactionDate, one as a lower and one
                     // as an upper bound, inclusive at both ends.
-                    _transactionStartDate = new DateTimeFilter { FieldName = "TransactionDate", FilterType = FilterType.GreatOrEqual };
+                    _transactionStartDate = new DateTimeFilter { FieldName = "TransactionDate", FilterType = FilterType.GreaterAndEqual };
                     AddFilter(_transactionStartDate);
                 }
                 return _transactionStartDate;
@@ -52,7 +52,7 @@ namespace ERP.Service.Stock
             {
                 if (_transactionEndDate == null)
                 {
-                    _transactionEndDate = new DateTimeFilter { FieldName = "TransactionDate", FilterType = FilterType.LowOrEqual };
+                    _transactionEndDate = new DateTimeFilter { FieldName = "TransactionDate", FilterType = FilterType.LessAndEqual };
                     AddFilter(_transactionEndDate);
                 }
                 return _transactionEndDate;

@@ -44,7 +44,7 @@ namespace ERP.Service.Sales.Campaign
             {
                 FieldName = "StartDate",
                 Value = now.Date,
-                FilterType = FilterType.LessOrEqual
+                FilterType = FilterType.LessAndEqual
             });
 
             // End date is inclusive: a campaign ending today is still offered.
@@ -52,14 +52,14 @@ namespace ERP.Service.Sales.Campaign
             {
                 FieldName = "EndDate",
                 Value = now.Date,
-                FilterType = FilterType.GreaterOrEqual
+                FilterType = FilterType.GreaterAndEqual
             });
 
             campaignFilter.AddFilter(new BoolFilter
             {
                 FieldName = "IsActive",
                 Value = true,
-                FilterType = FilterType.Equality
+                FilterType = FilterType.Equal
             });
 
             DataList<SalesCampaign> campaigns = DataSource.SalesCampaigns.GetItems(campaignFilter);

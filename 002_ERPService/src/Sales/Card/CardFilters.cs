@@ -51,7 +51,7 @@ namespace ERP.Service.Sales.Card
             {
                 if (_cardNo == null)
                 {
-                    AddFilter(_cardNo = new TextFilter { FieldName = "CardId.CardNo", FilterType = FilterType.Equality });
+                    AddFilter(_cardNo = new TextFilter { FieldName = "CardId.CardNo", FilterType = FilterType.Equal });
                 }
                 return _cardNo;
             }
@@ -65,7 +65,7 @@ namespace ERP.Service.Sales.Card
             {
                 if (_startDate == null)
                 {
-                    AddFilter(_startDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterOrEqual });
+                    AddFilter(_startDate = new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterAndEqual });
                 }
                 return _startDate;
             }

@@ -23,7 +23,7 @@ namespace ERP.Service.Sales.Card
                     _cardNo = new TextFilter
                     {
                         FieldName = "CardId.CardNo",
-                        FilterType = FilterType.Equality,
+                        FilterType = FilterType.Equal,
                     };
 
                     // Registering once, inside the null check, keeps repeated reads from adding
@@ -48,7 +48,7 @@ namespace ERP.Service.Sales.Card
                     _identityNo = new TextFilter
                     {
                         FieldName = "CardId.IdentityNo",
-                        FilterType = FilterType.Equality,
+                        FilterType = FilterType.Equal,
                     };
 
                     AddFilter(_identityNo);
@@ -71,7 +71,7 @@ namespace ERP.Service.Sales.Card
                     _transactionStartDate = new DateTimeFilter
                     {
                         FieldName = "TransactionDate",
-                        FilterType = FilterType.GreaterOrEqual
+                        FilterType = FilterType.GreaterAndEqual
                     };
 
                     AddFilter(_transactionStartDate);
@@ -117,7 +117,7 @@ namespace ERP.Service.Sales.Card
                     _type = new EnumFilter<TransactionType?>
                     {
                         FieldName = "Type",
-                        FilterType = FilterType.Equality
+                        FilterType = FilterType.Equal
                     };
 
                     AddFilter(_type);
