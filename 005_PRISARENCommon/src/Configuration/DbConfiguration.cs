@@ -17,7 +17,7 @@ namespace PRISAREN.Common.Configuration
         [JsonIgnore]
         public Db Database { get; set; }
 
-        #region p3
+        #region names
 
         /// <summary>
         /// file name metadata file
@@ -50,7 +50,7 @@ namespace PRISAREN.Common.Configuration
         /// </summary>
         public static string IdentityColumn = "Id";
 
-        #endregion p3
+        #endregion names
 
         #region properties
 
