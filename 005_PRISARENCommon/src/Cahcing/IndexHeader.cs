@@ -85,7 +85,7 @@ namespace PRISAREN.Common.Cahcing
             }
             else
             {
-                index += 6;
+                index += NodePointer.Size;
             }
             nodeClusterIdentity = BitConverter.ToInt16(data, index);
             if (nodeClusterIdentity > 0)
@@ -96,7 +96,7 @@ namespace PRISAREN.Common.Cahcing
             }
             else
             {
-                index += 6;
+                index += NodePointer.Size;
             }
             nodeClusterIdentity = BitConverter.ToInt16(data, index);
             if (nodeClusterIdentity > 0)
@@ -107,7 +107,7 @@ namespace PRISAREN.Common.Cahcing
             }
             else
             {
-                index += 6;
+                index += NodePointer.Size;
             }
             header.ClusterNodeCounts = new int[header.CurrentClusterIdentity];
             for (int i = 0; i < header.ClusterNodeCounts.Length; i++)
@@ -159,7 +159,7 @@ namespace PRISAREN.Common.Cahcing
             else
             {
                 // An absent pointer leaves 6 zero bytes, read back as no pointer.
-                index += 6;
+                index += NodePointer.Size;
             }
             if (FirstLeafNodePointer != null)
             {
@@ -170,7 +170,7 @@ namespace PRISAREN.Common.Cahcing
             }
             else
             {
-                index += 6;
+                index += NodePointer.Size;
             }
             if (LastLeafNodePointer != null)
             {
@@ -181,7 +181,7 @@ namespace PRISAREN.Common.Cahcing
             }
             else
             {
-                index += 6;
+                index += NodePointer.Size;
             }
             if (ClusterNodeCounts != null)
             {
