@@ -961,7 +961,7 @@ namespace ERP.Service.Sales
         {
             if (product != null)
             {
-                var orderItem = OrderItems.FirstOrDefault(o => o.Product != null && ((ProductBase)o.Product).Id == ((ProductBase)product).Id);
+                var orderItem = OrderItems.FirstOrDefault(o => o.Product != null && o.Product.Id == product.Id);
                 if (orderItem != null && orderItem.QuantityChangeEnabled)
                 {
                     orderItem.PlusQuantityCommand.Execute(null);
@@ -1205,8 +1205,8 @@ namespace ERP.Service.Sales
                     {
                         foreach (var discountCondition in salesCampaign.DiscountConditions)
                         {
-                            if ((discountCondition.ProductId == ((ProductBase)orderItemService.Product).Id ||
-                                (discountCondition.CategoryId != null && CategoryMatch(discountCondition.CategoryId.Value, ((ProductBase)orderItemService.Product).CategoryId))) &&
+                            if ((discountCondition.ProductId == orderItemService.Product.Id ||
+                                (discountCondition.CategoryId != null && CategoryMatch(discountCondition.CategoryId.Value, orderItemService.Product.CategoryId))) &&
                                 discountCondition.MinAmount <= orderItemService.Amount)
                             {
                                 decimal discountAmount = 0;

@@ -65,7 +65,7 @@ namespace ERP.UI.Framework
         }
         public object InformationContent
         {
-            get { return (object)GetValue(InformationContentProperty); }
+            get { return GetValue(InformationContentProperty); }
             set { SetValue(InformationContentProperty, value); }
         }
         public string EntityTitle

@@ -322,11 +322,11 @@ namespace PRISAREN.Client.Cache
             ConditionCollection currentCondition = null;
             if (CurrentCondition != null)
             {
-                currentCondition = CurrentCondition as ConditionCollection;
+                currentCondition = CurrentCondition;
             }
             else
             {
-                currentCondition = ConditionCollection.GetEmpty() as ConditionCollection;
+                currentCondition = ConditionCollection.GetEmpty();
             }
             return condition != null && currentCondition != null && currentCondition.Equals(condition);
         }
@@ -350,7 +350,7 @@ namespace PRISAREN.Client.Cache
         {
             if (FilterContext != null)
             {
-                return FilterContext.ExecuteFilter(item as object);
+                return FilterContext.ExecuteFilter(item);
             }
             return true;
         }

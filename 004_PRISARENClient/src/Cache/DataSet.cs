@@ -376,7 +376,7 @@ namespace PRISAREN.Client.Cache
             // Lookup order: id 0, then the current list, the all-items list (filled first if
             // LoadAllItems is set), the identity map, and finally a database read.
             if (id == 0)
-                return (T)default(T);
+                return default(T);
             ItemVersion<T> iv;
             if (CurrentList != null && CurrentList.ItemsById != null)
             {
@@ -401,9 +401,9 @@ namespace PRISAREN.Client.Cache
             long version;
             var data = DataSource.Read(Configuration.CollectionName, id, out version);
             if (!string.IsNullOrEmpty(data))
-                return CreateInstance(data, (int)id, true, version);
+                return CreateInstance(data, id, true, version);
 
-            return (T)default(T);
+            return default(T);
         }
         /// <summary>
         /// ایجاد یک شی بر اساس داده های واکشی شده از پایگاه داده
@@ -418,7 +418,7 @@ namespace PRISAREN.Client.Cache
         {
             // When the id is already cached the existing instance is reused, and it is overwritten
             // only if the incoming version is newer than the cached MaxDbTime.
-            var item = (T)default(T);
+            var item = default(T);
             if (ItemsById != null)
             {
                 ItemVersion<T> iv;

@@ -55,9 +55,9 @@ namespace PRISAREN.Client.Cache
             switch (FilterType)
             {
                 case FilterType.Equal:
-                    return Equals(propertyValue, (object)Value);
+                    return Equals(propertyValue, Value);
                 case FilterType.NotEqual:
-                    return !Equals(propertyValue, (object)Value);
+                    return !Equals(propertyValue, Value);
                 default:
                     return null;
             }

@@ -266,7 +266,7 @@ namespace PRISAREN.Common.Cahcing
                 }
                 else
                 {
-                    SearchRequest searchRequest = DataBase.QueryOperation.GetOperationPlan((SearchRequestBase)request);
+                    SearchRequest searchRequest = DataBase.QueryOperation.GetOperationPlan(request);
                     if (searchRequest != null && searchRequest.CanBeExecuted)
                     {
                         response.SearchRequest = searchRequest;

@@ -208,7 +208,7 @@ namespace PRISAREN.Common.Communication
             {
                 if (client.Connected)
                 {
-                    var data = (Server as ComBase).Serialize(request, methodName);
+                    var data = Server.Serialize(request, methodName);
                     client.Send(data);
                 }
                 else
