@@ -37,7 +37,7 @@ namespace ERP.Service.Raports
                     UpdateTimes();
                     // The returned task is not awaited. The setter returns while GetResult runs,
                     // and any exception stays on that task.
-                    var x = GetResult();
+                    _ = GetResult();
                 }
             }
         }

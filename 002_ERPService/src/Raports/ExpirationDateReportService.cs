@@ -143,8 +143,7 @@ namespace ERP.Service.Raports
     }
     protected override List<ReportDateTimeFilter> GetDateTimeFilters()
     {
-      List<ReportDateTimeFilter> list = new List<ReportDateTimeFilter>() { ReportDateTimeFilter.NextWeek, ReportDateTimeFilter.NextTwoWeek, ReportDateTimeFilter.NextMonth, ReportDateTimeFilter.NextQuarter, ReportDateTimeFilter.NextYear };
-      return list;
+      return new List<ReportDateTimeFilter>() { ReportDateTimeFilter.NextWeek, ReportDateTimeFilter.NextTwoWeek, ReportDateTimeFilter.NextMonth, ReportDateTimeFilter.NextQuarter, ReportDateTimeFilter.NextYear };
     }
     protected override Task<BaseReportService> GetDetailService()
     {

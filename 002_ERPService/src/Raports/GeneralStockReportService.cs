@@ -252,8 +252,7 @@ namespace ERP.Service.Raports
             // Must be set before the base load so the base class builds the collection without an
             // aggregation summary.
             AggregationSummaryEnabled = false;
-            var result = base.LoadResultSetCollection();
-            return result;
+            return base.LoadResultSetCollection();
         }
 
         public bool FilterContextIsEmpty => FilterContext == null;

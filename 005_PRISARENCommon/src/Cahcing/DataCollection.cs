@@ -57,8 +57,7 @@ namespace PRISAREN.Common.Cahcing
                     {
                         if (_storageCollection == null)
                         {
-                            var definitionLocal = Manager.DataBase.Storage.GetCollection(Definition);
-                            _storageCollection = definitionLocal;
+                            _storageCollection = Manager.DataBase.Storage.GetCollection(Definition);
                         }
                     }
                 }
