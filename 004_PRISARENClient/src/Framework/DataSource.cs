@@ -506,16 +506,16 @@ namespace PRISAREN.Client.Framework
 
         public RestoreResponse Restore(RestoreRequest request)
         {
-            RestoreResponse bkprsp = Client.Restore(request);
+            RestoreResponse rstrsp = Client.Restore(request);
 
-            if (bkprsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Ok)
+            if (rstrsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Ok)
             {
                 // The sets still hold the rows from before the restore.
                 RefreshDataSets();
-                return bkprsp;
+                return rstrsp;
             }
-            else if (bkprsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Error)
-                throw new Exception(bkprsp.ErrorMessage);
+            else if (rstrsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Error)
+                throw new Exception(rstrsp.ErrorMessage);
             else
                 return null;
         }
