@@ -221,6 +221,74 @@ namespace ERP.Tests.Engine
         }
 
         [Fact]
+        public void DeletesRowsOfAStringIndexFromTheLastOneBackwards()
+        {
+            // Each inner node loses its last child first, which then merges with its left sibling.
+            IndexDefinition index = Index("IX_Code", "Code", false);
+            index.Fields[0].Size = 120;
+            Configure(_db, "Indexed", new string[0], new FkDefinition[0], index);
+            string[] rows = Enumerable.Range(0, 400).Select(i => "{\"Code\":\"n" + i.ToString("0000") + new string('x', i * 37 % 90) + "\"}").ToArray();
+            Insert("Indexed", rows);
+            for (int id = 400; id > 1; id--)
+            {
+                Assert.Equal(new[] { id }, _db.Delete(new DeleteRequest() { CollectionName = "Indexed", GetById = true, Id = id }).DeletedIdentities);
+            }
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Indexed", IndexName = "IX_Code" }).Status);
+            Assert.Single(_db.Read(new SelectRequest() { CollectionName = "Indexed", Condition = rows[0] }).Items);
+        }
+
+        [Fact]
+        public void ReadsThroughAnIndexOfTwoFields()
+        {
+            IndexDefinition index = Index("IX_CityAge", "CityId", false, FieldDataType.Intager);
+            index.Fields.Add(new IndexKeyField() { FieldName = "Age", FieldType = FieldDataType.Intager, Size = 20 });
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], index);
+            Insert("Customer",
+                "{\"Name\":\"Ali\",\"CityId\":1,\"Age\":30}",
+                "{\"Name\":\"Veli\",\"CityId\":1,\"Age\":40}",
+                "{\"Name\":\"Ayse\",\"CityId\":2,\"Age\":30}",
+                "{\"Name\":\"Can\",\"CityId\":2,\"Age\":40}",
+                "{\"Name\":\"Deniz\",\"CityId\":3,\"Age\":30}");
+            // With statistics the planner reads through the index.
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Customer", IndexName = "IX_CityAge" }).Status);
+
+            // Two values on each field make four keys.
+            Assert.Equal("Ali,Veli,Ayse,Can", Names("{\"CityId\":{\"*in\":[1,2]},\"Age\":{\"*in\":[30,40]}}"));
+            Assert.Equal("Ayse,Deniz", Names("{\"CityId\":{\"*gt\":1},\"Age\":30}"));
+        }
+
+        [Fact]
+        public void IndexesAWholeNumberInADecimalField()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_Debt", "Debt", false, FieldDataType.Decimal));
+
+            Assert.Equal(new[] { 1, 2 }, Insert("Customer", "{\"Name\":\"Ali\",\"Debt\":5}", "{\"Name\":\"Veli\",\"Debt\":2.5}").InsertedIdentities);
+            Assert.Equal("Ali", Names("{\"Debt\":5}"));
+        }
+
+        [Fact]
+        public void ReadsAConditionOnNull()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0]);
+            Insert("Customer", "{\"Name\":\"Ali\",\"Age\":30}", "{\"Name\":\"Veli\",\"Age\":null}");
+
+            Assert.Equal("Veli", Names("{\"Age\":null}"));
+            Assert.Equal("Veli", Names("{\"Age\":{\"*eq\":null}}"));
+        }
+
+        [Fact]
+        public void ReadsAndIndexesAPropertyThatHoldsAnArray()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_Tags", "Tags", false));
+            Insert("Customer", "{\"Name\":\"Ali\",\"Tags\":[\"esnaf\",\"veresiye\"]}", "{\"Name\":\"Veli\",\"Tags\":\"esnaf\"}", "{\"Name\":\"Ayse\"}");
+
+            Assert.Equal("Ali", Names("{\"Tags\":\"veresiye\"}"));
+            // With statistics the planner reads through the index, which holds each element.
+            Assert.Equal(ResponseStatus.Success, _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Customer", IndexName = "IX_Tags" }).Status);
+            Assert.Equal("Ali,Veli", Names("{\"Tags\":\"esnaf\"}"));
+        }
+
+        [Fact]
         public void TransactionsCommitAndRollBack()
         {
             SeedCustomers();
@@ -340,6 +408,52 @@ namespace ERP.Tests.Engine
 
             Assert.Equal(ResponseStatus.Success, restored.Status);
             Assert.Equal("Ali,Veli,Ayse", Names("{}"));
+        }
+
+        [Fact]
+        public void ATransactionReadsItsOwnInsertThroughAnIndex()
+        {
+            Configure(_db, "Customer", new string[0], new FkDefinition[0], Index("IX_Name", "Name", false));
+            Insert("Customer", "{\"Name\":\"Ali\"}");
+            // With statistics the planner reads through the index.
+            _db.UpdateIndexStatistics(new IndexRequest() { CollectionName = "Customer", IndexName = "IX_Name" });
+            Guid tran = _db.BeginTransaction().TransactionId;
+            _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
+
+            Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}", null, tran));
+            Assert.Equal("Ali", Names("{\"Name\":\"Ali\"}", null, tran));
+            _db.RollbackTransaction(tran);
+        }
+
+        [Fact]
+        public void RestoresABackupWrittenOverALongerOneOfTheSameName()
+        {
+            SeedCustomers();
+            string backups = Path.Combine(_folder, "backups");
+            _db.Backup(new BackupRequest() { BackupDirectory = backups, BackupFileName = "small" });
+            Insert("Customer", Enumerable.Range(0, 100).Select(i => "{\"Name\":\"" + Guid.NewGuid() + "\"}").ToArray());
+            _db.Backup(new BackupRequest() { BackupDirectory = backups, BackupFileName = "daily" });
+            _db.Restore(new RestoreRequest() { BackupDirectory = backups, BackupFileName = "small" });
+            // This archive is shorter than the one of the same name it replaces.
+            _db.Backup(new BackupRequest() { BackupDirectory = backups, BackupFileName = "daily" });
+
+            Assert.Equal(ResponseStatus.Success, _db.Restore(new RestoreRequest() { BackupDirectory = backups, BackupFileName = "daily" }).Status);
+            Assert.Equal("Ali,Veli,Ayse", Names("{}"));
+        }
+
+        [Fact]
+        public void StartsWhenTheSequenceFileEndsInPartOfAValue()
+        {
+            Configure(_db, "Order", new[] { "No" }, new FkDefinition[0]);
+            Insert("Order", "{\"No\":0}");
+            _db.Stop();
+            // A write cut short by a crash leaves fewer than 8 bytes for the last value.
+            using (FileStream file = new FileStream(Path.Combine("testdb", "sequencesData.lbsys"), FileMode.Append))
+                file.Write(new byte[4], 0, 4);
+
+            _db.Start("testdb");
+
+            Assert.Equal(2, _db.GetSequenceNumber("Order", "No").SequenceNumber);
         }
     }
 }

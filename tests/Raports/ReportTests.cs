@@ -11,6 +11,7 @@ using ERP.Service.Sales;
 using ERP.Service.Stock;
 using ERP.Tests.Service;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -212,7 +213,8 @@ namespace ERP.Tests.Raports
             Assert.Equal(new decimal[] { 0, 30, 30, 30, 27, 27, 27 }, report.StockAmountResult.Result);
             Assert.Equal(420, report.PotentialGiroResult.Result[6]);
             decimal[,] heat = report.RayonReportResults.Single().Result.Result;
-            Assert.Equal((80 * 3 + 68 * 3, 150 * 6), (heat[1, 0], heat[0, 1]));
+            // A shelf cell holds its stock's value at the end of the range, as the Kategori row does.
+            Assert.Equal((17 * 4, 10 * 15), (heat[1, 0], heat[0, 1]));
             var drinks = ((GroupedReportResult<StockReportDetail, StockItem>)report.GroupedReports.Single(g => g.Name == "Kategori")).Results[_tea.Category.Id];
             Assert.Equal((17m, 68m, 170m), (drinks.StockAmount, drinks.StockPrice, drinks.PotentialGiro));
 
@@ -222,6 +224,46 @@ namespace ERP.Tests.Raports
             report.EndDate = new DateTime(2024, 3, 12);
             await report.Refresh();
             Assert.Equal(new decimal[] { 0, 30, 30 }, report.StockAmountResult.Result);
+
+            // Two calculations started on a window's thread: the second waits for the first
+            // without holding the thread that the first needs to finish.
+            Assert.True(new WindowThread().Run(() => Task.WhenAll(report.GetResult(), report.GetResult())));
+            Assert.Equal(new decimal[] { 0, 30, 30 }, report.StockAmountResult.Result);
+        }
+
+        /// <summary>
+        /// A window's thread: what is posted to it runs on it, one at a time.
+        /// </summary>
+        private sealed class WindowThread : SynchronizationContext
+        {
+            private readonly BlockingCollection<Action> _posted = new BlockingCollection<Action>();
+
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                _posted.Add(() => callback(state));
+            }
+
+            /// <summary>
+            /// Starts the work on this thread and runs what is posted until the work ends; false
+            /// when it has not ended after ten seconds.
+            /// </summary>
+            public bool Run(Func<Task> work)
+            {
+                var thread = new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    Task task = work();
+                    while (!task.IsCompleted)
+                    {
+                        if (_posted.TryTake(out Action posted, 100))
+                        {
+                            posted();
+                        }
+                    }
+                }) { IsBackground = true };
+                thread.Start();
+                return thread.Join(10000);
+            }
         }
 
         [Fact]

@@ -252,8 +252,7 @@ namespace ERP.Service.Raports
             // Must be set before the base load so the base class builds the collection without an
             // aggregation summary.
             AggregationSummaryEnabled = false;
-            var result = base.LoadResultSetCollection();
-            return result;
+            return base.LoadResultSetCollection();
         }
 
         public bool FilterContextIsEmpty => FilterContext == null;
@@ -295,13 +294,13 @@ namespace ERP.Service.Raports
             var startDateFilter = new DateTimeFilter
             {
                 FieldName = "Date",
-                FilterType = FilterType.GreaterOrEqual,
+                FilterType = FilterType.GreaterAndEqual,
                 Value = StartDate
             };
             var endDateFilter = new DateTimeFilter
             {
                 FieldName = "TransactionDate",
-                FilterType = FilterType.LessOrEqual,
+                FilterType = FilterType.LessAndEqual,
                 Value = EndDate
             };
 
@@ -483,7 +482,7 @@ namespace ERP.Service.Raports
                             ResultSets.AddResult(ReportParameter.StockPricePeriod, i, (decimal)stockInfo.StockValues[i].AverageStockPriceDurationByDay);
                             ResultSets.AddResult(ReportParameter.StockAmount, i, stockInfo.StockValues[i].Amount);
 
-                            if (RayonReportEnabled && stockInfo.ShelfCell != null)
+                            if (RayonReportEnabled && stockInfo.ShelfCell != null && i == stockInfo.StockValues.Length - 1)
                             {
                                 AddRayonReport(ReportParameter.StockPrice, stockInfo.ShelfCell, stockInfo.StockValues[i].StockValue);
                                 AddRayonReport(ReportParameter.PotentialGiro, stockInfo.ShelfCell, stockInfo.StockValues[i].Amount * price);

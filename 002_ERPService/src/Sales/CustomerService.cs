@@ -146,7 +146,7 @@ namespace ERP.Service.Sales
                 {
                     _customerFilterContext = new FilterContext();
 
-                    _customerFilter = new IntFilter() { FilterType = FilterType.Eq, FieldName = "CustomerId" };
+                    _customerFilter = new IntFilter() { FilterType = FilterType.Equal, FieldName = "CustomerId" };
                     _customerFilterContext.AddFilter(_customerFilter);
                 }
 
@@ -231,7 +231,9 @@ namespace ERP.Service.Sales
 
         protected override void OnCurrentItemChanged()
         {
+            _orders = null;
             base.OnCurrentItemChanged();
+            OnPropertyChanged("Orders");
             // Assigning through the properties re-runs the phone duplicate check and error
             // notifications for the newly loaded item.
             Name = CurrentItem.Name;

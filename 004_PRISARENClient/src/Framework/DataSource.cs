@@ -287,13 +287,14 @@ namespace PRISAREN.Client.Framework
                     try
                     {
                         BeginTransaction();
+                        if (!TransactionId.HasValue)
+                            throw new Exception("Transaction could not be started.");
                         foreach (var req in requests)
                         {
                             // Every request built by GetChanges must be a CollectionRequestBase,
                             // or this cast throws and the transaction rolls back.
                             CollectionRequestBase request = (CollectionRequestBase)req;
-                            // Read after BeginTransaction so each request carries the server id,
-                            // which is still unset if the begin was refused.
+                            // Read after BeginTransaction so each request carries the server id.
                             request.TransactionId = TransactionId;
                             ResponseBase response = null;
                             if (request is InsertRequest)
@@ -505,16 +506,16 @@ namespace PRISAREN.Client.Framework
 
         public RestoreResponse Restore(RestoreRequest request)
         {
-            RestoreResponse bkprsp = Client.Restore(request);
+            RestoreResponse rstrsp = Client.Restore(request);
 
-            if (bkprsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Ok)
+            if (rstrsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Ok)
             {
                 // The sets still hold the rows from before the restore.
                 RefreshDataSets();
-                return bkprsp;
+                return rstrsp;
             }
-            else if (bkprsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Error)
-                throw new Exception(bkprsp.ErrorMessage);
+            else if (rstrsp.Status == PRISAREN.Common.Communication.Response.ResponseStatus.Error)
+                throw new Exception(rstrsp.ErrorMessage);
             else
                 return null;
         }

@@ -163,6 +163,8 @@ namespace PRISAREN.Common.Communication
                 _server.Dispose();
                 _server = null;
             }
+            _isServer = false;
+            _isClient = false;
         }
 
         /// <summary>
@@ -206,7 +208,7 @@ namespace PRISAREN.Common.Communication
             {
                 if (client.Connected)
                 {
-                    var data = (Server as ComBase).Serialize(request, methodName);
+                    var data = Server.Serialize(request, methodName);
                     client.Send(data);
                 }
                 else
