@@ -762,6 +762,8 @@ namespace PRISAREN.Common.Cahcing
             TransactionManager.CheckDeadlock(lockItem, transactionItem);
             lock (item)
             {
+                // Puts the entry back if Unlock removed it before this request took the item. A
+                // waiting request is among the blocked ones, so Unlock keeps the entry meanwhile.
                 lock (LockItems)
                 {
                     if (!LockItems.ContainsKey(item.Id))
@@ -795,12 +797,6 @@ namespace PRISAREN.Common.Cahcing
                     lockItem.Transaction.LastOperationTime = DateTime.Now;
                     lockItem.Transaction.Add(Definition.Name, lockItem);
                 }
-            }
-            // Puts the entry back if Unlock removed it during the wait.
-            lock (LockItems)
-            {
-                if (!LockItems.ContainsKey(item.Id))
-                    LockItems[item.Id] = lockItem;
             }
         }
 
