@@ -151,7 +151,7 @@ namespace PRISAREN.Common.Operation.Parsing
                         {
                             if (jValue != null)
                             {
-                                result.Add((JValue)jValue);
+                                result.Add(jValue);
                             }
                         }
                     }
