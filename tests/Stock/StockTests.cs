@@ -142,7 +142,7 @@ namespace ERP.Tests.Stock
         }
     
         [Fact]
-        public void ACountUploadFromXlsxOrXlsAddsTheRowsMatchedByBarcodeAndReportsTheOthers()
+        public void ACountUploadFromXlsxXlsOrCsvAddsTheRowsMatchedByBarcodeAndReportsTheOthers()
         {
             GiveAccount("BD_K", "RayonManagement");
             var tea = AddProduct("Çay", "8690000000011", 5);
@@ -150,7 +150,7 @@ namespace ERP.Tests.Stock
             AddProduct("Poşet", null, 0);
             DataSource.SaveChanges();
 
-            foreach (var file in new[] { "count.xlsx", "count.xls" })
+            foreach (var file in new[] { "count.xlsx", "count.xls", "count.csv" })
             {
                 var list = GetService<StockService>().InventoryCheckCollection;
                 list.AddItemCommand.Execute(null);

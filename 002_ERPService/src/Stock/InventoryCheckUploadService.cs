@@ -311,7 +311,7 @@ namespace ERP.Service.Stock
 
                             using (var stream = File.Open(fileLocation, FileMode.Open, FileAccess.Read))
                             {
-                                using (var reader = ExcelReaderFactory.CreateReader(stream))
+                                using (var reader = Path.GetExtension(fileLocation).Equals(".csv", StringComparison.OrdinalIgnoreCase) ? ExcelReaderFactory.CreateCsvReader(stream) : ExcelReaderFactory.CreateReader(stream))
                                 {
                                     // UseHeaderRow makes the first row of each sheet the column
                                     // names that the mapping page offers.
