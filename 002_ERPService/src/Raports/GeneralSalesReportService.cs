@@ -830,10 +830,10 @@ namespace ERP.Service.Raports
                                 ReportGroupByResult<SalesCampaign> result = new ReportGroupByResult<SalesCampaign>() { Value = ResultsByCampaign[ReportParameter.Giro][i].Value };
                                 if (ResultsByCampaign[ReportParameter.Giro][i].Result > 0)
                                 {
-                                    result.AddResult((ResultsByCampaign[ReportParameter.Profit][i].Result * 100) / ResultsByCampaign[ReportParameter.Giro][i].Result);
+                                    result.AddResult((ResultsByCampaign[ReportParameter.Profit].Where(p => p.Value.Id == ResultsByCampaign[ReportParameter.Giro][i].Value.Id).Sum(p => p.Result) * 100) / ResultsByCampaign[ReportParameter.Giro][i].Result);
                                 }
-                                // Each campaign entry pairs Giro and Profit by position in their
-                                // lists.
+                                // Each campaign entry pairs Giro with the Profit of the same
+                                // campaign; a campaign without Profit counts 0.
                                 ResultsByCampaign[ReportParameter.ProfitRate].Add(result);
                             }
                         }
@@ -847,7 +847,7 @@ namespace ERP.Service.Raports
                                 ReportGroupByResult<SalesCampaign> result = new ReportGroupByResult<SalesCampaign>() { Value = CompareResultsByCampaign[ReportParameter.Giro][i].Value };
                                 if (CompareResultsByCampaign[ReportParameter.Giro][i].Result > 0)
                                 {
-                                    result.AddResult((CompareResultsByCampaign[ReportParameter.Profit][i].Result * 100) / CompareResultsByCampaign[ReportParameter.Giro][i].Result);
+                                    result.AddResult((CompareResultsByCampaign[ReportParameter.Profit].Where(p => p.Value.Id == CompareResultsByCampaign[ReportParameter.Giro][i].Value.Id).Sum(p => p.Result) * 100) / CompareResultsByCampaign[ReportParameter.Giro][i].Result);
                                 }
                                 CompareResultsByCampaign[ReportParameter.ProfitRate].Add(result);
                             }
