@@ -304,6 +304,8 @@ namespace ERP.Tests.Raports
             firmPayment.PayCommand.Execute(null);
             Debit("Kira", 12, new DateTime(2024, 3, 11));
             Debit("Elektrik", 7, new DateTime(2024, 3, 10), new DateTime(2024, 3, 12));
+            // Due before the week, paid inside it.
+            Debit("Su", 5, new DateTime(2024, 3, 1), new DateTime(2024, 3, 11));
             Client.Now = Now;
 
             var report = LastWeekByDay(GetService<CreditDebitReportService>());
@@ -315,10 +317,10 @@ namespace ERP.Tests.Raports
             Assert.Equal(6, report.OnTrustNotPaidResult.AggregationResult);
             Assert.Equal(6, report.CreditDetails.Single(d => !d.Paid).Amount);
             Assert.Equal(onAccount.Id, report.CreditDetails.Single(d => !d.Paid).Order.Id);
-            Assert.Equal(267, report.ExpensePaidResult.AggregationResult);
+            Assert.Equal(272, report.ExpensePaidResult.AggregationResult);
             Assert.Equal(32, report.ExpenseNotPaidResult.AggregationResult);
             // The debts: 70 of Marmara's plans and the rent.
-            Assert.Equal((49m, 82m, -218m), (report.TotalCredit, report.TotalDebit, report.Balance));
+            Assert.Equal((49m, 82m, -223m), (report.TotalCredit, report.TotalDebit, report.Balance));
         }
 
         /// <summary>

@@ -434,13 +434,9 @@ namespace ERP.Service.Raports
             filterContext.AddFilter(endDatefilter);
             orders = await DataSource.SalesOrders.GetItemsAsync(filterContext);
 
-            filterContext = new FilterContext();
-
-            // Basic debit accounts get only a lower date bound, so entries dated after EndDate are
-            // loaded as well. The calculation checks the range itself.
-            filterContext.AddFilter(startDatefilter);
-
-            basicDebitAccounts = await DataSource.BasicDebitAccounts.GetItemsAsync(filterContext);
+            // Basic debit accounts are loaded unfiltered, as purchasing orders are, because one dated
+            // before the period can be paid inside it. The calculation checks the range itself.
+            basicDebitAccounts = await DataSource.BasicDebitAccounts.GetItemsAsync(null);
 
             // Purchasing orders are loaded unfiltered, because a payment plan can be paid or due
             // inside the period even when the order is dated outside it.
