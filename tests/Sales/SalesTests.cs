@@ -285,6 +285,9 @@ namespace ERP.Tests.Sales
             DataSource.SaveChanges();
             SellOnAccount(customer, _cheese);
             SellOnAccount(customer, _tea);
+            GetService<SalesService>().PaymentCollection.AddItemCommand.Execute(null);
+            // Calculating before a customer is chosen spreads nothing.
+            ((PaymentService)Client.OpenedWindows.Last()).CalculatePaymentCommand.Execute(null);
 
             var payment = OpenPayment(customer);
             Assert.Equal(new decimal[] { 10, 108 }, payment.Orders.Select(o => o.TotalPrice).OrderBy(p => p));

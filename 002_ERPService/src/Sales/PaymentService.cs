@@ -290,7 +290,7 @@ namespace ERP.Service.Sales
         public void CalculatePayment()
         {
             var amount = Amount;
-            PaymentDetails.Clear();
+            PaymentDetails?.Clear();
             if (Orders != null && Debit > 0)
             {
                 foreach (var order in Orders)
