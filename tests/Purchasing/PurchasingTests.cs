@@ -197,6 +197,8 @@ namespace ERP.Tests.Purchasing
 
             var payment = GetService<PurchasingPaymentService>();
             payment.CreateNewItem();
+            payment.Firms.SearchText = "5321112233";
+            Assert.Single(payment.Firms.Items);
             payment.Firms.SearchText = "532";
             payment.Firm = payment.Firms.Items.Cast<Firm>().Single();
             Assert.Equal(2, payment.PaymentPlans.Count);

@@ -56,8 +56,8 @@ namespace ERP.Service.Purchasing
             {
                 searchKey = searchKey.ToUpper();
 
-                int o;
-                if (int.TryParse(searchKey, out o))
+                long o;
+                if (long.TryParse(searchKey, out o))
                 {
                     // A numeric key is matched as a phone prefix on any contact; other keys are
                     // matched as a case-insensitive name prefix.
