@@ -57,10 +57,27 @@ namespace PRISAREN.Client.Configuration
             }
         }
 
+        private bool _loadAllItems;
         [JsonIgnore]
-        public bool LoadAllItems { get; private set; }
+        public bool LoadAllItems
+        {
+            get
+            {
+                Load();
+                return _loadAllItems;
+            }
+        }
+
+        private bool _loadAllRelations;
         [JsonIgnore]
-        public bool LoadAllRelations { get; private set; }
+        public bool LoadAllRelations
+        {
+            get
+            {
+                Load();
+                return _loadAllRelations;
+            }
+        }
 
         private Dictionary<string, FkConfiguration> _fkDefinitions;
         [JsonIgnore]
@@ -175,8 +192,8 @@ namespace PRISAREN.Client.Configuration
                         }
                     }
 
-                    LoadAllItems = ema.LoadAllItems;
-                    LoadAllRelations = ema.LoadAllRelations;
+                    _loadAllItems = ema.LoadAllItems;
+                    _loadAllRelations = ema.LoadAllRelations;
 
                 }
             }
