@@ -8,6 +8,7 @@ using PRISAREN.Common.Communication.Requests;
 using PRISAREN.Common.Configuration;
 using PRISAREN.Common.Framework;
 using PRISAREN.Client.Cache;
+using PRISAREN.Client.Configuration;
 using PRISAREN.Client.Framework;
 using Xunit;
 
@@ -173,6 +174,16 @@ namespace ERP.Tests.Client
                 .AddFilter(new DecimalFilter { FieldName = "Total", FilterType = FilterType.Less, Value = 20m })
                 .AddFilter(new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterAndEqual, Value = new DateTime(2024, 2, 1) });
             Assert.Equal(new[] { false, true, false }, new[] { o1, o2, o3 }.Select(o => greater.ExecuteFilter(o) == true));
+        }
+
+        [Fact]
+        public void AConfigurationReadsItsLoadFlagsAndTheRootsOwnKey()
+        {
+            DataSetConfiguration config = new DataSetConfiguration(typeof(Supplier));
+            Assert.True(config.LoadAllItems);
+            Assert.True(config.LoadAllRelations);
+            // The nested model's key is not the supplier's.
+            Assert.Equal(7, config.GetIdentity(new Supplier { Id = 7, Contact = new Contact { Id = 3 } }));
         }
 
         [Fact]

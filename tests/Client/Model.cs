@@ -46,6 +46,20 @@ namespace ERP.Tests.Client.Model
         public string Product { get; set; }
     }
 
+    [EntityModel(LoadAllItems = true, LoadAllRelations = true)]
+    public class Supplier
+    {
+        [PKProperty]
+        public int Id { get; set; }
+        public Contact Contact { get; set; }
+    }
+
+    public class Contact
+    {
+        [PKProperty]
+        public int Id { get; set; }
+    }
+
     public class ShopDataSource : DataSource
     {
         public ShopDataSource() : base("ShopDb")

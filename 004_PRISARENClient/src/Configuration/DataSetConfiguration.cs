@@ -232,9 +232,12 @@ namespace PRISAREN.Client.Configuration
                     // matching case in this chain applies.
                     if (a is PKPropertyAttribute)
                     {
-                        // A later key-marked property, nested ones included, replaces an earlier
-                        // one, so only the last one found is kept.
-                        _PKProperty = pi;
+                        // Only the root type's own key property is kept; a key-marked property of
+                        // a nested model type belongs to that type, not to the root.
+                        if (parentPropertyName.Length == 0)
+                        {
+                            _PKProperty = pi;
+                        }
                     }
                     else if (a is FKPropertyAttribute)
                     {
