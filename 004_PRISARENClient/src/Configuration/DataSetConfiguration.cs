@@ -57,10 +57,27 @@ namespace PRISAREN.Client.Configuration
             }
         }
 
+        private bool _loadAllItems;
         [JsonIgnore]
-        public bool LoadAllItems { get; private set; }
+        public bool LoadAllItems
+        {
+            get
+            {
+                Load();
+                return _loadAllItems;
+            }
+        }
+
+        private bool _loadAllRelations;
         [JsonIgnore]
-        public bool LoadAllRelations { get; private set; }
+        public bool LoadAllRelations
+        {
+            get
+            {
+                Load();
+                return _loadAllRelations;
+            }
+        }
 
         private Dictionary<string, FkConfiguration> _fkDefinitions;
         [JsonIgnore]
@@ -175,8 +192,8 @@ namespace PRISAREN.Client.Configuration
                         }
                     }
 
-                    LoadAllItems = ema.LoadAllItems;
-                    LoadAllRelations = ema.LoadAllRelations;
+                    _loadAllItems = ema.LoadAllItems;
+                    _loadAllRelations = ema.LoadAllRelations;
 
                 }
             }
@@ -215,9 +232,12 @@ namespace PRISAREN.Client.Configuration
                     // matching case in this chain applies.
                     if (a is PKPropertyAttribute)
                     {
-                        // A later key-marked property, nested ones included, replaces an earlier
-                        // one, so only the last one found is kept.
-                        _PKProperty = pi;
+                        // Only the root type's own key property is kept; a key-marked property of
+                        // a nested model type belongs to that type, not to the root.
+                        if (parentPropertyName.Length == 0)
+                        {
+                            _PKProperty = pi;
+                        }
                     }
                     else if (a is FKPropertyAttribute)
                     {
