@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PRISAREN.Common;
 using PRISAREN.Common.Communication.Requests;
@@ -305,6 +307,26 @@ namespace ERP.Tests.Engine
             _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
             Assert.Equal(ResponseStatus.Success, _db.CommitTransaction(tran).Status);
             Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}"));
+        }
+
+        [Fact]
+        public void AWaiterIsWokenWhenTheTransactionHoldingItsRecordRollsBack()
+        {
+            SeedCustomers();
+            Guid tran = _db.BeginTransaction().TransactionId;
+            _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 2, TransactionId = tran, UpdatePart = "{\"Age\":41}" });
+            _db.CommitTransaction(tran);
+            // The transaction is used again after its commit and locks record 1.
+            _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 1, TransactionId = tran, UpdatePart = "{\"Age\":31}" });
+            Guid other = _db.BeginTransaction().TransactionId;
+            Task<UpdateResponse> waiter = Task.Run(() => _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 1, TransactionId = other, UpdatePart = "{\"Age\":32}" }));
+            Thread.Sleep(300);
+            Assert.False(waiter.IsCompleted);
+
+            _db.RollbackTransaction(tran);
+
+            Assert.True(waiter.Wait(5000));
+            Assert.Equal(ResponseStatus.Success, waiter.Result.Status);
         }
 
         [Fact]

@@ -365,8 +365,8 @@ namespace PRISAREN.Common.Locking
                     // Clearing both sides of the link is what makes the record free for other
                     // transactions.
                     lockItem.Transaction = null;
-                    // Waiters are woken only when this transaction has blocking items recorded.
-                    if(BlockingItems.Count>0)
+                    // Waiters are woken whenever requests wait on this record.
+                    if(lockItem.BlockedRequests.Count>0)
                     {
                         //Stop waiting the resource if it is busy.
                         System.Threading.Monitor.PulseAll(lockItem.Item);
