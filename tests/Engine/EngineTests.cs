@@ -358,6 +358,28 @@ namespace ERP.Tests.Engine
             Assert.Equal(new[] { 4 }, Insert("Customer", "{\"Name\":\"Can\"}").InsertedIdentities);
         }
 
+        [Fact]
+        public void KeepsTheRowsAfterAMappingRowThatCannotBeRead()
+        {
+            SeedCustomers();
+            _db.Stop();
+            // Spoils the second of the three rows of Customer's mapping file.
+            string map = Path.Combine("testdb", "Data", "Customer", "1.mapdb");
+            using (FileStream file = new FileStream(map, FileMode.Open))
+            {
+                file.Position = file.Length / 3;
+                file.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0x7F }, 0, 4);
+            }
+            _db.Start("testdb");
+            Insert("Customer", "{\"Name\":\"Can\"}");
+
+            _db.Stop();
+            _db.Start("testdb");
+
+            // The new row does not take the place of Ayse's row.
+            Assert.Equal("Ali,Veli,Ayse,Can", Names("{}"));
+        }
+
         private Db Crash(params string[] args)
         {
             ProcessStartInfo info = new ProcessStartInfo("dotnet") { WorkingDirectory = _folder };

@@ -179,12 +179,10 @@ namespace PRISAREN.Common.Storage
                                         dataItem = StorageCollection.JsonSerializer.Deserialize<DataItem>(reader);
                                         if (dataItem != null)
                                         {
-                                            // HeaderIndex is the row's position among successfully
-                                            // read rows, so a row that fails to deserialize does
-                                            // not consume an index and later rows shift down by
-                                            // one.
+                                            // HeaderIndex is the row's own position in the file;
+                                            // a row that fails to deserialize still takes its
+                                            // index, so later rows keep theirs.
                                             dataItem.HeaderIndex = headerIndex;
-                                            headerIndex++;
                                             this.StorageCollection.AddDataItem(dataItem);
                                             dataItem.Storage = this;
                                             dataItem.DataLoaded = false;
@@ -204,6 +202,10 @@ namespace PRISAREN.Common.Storage
                                     StorageCollection.Manager.LogException(ex);
                                     StorageCollection.Manager.LogInfo(string.Format("Loading row error!!! Storage Item Description: {0}, Row: {1}", Description, headerIndex));
                                     continue;
+                                }
+                                finally
+                                {
+                                    headerIndex++;
                                 }
                             }
                             Size = size;
