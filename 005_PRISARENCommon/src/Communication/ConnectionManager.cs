@@ -55,8 +55,8 @@ namespace PRISAREN.Common.Communication
                     _dbInstances[databaseName] = new Db();
                 }
                 _dbInstances[databaseName].Start(databaseName);
+                return _dbInstances[databaseName];
             }
-            return _dbInstances[databaseName];
         }
 
         /// <summary>
