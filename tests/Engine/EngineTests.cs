@@ -11,6 +11,7 @@ using PRISAREN.Common.Communication.Requests;
 using PRISAREN.Common.Communication.Response;
 using PRISAREN.Common.Configuration;
 using PRISAREN.Common.Framework;
+using PRISAREN.Common.Operation;
 using Xunit;
 
 namespace ERP.Tests.Engine
@@ -378,6 +379,21 @@ namespace ERP.Tests.Engine
 
             // The new row does not take the place of Ayse's row.
             Assert.Equal("Ali,Veli,Ayse,Can", Names("{}"));
+        }
+
+        [Fact]
+        public void EstimatesASearchWithNoIndexDataAtTheHighestCost()
+        {
+            IndexSearchRequest request = new IndexSearchRequest() { FieldCount = 1 };
+            request.AddValue(0, new byte[] { 1 });
+            PlanItemEstimation estimation = new PlanItemEstimation();
+            request.SetEstimatedCost(null, estimation);
+            Assert.Equal(double.MaxValue, estimation.Cost);
+
+            request.StartPoint = new byte[] { 1 };
+            estimation = new PlanItemEstimation();
+            request.SetEstimatedCost(null, estimation);
+            Assert.Equal(double.MaxValue, estimation.Cost);
         }
 
         private Db Crash(params string[] args)

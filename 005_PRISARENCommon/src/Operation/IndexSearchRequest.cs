@@ -82,13 +82,13 @@ namespace PRISAREN.Common.Operation
                     estimation.Cost = double.MaxValue;
                     return;
                 }
-                estimation.AddRangeEstimation(data.GetRangeEstimation(StartPoint, EndPoint, StartWith), data.MaxLevel);
+                estimation.AddRangeEstimation(data?.GetRangeEstimation(StartPoint, EndPoint, StartWith), data?.MaxLevel ?? 0);
                 return;
             }
             // With joins, or with no index data, the row estimate is the product of the per-field
             // counts, ignoring fields with zero; for example 3 values on one field and a join of 5
-            // rows on another give 15. The estimation call still dereferences data, so a null data
-            // throws here.
+            // rows on another give 15. With no index data there are no statistics, so the cost
+            // becomes double.MaxValue.
             if (Joins != null || data == null)
             {
                 double rowCount = 0;
@@ -115,7 +115,7 @@ namespace PRISAREN.Common.Operation
                         }
                     }
                 }
-                estimation.AddEstimation(data.GetEstimation(), data.MaxLevel, rowCount);
+                estimation.AddEstimation(data?.GetEstimation(), data?.MaxLevel ?? 0, rowCount);
             }
             else
             {
