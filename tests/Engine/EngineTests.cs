@@ -7,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PRISAREN.Common;
+using PRISAREN.Common.Cahcing;
 using PRISAREN.Common.Communication.Requests;
 using PRISAREN.Common.Communication.Response;
 using PRISAREN.Common.Configuration;
@@ -394,6 +395,29 @@ namespace ERP.Tests.Engine
             estimation = new PlanItemEstimation();
             request.SetEstimatedCost(null, estimation);
             Assert.Equal(double.MaxValue, estimation.Cost);
+        }
+
+        private static IndexEntryBase Entry(int id)
+        {
+            return new IndexEntryBase() { Key = BitConverter.GetBytes(id), DataPointer = new DataPointer() { Id = id } };
+        }
+
+        [Fact]
+        public void ALeafKeepsItsSizeWhenTheEntryToRemoveDoesNotMatch()
+        {
+            IndexLeafNode node = new IndexLeafNode() { MaxSize = 30, FixKeySize = true };
+            IndexLeafNode right = new IndexLeafNode() { MaxSize = 30, FixKeySize = true };
+            foreach (int id in new[] { 1, 2 })
+                node.AddKey(Entry(id));
+            foreach (int id in new[] { 3, 4, 5 })
+                right.AddKey(Entry(id));
+            int size = node.Size;
+
+            Assert.False(node.RemoveEntry(0, Entry(2)));
+            Assert.Equal(size, node.Size);
+            Assert.False(node.Redistribute(right, 0, 0, Entry(2)));
+            Assert.Equal(size, node.Size);
+            Assert.Equal(2, node.KeyCount);
         }
 
         private Db Crash(params string[] args)

@@ -184,7 +184,7 @@ namespace PRISAREN.Common.Cahcing
 
 		/// <summary>
 		/// Removes the key at index. When entry is given and does not match on key and data
-		/// pointer, returns false. Size is already reduced by then and Keys is left unchanged.
+		/// pointer, returns false, leaving Size and Keys unchanged.
 		/// </summary>
 		public bool RemoveEntry(int index, IndexEntryBase entry = null)
 		{
@@ -193,7 +193,6 @@ namespace PRISAREN.Common.Cahcing
 				return false;
 			}
 			IndexEntryBase[] entries = new IndexEntryBase[KeyCount - 1];
-			Size -= Weight(Keys[index]);
 			int counter = 0;
 			for (int i = 0; i < Keys.Length; i++)
 			{
@@ -209,6 +208,7 @@ namespace PRISAREN.Common.Cahcing
 				entries[counter] = Keys[i];
 				counter++;
 			}
+			Size -= Weight(Keys[index]);
 			Keys = entries;
 			return true;
 		}
@@ -236,7 +236,6 @@ namespace PRISAREN.Common.Cahcing
 				return false;
 			}
 			IndexEntryBase[] entries = new IndexEntryBase[KeyCount];
-			Size -= Weight(Keys[index]);
 			int counter = 0;
 			for (int i = 0; i < Keys.Length; i++)
 			{
@@ -251,6 +250,7 @@ namespace PRISAREN.Common.Cahcing
 				entries[counter] = Keys[i];
 				counter++;
 			}
+			Size -= Weight(Keys[index]);
 			entries[counter] = rightNode.Keys[0];
 			Size += Weight(entries[counter]);
 			Keys = entries;
