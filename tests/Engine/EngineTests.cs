@@ -3,12 +3,16 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using PRISAREN.Common;
+using PRISAREN.Common.Cahcing;
 using PRISAREN.Common.Communication.Requests;
 using PRISAREN.Common.Communication.Response;
 using PRISAREN.Common.Configuration;
 using PRISAREN.Common.Framework;
+using PRISAREN.Common.Operation;
 using Xunit;
 
 namespace ERP.Tests.Engine
@@ -308,6 +312,26 @@ namespace ERP.Tests.Engine
         }
 
         [Fact]
+        public void AWaiterIsWokenWhenTheTransactionHoldingItsRecordRollsBack()
+        {
+            SeedCustomers();
+            Guid tran = _db.BeginTransaction().TransactionId;
+            _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 2, TransactionId = tran, UpdatePart = "{\"Age\":41}" });
+            _db.CommitTransaction(tran);
+            // The transaction is used again after its commit and locks record 1.
+            _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 1, TransactionId = tran, UpdatePart = "{\"Age\":31}" });
+            Guid other = _db.BeginTransaction().TransactionId;
+            Task<UpdateResponse> waiter = Task.Run(() => _db.Update(new UpdateRequest() { CollectionName = "Customer", GetById = true, Id = 1, TransactionId = other, UpdatePart = "{\"Age\":32}" }));
+            Thread.Sleep(300);
+            Assert.False(waiter.IsCompleted);
+
+            _db.RollbackTransaction(tran);
+
+            Assert.True(waiter.Wait(5000));
+            Assert.Equal(ResponseStatus.Success, waiter.Result.Status);
+        }
+
+        [Fact]
         public void HandsOutSequenceNumbersAndKeepsThemAcrossARestart()
         {
             Configure(_db, "Order", new[] { "No" }, new FkDefinition[0]);
@@ -334,6 +358,66 @@ namespace ERP.Tests.Engine
             Assert.Equal("Ali,Veli,Ayse", Names("{}"));
             Assert.Equal("Veli", Names("{\"Age\":41}"));
             Assert.Equal(new[] { 4 }, Insert("Customer", "{\"Name\":\"Can\"}").InsertedIdentities);
+        }
+
+        [Fact]
+        public void KeepsTheRowsAfterAMappingRowThatCannotBeRead()
+        {
+            SeedCustomers();
+            _db.Stop();
+            // Spoils the second of the three rows of Customer's mapping file.
+            string map = Path.Combine("testdb", "Data", "Customer", "1.mapdb");
+            using (FileStream file = new FileStream(map, FileMode.Open))
+            {
+                file.Position = file.Length / 3;
+                file.Write(new byte[] { 0xFF, 0xFF, 0xFF, 0x7F }, 0, 4);
+            }
+            _db.Start("testdb");
+            Insert("Customer", "{\"Name\":\"Can\"}");
+
+            _db.Stop();
+            _db.Start("testdb");
+
+            // The new row does not take the place of Ayse's row.
+            Assert.Equal("Ali,Veli,Ayse,Can", Names("{}"));
+        }
+
+        [Fact]
+        public void EstimatesASearchWithNoIndexDataAtTheHighestCost()
+        {
+            IndexSearchRequest request = new IndexSearchRequest() { FieldCount = 1 };
+            request.AddValue(0, new byte[] { 1 });
+            PlanItemEstimation estimation = new PlanItemEstimation();
+            request.SetEstimatedCost(null, estimation);
+            Assert.Equal(double.MaxValue, estimation.Cost);
+
+            request.StartPoint = new byte[] { 1 };
+            estimation = new PlanItemEstimation();
+            request.SetEstimatedCost(null, estimation);
+            Assert.Equal(double.MaxValue, estimation.Cost);
+        }
+
+        private static IndexEntryBase Entry(int id)
+        {
+            return new IndexEntryBase() { Key = BitConverter.GetBytes(id), DataPointer = new DataPointer() { Id = id } };
+        }
+
+        [Fact]
+        public void ALeafKeepsItsSizeWhenTheEntryToRemoveDoesNotMatch()
+        {
+            IndexLeafNode node = new IndexLeafNode() { MaxSize = 30, FixKeySize = true };
+            IndexLeafNode right = new IndexLeafNode() { MaxSize = 30, FixKeySize = true };
+            foreach (int id in new[] { 1, 2 })
+                node.AddKey(Entry(id));
+            foreach (int id in new[] { 3, 4, 5 })
+                right.AddKey(Entry(id));
+            int size = node.Size;
+
+            Assert.False(node.RemoveEntry(0, Entry(2)));
+            Assert.Equal(size, node.Size);
+            Assert.False(node.Redistribute(right, 0, 0, Entry(2)));
+            Assert.Equal(size, node.Size);
+            Assert.Equal(2, node.KeyCount);
         }
 
         private Db Crash(params string[] args)
