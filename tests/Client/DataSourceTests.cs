@@ -319,6 +319,15 @@ namespace ERP.Tests.Client
             db.Close();
             ShopDataSource again = Connect();
             Assert.Equal(new[] { can.Id, ece.Id, deniz.Id }, Ids(Read(again.Customers)));
+
+            // The first row (Deniz, the engine reads him first) is removed before it is built;
+            // the rows after it, one added without a key among them, move up and keep their keys.
+            DataList<Customer> fresh = Connect().Customers.GetItems();
+            fresh.Add(new Customer { Name = "Gül" });
+            fresh.RemoveAt(0);
+            Assert.Null(fresh.GetById(deniz.Id));
+            Assert.Equal("Can", fresh.GetById(can.Id).Name);
+            Assert.Equal(new[] { "Can", "Ece Su", "Gül" }, fresh.Select(c => c.Name));
         }
     }
 }

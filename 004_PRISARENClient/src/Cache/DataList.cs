@@ -870,6 +870,8 @@ namespace PRISAREN.Client.Cache
                 {
                     if (this._items != null)
                     {
+                        // ItemsById is read first, as it builds _idByIndex for the rows read so far.
+                        var itemsById = this.ItemsById;
                         var newItems = new T[this.Count - 1];
                         var newidByIndex = new int[this.Count - 1];
                         int deletedItem = 0;
@@ -892,7 +894,8 @@ namespace PRISAREN.Client.Cache
                                 deletedItem++;
                                 if (item == null)
                                 {
-                                    item = this._items[i];
+                                    // Builds an unbuilt record, so its id is resolved below.
+                                    item = this[i];
                                 }
                                 if (id == null && item != null && DataSet != null && DataSet.Configuration != null && this.ItemsById != null && this.DataSet.Configuration.PKProperty != null)
                                 {
@@ -920,10 +923,13 @@ namespace PRISAREN.Client.Cache
                                 if (this._idByIndex.Length > i)
                                 {
                                     newidByIndex[i - deletedItem] = this._idByIndex[i];
+                                    // Every item after the removed one shifts down one position in
+                                    // the key index, when there is one.
+                                    if (itemsById != null)
+                                    {
+                                        itemsById[this._idByIndex[i]] = i - deletedItem;
+                                    }
                                 }
-                                // Every item after the removed one shifts down one position in the
-                                // key index.
-                                this.ItemsById[this._idByIndex[i]] = i - deletedItem;
                             }
                         }
                         this._items = newItems;
