@@ -156,6 +156,9 @@ namespace ERP.Tests.Client
             Assert.Equal(new[] { o2.Id, o3.Id }, orders(new FilterBase[] { new DateTimeFilter { FieldName = "Date", FilterType = FilterType.GreaterAndEqual, Value = new DateTime(2024, 2, 1) } }));
             Assert.Equal(new[] { o2.Id }, orders(new FilterBase[] { new EntityFilter<Customer> { FieldName = "CustomerId", ValueProperty = "Id", Value = ayse } }));
             Assert.Equal(new[] { o1.Id, o3.Id }, orders(new FilterBase[] { new EntityListFilter<Customer> { FieldName = "CustomerId", ValueProperty = "Id", FilterType = FilterType.In, Value = new List<Customer> { ali, can } } }));
+            // Written out without parameters, a list filter gives one flat list.
+            FilterBase notIn = new EntityListFilter<Customer> { FieldName = "CustomerId", ValueProperty = "Id", FilterType = FilterType.NotIn, Value = new List<Customer> { ali, can } };
+            Assert.Equal($"\"f0$CustomerId\" : {{\"*nin\" : [{ali.Id},{can.Id}]}}", notIn.GetCondition());
             Assert.Equal(new[] { o3.Id }, orders(new FilterBase[] { new TextFilter { FieldName = "CustomerId.Name", Value = "Can" } }));
 
             // Total > 5.5 and (customer Ali or Quantity 3) and (Quantity 3 or 5): a child group

@@ -98,11 +98,11 @@ namespace PRISAREN.Client.Cache
                 case FilterType.LessAndEqual:
                     return string.Format("{4}{0}{4} : {5}{4}{3}{4} : {1}{2}{1}{6}", Field, AddFieldSplitter ? FieldSplitter : string.Empty, GetValueString(), "*lte", FieldSplitter, FilterContext.Jsonstart, FilterContext.JsonEnd);
                 case FilterType.In:
-                    // In and NotIn ignore AddFieldSplitter and wrap the value in brackets, so
-                    // GetValueString must return the comma-separated items already formatted.
-                    return  string.Format("{3}{0}{3} : {4}{3}{2}{3} : [{1}]{5}", Field, GetValueString(), "*in", FieldSplitter, FilterContext.Jsonstart , FilterContext.JsonEnd);
+                    // In and NotIn ignore AddFieldSplitter and take the value as it is, so
+                    // GetValueString must return the bracketed list, as GetParameter needs it.
+                    return  string.Format("{3}{0}{3} : {4}{3}{2}{3} : {1}{5}", Field, GetValueString(), "*in", FieldSplitter, FilterContext.Jsonstart , FilterContext.JsonEnd);
                 case FilterType.NotIn:
-                    return string.Format("{3}{0}{3} : {4}{3}{2}{3} : [{1}]{5}", Field, GetValueString(), "*nin", FieldSplitter, FilterContext.Jsonstart, FilterContext.JsonEnd);
+                    return string.Format("{3}{0}{3} : {4}{3}{2}{3} : {1}{5}", Field, GetValueString(), "*nin", FieldSplitter, FilterContext.Jsonstart, FilterContext.JsonEnd);
                 default:
                     return string.Empty;
             }
