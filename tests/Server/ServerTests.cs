@@ -189,6 +189,14 @@ namespace ERP.Tests.Server
             Assert.True(DbClient.TestConnection("127.0.0.1", server.Port));
             Assert.False(DbClient.TestConnection("127.0.0.1", FreePort()));
             Assert.Equal(typeof(Db).Assembly.GetName().Version, client.PackageVersion());
+
+            // A server disposed while it waits for a client stops listening, and the port can
+            // be served again.
+            server.Dispose();
+            System.Threading.Thread.Sleep(500);
+            Assert.False(DbClient.TestConnection("127.0.0.1", server.Port));
+            new ComServer() { IP = "127.0.0.1", Port = server.Port }.Setup();
+            Assert.True(DbClient.TestConnection("127.0.0.1", server.Port));
         }
 
         [Fact]

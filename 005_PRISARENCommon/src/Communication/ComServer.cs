@@ -38,8 +38,9 @@ namespace PRISAREN.Common.Communication
             _connected = true;
         }
         /// <summary>
-        /// Accept errors are swallowed, and finally always re-arms accept so one failed client does
-        /// not stop listening.
+        /// Accept errors are swallowed, and finally re-arms accept so one failed client does not
+        /// stop listening. A listener closed or disposed meanwhile cannot be re-armed, and that
+        /// error is swallowed too, as it would end the process on this pool thread.
         /// </summary>
         private void AcceptCallBack(IAsyncResult asyncResult)
         {
@@ -58,7 +59,13 @@ namespace PRISAREN.Common.Communication
             }
             finally
             {
-                this.Socket.BeginAccept(AcceptCallBack, null);
+                try
+                {
+                    this.Socket.BeginAccept(AcceptCallBack, null);
+                }
+                catch
+                {
+                }
             }
         }
 
