@@ -411,14 +411,14 @@ namespace PRISAREN.Common.Storage
                 return false;
             }
             item.SetLenght(history.Data, StorageCollection.Definition.AllocationRate);
-            // New items are appended at the current end. Size is advanced before the MaxSize
-            // check, so a rejected add still leaves Size grown and the item not registered.
+            // New items are appended at the current end. An item that would end past MaxSize is
+            // rejected before Size moves, so the file keeps its size.
             item.StartIndex = Size;
-            Size = item.EndIndex;
-            if (Size > Definition.MaxSize)
+            if (item.EndIndex > Definition.MaxSize)
             {
                 return false;
             }
+            Size = item.EndIndex;
             item.HeaderIndex = HeaderIndex;
             HeaderIndex++;
             MappingItemsById[item.Id] = item;
@@ -646,10 +646,9 @@ namespace PRISAREN.Common.Storage
         }
         public List<UpdateLogFile> GetLogInfo()
         {
-            // The current batch is captured before the lock and then detached under it, so items
-            // added after the swap land in a fresh list for the next call. An item added between
-            // the read and the swap is in neither list.
-            List<DataHistory> dataHistories = _items;
+            // The current batch is captured and detached under the lock, so items added after the
+            // swap land in a fresh list for the next call.
+            List<DataHistory> dataHistories;
 
             // A new log file is started when none exists or the current one has been deleted, so
             // entries are never appended to a removed file.
@@ -659,6 +658,7 @@ namespace PRISAREN.Common.Storage
             }
             lock (_itemsLock)
             {
+                dataHistories = _items;
                 _items = null;
             }
 
