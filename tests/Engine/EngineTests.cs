@@ -309,6 +309,11 @@ namespace ERP.Tests.Engine
             _db.Insert(new InsertRequest() { CollectionName = "Customer", TransactionId = tran, Data = new[] { "{\"Name\":\"Deniz\"}" } });
             Assert.Equal(ResponseStatus.Success, _db.CommitTransaction(tran).Status);
             Assert.Equal("Deniz", Names("{\"Name\":\"Deniz\"}"));
+
+            // One that changed nothing is gone once committed, as a rolled-back one is.
+            tran = _db.BeginTransaction().TransactionId;
+            Assert.Equal(ResponseStatus.Success, _db.CommitTransaction(tran).Status);
+            Assert.Equal(ResponseStatus.Error, _db.CommitTransaction(tran).Status);
         }
 
         [Fact]

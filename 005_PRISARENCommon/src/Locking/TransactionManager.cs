@@ -246,9 +246,11 @@ namespace PRISAREN.Common.Locking
         {
             var transactionInfo = GetTransaction(transactionId);
             // GetTransaction returns null for unknown ids, which throws here; a transaction with
-            // no locks commits nothing and is never marked Committed.
+            // no locks commits nothing, is never marked Committed and is dropped at once, as a
+            // rolled-back one is.
             if (transactionInfo.Items.Count == 0)
             {
+                Remove(transactionInfo);
                 return;
             }
             try
