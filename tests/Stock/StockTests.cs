@@ -3,6 +3,7 @@ using ERP.Model.Framework;
 using ERP.Model.Purchasing;
 using ERP.Model.Sales;
 using ERP.Model.Stock;
+using ERP.Service.Catalog.Migration.Model;
 using ERP.Service.Sales;
 using ERP.Service.Stock;
 using ERP.Tests.Service;
@@ -166,6 +167,19 @@ namespace ERP.Tests.Stock
                     upload.SelectedColumn = property.Name;
                     upload.MatchCommand.Execute(null);
                 }
+                // Back to a sheet without the matched columns: the matches are flagged.
+                upload.MovePreviousCommand.Execute(null);
+                var other = new System.Data.DataTable();
+                other.Columns.Add("Ürün");
+                other.Rows.Add("Çay");
+                upload.SelectedDataPage = new DataPage { Columns = new HashSet<string> { "Ürün" }, Data = other };
+                upload.MoveNextCommand.Execute(null);
+                upload.MoveNextCommand.Execute(null);
+                Assert.Equal(1, upload.SelectedPage);
+                Assert.True(upload.HasError);
+                upload.MovePreviousCommand.Execute(null);
+                upload.SelectedDataPage = upload.DataPages.Single();
+                upload.MoveNextCommand.Execute(null);
                 upload.MoveNextCommand.Execute(null);
 
                 // Row 2 has a bad amount, row 3 an unknown barcode.

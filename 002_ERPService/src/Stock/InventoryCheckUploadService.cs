@@ -199,8 +199,8 @@ namespace ERP.Service.Stock
                 {
                     if (prop.IsMatch)
                     {
-                        // Throws if ColumnName is not a column of the selected sheet;
-                        // MatchValidation only checks duplicates, not presence.
+                        // MatchValidation has checked that ColumnName is a column of the
+                        // selected sheet.
                         var value = Item.DataPage.Data.Rows[r][prop.ColumnName];
 
                         // Empty cells are skipped so the property keeps its default, e.g. Amount
@@ -676,8 +676,9 @@ namespace ERP.Service.Stock
         }
 
         /// <summary>
-        /// Flags every property sharing a column with another, then fails on the first invalid
-        /// property, including a required one left unmatched.
+        /// Flags every property sharing a column with another or matched to a column the selected
+        /// sheet does not have, such as one kept from another sheet or file, then fails on the
+        /// first invalid property, including a required one left unmatched.
         /// </summary>
         public bool MatchValidation()
         {
@@ -691,7 +692,11 @@ namespace ERP.Service.Stock
 
                 if (prop.IsMatch)
                 {
-                    if (!usedColumns.ContainsKey(prop.ColumnName))
+                    if (!Item.DataPage.Columns.Contains(prop.ColumnName))
+                    {
+                        prop.HasError = true;
+                    }
+                    else if (!usedColumns.ContainsKey(prop.ColumnName))
                     {
                         usedColumns.Add(prop.ColumnName, prop);
                     }
