@@ -210,6 +210,24 @@ namespace ERP.Tests.Sales
             Assert.False(line.PlusQuantityEnabled);
             ((SalesReturnOrderService)line.OrderService).CompleteOrderCommand.Execute(null);
             Assert.Equal(5, Stock(_tea));
+
+            // Sold from two stock items and returned one at a time: a return books nothing on an
+            // item that earlier returns already filled.
+            DataSource.StockItems.Add(new StockItem { Product = _tea, Amount = 1, Price = 6 });
+            DataSource.SaveChanges();
+            pos = OpenSalesOrder();
+            pos.EmptyOrderItem.Product = _tea;
+            pos.OrderItems.First().Amount = 6;
+            pos.CompleteOrderCommand.Execute(null);
+            int orderNo = DataSource.SalesOrders.GetItems().Single(o => o.Id != sold.Id).OrderNo;
+            for (int i = 0; i < 3; i++)
+            {
+                line = (ReturnOrderItemService)OpenReturn(orderNo).OrderItems.Single();
+                line.Amount = 1;
+                ((SalesReturnOrderService)line.OrderService).CompleteOrderCommand.Execute(null);
+            }
+            Assert.Equal(3, Stock(_tea));
+            Assert.DoesNotContain(DataSource.Transactions.GetItems(), t => t.Amount <= 0);
         }
 
         private CustomerService NewCustomer(CustomerCollectionService customers, string name, string surname, string phone)

@@ -590,6 +590,11 @@ namespace ERP.Service.Stock
                                     {
                                         outAmount -= preOutAmount;
                                     }
+                                    // Nothing is left of this sale to put back.
+                                    if (outAmount <= 0)
+                                    {
+                                        continue;
+                                    }
 
                                     if (outAmount >= amount)
                                     {
