@@ -393,6 +393,17 @@ namespace ERP.Tests.Sales
             var log = card.ChangeLogs.Single();
             Assert.Equal("K1", log.ExCardNo);
             Assert.Equal("Kayboldu", log.ChangeReason);
+
+            // Another customer on the card is a change, so closing asks first.
+            var other = new Customer { Name = "Can", Surname = "Ak", Phone = "5554445566" };
+            DataSource.Customers.Add(other);
+            DataSource.SaveChanges();
+            cards.CardCollection.EditItemCommand.Execute(null);
+            form = (CardService)Client.OpenedWindows.Last();
+            form.Customer = other;
+            Client.ConfirmAnswer = false;
+            form.CloseCommand.Execute(null);
+            Assert.DoesNotContain(form.Id, Client.ClosedDialogs);
         }
 
         private SalesCampaign NewCampaign(string name, decimal rate, decimal amount, int? fromHour, int toHour, DiscountItem lineDiscount = null)

@@ -364,7 +364,7 @@ namespace ERP.Service.Sales.Card
         {
             return CurrentItem.CardNo != CardNo ||
                 CurrentItem.IdentityNo != IdentityNo ||
-                ((CurrentItem.CustomerId > 0) != (Customer!=null));
+                CurrentItem.CustomerId != (Customer?.Id ?? 0);
         }
 
         protected override bool ValidateSave()
