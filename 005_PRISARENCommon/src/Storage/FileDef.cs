@@ -440,17 +440,17 @@ namespace PRISAREN.Common.Storage
                 item.SetLenght(history.Data, StorageCollection.Definition.AllocationRate);
                 item.StartIndex = Size;
             }
-            Size = item.EndIndex;
             if (checkFileSize)
             {
-                if (Size > Definition.MaxSize)
+                if (item.EndIndex > Definition.MaxSize)
                 {
                     // When relocation would exceed MaxSize the item is removed from the mapping
-                    // and the history is marked deleted.
+                    // and the history is marked deleted, before Size moves.
                     Delete(item, history);
                     return false;
                 }
             }
+            Size = item.EndIndex;
             SetHistoryHeader(item, history);
             AddChangeHistory(history);
             return true;
