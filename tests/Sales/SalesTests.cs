@@ -210,6 +210,24 @@ namespace ERP.Tests.Sales
             Assert.False(line.PlusQuantityEnabled);
             ((SalesReturnOrderService)line.OrderService).CompleteOrderCommand.Execute(null);
             Assert.Equal(5, Stock(_tea));
+
+            // Sold from two stock items and returned one at a time: a return books nothing on an
+            // item that earlier returns already filled.
+            DataSource.StockItems.Add(new StockItem { Product = _tea, Amount = 1, Price = 6 });
+            DataSource.SaveChanges();
+            pos = OpenSalesOrder();
+            pos.EmptyOrderItem.Product = _tea;
+            pos.OrderItems.First().Amount = 6;
+            pos.CompleteOrderCommand.Execute(null);
+            int orderNo = DataSource.SalesOrders.GetItems().Single(o => o.Id != sold.Id).OrderNo;
+            for (int i = 0; i < 3; i++)
+            {
+                line = (ReturnOrderItemService)OpenReturn(orderNo).OrderItems.Single();
+                line.Amount = 1;
+                ((SalesReturnOrderService)line.OrderService).CompleteOrderCommand.Execute(null);
+            }
+            Assert.Equal(3, Stock(_tea));
+            Assert.DoesNotContain(DataSource.Transactions.GetItems(), t => t.Amount <= 0);
         }
 
         private CustomerService NewCustomer(CustomerCollectionService customers, string name, string surname, string phone)
@@ -375,6 +393,17 @@ namespace ERP.Tests.Sales
             var log = card.ChangeLogs.Single();
             Assert.Equal("K1", log.ExCardNo);
             Assert.Equal("Kayboldu", log.ChangeReason);
+
+            // Another customer on the card is a change, so closing asks first.
+            var other = new Customer { Name = "Can", Surname = "Ak", Phone = "5554445566" };
+            DataSource.Customers.Add(other);
+            DataSource.SaveChanges();
+            cards.CardCollection.EditItemCommand.Execute(null);
+            form = (CardService)Client.OpenedWindows.Last();
+            form.Customer = other;
+            Client.ConfirmAnswer = false;
+            form.CloseCommand.Execute(null);
+            Assert.DoesNotContain(form.Id, Client.ClosedDialogs);
         }
 
         private SalesCampaign NewCampaign(string name, decimal rate, decimal amount, int? fromHour, int toHour, DiscountItem lineDiscount = null)
